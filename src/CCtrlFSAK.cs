@@ -428,7 +428,7 @@ namespace TelraRa
 				CU_PdfDoc cU_PdfDoc = CreateReport_FSAK_Export_PDFDoc(meldejahr, anz_checked, fehler, path);
 				if (cU_PdfDoc != null)
 				{
-					Report_SaveShow_PDF(cU_PdfDoc, print: true, TRANS_ID);
+					Report_SaveShow_PDF(cU_PdfDoc, true, TRANS_ID);
 					return 0;
 				}
 				return -1;

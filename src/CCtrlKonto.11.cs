@@ -671,7 +671,7 @@ namespace TelraRa
             try
             {
                 DBC_Steuerbesch dbcStbesch = new DBC_Steuerbesch(stbID);
-                CU_PdfDoc lPdfdoc = CALNORA_CreateReport_Steuerbesch_PDFDoc(dbcStbesch);
+                CU_PdfDoc lPdfdoc = CreateReport_Steuerbesch_PDFDoc(dbcStbesch);
                 byte[] fileOrigBytes = lPdfdoc.MemStream.ToArray();
 
                 SqlCommand sccomm = new SqlCommand();
@@ -721,7 +721,7 @@ namespace TelraRa
             try
             {
                 DBC_Steuerbesch dbcStbesch = new DBC_Steuerbesch(stbID);
-                CU_PdfDoc lPdfdoc = CALNORA_CreateReport_Steuerbesch_PDFDoc(dbcStbesch);
+                CU_PdfDoc lPdfdoc = CreateReport_Steuerbesch_PDFDoc(dbcStbesch);
                 byte[] fileOrigBytes = lPdfdoc.MemStream.ToArray();
                 // This overload uses its own database access instead of a caller's transaction.
                 return CU_DBAccess.getInstance.DBUpdateSteuerBesch(fileOrigBytes, stbID);
@@ -777,7 +777,7 @@ namespace TelraRa
             {
                 DBC_Steuerbesch dbcStbesch = new DBC_Steuerbesch(steuerbesch_id);
 
-                return CALNORA_CreateReport_Steuerbesch_PDFDoc(dbcStbesch);
+                return CreateReport_Steuerbesch_PDFDoc(dbcStbesch);
             }
             catch (Exception ex)
             {

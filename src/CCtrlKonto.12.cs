@@ -14,7 +14,7 @@ using System.Data.SqlClient;
 
 namespace TelraRa
 {
-    public class CCtrlKonto : CCtrlReport
+    public partial class CCtrlKonto : CCtrlReport
     {
         public static CCtrlKonto getInstance
         {

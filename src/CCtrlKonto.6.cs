@@ -481,7 +481,7 @@ namespace TelraRa
                             // If the receiving account has no catch-all entry nothing is booked,
                             // yet the booking record is still inserted and the old transaction is
                             // still marked cancelled below.
-                            if (GetAuffangKonto(SollID) != null)
+                            if (getAuffangkonto(SollID) != null)
                             {
                                 old_HabenID = old_SollID;
                                 old_SollID = SollID;

@@ -105,12 +105,12 @@ namespace TelraRa
                   {
                     // The two flags with saldi pass true, true into Zinslauf. The other branch
                     // passes mit_salden, which is always false there.
-                    tFaktoren = Zinslauf(tCK, start, ende, out List<C_Factors> tlTages_Zinssaetze, out List<C_Factors> tDaysArray, _bPretest: false, _bTest: false, swDebug, true, true);
+                    tFaktoren = Zinslauf(tCK, start, ende, out List<C_Factors> tlTages_Zinssaetze, out List<C_Factors> tDaysArray, false, false, swDebug, true, true);
 
                   }
                   else
                   {
-                    tFaktoren = Zinslauf_EinAus(tCK, start, ende, out List<C_Factors> tlTages_Zinssaetze, out List<C_Factors> tDaysArray, _bPretest: false, _bTest: false, swDebug, mit_salden);
+                    tFaktoren = Zinslauf_EinAus(tCK, start, ende, out List<C_Factors> tlTages_Zinssaetze, out List<C_Factors> tDaysArray, false, false, swDebug, mit_salden);
                   }
 
                   // The tax certificate, splits and totals are built only after the interest
@@ -281,7 +281,7 @@ namespace TelraRa
                       // Konto auf Eigenkapital 
                       bool EigkapOK = false;
                       int iEigkJahr = 0;
-                      CCtrlImport tCCI = TelraRa.CCtrlImport.getInstance;
+                      CCtrlImport tCCI = global::TelraRa.CCtrlImport.getInstance;
                       // Conversion to equity runs only when it is switched on and at least one
                       // year is set. UpdateKontoZinslauf below runs either way.
                       if (tCCI.bEKWandlungZinslauf && tCCI.iEKWandlungJahre > 0) //wenn anhand des Jahres wredlt wird ODER anhand des Jahres und dann auch noch anhand der GPV

@@ -214,7 +214,7 @@ namespace TelraRa
 		}
 
 
-		public void UpdateProgress(int percent, string title)
+		public void UpdateProgress(int percent, string title = "")
 		{
 			if	(this.fpDoUpdateProgress != null)
 				this.fpDoUpdateProgress(percent, title);
@@ -531,7 +531,7 @@ namespace TelraRa
 		/// Returns 0 when DB storage is off, -1 for an empty file, and otherwise the result of
 		/// DBWriteReportFile. The r_id argument is not passed on; zero is always sent.
 		/// </summary>
-		public long DBWriteFile(string fullpath, long trans_id, CU_Savemode savemode, ReportMode reportmode, long r_id)
+		public long DBWriteFile(string fullpath, long trans_id, CU_Savemode savemode, ReportMode reportmode, long r_id = 0)
 		{
 			if	(!m_bReportInDB)
 				return 0;
@@ -1068,7 +1068,7 @@ namespace TelraRa
 			t.AddRow(new string[]{legende.Length > 0 ? legende : " "}, 8, 0, 0);
 		}
 
-		protected void Inv_NewLine(CU_Pdf_Table t, string txt, int anz, decimal wert, string legende)
+		protected void Inv_NewLine(CU_Pdf_Table t, string txt, int anz, decimal wert, string legende = "")
 		{
 			// The only difference from Inv_FirstLine is the top padding of 7, which sets each new
 			// group apart.

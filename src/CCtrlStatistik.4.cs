@@ -39,7 +39,7 @@ namespace TelraRa
       CU_PdfDoc PDF_Doc = null;
       try
       {
-        myReportMode = CCtrlReport.ReportMode.RM_InvJahr;
+        myReportMode = ReportMode.RM_InvJahr;
         string strReportTitle = "R_Inventar";
         string strGPVKommentar = "";
         string strGPVOrdner = "";

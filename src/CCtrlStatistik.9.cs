@@ -281,7 +281,7 @@ namespace TelraRa
         /// Zeichnet Felder für die Unterschriften auf den Drucken.
         /// </summary>
         /// <param name="doc">PDF-Dokument.</param>
-        public void Unterschriften_PDF(CU_PdfDoc doc, CCtrlReport.UZeile uzeile)
+        public void Unterschriften_PDF(CU_PdfDoc doc, UZeile uzeile)
         {
             // Any error while building the signature block is swallowed. A failure here leaves the
             // document without signatures instead of stopping the report.
