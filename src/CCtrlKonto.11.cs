@@ -666,7 +666,7 @@ namespace TelraRa
         /// <returns>
         /// True if successful
         /// </returns>
-        public bool CALNORA_AddReports_Steuerbesch(Int64 stbID,SqlConnection sqlConn,SqlTransaction sqltrans)
+        public bool CALNORA_AddReports_Steuerbesch(Int64 stbID,DbConnection sqlConn,DbTransaction sqltrans)
         {
             try
             {
@@ -674,7 +674,7 @@ namespace TelraRa
                 CU_PdfDoc lPdfdoc = CreateReport_Steuerbesch_PDFDoc(dbcStbesch);
                 byte[] fileOrigBytes = lPdfdoc.MemStream.ToArray();
 
-                SqlCommand sccomm = new SqlCommand();
+                DbCommand sccomm = CU_DBAccess.getInstance.Provider.CreateCommand();
                 sccomm.Connection = sqlConn;
                 sccomm.Transaction = sqltrans;
 
@@ -684,9 +684,9 @@ namespace TelraRa
                                                     , "T_STEUERBESCH", "Original_Doc"
                                                     , "Original_Len", "STEUERBESCH_ID");
 
-                sccomm.Parameters.Add("@Original_Doc", SqlDbType.VarBinary ).Value = fileOrigBytes;
-                sccomm.Parameters.Add("@Original_Len", SqlDbType.Int ).Value = fileOrigBytes.Length;
-                sccomm.Parameters.Add("@STEUERBESCH_ID", SqlDbType.BigInt).Value = stbID;
+                CU_DBAccess.getInstance.CmdAddParameter(sccomm, "@Original_Doc", DbType.Binary, fileOrigBytes);
+                CU_DBAccess.getInstance.CmdAddParameter(sccomm, "@Original_Len", DbType.Int32, fileOrigBytes.Length);
+                CU_DBAccess.getInstance.CmdAddParameter(sccomm, "@STEUERBESCH_ID", DbType.Int64, stbID);
 
                 // The update runs on the caller's connection and transaction. Committing is left
                 // to the caller.

@@ -6,8 +6,7 @@ using System.Data.Common;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using ZenmeVio;
-using CALVALIX_BusinessLogic;
-using TelraRa.Reports.PDF_Docs;
+using SBUL_BusinessLogic;
 
 namespace TelraRa
 {

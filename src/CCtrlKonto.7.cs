@@ -104,7 +104,7 @@ namespace TelraRa
                                 if (dtGPV == null)
                                 {
                                     // Produktvariante laden (über GPV-ID des Kontos)
-                                    sqlTxt = string.Format("SELECT TOP 1 * FROM {0} WHERE {1}={2}"
+                                    sqlTxt = string.Format("SELECT * FROM {0} WHERE {1}={2} LIMIT 1"
                                         , "T_GPV_STD"
                                         , "GPV_ID", dtKonto.Rows[0]["GPV_ID"]);
                                     daSel.SelectCommand = CU_DBAccess.getInstance.Provider.CreateCommand();

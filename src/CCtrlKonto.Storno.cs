@@ -1,5 +1,5 @@
 using System;
-using System.Data.SqlClient;
+using System.Data.Common;
 using System.Data;
 using System.IO;
 
@@ -22,8 +22,8 @@ namespace TelraRa
         /// <returns>true: OK</returns>
         public bool StornoEinAuszahlung(long appopt, long oldTransID, BuchungTyp btyp, CKonto cKonto, out DataRow drBuchInfo, out long newTransID)
         {
-            SqlConnection cn = null;
-            SqlTransaction trans = null;
+            DbConnection cn = null;
+            DbTransaction trans = null;
             try
             {
                 newTransID = 0;
@@ -57,7 +57,7 @@ namespace TelraRa
                 }
 
                 // The checks below run on the opened connection but outside the later transaction.
-                cn = (SqlConnection)CU_DBAccess.getInstance.DBOpen();
+                cn = CU_DBAccess.getInstance.DBOpen();
 
                 // MT940-Export?
                 string sQuery = string.Format("select * from {0} where {1}={2} and {3}={4}", U_GV.T_MT940, U_GV.KONTO_ID, cKonto.Konto_ID, U_GV.TRANS_ID, oldTransID);
@@ -146,11 +146,11 @@ namespace TelraRa
                 nSaldo += nBetrag;
                 sQuery = string.Format("UPDATE {0} SET {1}=@{1}, {2}=@{2}, {3}=@{3} WHERE {4}=@{4}", U_GV.T_KONTEN, U_GV.SALDO, U_GV.CHANGEDBY, U_GV.VALID_SINCE, U_GV.KONTO_ID);
 
-                SqlCommand cmdK = new SqlCommand(sQuery, cn, trans);
-                cmdK.Parameters.Add("@" + U_GV.SALDO, SqlDbType.Decimal).Value = nSaldo;
-                cmdK.Parameters.Add("@" + U_GV.CHANGEDBY, SqlDbType.NVarChar).Value = CUser.getInstance.WinLogin;
-                cmdK.Parameters.Add("@" + U_GV.VALID_SINCE, SqlDbType.DateTime).Value = CU_DBAccess.OleDbTime(U_GV.Now);
-                cmdK.Parameters.Add("@" + U_GV.KONTO_ID, SqlDbType.BigInt).Value = cKonto.Konto_ID;
+                DbCommand cmdK = NewCommand(sQuery, cn, trans);
+                CU_DBAccess.getInstance.CmdAddParameter(cmdK, U_GV.SALDO, DbType.Decimal, nSaldo);
+                CU_DBAccess.getInstance.CmdAddParameter(cmdK, U_GV.CHANGEDBY, DbType.String, CUser.getInstance.WinLogin);
+                CU_DBAccess.getInstance.CmdAddParameter(cmdK, U_GV.VALID_SINCE, DbType.DateTime, CU_DBAccess.OleDbTime(U_GV.Now));
+                CU_DBAccess.getInstance.CmdAddParameter(cmdK, U_GV.KONTO_ID, DbType.Int64, cKonto.Konto_ID);
 
                 CU_DBAccess.getInstance.DBCWrite(CU_Savemode.SM_Update, cmdK, U_GV.T_KONTEN, 0);
 
@@ -174,7 +174,7 @@ namespace TelraRa
                             // Nachtraege loeschen
                             string strDel = string.Format("delete from {0} where {1}={2}",
                                                 U_GV.T_NACHTRAEGE, U_GV.NACHTRAGS_ID, nachtragsId);
-                            SqlCommand cmdDel1 = new SqlCommand(strDel, cn, trans);
+                            DbCommand cmdDel1 = NewCommand(strDel, cn, trans);
                             cmdDel1.ExecuteNonQuery();
                             break;
                         }
@@ -212,14 +212,14 @@ namespace TelraRa
                         }
                         string sQ = string.Format("UPDATE {0} SET {1}=@{1},{2}=@{2},{3}=@{3},{4}=@{4} WHERE {5}=@{5}",
                                 U_GV.T_REPORTS, U_GV.TYP, U_GV.VALID_SINCE, U_GV.CHANGEDBY, U_GV.TRANS_ID, U_GV.REPORT_ID);
-                        SqlCommand cmdR = new SqlCommand(sQ, cn, trans);
+                        DbCommand cmdR = NewCommand(sQ, cn, trans);
                         cmdR.Parameters.Clear();
-                        cmdR.Parameters.Add(string.Format("@{0}", U_GV.TYP), SqlDbType.NChar).Value = reportType;
-                        cmdR.Parameters.Add("@ValidSince", SqlDbType.DateTime).Value = CU_DBAccess.OleDbTime(U_GV.Now);
-                        cmdR.Parameters.Add(string.Format("@{0}", U_GV.CHANGEDBY), SqlDbType.NVarChar).Value = CUser.getInstance.WinLogin;
+                        CU_DBAccess.getInstance.CmdAddParameter(cmdR, U_GV.TYP, DbType.String, reportType);
+                        CU_DBAccess.getInstance.CmdAddParameter(cmdR, "ValidSince", DbType.DateTime, CU_DBAccess.OleDbTime(U_GV.Now));
+                        CU_DBAccess.getInstance.CmdAddParameter(cmdR, U_GV.CHANGEDBY, DbType.String, CUser.getInstance.WinLogin);
                         // The report is moved to the new transaction and is kept, not deleted.
-                        cmdR.Parameters.Add("@TRANS_ID", SqlDbType.BigInt).Value = newTransID;
-                        cmdR.Parameters.Add("@REPORT_ID", SqlDbType.BigInt).Value = reportID;
+                        CU_DBAccess.getInstance.CmdAddParameter(cmdR, "TRANS_ID", DbType.Int64, newTransID);
+                        CU_DBAccess.getInstance.CmdAddParameter(cmdR, "REPORT_ID", DbType.Int64, reportID);
                         cmdR.ExecuteNonQuery();
                     }
                 }
@@ -240,7 +240,7 @@ namespace TelraRa
                         // löschen
                         string strDel = string.Format("delete from {0} where {1}={2}",
                                             U_GV.T_REPORTFILES, U_GV.R_ID, id);
-                        SqlCommand cmdDel = new SqlCommand(strDel, cn, trans);
+                        DbCommand cmdDel = NewCommand(strDel, cn, trans);
                         cmdDel.ExecuteNonQuery();
                     }
                 }
@@ -250,7 +250,7 @@ namespace TelraRa
                 {
                     string sDel2 = string.Format("update {0} set {1}=0 where {2}={3}",
                                         U_GV.T_TRANS, U_GV.TRANS_ID_appr, U_GV.TRANS_ID, oldTransID);
-                    SqlCommand cmdDel2 = new SqlCommand(sDel2, cn, trans);
+                    DbCommand cmdDel2 = NewCommand(sDel2, cn, trans);
                     cmdDel2.ExecuteNonQuery();
                 }
                 if (oldTransID > 0)
@@ -259,7 +259,7 @@ namespace TelraRa
                     // applied to the balance above.
                     string strDel = string.Format("delete from {0} where {1}={2}",
                                         U_GV.T_BUCHUNGEN, U_GV.TRANS_ID, oldTransID);
-                    SqlCommand cmdDel = new SqlCommand(strDel, cn, trans);
+                    DbCommand cmdDel = NewCommand(strDel, cn, trans);
                     cmdDel.ExecuteNonQuery();
                 }
 
@@ -292,7 +292,7 @@ namespace TelraRa
                                             long buchId = Convert.ToInt64(drB[U_GV.BUCH_ID]);
                                             string strDelj = string.Format("update {0} set {1}=1 where {2}={3}",
                                                                 U_GV.T_BUCHUNGEN, U_GV.Todo, U_GV.BUCH_ID, buchId);
-                                            SqlCommand cmdDelj = new SqlCommand(strDelj, cn, trans);
+                                            DbCommand cmdDelj = NewCommand(strDelj, cn, trans);
                                             cmdDelj.ExecuteNonQuery();
                                         }
                                     }
@@ -311,7 +311,7 @@ namespace TelraRa
                 {
                     string strDel1 = string.Format("delete from {0} where {1}={2}",
                                         U_GV.T_MT940, U_GV.TRANS_ID, oldTransID);
-                    SqlCommand cmdDel1 = new SqlCommand(strDel1, cn, trans);
+                    DbCommand cmdDel1 = NewCommand(strDel1, cn, trans);
                     cmdDel1.ExecuteNonQuery();
                 }
 

@@ -47,6 +47,11 @@ namespace TelraRa
 		private string	m_sKundenLogo;
 		private ReportMode m_ReportMode = ReportMode.RM_None;
 
+		/// <summary>
+		/// The controller instance that CCtrlKonto.getInstance hands out while one is stored.
+		/// </summary>
+		protected static CCtrlReport _singleton = null;
+
         /// <summary>
         /// Only the constructor sets this. It is false when the T_REPORTFILES table does not exist,
         /// and then every DB write or read method returns at once without touching the database.

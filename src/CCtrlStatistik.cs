@@ -388,13 +388,13 @@ namespace TelraRa
                     if (agst > 0.0M || agst_g > 0.0M)
                     {
                         // Person raussuchen
-                        DataTable konto = CCtrlKonto.getInstance.ReadKonto(konto_id);   // person_id in Tabelle
+                        DataTable konto = CBuloKonto.ReadKonto(konto_id);   // person_id in Tabelle
                         if (konto != null && konto.Rows.Count > 0)
                         {
                             long personid = Convert.ToInt64(konto.Rows[0]["PERSON_ID"]);
                             if (personid > 0)
                             {
-                                konto = CCtrlKonto.getInstance.ReadPerson(personid);            // bundesland_id
+                                konto = CBuloKonto.ReadPerson(personid, "");            // bundesland_id
                                 if (konto != null && konto.Rows.Count > 0)
                                 {
                                     shbLAND_ID = konto.Rows[0]["BLAND_ID"].ToString();
@@ -450,13 +450,13 @@ namespace TelraRa
                     if (hkist > 0.0M || hkist_g > 0.0M)
                     {
                         // Person raussuchen
-                        DataTable konto = CCtrlKonto.getInstance.ReadKonto(konto_id);   // person_id in Tabelle
+                        DataTable konto = CBuloKonto.ReadKonto(konto_id);   // person_id in Tabelle
                         if (konto != null && konto.Rows.Count > 0)
                         {
                             long personid = Convert.ToInt64(konto.Rows[0]["PERSON_ID"]);
                             if (personid > 0)
                             {
-                                DataTable person = CCtrlKonto.getInstance.ReadPerson(personid);            // konfession_ids
+                                DataTable person = CBuloKonto.ReadPerson(personid, "");            // konfession_ids
                                 if (person != null && person.Rows.Count > 0)
                                 {
                                     // EheKto selects the path. A single holder books the full KIST
@@ -579,7 +579,7 @@ namespace TelraRa
                     if (hkist > 0.0M || hkist_g > 0.0M)
                     {
                         // Person raussuchen
-                        DataTable konto = CCtrlKonto.getInstance.ReadKonto(konto_id);   // person_id in Tabelle
+                        DataTable konto = CBuloKonto.ReadKonto(konto_id);   // person_id in Tabelle
                         if (konto != null && konto.Rows.Count > 0)
                         {
                             long personid = Convert.ToInt64(konto.Rows[0]["PERSON_ID"]);

@@ -1,0 +1,64 @@
+using System;
+using SBUL_BusinessLogic;
+using Xunit;
+
+namespace TelraRa.Tests
+{
+    public class FactorsTests
+    {
+        [Fact]
+        public void IBAN_CheckDigits_MatchKnownValidGermanIBAN()
+        {
+            // DE89 3704 0044 0532 0130 00: the widely published valid example (BLZ 37040044, Konto 532013000)
+            Assert.Equal("DE89370400440532013000", C_IBAN.Create("37040044", "532013000"));
+            Assert.Equal("DE89370400440532013000", C_IBAN.Create("370 400 44", "0532013000"));
+        }
+
+        [Fact]
+        public void IBAN_RefusesBadBLZOrAccountNumber()
+        {
+            Assert.Throws<ArgumentException>(() => C_IBAN.Create("3704004", "532013000"));
+            Assert.Throws<ArgumentException>(() => C_IBAN.Create("37040044", "12345678901"));
+            Assert.Throws<ArgumentException>(() => C_IBAN.Create("37040044", ""));
+        }
+
+        [Fact]
+        public void Factors_Plus_AddsAmounts_KeepsCountAndBalancesOfTheTotal()
+        {
+            var total = new C_Factors(new DateTime(2024, 1, 1), new DateTime(2024, 12, 31)) { Anzahl = 3, Kontosaldo_alt = 1000m, Kontosaldo_neu = 1010m };
+            var konto = new C_Factors(new DateTime(2023, 12, 1), new DateTime(2025, 1, 31))
+            {
+                Anzahl = 1, Kontosaldo_alt = 500m, Kontosaldo_neu = 505m,
+                Zinsaufwand = 12.34m, zvZinsaufwand = 10m, Zinsgutschrift = 2.34m, IAFSB = 2.34m,
+                AGST = -2.5m, SOLI = -0.13m, KIST = -0.2m, KIST_1 = -0.12m, KIST_2 = -0.08m,
+                AGST_G = 1m, SOLI_G = 0.05m, KIST_G = 0.08m, DCF = 1m, LastYear = 2023
+            };
+
+            total += konto;
+            total += konto;
+
+            Assert.Equal(24.68m, total.Zinsaufwand);
+            Assert.Equal(20m, total.zvZinsaufwand);
+            Assert.Equal(4.68m, total.Zinsgutschrift);
+            Assert.Equal(4.68m, total.IAFSB);
+            Assert.Equal(-5m, total.AGST);
+            Assert.Equal(-0.26m, total.SOLI);
+            Assert.Equal(-0.4m, total.KIST);
+            Assert.Equal(-0.24m, total.KIST_1);
+            Assert.Equal(-0.16m, total.KIST_2);
+            Assert.Equal(2m, total.AGST_G);
+            Assert.Equal(0.1m, total.SOLI_G);
+            Assert.Equal(0.16m, total.KIST_G);
+            Assert.Equal(2m, total.DCF);
+            Assert.Equal(2023, total.LastYear);
+            // the callers count accounts and add the balances themselves (CCtrlKonto.11 JahresZinslauf)
+            Assert.Equal(3, total.Anzahl);
+            Assert.Equal(1000m, total.Kontosaldo_alt);
+            Assert.Equal(1010m, total.Kontosaldo_neu);
+            Assert.Equal(new DateTime(2023, 12, 1), total.Start);
+            Assert.Equal(new DateTime(2025, 1, 31), total.Ende);
+            // the summand is not changed
+            Assert.Equal(12.34m, konto.Zinsaufwand);
+        }
+    }
+}

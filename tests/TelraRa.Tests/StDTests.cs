@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using SBUL_BusinessLogic;
+using Xunit;
+using ZenmeVio;
+
+namespace TelraRa.Tests
+{
+    /// <summary>
+    /// Master data the interest jobs rest on: the rate valid in a period, the factor spans split at
+    /// a rate change, the "no GPV factors" check and the settings read from T_PROPERTY.
+    /// </summary>
+    public class StDTests
+    {
+        private static long Insert(string sql, params object[] paras)
+        {
+            CU_DBAccess db = CU_DBAccess.getInstance;
+            using (DbConnection cn = db.DBOpen())
+            using (DbCommand cmd = cn.CreateCommand())
+            {
+                cmd.CommandText = sql;
+                for (int i = 0; i < paras.Length; i += 2)
+                {
+                    object v = paras[i + 1];
+                    db.CmdAddParameter(cmd, (string)paras[i], v is DateTime ? DbType.DateTime : v is decimal ? DbType.Decimal : v is long ? DbType.Int64 : DbType.String, v);
+                }
+                cmd.ExecuteNonQuery();
+                return db.DBCLastInsertId(cn);
+            }
+        }
+
+        /// <summary>A GPV with 2 % until 30.06.2024 and 3 % from 01.07.2024.</summary>
+        private static long GpvMitZinswechsel(string techname)
+        {
+            long gpv = Insert("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@t, @n)", "t", techname, "n", "Test " + techname);
+            CBuLoStD.WriteZinssatz(CU_Savemode.New, 0, gpv, 2.0m, new DateTime(2020, 1, 1), new DateTime(2024, 6, 30));
+            CBuLoStD.WriteZinssatz(CU_Savemode.New, 0, gpv, 3.0m, new DateTime(2024, 7, 1), new DateTime(9999, 12, 31));
+            return gpv;
+        }
+
+        private static string Neu()
+        {
+            return "T" + Guid.NewGuid().ToString("N").Substring(0, 10);
+        }
+
+        [Fact]
+        public void Rate_lookup_takes_the_rate_valid_over_the_whole_period()
+        {
+            long gpv = GpvMitZinswechsel(Neu());
+
+            Assert.Equal(2.0m, CBuLoStD.GetZinssatzZuGpvUndZeitraum(gpv, new DateTime(2024, 1, 1), new DateTime(2024, 6, 30)));
+            // the inner spans of a run end one second before the next day
+            Assert.Equal(2.0m, CBuLoStD.GetZinssatzZuGpvUndZeitraum(gpv, new DateTime(2024, 1, 1), new DateTime(2024, 6, 30, 23, 59, 59)));
+            Assert.Equal(3.0m, CBuLoStD.GetZinssatzZuGpvUndZeitraum(gpv, new DateTime(2024, 7, 1), new DateTime(2024, 12, 31)));
+            // no single rate covers a period across the change
+            Exception ex = Assert.ThrowsAny<Exception>(() => CBuLoStD.GetZinssatzZuGpvUndZeitraum(gpv, new DateTime(2024, 1, 1), new DateTime(2024, 12, 31)));
+            Assert.Contains("keine Zinsfaktoren", ex.Message);
+        }
+
+        [Fact]
+        public void Changed_rate_applies_and_keeps_its_former_revision()
+        {
+            long gpv = GpvMitZinswechsel(Neu());
+            DataRow neu = CBuLoStD.GetZinssaetzeZuGPV(gpv).Rows[0];
+            Assert.Equal(3.0m, Convert.ToDecimal(neu["Zinssatz"]));
+
+            CBuLoStD.WriteZinssatz(CU_Savemode.Modify, Convert.ToInt64(neu["GPV_ZINS_ID"]), gpv, 2.5m, new DateTime(2024, 7, 1), new DateTime(9999, 12, 31));
+
+            Assert.Equal(2.5m, CBuLoStD.GetZinssatzZuGpvUndZeitraum(gpv, new DateTime(2024, 7, 1), new DateTime(2024, 12, 31)));
+            Assert.Equal(2, CBuLoStD.GetZinssaetzeZuGPV(gpv).Rows.Count);
+            // the change report lists both rates, the changed one with revisions 0 and 1
+            DataTable aenderungen = CBuLoStD.GetZinssatzInZeitraum(gpv, DateTime.Today, DateTime.Today);
+            Assert.Equal(3, aenderungen.Rows.Count);
+            Assert.Contains(aenderungen.Select("RevisionsNr=1"), r => Convert.ToDecimal(r["Zinssatz"]) == 2.5m);
+            Assert.Contains(aenderungen.Select("RevisionsNr=0"), r => Convert.ToDecimal(r["Zinssatz"]) == 3.0m);
+        }
+
+        [Fact]
+        public void Factor_spans_split_at_the_rate_change_give_the_interest_of_each_span()
+        {
+            long gpv = GpvMitZinswechsel(Neu());
+            CKonto konto = new CKonto();
+            konto.GPV_ID = gpv;
+            konto.KontoSaldo = 1000m;
+
+            // the spans as Zinslauf makes them from the timetable 01.01., 01.07., 31.12.
+            C_Factors f1 = CBuLoStD.GetTimespanFactors(konto, false, new DateTime(2024, 1, 1), new DateTime(2024, 6, 30), false);
+            C_Factors f2 = CBuLoStD.GetTimespanFactors(konto, false, new DateTime(2024, 7, 1), new DateTime(2024, 12, 31), false);
+            Assert.Equal(2.0m, f1.Zinsaufwand);
+            Assert.Equal(3.0m, f2.Zinsaufwand);
+            Assert.Equal(C_Factors.MODUS.STANDARD, f1.Modus);
+
+            C_Factors r1 = CBuLoStD.CalcFactors(0, konto.KontoSaldo, f1, true, false, true);
+            C_Factors r2 = CBuLoStD.CalcFactors(1, konto.KontoSaldo, f2, true, false, false);
+            // 1000 * 2 % * 180/360 = 10.00 and 1000 * 3 % * 180/360 = 15.00
+            Assert.Equal(0.5m, r1.DCF);
+            Assert.Equal(0.5m, r2.DCF);
+            Assert.Equal(10.00m, CU_DCF.K_Runde(r1.Zinsaufwand));
+            Assert.Equal(15.00m, CU_DCF.K_Runde(r2.Zinsaufwand));
+            Assert.Equal(1000m, r2.Kontosaldo_alt);
+
+            // a payout on the last day: the end day earns nothing (179 days)
+            C_Factors r3 = CBuLoStD.CalcFactors(1, konto.KontoSaldo, f2, false, false, false);
+            Assert.Equal(14.92m, CU_DCF.K_Runde(r3.Zinsaufwand));
+        }
+
+        [Fact]
+        public void No_GPV_factors_stops_the_check_of_the_interest_run()
+        {
+            long ohne = Insert("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@t, 'ohne Zins')", "t", Neu());
+            Exception ex = Assert.ThrowsAny<Exception>(() => CBuLoStD.TestTimespanFactors(new DateTime(2024, 1, 1), new DateTime(2024, 12, 31), ohne));
+            Assert.Contains("keine Zinsfaktoren", ex.Message);
+
+            long mit = GpvMitZinswechsel(Neu());
+            CBuLoStD.TestTimespanFactors(new DateTime(2024, 1, 1), new DateTime(2024, 6, 30), mit);
+            CBuLoStD.TestTimespanFactors(new DateTime(2024, 7, 1), new DateTime(2024, 12, 31), mit);
+            Assert.ThrowsAny<Exception>(() => CBuLoStD.TestTimespanFactors(new DateTime(2019, 7, 1), new DateTime(2019, 12, 31), mit));
+        }
+
+        [Fact]
+        public void Settings_are_read_from_the_property_table_on_each_access()
+        {
+            string name = "Storno4Augen";
+            try
+            {
+                CU_Property.DBWriteProperty(name, "", 0, true);
+                Assert.True(GVars.getInstance.Storno4Augen);
+                CU_Property.DBWriteProperty(name, "", 0, false);
+                Assert.False(GVars.getInstance.Storno4Augen);
+            }
+            finally
+            {
+                CU_Property.DBWriteProperty(name, "", 0, false);
+            }
+            Assert.Equal(2, GVars.getInstance.Precision);
+        }
+    }
+}

@@ -1,0 +1,76 @@
+using System;
+using System.Data;
+using System.Data.Common;
+using Xunit;
+using ZenmeVio;
+
+// The tests share one database: run them one after the other.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TelraRa.Tests
+{
+    /// <summary>
+    /// Rows for the tests, written with plain ADO.NET on the database that db/start made.
+    /// </summary>
+    internal static class TestDb
+    {
+        /// <summary>
+        /// Runs sql with the parameters @p0, @p1 … and returns LAST_INSERT_ID().
+        /// </summary>
+        public static long Exec(string sql, params object[] werte)
+        {
+            using (DbConnection cn = CU_DBAccess.getInstance.DBOpen())
+            using (DbCommand cmd = cn.CreateCommand())
+            {
+                cmd.CommandText = sql;
+                for (int i = 0; i < werte.Length; i++)
+                {
+                    DbParameter p = cmd.CreateParameter();
+                    p.ParameterName = "@p" + i;
+                    p.Value = werte[i] ?? DBNull.Value;
+                    cmd.Parameters.Add(p);
+                }
+                cmd.ExecuteNonQuery();
+                cmd.CommandText = "SELECT LAST_INSERT_ID()";
+                cmd.Parameters.Clear();
+                return Convert.ToInt64(cmd.ExecuteScalar());
+            }
+        }
+
+        public static DataTable Read(string sql)
+        {
+            return CU_DBAccess.getInstance.DBRead(sql);
+        }
+
+        public static object Scalar(string sql)
+        {
+            DataTable dt = Read(sql);
+            return dt.Rows.Count == 0 ? null : dt.Rows[0][0];
+        }
+
+        /// <summary>
+        /// The OS user as an active user in T_USER, so that CUser.Allowed lets the jobs run.
+        /// </summary>
+        public static void SignIn()
+        {
+            Exec("DELETE FROM T_USER WHERE WinLogin=@p0", Environment.UserName);
+            Exec("INSERT INTO T_USER (WinLogin, Nachname, Vorname, Aktiv) VALUES (@p0, 'Tester', 'Tina', 1)", Environment.UserName);
+        }
+
+        public static void SignOut()
+        {
+            Exec("DELETE FROM T_USER WHERE WinLogin=@p0", Environment.UserName);
+        }
+
+        /// <summary>
+        /// A person and an account of a new GPV with the given balance; returns the account id.
+        /// </summary>
+        public static long Konto(decimal saldo, string name = "Muster")
+        {
+            string nr = Guid.NewGuid().ToString("N").Substring(0, 10);
+            long gpv = Exec("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@p0, @p1)", "GPV" + nr, "Sparbuch " + nr);
+            long person = Exec("INSERT INTO T_PERSONEN (NAME, VORNAME, STRASSE, POSTLEITZAHL, ORT) VALUES (@p0, 'Erika', 'Hauptstr. 1', '55116', 'Mainz')", name);
+            return Exec("INSERT INTO T_KONTEN (KONTONR, SALDO, PERSON_ID, GPV_ID, EROEFFNUNGSDATUM) VALUES (@p0, @p1, @p2, @p3, '2020-01-01')", nr, saldo, person, gpv);
+        }
+    }
+}
