@@ -284,12 +284,12 @@ namespace ZenmeVio
             using (DbCommand log = cmd.Connection.CreateCommand())
             {
                 log.Transaction = cmd.Transaction;
-                log.CommandText = CreateInsertCmdtxt("T_CHANGELOG", new string[] { "DATUM", "TABELLE", "ID", "SAVEMODE", "WINLOGIN" });
+                log.CommandText = CreateInsertCmdtxt("T_CHANGELOG", new string[] { "DATUM", "TABELLE", "ID", "SAVEMODE", "ChangedBy" });
                 CmdAddParameter(log, "DATUM", DbType.DateTime, OleDbTime(DateTime.Now));
                 CmdAddParameter(log, "TABELLE", DbType.String, table);
                 CmdAddParameter(log, "ID", DbType.Int64, id);
                 CmdAddParameter(log, "SAVEMODE", DbType.Int32, (int)savemode);
-                CmdAddParameter(log, "WINLOGIN", DbType.String, Environment.UserName);
+                CmdAddParameter(log, "ChangedBy", DbType.String, Environment.UserName);
                 log.ExecuteNonQuery();
             }
             return n;

@@ -11,7 +11,7 @@ namespace TelraRa.Tests
     public class PdfTests
     {
         /// <summary>The strings a page shows (the string operands of its content stream, in order, one per line).</summary>
-        private static string PageText(PdfReader reader, int page)
+        internal static string PageText(PdfReader reader, int page)
         {
             PrTokeniser tok = new PrTokeniser(reader.GetPageContent(page));
             StringBuilder sb = new StringBuilder();

@@ -63,6 +63,18 @@ namespace TelraRa.Tests
         }
 
         /// <summary>
+        /// The text of every page of a PDF, one string operand per line.
+        /// </summary>
+        public static string PdfText(byte[] pdf)
+        {
+            iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(pdf);
+            System.Text.StringBuilder sb = new System.Text.StringBuilder();
+            for (int i = 1; i <= reader.NumberOfPages; i++)
+                sb.Append(PdfTests.PageText(reader, i));
+            return sb.ToString();
+        }
+
+        /// <summary>
         /// A person and an account of a new GPV with the given balance; returns the account id.
         /// </summary>
         public static long Konto(decimal saldo, string name = "Muster")
