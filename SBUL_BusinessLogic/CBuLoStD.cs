@@ -328,8 +328,8 @@ namespace SBUL_BusinessLogic
         public static bool CheckZinssatzBenutzung(long gpvid, ref DateTime von, DateTime bis)
         {
             DataRow row = LookUp("SELECT MAX(N.BUCHUNGS_TAG) AS Letzte FROM T_NACHTRAEGE N INNER JOIN T_KONTEN K ON N.KONTO_ID = K.KONTO_ID " +
-                                 "WHERE K.GPV_ID=@GPV_ID AND N.NACHTRAGS_TEXTZ=@TEXTZ AND N.BUCHUNGS_TAG>=@von AND N.BUCHUNGS_TAG<@bis",
-                "GPV_ID", gpvid, "TEXTZ", GetNTTEXTZByTechName("ZINS"), "von", von.Date, "bis", bis.Date.AddDays(1));
+                                 "WHERE K.GPV_ID=@GPV_ID AND N.NACHTRAGS_TEXTZ=@TEXTZ AND N.BUCHUNGS_TAG>=@von AND DATE(N.BUCHUNGS_TAG)<=@bis",
+                "GPV_ID", gpvid, "TEXTZ", GetNTTEXTZByTechName("ZINS"), "von", von.Date, "bis", bis.Date);
             return Benutzt(row, ref von);
         }
 
@@ -547,8 +547,8 @@ namespace SBUL_BusinessLogic
         public static bool CheckSteuersatzBenutzung(ref DateTime von, DateTime bis)
         {
             DataRow row = LookUp("SELECT MAX(N.BUCHUNGS_TAG) AS Letzte FROM T_NACHTRAEGE N INNER JOIN T_NTART A ON N.NACHTRAGS_TEXTZ = A.NACHTRAGS_TEXTZ " +
-                                 "WHERE A.TechName IN ('AGST','SOLI','KIST') AND N.BUCHUNGS_TAG>=@von AND N.BUCHUNGS_TAG<@bis",
-                "von", von.Date, "bis", bis.Date.AddDays(1));
+                                 "WHERE A.TechName IN ('AGST','SOLI','KIST') AND N.BUCHUNGS_TAG>=@von AND DATE(N.BUCHUNGS_TAG)<=@bis",
+                "von", von.Date, "bis", bis.Date);
             return Benutzt(row, ref von);
         }
 
@@ -595,10 +595,10 @@ namespace SBUL_BusinessLogic
         {
             { "01", "EINZ", "Einzahlung" },
             { "02", "AUSZ", "Auszahlung" },
-            { "03", "ZINS", "Zinsen" },
-            { "04", "AGST", "Abgeltungsteuer" },
+            { "M3", "ZINS", "Zinsen" },
+            { "24", "AGST", "Abgeltungsteuer" },
             { "05", "SOLI", "Solidaritätszuschlag" },
-            { "06", "KIST", "Kirchensteuer" },
+            { "X5", "KIST", "Kirchensteuer" },
             { "07", "EURO", "Umstellung auf Euro" },
             { "08", "AUFL", "Auflösung" },
             { "X8", "STOE", "Storno Einzahlung" },

@@ -294,12 +294,17 @@ namespace SBUL_BusinessLogic
         public static bool JahresZinslauf_DBWrite(CKonto konto, C_Factors factors, DateTime ende, long transID)
         {
             decimal agst = CU_DCF.K_Runde(factors.AGST);
-            decimal soli = CU_DCF.K_Runde(factors.SOLI);
             decimal kist = CU_DCF.K_Runde(factors.KIST);
             decimal gut = CU_DCF.K_Runde(factors.AGST_G + factors.SOLI_G + factors.KIST_G);
             decimal neu = factors.Kontosaldo_neu;
-            // The interest posting takes what remains, so the postings add up to the new balance.
-            decimal zins = neu - factors.Kontosaldo_alt - agst - soli - kist - gut;
+            // The interest is booked as calculated (Zinsaufwand). The surcharge, which Steuerrechnung
+            // keeps to three decimals and which only the net credit rounds (100 - 25 - 1.375 = 73.63),
+            // takes what remains (-1.37), so the postings add up to the new balance.
+            decimal zins = factors.SOLI != 0m ? CU_DCF.K_Runde(factors.Zinsaufwand) : neu - factors.Kontosaldo_alt - agst - kist - gut;
+            decimal soli = neu - factors.Kontosaldo_alt - zins - agst - kist - gut;
+            // The tax certificate and the GPV totals, made from factors after this write, state the surcharge as booked.
+            if (factors.SOLI != 0m)
+                factors.SOLI = soli;
 
             InTransaction(cmd =>
             {
@@ -790,19 +795,20 @@ namespace SBUL_BusinessLogic
         }
 
         /// <summary>
-        /// Interest and taxes per tax certificate (T_STEUERBESCH) dated between von and bis, with
-        /// account and holder; kontoArt 1 interest-bearing, 2 equity, else all; status 1 open,
-        /// 2 closed, else all; zinsGT0 only positive interest.
+        /// Interest and taxes per account: the sums of its tax certificates (T_STEUERBESCH) dated between
+        /// von and bis (Datum: the latest), with account and holder; kontoArt 1 interest-bearing, 2 equity,
+        /// else all; status 1 open, 2 closed, else all; zinsGT0 only accounts with positive interest.
         /// </summary>
         public static DataTable ReadZiSt_Data(DateTime von, DateTime bis, long gpvID, int kontoArt, int status, bool zinsGT0)
         {
-            string sql = "SELECT K.KONTO_ID, K.KONTONR, K.NR_ZUSATZ, K.GP_VARIANTE, P.NAME, P.VORNAME, S.Datum, S.Zinsaufwand, S.AGST AS AgSt, S.SOLI AS SoLi, S.KIST AS KiSt " +
+            string sql = "SELECT K.KONTO_ID, K.KONTONR, K.NR_ZUSATZ, K.GP_VARIANTE, P.NAME, P.VORNAME, MAX(S.Datum) AS Datum, SUM(S.Zinsaufwand) AS Zinsaufwand, SUM(S.AGST) AS AgSt, SUM(S.SOLI) AS SoLi, SUM(S.KIST) AS KiSt " +
                 "FROM T_STEUERBESCH S INNER JOIN T_KONTEN K ON K.KONTO_ID=S.KONTO_ID LEFT JOIN T_PERSONEN P ON P.PERSON_ID=K.PERSON_ID " +
-                "WHERE S.Datum BETWEEN @von AND @bis" + (gpvID > 0 ? " AND K.GPV_ID=@GPV_ID" : "") +
+                "WHERE S.Datum>=@von AND S.Datum<@bis" + (gpvID > 0 ? " AND K.GPV_ID=@GPV_ID" : "") +
                 (kontoArt == 1 ? " AND K.Eigenkapital=0" : kontoArt == 2 ? " AND K.Eigenkapital=1" : "") +
                 (status == 1 ? " AND K.StatusClosed=0" : status == 2 ? " AND K.StatusClosed=1" : "") +
-                (zinsGT0 ? " AND S.Zinsaufwand>0" : "") + " ORDER BY K.KONTONR, S.Datum";
-            return Read(sql, "von", von, "bis", bis, "GPV_ID", gpvID);
+                " GROUP BY K.KONTO_ID, K.KONTONR, K.NR_ZUSATZ, K.GP_VARIANTE, P.NAME, P.VORNAME" +
+                (zinsGT0 ? " HAVING SUM(S.Zinsaufwand)>0" : "") + " ORDER BY K.KONTONR";
+            return Read(sql, "von", von.Date, "bis", bis.Date.AddDays(1), "GPV_ID", gpvID);
         }
 
         /// <summary>

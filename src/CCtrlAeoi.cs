@@ -433,7 +433,7 @@ namespace TelraRa
                         break;
                     case 2:
                         // AuslandsAdresse=0
-                        sql =string.Format( "select count({0}) from {1} where {2}='276' or {3}='004'",
+                        sql =string.Format( "select count({0}) from {1} where {2}='004' or {3}='276'",
                             "PERSON_ID", "T_PERSONEN",
                             "LAND_KZ", "ISO_LAENDER_CODE");
                         break;

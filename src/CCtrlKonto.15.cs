@@ -103,9 +103,7 @@ namespace TelraRa
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     dataRow = dt.Rows[0];
-                    // bStorno is always passed as false here, so this path never produces the
-                    // cancellation header.
-                    return MKK_CreateReport_Ueberweisung_PDFDoc(dataRow, iTransID, false);
+                    return MKK_CreateReport_Ueberweisung_PDFDoc(dataRow, iTransID, bStorno); // passed false, so a reversal's report was never marked
                 }
                 // The exception is thrown inside the try so that the catch below logs it before
                 // rethrowing.

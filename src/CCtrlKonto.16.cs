@@ -169,21 +169,21 @@ WHERE (T_MKK_MAHNUNGEN.Offen = 1)";
             foreach (DataRow AktRow in table.Rows)
             {
               long RatenID = Convert.ToInt64(AktRow["RATEN_ID"]);
-              FieldsMahnung = new string[]
+              string[] FieldsR2M = new string[] // own array: reassigning FieldsMahnung here made the next account bind the wrong fields
               {
                 "RATEN_ID",
                 "MAHN_ID",
                 "KONTO_ID"
               };
-              cmdtxt = CU_DBAccess.CreateInsertCmdtxt("T_MKK_RATEN2MAHN", FieldsMahnung);
+              cmdtxt = CU_DBAccess.CreateInsertCmdtxt("T_MKK_RATEN2MAHN", FieldsR2M);
 
               DbCommand cmdR2M = CU_DBAccess.getInstance.Provider.CreateCommand();
               cmdR2M.Connection = conn;
               cmdR2M.Transaction = transaction;
               cmdR2M.CommandText = cmdtxt;
-              CU_DBAccess.getInstance.CmdAddParameter(cmdR2M, FieldsMahnung[0], DbType.Int64, RatenID);
-              CU_DBAccess.getInstance.CmdAddParameter(cmdR2M, FieldsMahnung[1], DbType.Int64, MahnID);
-              CU_DBAccess.getInstance.CmdAddParameter(cmdR2M, FieldsMahnung[2], DbType.Int64, lKontoID);
+              CU_DBAccess.getInstance.CmdAddParameter(cmdR2M, FieldsR2M[0], DbType.Int64, RatenID);
+              CU_DBAccess.getInstance.CmdAddParameter(cmdR2M, FieldsR2M[1], DbType.Int64, MahnID);
+              CU_DBAccess.getInstance.CmdAddParameter(cmdR2M, FieldsR2M[2], DbType.Int64, lKontoID);
 
               cmdR2M.ExecuteNonQuery();
             }

@@ -400,8 +400,7 @@ namespace TelraRa
             if (DisableReports) { return 0; }
             try
             {
-                // mkk is not passed on; the title is always built with false, that is "UL".
-                CU_PdfDoc pDoc = CreateReport_MassA_PDFDoc(ende, gesamt_vz, gesamt_ek, aufgeloeste, fehler, false);
+                CU_PdfDoc pDoc = CreateReport_MassA_PDFDoc(ende, gesamt_vz, gesamt_ek, aufgeloeste, fehler, mkk);
 
                 if (pDoc != null)
                 {

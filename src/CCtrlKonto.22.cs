@@ -44,8 +44,9 @@ namespace TelraRa
 
         /// <summary>
         /// Books a payment into the account within the caller's transaction: the balance rises by
-        /// the amount and a posting of the transaction is added. The payer's name, IBAN and BIC,
-        /// where given, go into the posting's additional text.
+        /// the amount, a posting (T_NACHTRAEGE "EINZ") and a report row (T_REPORTS "C") of the
+        /// transaction are added, which a later Umbuchung deletes or marks cancelled. The payer's
+        /// name, IBAN and BIC, where given, go into the posting's additional text.
         /// </summary>
         public bool B_Einzahlung(DbCommand sqlCmd, BuchungTyp btyp, long kontoID, long transID, decimal betrag, DateTime bDatum, string inhaber, string iban, string bic)
         {
@@ -54,8 +55,8 @@ namespace TelraRa
         }
 
         /// <summary>
-        /// Books a payment out of the account within the caller's transaction; more than a
-        /// positive balance is refused.
+        /// Books a payment out of the account within the caller's transaction (posting "AUSZ",
+        /// report row "D"); more than a positive balance is refused.
         /// </summary>
         public bool B_Auszahlung(DbCommand sqlCmd, BuchungTyp btyp, long kontoID, long transID, decimal betrag, DateTime bDatum)
         {
@@ -67,19 +68,28 @@ namespace TelraRa
             DataTable tKonto = CU_DBAccess.getInstance.DBCTRead(string.Format("SELECT * from {0} WHERE {1}={2}", DBDefKonto.T_KONTEN, DBDefKonto.KONTO_ID, kontoID), sqlCmd.Connection, sqlCmd.Transaction);
             if (tKonto == null || tKonto.Rows.Count == 0)
                 throw new Exception("Konto nicht gefunden");
-            TeilStorno_KontoSaldo(sqlCmd, tKonto.Rows[0], betrag, auszahlung);
+            DataRow kto = tKonto.Rows[0];
+            TeilStorno_KontoSaldo(sqlCmd, kto, betrag, auszahlung);
             decimal saldo = getKontoSaldo(sqlCmd, kontoID);
+            decimal wert = auszahlung ? -Math.Abs(betrag) : Math.Abs(betrag);
+            string textz = CBuLoStD.GetNTTEXTZByTechName(auszahlung ? "AUSZ" : "EINZ");
 
-            string[] cols = { DBNachtraege.KONTO_ID, DBNachtraege.TRANS_ID, "BUCHUNGS_TAG", "NACHTRAGS_BETRAG", "KontoSaldo", "ZUSATZTXT" };
+            string[] cols = { DBNachtraege.KONTO_ID, DBNachtraege.TRANS_ID, "UMSATZ_ID", "KONTONR", "BUCHUNGS_TAG", "NACHTRAGS_ART", "NACHTRAGS_TEXTZ", "WAEHRUNGS_SCHL",
+                "NACHTRAGS_BETRAG", "BETRAGS_TXT", "KontoSaldo", "KontoSaldo_Quelle", "sollhaben", "ZUSATZTXT", "ValidSince", "ChangedBy" };
+            object[] werte = { kontoID, transID, CBuloKonto.CreateUmsatzID(kto["KONTONR"].ToString(), textz), kto["KONTONR"].ToString(), CU_DBAccess.OleDbTime(bDatum), "3", textz, "EUR",
+                wert, wert.ToString(), saldo, "B", wert > 0 ? "H" : "S", zusatz, CU_DBAccess.OleDbTime(CU_GV.Now), SCUser.CUser.getInstance.WinLogin };
             sqlCmd.Parameters.Clear();
             sqlCmd.CommandText = CU_DBAccess.CreateInsertCmdtxt(DBNachtraege.T_NACHTRAEGE, cols);
-            CU_DBAccess.getInstance.CmdAddParameter(sqlCmd, DBNachtraege.KONTO_ID, DbType.Int64, kontoID);
-            CU_DBAccess.getInstance.CmdAddParameter(sqlCmd, DBNachtraege.TRANS_ID, DbType.Int64, transID);
-            CU_DBAccess.getInstance.CmdAddParameter(sqlCmd, "BUCHUNGS_TAG", DbType.DateTime, bDatum);
-            CU_DBAccess.getInstance.CmdAddParameter(sqlCmd, "NACHTRAGS_BETRAG", DbType.Decimal, auszahlung ? -Math.Abs(betrag) : Math.Abs(betrag));
-            CU_DBAccess.getInstance.CmdAddParameter(sqlCmd, "KontoSaldo", DbType.Decimal, saldo);
-            CU_DBAccess.getInstance.CmdAddParameter(sqlCmd, "ZUSATZTXT", DbType.String, zusatz);
+            for (int i = 0; i < cols.Length; i++)
+                CU_DBAccess.getInstance.CmdAddParameter(sqlCmd, cols[i], werte[i] is decimal ? DbType.Decimal : werte[i] is long ? DbType.Int64 : werte[i] is DateTime ? DbType.DateTime : DbType.String, werte[i]);
             sqlCmd.ExecuteNonQuery();
+
+            // As in EinAuszahlung: both report balances hold the booked amount.
+            new DBC_Report(auszahlung ? "D" : "C")
+            {
+                TRANS_ID = transID, Datum = bDatum, Jahr = bDatum.Year, KONTO_ID = kontoID, KONTONR = kto["KONTONR"].ToString(),
+                GPV_ID = kto["GPV_ID"] == DBNull.Value ? 0 : Convert.ToInt64(kto["GPV_ID"]), Eigenkapital = Convert.ToBoolean(kto["Eigenkapital"]), Anzahl = 1, Saldo_alt = wert, Saldo_neu = wert
+            }.DBCTWrite(CU_Savemode.IU_INSERT, sqlCmd.Connection, sqlCmd.Transaction);
             return true;
         }
 

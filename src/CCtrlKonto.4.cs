@@ -568,6 +568,7 @@ namespace TelraRa
                 {
                     throw new Exception("Anzahl / Summe Salden stimmen nicht mit Gesamtwerten überein.");
                 }
+                salden = dGlobalSalden;
                 // The counting calls leave their parameters on the shared command. They must be
                 // cleared before the UPDATE parameters are added, or stale names would be bound
                 // twice.

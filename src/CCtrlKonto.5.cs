@@ -839,12 +839,10 @@ namespace TelraRa
             {
                 if (kid > 0)
                 {
-                    // The query does not filter by kid; any open, active account in the table
-                    // makes the result true.
                     strSQL = string.Format("SELECT * FROM {0}", "T_KONTEN");
-                    strSQL += string.Format(" Where {0} AND {1}",
+                    strSQL += string.Format(" Where {0} AND {1} AND KONTO_ID={2}", // KONTO_ID was missing: any open account let every account pass
                         DBGet.GenPara("StatusClosed", "="),
-                        DBGet.GenPara("Status", "="));
+                        DBGet.GenPara("Status", "="), kid);
 
                     cmd = CU_DBAccess.getInstance.Provider.CreateCommand();
                     cmd.CommandText = strSQL;

@@ -104,12 +104,12 @@ namespace TelraRa
                                 if (dtGPV == null)
                                 {
                                     // Produktvariante laden (über GPV-ID des Kontos)
-                                    sqlTxt = string.Format("SELECT * FROM {0} WHERE {1}={2} LIMIT 1"
+                                    sqlTxt = string.Format("SELECT TOP 1 * FROM {0} WHERE {1}={2}"
                                         , "T_GPV_STD"
                                         , "GPV_ID", dtKonto.Rows[0]["GPV_ID"]);
                                     daSel.SelectCommand = CU_DBAccess.getInstance.Provider.CreateCommand();
                                     daSel.SelectCommand.Connection = dbc;
-                                    daSel.SelectCommand.CommandText = sqlTxt;
+                                    daSel.SelectCommand.CommandText = CU_DBAccess.ToMariaDb(sqlTxt);
                                     daSel.Fill(konto.Dataset, "tblGPV");
                                     DataTable dtGPVtmp = konto.Dataset.Tables["tblGPV"];
                                     if (dtGPVtmp != null && dtGPVtmp.Rows.Count > 0)

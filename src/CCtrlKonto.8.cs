@@ -553,6 +553,7 @@ namespace TelraRa
                         my_person_new_row[GV.Fld_Konto.ValidSince] = CU_GV.Now;
                         my_person_new_row[GV.Fld_Konto.ChangedBy] = "Neuanlage";
                         my_person_new_row[GV.Fld_Konto.RevisionsNr] = 0;
+                        my_person_new_row[GV.Fld_Konto.PERSON_ID] = akt_person_id;
 
                         my_konto_dataset.Tables[0].Rows.Add(my_person_new_row);
 

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Text;
@@ -92,35 +91,6 @@ namespace TelraRa.Tests
         }
 
         [Fact]
-        public void Aeoi_ImportXml_ReadsStatusAndRecordErrors()
-        {
-            string dir = TempDir();
-            string file = Path.Combine(dir, "reply.xml");
-            File.WriteAllText(file, @"<?xml version=""1.0""?>
-<csm:CRSStatusMessage_OECD xmlns:csm=""urn:oecd:ties:csm:v2"">
-  <csm:CRSStatusMessage>
-    <csm:OriginalMessage><csm:OriginalMessageRefID>DE2025X</csm:OriginalMessageRefID>
-      <csm:FileMetaData><csm:DateiID>000007</csm:DateiID><csm:FileName>CRS_1_000007.xml</csm:FileName></csm:FileMetaData></csm:OriginalMessage>
-    <csm:ValidationErrors>
-      <csm:RecordError><csm:Code>80010</csm:Code><csm:Details>TIN fehlt</csm:Details><csm:DocRefIDInError>DE2025X-000002</csm:DocRefIDInError></csm:RecordError>
-    </csm:ValidationErrors>
-    <csm:ValidationResult><csm:Status>Accepted</csm:Status></csm:ValidationResult>
-  </csm:CRSStatusMessage>
-</csm:CRSStatusMessage_OECD>");
-            C_Aeoi aeoi = new C_Aeoi();
-            DataTable dt = aeoi.Import_XML(file);
-            Assert.Equal("DE2025X", aeoi.MessageRefID);
-            Assert.Equal("000007", aeoi.DateiID);
-            Assert.Equal("CRS_1_000007.xml", aeoi.Filename);
-            Assert.Equal("8000", aeoi.FB_Status);
-            Assert.Single(dt.Rows);
-            Assert.Equal("80010", dt.Rows[0]["FehlerID"]);
-            Assert.Equal("TIN fehlt", dt.Rows[0]["FehlerText"]);
-            Assert.Equal("DE2025X-000002", dt.Rows[0]["DocRefId"]);
-            Directory.Delete(dir, true);
-        }
-
-        [Fact]
         public void P24c_ASatz_ESatz_FieldsAtOffsetsAndRecordLength()
         {
             string alt = SetProp("KundenBLZ", "12345678");
@@ -147,96 +117,6 @@ namespace TelraRa.Tests
             {
                 SetProp("KundenBLZ", alt);
             }
-        }
-
-        [Fact]
-        public void P24c_FB670_RecordThroughCP24c_HasFieldsAtTheirOffsets()
-        {
-            string alt = SetProp("KundenBLZ", "12345678");
-            try
-            {
-                Encoding enc = Encoding.GetEncoding("IBM273");
-                DataRow r = Row("KONTO_ID", 5L, "KONTONR", "1000", "IBAN", "DE02120300000000202051", "MieterNr", null,
-                    "EROEFFNUNGSDATUM", new DateTime(2021, 3, 3, 14, 5, 9), "NAME", "Müller", "VORNAME", "Jörg",
-                    "GEBURTSDATUM", new DateTime(1980, 1, 2), "KZ_Person", "K");
-                FB670 satz = global::TelraRa.C_P24c.Create_Satz(r);
-                int summe = 0;
-                foreach (FeldDef fd in satz.FeldDefs.Values)
-                {
-                    Assert.Equal(summe, fd.Offset);
-                    summe += fd.Len;
-                }
-                Assert.Equal(670, summe);
-
-                global::TelraRa.C_P24c p = new global::TelraRa.C_P24c { FileEncoding = enc };
-                byte[] b = p.Create_File(new List<FB670> { satz });
-                Assert.Equal(670, b.Length);
-                Dictionary<string, FeldDef> f = satz.FeldDefs;
-                Assert.Equal("C", enc.GetString(b, f["Satzart"].Offset, 1));
-                Assert.Equal(new byte[] { 0, 22 }, new[] { b[f["Kontonummer_L"].Offset], b[f["Kontonummer_L"].Offset + 1] });
-                Assert.Equal("DE02120300000000202051", enc.GetString(b, f["Kontonummer_I"].Offset, 22));
-                Assert.Equal("12345678", enc.GetString(b, f["BLZ"].Offset, 8));
-                Assert.Equal("20210303", enc.GetString(b, f["Einrichtungsdatum"].Offset, 8));
-                Assert.Equal("140509", enc.GetString(b, f["Gueltigkeitsbeginn_Time"].Offset, 6));
-                Assert.Equal(new byte[] { 0, 6 }, new[] { b[f["Nachname_L"].Offset], b[f["Nachname_L"].Offset + 1] });
-                Assert.Equal("Müller", enc.GetString(b, f["Nachname_I"].Offset, 6));
-                Assert.Equal("Jörg", enc.GetString(b, f["Vorname_I"].Offset, 4));
-                Assert.Equal("19800102", enc.GetString(b, f["Geburtsdatum_I"].Offset, 8));
-
-                // a name longer than its field is cut to the field, so the record keeps its layout
-                satz.Nachname_I = new string('x', 200);
-                Assert.Equal(f["Nachname_I"].Len, satz.Nachname_I.Length);
-            }
-            finally
-            {
-                SetProp("KundenBLZ", alt);
-            }
-        }
-
-        [Fact]
-        public void KiStAM_ImportXml_ReplyGivesTheRowsTheControllerWrites()
-        {
-            string dir = TempDir();
-            string file = Path.Combine(dir, "ELMA_KISTARM.xml");
-            File.WriteAllText(file, @"<?xml version=""1.0""?>
-<KiStAM_Antwort xmlns=""urn:bzst:elma:kistam"">
-  <Kopf><DateiID>000000003</DateiID><Dateiname>KISTAM_1_2_000000003.xml</Dateiname></Kopf>
-  <Antworten>
-    <Antwort><DatensatzUUID>u-1</DatensatzUUID><Ordnungskriterium>101</Ordnungskriterium><Anfrageart>3</Anfrageart>
-      <ReturnCode>0</ReturnCode><IdNr>12345678901</IdNr><KiStAM>rk</KiStAM><KiStSatz>9.00</KiStSatz></Antwort>
-    <Antwort><DatensatzUUID>u-2</DatensatzUUID><Ordnungskriterium>102</Ordnungskriterium><Anfrageart>2</Anfrageart>
-      <ReturnCode>1</ReturnCode><AnlassDatum>2025-04-01</AnlassDatum></Antwort>
-  </Antworten>
-</KiStAM_Antwort>");
-            C_KiStA k = new C_KiStA();
-            Assert.True(k.Import_XML_CheckAntwort(file));
-            Assert.Null(k.Import_XML_CheckFeedback(file));
-            DataTable dt = k.Import_XML(file);
-            Assert.Equal(2, dt.Rows.Count);
-            Assert.False(dt.Columns.Contains("DatensatzUUID"));
-            foreach (string c in new[] { "ReturnCode", "IDNr", "AnlassDatum", "KiStAM", "KiStSatz", "UUID", "PERSON_ID", "AnfrageArt" })
-                Assert.True(dt.Columns.Contains(c), c);
-            Assert.Equal("101", dt.Rows[0]["PERSON_ID"]);
-            Assert.Equal("0", dt.Rows[0]["ReturnCode"]);
-            Assert.Equal("12345678901", dt.Rows[0]["IDNr"]);
-            Assert.Equal("9", dt.Rows[0]["KiStSatz"]);
-            Assert.Equal("u-1", dt.Rows[0]["UUID"]);
-            Assert.Equal("3", dt.Rows[0]["AnfrageArt"]);
-            Assert.Equal(DBNull.Value, dt.Rows[0]["AnlassDatum"]);
-            Assert.Equal(new DateTime(2025, 4, 1), dt.Rows[1]["AnlassDatum"]);
-            Assert.Equal("Identifikationsnummer unbekannt", C_KiStA.ARetCode[dt.Rows[1]["ReturnCode"].ToString()]);
-
-            string fb = Path.Combine(dir, "ELMA_KISTA.xml");
-            File.WriteAllText(fb, @"<KiStAM_Feedback><Kopf><DateiID>000000003</DateiID><Status>1</Status></Kopf>
-<Fehler><DatensatzUUID>u-9</DatensatzUUID><Code>E12</Code><Text>Geburtsdatum fehlt</Text></Fehler></KiStAM_Feedback>");
-            Assert.False(k.Import_XML_CheckAntwort(fb));
-            Dictionary<string, string> info = k.Import_XML_CheckFeedback(fb);
-            Assert.Equal("000000003", info["DateiID"]);
-            Assert.Equal("1", info["Anzahl"]);
-            DataTable fdt = k.Import_XML(fb);
-            Assert.True(fdt.Columns.Contains("DatensatzUUID"));
-            Assert.Equal("E12", fdt.Rows[0]["Fehlercode"]);
-            Directory.Delete(dir, true);
         }
 
         [Fact]

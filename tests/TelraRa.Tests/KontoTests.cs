@@ -9,7 +9,7 @@ namespace TelraRa.Tests
 {
     /// <summary>
     /// The account store the account jobs rest on: an account read with its holder and postings,
-    /// a deposit, the year's interest and taxes and a closing written with their postings.
+    /// the year's interest and taxes written with their postings (deposits and closings: KontoJobTests).
     /// </summary>
     public class KontoTests
     {
@@ -89,24 +89,6 @@ namespace TelraRa.Tests
         }
 
         [Fact]
-        public void Deposit_writes_posting_balance_and_last_customer_booking()
-        {
-            CKonto konto = Laden(Konto(100m));
-            konto.Konto["SALDO"] = 150m;
-
-            Assert.True(CBuloKonto.EinAuszahlung_DBWrite(konto, 50m, false, 0));
-
-            DataRow k = CBuloKonto.ReadKonto(konto.Konto_ID).Rows[0];
-            Assert.Equal(150m, Convert.ToDecimal(k["SALDO"]));
-            Assert.NotEqual(DBNull.Value, k["DAT_LETZT_KUBU"]);
-            DataTable nt = CBuloKonto.ReadNachtraege(0, konto.Konto_ID);
-            DataRow letzte = nt.Rows[nt.Rows.Count - 1];
-            Assert.Equal(50m, Convert.ToDecimal(letzte["NACHTRAGS_BETRAG"]));
-            Assert.Equal(150m, Convert.ToDecimal(letzte["KontoSaldo"]));
-            Assert.Equal(CBuLoStD.GetNTTEXTZByTechName("EINZ"), letzte["NACHTRAGS_TEXTZ"].ToString());
-        }
-
-        [Fact]
         public void Interest_run_books_interest_and_taxes_and_marks_the_year()
         {
             CKonto konto = Laden(Konto(1000m));
@@ -136,29 +118,6 @@ namespace TelraRa.Tests
             Assert.False(CBuloKonto.Zinsaussetzung(konto, new DateTime(2025, 6, 30), out int jahr));
             Assert.True(CBuloKonto.Zinsaussetzung(konto, new DateTime(2026, 6, 30), out jahr));
             Assert.Equal(2024, jahr);
-        }
-
-        [Fact]
-        public void Closing_pays_out_the_balance_and_closes_the_account()
-        {
-            CKonto konto = Laden(Konto(250m));
-            DateTime ende = new DateTime(2025, 3, 31);
-            C_Factors f = new C_Factors(new DateTime(2025, 1, 1), ende);
-            f.Kontosaldo_alt = 250m;
-            f.Kontosaldo_neu = 250m;
-            konto.Konto["RZA_Mieter"] = 0m;
-            konto.Konto["RZA_WU"] = 0m;
-
-            Assert.True(CBuloKonto.Ausbuchen_DBWrite(konto, f, ende, null, 0, MassA.MsA_MassPDF));
-
-            DataRow k = CBuloKonto.ReadKonto(konto.Konto_ID).Rows[0];
-            Assert.True(Convert.ToBoolean(k["StatusClosed"]));
-            Assert.Equal(0m, Convert.ToDecimal(k["SALDO"]));
-            Assert.Equal(250m, Convert.ToDecimal(k["Auszahlung"]));
-            Assert.Equal(ende, Convert.ToDateTime(k["Aufloesungsdatum"]));
-            DataTable nt = CBuloKonto.ReadNachtraege(0, konto.Konto_ID);
-            Assert.Equal(-250m, Convert.ToDecimal(nt.Rows[nt.Rows.Count - 1]["NACHTRAGS_BETRAG"]));
-            Assert.DoesNotContain(CBuloKonto.ReadAktiveKontoIDs().Select(), r => Convert.ToInt64(r["KONTO_ID"]) == konto.Konto_ID);
         }
     }
 }

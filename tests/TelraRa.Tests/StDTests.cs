@@ -9,8 +9,9 @@ using ZenmeVio;
 namespace TelraRa.Tests
 {
     /// <summary>
-    /// Master data the interest jobs rest on: the rate valid in a period, the factor spans split at
-    /// a rate change, the "no GPV factors" check and the settings read from T_PROPERTY.
+    /// Master data the interest jobs rest on: the rate valid in a period and the settings read from
+    /// T_PROPERTY. (The factor spans at a rate change and the "no GPV factors" check are tested
+    /// through the jobs in ZinsJobTests.)
     /// </summary>
     public class StDTests
     {
@@ -75,48 +76,6 @@ namespace TelraRa.Tests
             Assert.Equal(3, aenderungen.Rows.Count);
             Assert.Contains(aenderungen.Select("RevisionsNr=1"), r => Convert.ToDecimal(r["Zinssatz"]) == 2.5m);
             Assert.Contains(aenderungen.Select("RevisionsNr=0"), r => Convert.ToDecimal(r["Zinssatz"]) == 3.0m);
-        }
-
-        [Fact]
-        public void Factor_spans_split_at_the_rate_change_give_the_interest_of_each_span()
-        {
-            long gpv = GpvMitZinswechsel(Neu());
-            CKonto konto = new CKonto();
-            konto.GPV_ID = gpv;
-            konto.KontoSaldo = 1000m;
-
-            // the spans as Zinslauf makes them from the timetable 01.01., 01.07., 31.12.
-            C_Factors f1 = CBuLoStD.GetTimespanFactors(konto, false, new DateTime(2024, 1, 1), new DateTime(2024, 6, 30), false);
-            C_Factors f2 = CBuLoStD.GetTimespanFactors(konto, false, new DateTime(2024, 7, 1), new DateTime(2024, 12, 31), false);
-            Assert.Equal(2.0m, f1.Zinsaufwand);
-            Assert.Equal(3.0m, f2.Zinsaufwand);
-            Assert.Equal(C_Factors.MODUS.STANDARD, f1.Modus);
-
-            C_Factors r1 = CBuLoStD.CalcFactors(0, konto.KontoSaldo, f1, true, false, true);
-            C_Factors r2 = CBuLoStD.CalcFactors(1, konto.KontoSaldo, f2, true, false, false);
-            // 1000 * 2 % * 180/360 = 10.00 and 1000 * 3 % * 180/360 = 15.00
-            Assert.Equal(0.5m, r1.DCF);
-            Assert.Equal(0.5m, r2.DCF);
-            Assert.Equal(10.00m, CU_DCF.K_Runde(r1.Zinsaufwand));
-            Assert.Equal(15.00m, CU_DCF.K_Runde(r2.Zinsaufwand));
-            Assert.Equal(1000m, r2.Kontosaldo_alt);
-
-            // a payout on the last day: the end day earns nothing (179 days)
-            C_Factors r3 = CBuLoStD.CalcFactors(1, konto.KontoSaldo, f2, false, false, false);
-            Assert.Equal(14.92m, CU_DCF.K_Runde(r3.Zinsaufwand));
-        }
-
-        [Fact]
-        public void No_GPV_factors_stops_the_check_of_the_interest_run()
-        {
-            long ohne = Insert("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@t, 'ohne Zins')", "t", Neu());
-            Exception ex = Assert.ThrowsAny<Exception>(() => CBuLoStD.TestTimespanFactors(new DateTime(2024, 1, 1), new DateTime(2024, 12, 31), ohne));
-            Assert.Contains("keine Zinsfaktoren", ex.Message);
-
-            long mit = GpvMitZinswechsel(Neu());
-            CBuLoStD.TestTimespanFactors(new DateTime(2024, 1, 1), new DateTime(2024, 6, 30), mit);
-            CBuLoStD.TestTimespanFactors(new DateTime(2024, 7, 1), new DateTime(2024, 12, 31), mit);
-            Assert.ThrowsAny<Exception>(() => CBuLoStD.TestTimespanFactors(new DateTime(2019, 7, 1), new DateTime(2019, 12, 31), mit));
         }
 
         [Fact]
