@@ -98,7 +98,7 @@ namespace TelraRa.Tests
             return File.ReadAllText(path).Replace("\r", "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
         }
 
-        /// <summary>The text of the report PDF that the job stored in T_REPORTFILES (name starts with prefix).</summary>
+        /// <summary>The text of the newest report PDF of the transaction stored in T_REPORTFILES whose name contains prefix.</summary>
         private static string Pdf(string prefix, long transId)
         {
             DataTable dt = TestDb.Read("SELECT Data FROM T_REPORTFILES WHERE TRANS_ID=" + transId + " AND Datei LIKE '%" + prefix + "%' ORDER BY R_ID DESC");
