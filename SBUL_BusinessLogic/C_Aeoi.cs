@@ -47,16 +47,7 @@ namespace SBUL_BusinessLogic
         /// <summary>Throws when a value the file needs is missing.</summary>
         public void CheckBasics()
         {
-            string fehlt = "";
-            if (string.IsNullOrEmpty(OutPath) || !Directory.Exists(OutPath)) fehlt += "\nAusgabeverzeichnis";
-            if (string.IsNullOrEmpty(AuthSteuerNr)) fehlt += "\nBZSt-Steuernummer";
-            if (string.IsNullOrEmpty(AccountID)) fehlt += "\nBZSt-Account-ID";
-            if (string.IsNullOrEmpty(FISteuerNr)) fehlt += "\nSteuernummer des Instituts";
-            if (string.IsNullOrEmpty(Institut)) fehlt += "\nName des Instituts";
-            if (string.IsNullOrEmpty(DateiID)) fehlt += "\nDatei-ID";
-            if (Meldejahr < 2014) fehlt += "\nMeldejahr";
-            if (fehlt.Length > 0)
-                throw new Exception("AEOI: Es fehlen Angaben:" + fehlt);
+            CheckAngaben("AEOI", string.IsNullOrEmpty(FISteuerNr) ? "\nSteuernummer des Instituts" : "", Meldejahr < 2014 ? "\nMeldejahr" : "");
         }
 
         /// <summary>
@@ -88,15 +79,7 @@ namespace SBUL_BusinessLogic
             Add(kopf, "elma", "KundeneigeneID", NS_ELMA, KundeneigeneID);
             Add(kopf, "elma", "Ordnungsbegriff", NS_ELMA, OrdBegriff);
             Add(kopf, "elma", "Produktionslauf", NS_ELMA, IsProduktionslauf && !bTesting ? "true" : "false");
-            XmlElement inst = Add(kopf, "elma", "Institut", NS_ELMA, null);
-            Add(inst, "elma", "Name", NS_ELMA, Institut);
-            Add(inst, "elma", "ZulassungsNr", NS_ELMA, ZulassungsNr);
-            if (!string.IsNullOrEmpty(Dienstleister))
-            {
-                XmlElement dl = Add(kopf, "elma", "Dienstleister", NS_ELMA, null);
-                Add(dl, "elma", "Name", NS_ELMA, Dienstleister);
-                Add(dl, "elma", "ZulassungsNr", NS_ELMA, ZulassungsNr_DL);
-            }
+            AddInstitut(kopf, "elma", NS_ELMA);
 
             XmlElement daten = Add(root, "elma", "Daten", NS_ELMA, null);
             XmlElement crs = Add(daten, "crs", "CRS_OECD", NS_CRS, null);
@@ -153,7 +136,7 @@ namespace SBUL_BusinessLogic
                 throw new Exception("Kein Name");
             if (land.Length == 0)
                 throw new Exception("Kein Land des steuerlichen Wohnsitzes (CRS_IsoAlpha2)");
-            bool closed = Val(r, "StatusClosed") == "1" || Val(r, "StatusClosed").ToLower() == "true";
+            bool closed = Flag(r, "StatusClosed");
 
             XmlElement rep = xdoc.CreateElement("crs", "AccountReport", NS_CRS);
             docRefId = NextDocRefId();
@@ -186,10 +169,11 @@ namespace SBUL_BusinessLogic
             Add(fix, "cfc", "PostCode", NS_CFC, Val(r, "POSTLEITZAHL"));
             Add(fix, "cfc", "City", NS_CFC, Val(r, "ORT"));
 
-            if (Val(r, "GEBURTSDATUM").Length > 0)
+            string geb = Datum(r, "GEBURTSDATUM", "yyyy-MM-dd");
+            if (geb.Length > 0)
             {
                 XmlElement birth = Add(ind, "crs", "BirthInfo", NS_CRS, null);
-                Add(birth, "crs", "BirthDate", NS_CRS, Convert.ToDateTime(r["GEBURTSDATUM"]).ToString("yyyy-MM-dd"));
+                Add(birth, "crs", "BirthDate", NS_CRS, geb);
                 Add(birth, "crs", "City", NS_CRS, Val(r, "GEBURTSORT"));
             }
 
@@ -205,23 +189,6 @@ namespace SBUL_BusinessLogic
             return rep;
         }
 
-        public void SaveDocument(XmlDocument xdoc)
-        {
-            xdoc.Save(Path.Combine(OutPath, Filename));
-        }
-
-        public void SaveDocument(string content)
-        {
-            File.WriteAllText(Path.Combine(OutPath, Filename), content);
-        }
-
-        /// <summary>Writes the error list as CSV next to the file (&lt;name&gt;_Fehler.csv).</summary>
-        public void SaveErrors(DataTable errors)
-        {
-            string path = Path.Combine(OutPath, Path.GetFileNameWithoutExtension(Filename) + "_Fehler.csv");
-            new CU_DB2CSV().WriteDataTable2Csv(path, errors, true);
-        }
-
         /// <summary>
         /// Reads the BZSt status reply (CRS status message). Sets MessageRefID (OriginalMessageRefID), DateiID and
         /// Filename (FileMetaData of the original file, when given), FB_Status / FB_StatusText (the file error,
@@ -230,8 +197,7 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public DataTable Import_XML(string path)
         {
-            XmlDocument xdoc = new XmlDocument();
-            xdoc.Load(path);
+            XmlDocument xdoc = Load(path);
             MessageRefID = Text(xdoc, "//*[local-name()='OriginalMessageRefID']");
             DateiID = Text(xdoc, "//*[local-name()='FileMetaData']/*[local-name()='DateiID']");
             Filename = Text(xdoc, "//*[local-name()='FileMetaData']/*[local-name()='FileName']");
@@ -280,39 +246,6 @@ namespace SBUL_BusinessLogic
             Add(ds, "stf", "DocRefId", NS_STF, docRefId);
             if (!string.IsNullOrEmpty(corrDocRefId))
                 Add(ds, "stf", "CorrDocRefId", NS_STF, corrDocRefId);
-        }
-
-        private static XmlElement Add(XmlNode parent, string prefix, string name, string ns, string text)
-        {
-            XmlDocument doc = parent as XmlDocument ?? parent.OwnerDocument;
-            XmlElement e = doc.CreateElement(prefix, name, ns);
-            if (text != null)
-                e.InnerText = text;
-            parent.AppendChild(e);
-            return e;
-        }
-
-        private static string Clean(string s)
-        {
-            return (s ?? "").Replace("/", "").Replace(" ", "");
-        }
-
-        internal static string Val(DataRow r, string col)
-        {
-            if (!r.Table.Columns.Contains(col) || r[col] == DBNull.Value)
-                return "";
-            return r[col].ToString().Trim();
-        }
-
-        private static decimal Dec(DataRow r, string col)
-        {
-            return Val(r, col).Length > 0 ? Convert.ToDecimal(r[col]) : 0m;
-        }
-
-        private static string Text(XmlNode n, string xpath)
-        {
-            XmlNode x = n.SelectSingleNode(xpath);
-            return x == null ? "" : x.InnerText.Trim();
         }
 
         #endregion

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
-using System.IO;
 using ZenmeVio;
 
 namespace SBUL_BusinessLogic
@@ -102,14 +101,7 @@ namespace SBUL_BusinessLogic
 
         public void CheckBasics()
         {
-            string fehlt = "";
-            if (string.IsNullOrEmpty(OutPath) || !Directory.Exists(OutPath)) fehlt += "\nAusgabeverzeichnis";
-            if (string.IsNullOrEmpty(AuthSteuerNr)) fehlt += "\nBZSt-Steuernummer";
-            if (string.IsNullOrEmpty(AccountID)) fehlt += "\nBZSt-Account-ID";
-            if (string.IsNullOrEmpty(Institut)) fehlt += "\nName des Instituts";
-            if (string.IsNullOrEmpty(DateiID)) fehlt += "\nDatei-ID";
-            if (fehlt.Length > 0)
-                throw new Exception("FSAK: Es fehlen Angaben:" + fehlt);
+            CheckAngaben("FSAK");
         }
 
         /// <summary>
@@ -120,7 +112,7 @@ namespace SBUL_BusinessLogic
         public string CreateEnvelope(int ziel, out string msgIdent)
         {
             msgIdent = Guid.NewGuid().ToString();
-            Filename = string.Format("FSAK_{0}_{1}_{2}.csv", AuthSteuerNr.Replace("/", "").Replace(" ", ""), AccountID, DateiID);
+            Filename = MakeFilename("FSAK", "csv");
             return ziel == 1 ? "" : "#v6.2";
         }
 
@@ -132,20 +124,20 @@ namespace SBUL_BusinessLogic
         public string Create_Meldung(int ziel, DataRow row, out string err)
         {
             err = "";
-            decimal betrag = C_Aeoi.Val(row, "Betrag").Length > 0 ? Convert.ToDecimal(row["Betrag"]) : 0m;
+            decimal betrag = Dec(row, "Betrag");
             if (betrag <= 0m)
                 return "";
-            if (C_Aeoi.Val(row, "Nachname").Length == 0)
+            if (Val(row, "Nachname").Length == 0)
                 throw new Exception("Kein Nachname");
-            if (C_Aeoi.Val(row, "IdNr").Length == 0)
+            if (Val(row, "IdNr").Length == 0)
             {
-                if (C_Aeoi.Val(row, "Geburtsdatum").Length == 0)
+                if (Val(row, "Geburtsdatum").Length == 0)
                     throw new Exception("Keine Steuer-IdNr und kein Geburtsdatum");
                 err = "Keine Steuer-IdNr";
             }
-            bool ehe = C_Aeoi.Val(row, "PERSON_ID_EHE").Length > 0 && C_Aeoi.Val(row, "Nachname_E").Length > 0;
+            bool ehe = Val(row, "PERSON_ID_EHE").Length > 0 && Val(row, "Nachname_E").Length > 0;
             string[] kopf = {
-                C_Aeoi.Val(row, "ID"), CU_GV.Now.ToString("dd.MM.yyyy"), C_Aeoi.Val(row, "Meldejahr"), ehe ? "2" : "1", "0",
+                Val(row, "ID"), CU_GV.Now.ToString("dd.MM.yyyy"), Val(row, "Meldejahr"), ehe ? "2" : "1", "0",
                 betrag.ToString("0.00", s_De) };
             string s = "\n" + string.Join(";", kopf) + ";" + Person(row, "");
             s += ";" + (ehe ? Person(row, "_E") : new string(';', 17));
@@ -155,22 +147,14 @@ namespace SBUL_BusinessLogic
         /// <summary>The 18 person fields IdNr … Staat.</summary>
         private static string Person(DataRow row, string sfx)
         {
-            bool ausland = C_Aeoi.Val(row, "AuslandsAdresse" + sfx) == "1" || C_Aeoi.Val(row, "AuslandsAdresse" + sfx).ToLower() == "true";
-            string geb = C_Aeoi.Val(row, "Geburtsdatum" + sfx).Length > 0 ? Convert.ToDateTime(row["Geburtsdatum" + sfx]).ToString("dd.MM.yyyy") : "";
-            string[] f = {
-                C_Aeoi.Val(row, "IdNr" + sfx), "", "", C_Aeoi.Val(row, "Nachname" + sfx), C_Aeoi.Val(row, "Namenszusatz" + sfx),
-                C_Aeoi.Val(row, "Geburtsname" + sfx), C_Aeoi.Val(row, "Geburtsort" + sfx), "", C_Aeoi.Val(row, "VornameTitel" + sfx), geb,
-                ausland ? "A" : "I", C_Aeoi.Val(row, "Strasse" + sfx), C_Aeoi.Val(row, "HausNr" + sfx), C_Aeoi.Val(row, "HausNr_Zusatz" + sfx),
-                C_Aeoi.Val(row, "Postleitzahl" + sfx), C_Aeoi.Val(row, "Ort" + sfx), C_Aeoi.Val(row, "AdrZusatz" + sfx),
-                ausland ? C_Aeoi.Val(row, "Land" + sfx) : "" };
-            for (int i = 0; i < f.Length; i++)
-                f[i] = f[i].Replace(";", ",");
-            return string.Join(";", f);
-        }
-
-        public void SaveDocument(string content)
-        {
-            File.WriteAllText(Path.Combine(OutPath, Filename), content);
+            bool ausland = Flag(row, "AuslandsAdresse" + sfx);
+            string geb = Datum(row, "Geburtsdatum" + sfx, "dd.MM.yyyy");
+            return CsvZeile(false,
+                Val(row, "IdNr" + sfx), "", "", Val(row, "Nachname" + sfx), Val(row, "Namenszusatz" + sfx),
+                Val(row, "Geburtsname" + sfx), Val(row, "Geburtsort" + sfx), "", Val(row, "VornameTitel" + sfx), geb,
+                ausland ? "A" : "I", Val(row, "Strasse" + sfx), Val(row, "HausNr" + sfx), Val(row, "HausNr_Zusatz" + sfx),
+                Val(row, "Postleitzahl" + sfx), Val(row, "Ort" + sfx), Val(row, "AdrZusatz" + sfx),
+                ausland ? Val(row, "Land" + sfx) : "");
         }
     }
 }

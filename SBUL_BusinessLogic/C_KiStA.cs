@@ -66,14 +66,7 @@ namespace SBUL_BusinessLogic
 
         public void CheckBasics()
         {
-            string fehlt = "";
-            if (string.IsNullOrEmpty(OutPath) || !Directory.Exists(OutPath)) fehlt += "\nAusgabeverzeichnis";
-            if (string.IsNullOrEmpty(AuthSteuerNr)) fehlt += "\nBZSt-Steuernummer";
-            if (string.IsNullOrEmpty(AccountID)) fehlt += "\nBZSt-Account-ID";
-            if (string.IsNullOrEmpty(Institut)) fehlt += "\nName des Instituts";
-            if (string.IsNullOrEmpty(DateiID)) fehlt += "\nDatei-ID";
-            if (fehlt.Length > 0)
-                throw new Exception("KiStAM: Es fehlen Angaben:" + fehlt);
+            CheckAngaben("KiStAM");
         }
 
         #region Export CSV
@@ -94,7 +87,7 @@ namespace SBUL_BusinessLogic
         {
             string idnr = CheckIdNr(dr);
             uuid = Guid.NewGuid().ToString();
-            return "\n" + Csv(C_Aeoi.Val(dr, "PERSON_ID"), CU_GV.Today.ToString("dd.MM.yyyy"), ((int)grund).ToString(), idnr, Datum(dr, "GEBURTSDATUM", "dd.MM.yyyy"));
+            return "\n" + CsvZeile(bAZ, Val(dr, "PERSON_ID"), CU_GV.Today.ToString("dd.MM.yyyy"), ((int)grund).ToString(), idnr, Datum(dr, "GEBURTSDATUM", "dd.MM.yyyy"));
         }
 
         /// <summary>CSV record Art 3 (17 fields, from Ordnungskriterium to Staat).</summary>
@@ -102,12 +95,12 @@ namespace SBUL_BusinessLogic
         {
             CheckArt3(dr);
             uuid = Guid.NewGuid().ToString();
-            bool ausland = IsAusland(dr);
-            return "\n" + Csv(C_Aeoi.Val(dr, "PERSON_ID"), CU_GV.Today.ToString("dd.MM.yyyy"), ((int)grund).ToString(),
-                "", C_Aeoi.Val(dr, "NAME"), C_Aeoi.Val(dr, "VORNAME"), "", C_Aeoi.Val(dr, "NAMENSERW"),
-                Datum(dr, "GEBURTSDATUM", "dd.MM.yyyy"), ausland ? "A" : "I", ausland ? C_Aeoi.Val(dr, "AdrZusatz") : "",
-                C_Aeoi.Val(dr, "Strasse"), C_Aeoi.Val(dr, "HausNr"), C_Aeoi.Val(dr, "HausNr_Zusatz"),
-                C_Aeoi.Val(dr, "POSTLEITZAHL"), C_Aeoi.Val(dr, "ORT"), ausland ? C_Aeoi.Val(dr, "LAND") : "");
+            bool ausland = Flag(dr, "AuslandsAdresse");
+            return "\n" + CsvZeile(bAZ, Val(dr, "PERSON_ID"), CU_GV.Today.ToString("dd.MM.yyyy"), ((int)grund).ToString(),
+                "", Val(dr, "NAME"), Val(dr, "VORNAME"), "", Val(dr, "NAMENSERW"),
+                Datum(dr, "GEBURTSDATUM", "dd.MM.yyyy"), ausland ? "A" : "I", ausland ? Val(dr, "AdrZusatz") : "",
+                Val(dr, "Strasse"), Val(dr, "HausNr"), Val(dr, "HausNr_Zusatz"),
+                Val(dr, "POSTLEITZAHL"), Val(dr, "ORT"), ausland ? Val(dr, "LAND") : "");
         }
 
         #endregion
@@ -138,15 +131,7 @@ namespace SBUL_BusinessLogic
             Add(kopf, "Produktionslauf", IsProduktionslauf ? "true" : "false");
             Add(kopf, "Testmerker", test ? "true" : "false");
             Add(kopf, "Anfrageart", ((int)art).ToString());
-            XmlElement inst = Add(kopf, "Institut", null);
-            Add(inst, "Name", Institut);
-            Add(inst, "ZulassungsNr", ZulassungsNr);
-            if (!string.IsNullOrEmpty(Dienstleister))
-            {
-                XmlElement dl = Add(kopf, "Dienstleister", null);
-                Add(dl, "Name", Dienstleister);
-                Add(dl, "ZulassungsNr", ZulassungsNr_DL);
-            }
+            AddInstitut(kopf, "", NS_KISTAM);
             list = Add(root, "Anfragen", null);
             return xdoc;
         }
@@ -170,41 +155,24 @@ namespace SBUL_BusinessLogic
             CheckArt3(dr);
             uuid = Guid.NewGuid().ToString();
             XmlElement a = NewAnfrage(xdoc, dr, uuid, Anfrageart.Status2, grund);
-            Add(a, "Name", C_Aeoi.Val(dr, "NAME"));
-            Add(a, "Vorname", C_Aeoi.Val(dr, "VORNAME"));
-            Add(a, "Namenszusatz", C_Aeoi.Val(dr, "NAMENSERW"));
+            Add(a, "Name", Val(dr, "NAME"));
+            Add(a, "Vorname", Val(dr, "VORNAME"));
+            Add(a, "Namenszusatz", Val(dr, "NAMENSERW"));
             Add(a, "Geburtsdatum", Datum(dr, "GEBURTSDATUM", "yyyy-MM-dd"));
-            bool ausland = IsAusland(dr);
+            bool ausland = Flag(dr, "AuslandsAdresse");
             XmlElement adr = Add(a, "Adresse", null);
             Add(adr, "Adressart", ausland ? "A" : "I");
-            Add(adr, "Strasse", C_Aeoi.Val(dr, "Strasse"));
-            Add(adr, "Hausnummer", C_Aeoi.Val(dr, "HausNr"));
-            Add(adr, "Zusatz", C_Aeoi.Val(dr, "HausNr_Zusatz"));
-            Add(adr, "Postleitzahl", C_Aeoi.Val(dr, "POSTLEITZAHL"));
-            Add(adr, "Ort", C_Aeoi.Val(dr, "ORT"));
+            Add(adr, "Strasse", Val(dr, "Strasse"));
+            Add(adr, "Hausnummer", Val(dr, "HausNr"));
+            Add(adr, "Zusatz", Val(dr, "HausNr_Zusatz"));
+            Add(adr, "Postleitzahl", Val(dr, "POSTLEITZAHL"));
+            Add(adr, "Ort", Val(dr, "ORT"));
             if (ausland)
             {
-                Add(adr, "Auslandsadressergaenzung", C_Aeoi.Val(dr, "AdrZusatz"));
-                Add(adr, "Staat", C_Aeoi.Val(dr, "LAND"));
+                Add(adr, "Auslandsadressergaenzung", Val(dr, "AdrZusatz"));
+                Add(adr, "Staat", Val(dr, "LAND"));
             }
             return a;
-        }
-
-        public void SaveDocument(XmlDocument xdoc)
-        {
-            xdoc.Save(Path.Combine(OutPath, Filename));
-        }
-
-        public void SaveDocument(string content)
-        {
-            File.WriteAllText(Path.Combine(OutPath, Filename), content);
-        }
-
-        /// <summary>Writes the error list as CSV next to the file (&lt;name&gt;_Fehler.csv).</summary>
-        public void SaveErrors(DataTable errors)
-        {
-            string path = Path.Combine(OutPath, Path.GetFileNameWithoutExtension(Filename) + "_Fehler.csv");
-            new CU_DB2CSV().WriteDataTable2Csv(path, errors, true);
         }
 
         #endregion
@@ -301,16 +269,11 @@ namespace SBUL_BusinessLogic
 
         #region helpers
 
-        private string MakeFilename(string art, string ext)
-        {
-            return string.Format("{0}_{1}_{2}_{3}.{4}", art, AuthSteuerNr.Replace("/", "").Replace(" ", ""), AccountID, DateiID, ext);
-        }
-
         private XmlElement NewAnfrage(XmlDocument xdoc, DataRow dr, string uuid, Anfrageart art, Anlassgrund grund)
         {
             XmlElement a = xdoc.CreateElement("Anfrage", NS_KISTAM);
             Add(a, "DatensatzUUID", uuid);
-            Add(a, "Ordnungskriterium", C_Aeoi.Val(dr, "PERSON_ID"));
+            Add(a, "Ordnungskriterium", Val(dr, "PERSON_ID"));
             Add(a, "Anfrageart", ((int)art).ToString());
             Add(a, "Anfragedatum", CU_GV.Today.ToString("yyyy-MM-dd"));
             Add(a, "Grund", ((int)grund).ToString());
@@ -319,7 +282,7 @@ namespace SBUL_BusinessLogic
 
         private static string CheckIdNr(DataRow dr)
         {
-            string idnr = C_Aeoi.Val(dr, "Steuer_IdNr");
+            string idnr = Val(dr, "Steuer_IdNr");
             if (idnr.Length != 11)
                 throw new Exception("Keine gültige Steuer-IdNr (11 Stellen)");
             return idnr;
@@ -327,52 +290,14 @@ namespace SBUL_BusinessLogic
 
         private static void CheckArt3(DataRow dr)
         {
-            if (C_Aeoi.Val(dr, "NAME").Length == 0) throw new Exception("Kein Name");
-            if (C_Aeoi.Val(dr, "GEBURTSDATUM").Length == 0) throw new Exception("Kein Geburtsdatum");
-            if (C_Aeoi.Val(dr, "ORT").Length == 0) throw new Exception("Kein Ort");
-        }
-
-        private static bool IsAusland(DataRow dr)
-        {
-            string a = C_Aeoi.Val(dr, "AuslandsAdresse");
-            return a == "1" || a.ToLower() == "true";
-        }
-
-        private static string Datum(DataRow dr, string col, string format)
-        {
-            return C_Aeoi.Val(dr, col).Length > 0 ? Convert.ToDateTime(dr[col]).ToString(format) : "";
-        }
-
-        private string Csv(params string[] felder)
-        {
-            for (int i = 0; i < felder.Length; i++)
-            {
-                string f = (felder[i] ?? "").Replace(";", ",");
-                felder[i] = bAZ ? "\"" + f.Replace("\"", "\"\"") + "\"" : f;
-            }
-            return string.Join(";", felder);
-        }
-
-        private static XmlDocument Load(string path)
-        {
-            XmlDocument xdoc = new XmlDocument();
-            xdoc.Load(path);
-            return xdoc;
+            if (Val(dr, "NAME").Length == 0) throw new Exception("Kein Name");
+            if (Val(dr, "GEBURTSDATUM").Length == 0) throw new Exception("Kein Geburtsdatum");
+            if (Val(dr, "ORT").Length == 0) throw new Exception("Kein Ort");
         }
 
         private static XmlElement Add(XmlNode parent, string name, string text)
         {
-            XmlElement e = parent.OwnerDocument.CreateElement(name, NS_KISTAM);
-            if (text != null)
-                e.InnerText = text;
-            parent.AppendChild(e);
-            return e;
-        }
-
-        private static string Text(XmlNode n, string xpath)
-        {
-            XmlNode x = n.SelectSingleNode(xpath);
-            return x == null ? "" : x.InnerText.Trim();
+            return Add(parent, "", name, NS_KISTAM, text);
         }
 
         #endregion
