@@ -155,40 +155,25 @@ namespace SBUL_BusinessLogic
         private static int MoveGPV(long trans_id, long konto_id, long iGID_old, long iGID_new)
         {
             CU_DBAccess db = CU_DBAccess.getInstance;
-            DbConnection cn;
-            DbCommand cmd;
-            DbTransaction trans;
-            if (!db.DBTAStart(out cn, out cmd, out trans))
-            {
-                throw new Exception("MoveGPV: keine Verbindung zur Datenbank");
-            }
-            try
+            int anzahl = 0;
+            DBC_Sql.InTransaction("MoveGPV", cmd =>
             {
                 string where = " WHERE GPV_ID=@alt" + (konto_id > 0 ? " AND KONTO_ID=@KONTO_ID" : "");
                 cmd.CommandText = "SELECT KONTO_ID FROM T_KONTEN" + where;
                 db.CmdAddParameter(cmd, "alt", DbType.Int64, iGID_old);
                 db.CmdAddParameter(cmd, "KONTO_ID", DbType.Int64, konto_id);
-                DataTable konten = db.DBCTRead(cmd, cn, trans);
+                DataTable konten = db.DBCTRead(cmd, cmd.Connection, cmd.Transaction);
                 foreach (DataRow row in konten.Rows)
                 {
                     db.DBCTWriteHistory(trans_id, "T_KONTEN", Convert.ToInt64(row["KONTO_ID"]), SCUser.CUser.getInstance.USER_ID,
-                        "Produktvariante übertragen", cn, trans);
+                        "Produktvariante übertragen", cmd.Connection, cmd.Transaction);
                 }
                 cmd.CommandText = "UPDATE T_KONTEN SET GPV_ID=@neu" + where;
                 db.CmdAddParameter(cmd, "neu", DbType.Int64, iGID_new);
                 cmd.ExecuteNonQuery();
-                trans.Commit();
-                return konten.Rows.Count;
-            }
-            catch (Exception ex)
-            {
-                trans.Rollback();
-                throw new Exception("MoveGPV\n" + ex.Message);
-            }
-            finally
-            {
-                db.DBClose(cn);
-            }
+                anzahl = konten.Rows.Count;
+            });
+            return anzahl;
         }
 
         #endregion
@@ -263,14 +248,7 @@ namespace SBUL_BusinessLogic
                 InsertZinssatz(gpv_id, satz, von, bis, 0);
                 return;
             }
-            DbConnection cn;
-            DbCommand cmd;
-            DbTransaction trans;
-            if (!CU_DBAccess.getInstance.DBTAStart(out cn, out cmd, out trans))
-            {
-                throw new Exception("WriteZinssatz: keine Verbindung zur Datenbank");
-            }
-            try
+            DBC_Sql.InTransaction("WriteZinssatz", cmd =>
             {
                 cmd.CommandText = "INSERT INTO T_GPV_ZINSSAETZE (GPV_ID, SatzNr, RevisionsNr, StaffelNr, Zinssatz, GueltigVon, GueltigBis, ValidSince, ChangedBy) " +
                                   "SELECT GPV_ID, SatzNr, RevisionsNr, StaffelNr, Zinssatz, GueltigVon, GueltigBis, ValidSince, ChangedBy FROM T_GPV_ZINSSAETZE WHERE GPV_ZINS_ID=@GPV_ZINS_ID";
@@ -288,17 +266,7 @@ namespace SBUL_BusinessLogic
                 CU_DBAccess.getInstance.CmdAddParameter(cmd, "ValidSince", DbType.DateTime, Now);
                 CU_DBAccess.getInstance.CmdAddParameter(cmd, "ChangedBy", DbType.String, User);
                 cmd.ExecuteNonQuery();
-                trans.Commit();
-            }
-            catch (Exception ex)
-            {
-                trans.Rollback();
-                throw new Exception("WriteZinssatz\n" + ex.Message);
-            }
-            finally
-            {
-                CU_DBAccess.getInstance.DBClose(cn);
-            }
+            });
         }
 
         /// <summary>

@@ -86,30 +86,6 @@ namespace SBUL_BusinessLogic
             return cmd.ExecuteScalar();
         }
 
-        /// <summary>Runs work in one transaction of its own; rolls back and rethrows on error.</summary>
-        private static void InTransaction(Action<DbCommand> work)
-        {
-            DbConnection cn;
-            DbCommand cmd;
-            DbTransaction trans;
-            if (!CU_DBAccess.getInstance.DBTAStart(out cn, out cmd, out trans))
-                throw new Exception("Keine Verbindung zur Datenbank");
-            try
-            {
-                work(cmd);
-                trans.Commit();
-            }
-            catch
-            {
-                trans.Rollback();
-                throw;
-            }
-            finally
-            {
-                CU_DBAccess.getInstance.DBClose(cn);
-            }
-        }
-
         private static long ToLong(object o)
         {
             return (o == null || o == DBNull.Value) ? 0L : Convert.ToInt64(o);
@@ -306,7 +282,7 @@ namespace SBUL_BusinessLogic
             if (factors.SOLI != 0m)
                 factors.SOLI = soli;
 
-            InTransaction(cmd =>
+            DBC_Sql.InTransaction(null, cmd =>
             {
                 History(cmd, transID, "T_KONTEN", konto.Konto_ID, "Jahreszinslauf");
                 decimal saldo = factors.Kontosaldo_alt;
@@ -383,7 +359,7 @@ namespace SBUL_BusinessLogic
         {
             decimal saldo = Convert.ToDecimal(konto.Konto["SALDO"]);
             DateTime jetzt = CU_DBAccess.OleDbTime(CU_GV.Now);
-            InTransaction(cmd =>
+            DBC_Sql.InTransaction(null, cmd =>
             {
                 History(cmd, transID, "T_KONTEN", konto.Konto_ID, auszahlung ? "Auszahlung" : "Einzahlung");
                 InsertNachtrag(cmd, konto.Konto, transID, jetzt, auszahlung ? "AUSZ" : "EINZ", betrag, saldo, 'B');
@@ -404,7 +380,7 @@ namespace SBUL_BusinessLogic
         public static bool Ausbuchen_DBWrite(CKonto konto, C_Factors factors, DateTime ende, DataTable buchungen, long transID, MassA massenauflsg)
         {
             decimal auszahlung = factors.Kontosaldo_neu;
-            InTransaction(cmd =>
+            DBC_Sql.InTransaction(null, cmd =>
             {
                 History(cmd, transID, "T_KONTEN", konto.Konto_ID, "Kontoauflösung");
                 decimal saldo = factors.Kontosaldo_alt;

@@ -29,11 +29,8 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static DataTable IAFSB_Read(int meldejahr, bool filter)
         {
-            DbConnection cn = null;
-            try
+            return Run("IAFSB_Read", cmd =>
             {
-                cn = CU_DBAccess.getInstance.DBOpen();
-                DbCommand cmd = cn.CreateCommand();
                 cmd.CommandText = "INSERT INTO T_FSAK_EXP (PERSON_ID, PERSON_ID_EHE, Jahr, Betrag, Exportiert) " +
                     "SELECT K.PERSON_ID, MAX(CASE WHEN K.EheKto=1 THEN K.PERSON_ID2 END), @Jahr, SUM(R.Zinsaufwand), 0 " +
                     "FROM T_REPORTS R INNER JOIN T_KONTEN K ON R.KONTO_ID=K.KONTO_ID " +
@@ -50,16 +47,7 @@ namespace SBUL_BusinessLogic
                     " FROM T_FSAK_EXP E INNER JOIN T_PERSONEN P ON E.PERSON_ID=P.PERSON_ID LEFT JOIN T_PERSONEN S ON E.PERSON_ID_EHE=S.PERSON_ID" +
                     " WHERE E.Jahr=@Jahr" + (filter ? " AND E.Exportiert=0" : "") + " ORDER BY P.NAME, P.VORNAME";
                 return CU_DBAccess.getInstance.DBRead(cmd);
-            }
-            catch (Exception e)
-            {
-                CU_Logging.Log(U_LogType.Error, "IAFSB_Read", e.Message, e.Source);
-                throw new Exception("IAFSB_Read: " + e.Message, e.InnerException);
-            }
-            finally
-            {
-                CU_DBAccess.getInstance.DBClose(cn);
-            }
+            });
         }
 
         private static string Felder(string t, string suffix)
@@ -78,20 +66,28 @@ namespace SBUL_BusinessLogic
         /// <summary>Marks a record of T_FSAK_EXP as exported (or not).</summary>
         public static void IAFSB_SetExportiert(long id, bool SetExport)
         {
+            Run("IAFSB_SetExportiert", cmd =>
+            {
+                cmd.CommandText = CU_DBAccess.getInstance.CreateUpdateCmdtxt("T_FSAK_EXP", "Exportiert", "ID");
+                CU_DBAccess.getInstance.CmdAddParameter(cmd, "Exportiert", DbType.Boolean, SetExport);
+                CU_DBAccess.getInstance.CmdAddParameter(cmd, "ID", DbType.Int64, id);
+                return cmd.ExecuteNonQuery();
+            });
+        }
+
+        /// <summary>Runs work with a command on a connection of its own; an error is logged and thrown again as "name: message".</summary>
+        private static T Run<T>(string name, Func<DbCommand, T> work)
+        {
             DbConnection cn = null;
             try
             {
                 cn = CU_DBAccess.getInstance.DBOpen();
-                DbCommand cmd = cn.CreateCommand();
-                cmd.CommandText = CU_DBAccess.getInstance.CreateUpdateCmdtxt("T_FSAK_EXP", "Exportiert", "ID");
-                CU_DBAccess.getInstance.CmdAddParameter(cmd, "Exportiert", DbType.Boolean, SetExport);
-                CU_DBAccess.getInstance.CmdAddParameter(cmd, "ID", DbType.Int64, id);
-                cmd.ExecuteNonQuery();
+                return work(cn.CreateCommand());
             }
             catch (Exception e)
             {
-                CU_Logging.Log(U_LogType.Error, "IAFSB_SetExportiert", e.Message, e.Source);
-                throw new Exception("IAFSB_SetExportiert: " + e.Message, e.InnerException);
+                CU_Logging.Log(U_LogType.Error, name, e.Message, e.Source);
+                throw new Exception(name + ": " + e.Message, e.InnerException);
             }
             finally
             {

@@ -46,6 +46,36 @@ namespace SBUL_BusinessLogic
             finally { CU_DBAccess.getInstance.DBClose(cn); }
         }
 
+        /// <summary>
+        /// Runs work in one transaction of its own (cmd carries the connection and the transaction); commits, or rolls back
+        /// on error. With a name the errors name the caller ("name: keine Verbindung zur Datenbank", "name\n" + the message);
+        /// without one the error is passed on as it is.
+        /// </summary>
+        public static void InTransaction(string name, Action<DbCommand> work)
+        {
+            DbConnection cn;
+            DbCommand cmd;
+            DbTransaction trans;
+            if (!CU_DBAccess.getInstance.DBTAStart(out cn, out cmd, out trans))
+                throw new Exception(name == null ? "Keine Verbindung zur Datenbank" : name + ": keine Verbindung zur Datenbank");
+            try
+            {
+                work(cmd);
+                trans.Commit();
+            }
+            catch (Exception ex)
+            {
+                trans.Rollback();
+                if (name == null)
+                    throw;
+                throw new Exception(name + "\n" + ex.Message);
+            }
+            finally
+            {
+                CU_DBAccess.getInstance.DBClose(cn);
+            }
+        }
+
         public static DataRow ReadRow(DbConnection cn, string sql, params object[] nameValues)
         {
             DataTable dt = new DataTable();

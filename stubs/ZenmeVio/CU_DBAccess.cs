@@ -157,13 +157,19 @@ namespace ZenmeVio
 
         #region Read
 
-        private DataTable Fill(DbCommand cmd)
+        /// <summary>An adapter that reads cmd, its text translated for MariaDB.</summary>
+        private DbDataAdapter Adapter(DbCommand cmd)
         {
             cmd.CommandText = ToMariaDb(cmd.CommandText);
             DbDataAdapter da = Provider.CreateDataAdapter();
             da.SelectCommand = cmd;
+            return da;
+        }
+
+        private DataTable Fill(DbCommand cmd)
+        {
             DataTable dt = new DataTable();
-            da.Fill(dt);
+            Adapter(cmd).Fill(dt);
             m_iReads++;
             return dt;
         }
@@ -250,9 +256,7 @@ namespace ZenmeVio
                 cmd.Connection = Provider.CreateConnection();
                 cmd.Connection.ConnectionString = ConnectionString;
             }
-            cmd.CommandText = ToMariaDb(cmd.CommandText);
-            da = Provider.CreateDataAdapter();
-            da.SelectCommand = cmd;
+            da = Adapter(cmd);
             DbCommandBuilder cb = Provider.CreateCommandBuilder();
             cb.DataAdapter = da;
             DataSet ds = new DataSet();

@@ -19,13 +19,8 @@ namespace TelraRa.Tests
                 "CREATE TABLE IF NOT EXISTS T_REPORTFILES (R_ID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY, ReportTyp INT NULL, Datei VARCHAR(255) NULL, Data LONGBLOB NULL, TRANS_ID BIGINT NULL, ValidSince DATETIME NULL, ChangedBy VARCHAR(100) NULL)",
                 "CREATE TABLE IF NOT EXISTS T_REPORTFILESHISTORY (ID_REPORTFILES_HISTORY BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY, TRANS_ID_HISTORY BIGINT NULL, USER_ID_HISTORY BIGINT NULL, GRUND_HISTORY VARCHAR(255) NULL, DATUM_HISTORY DATETIME NULL, R_ID BIGINT NULL, ReportTyp INT NULL, Datei VARCHAR(255) NULL, Data LONGBLOB NULL, TRANS_ID BIGINT NULL, ValidSince DATETIME NULL, ChangedBy VARCHAR(100) NULL)",
             };
-            using (DbConnection cn = CU_DBAccess.getInstance.DBOpen())
-            using (DbCommand cmd = cn.CreateCommand())
-                foreach (string sql in tables)
-                {
-                    cmd.CommandText = sql;
-                    cmd.ExecuteNonQuery();
-                }
+            foreach (string sql in tables)
+                TestDb.Exec(sql);
         }
     }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.Common;
 using SBUL_BusinessLogic;
 using Xunit;
 using ZenmeVio;
@@ -13,47 +12,22 @@ namespace TelraRa.Tests
     /// </summary>
     public class KontoTests
     {
-        private static long Insert(string sql, params object[] paras)
-        {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            using (DbConnection cn = db.DBOpen())
-            using (DbCommand cmd = cn.CreateCommand())
-            {
-                cmd.CommandText = sql;
-                for (int i = 0; i < paras.Length; i += 2)
-                {
-                    object v = paras[i + 1];
-                    db.CmdAddParameter(cmd, (string)paras[i], v is DateTime ? DbType.DateTime : v is decimal ? DbType.Decimal : v is long ? DbType.Int64 : DbType.String, v);
-                }
-                cmd.ExecuteNonQuery();
-                return db.DBCLastInsertId(cn);
-            }
-        }
-
-        private static string Neu()
-        {
-            return "K" + Guid.NewGuid().ToString("N").Substring(0, 10);
-        }
-
         /// <summary>The posting kinds the writes use, where the database lacks them.</summary>
         private static void NTArten()
         {
             string[,] arten = { { "01", "EINZ" }, { "03", "ZINS" }, { "04", "AGST" }, { "05", "SOLI" }, { "08", "AUFL" } };
             for (int i = 0; i < arten.GetLength(0); i++)
                 if (CBuLoStD.GetNTTEXTZByTechName(arten[i, 1]).Length == 0)
-                    Insert("INSERT INTO T_NTART (NACHTRAGS_TEXTZ, TechName) VALUES (@z, @t)", "z", arten[i, 0], "t", arten[i, 1]);
+                    TestDb.Exec("INSERT INTO T_NTART (NACHTRAGS_TEXTZ, TechName) VALUES (@p0, @p1)", arten[i, 0], arten[i, 1]);
         }
 
-        /// <summary>A holder, a GPV and an open account with balance saldo and one opening posting.</summary>
+        /// <summary>A holder, a GPV and an open account (TestDb.Konto) with balance saldo and one opening posting.</summary>
         private static long Konto(decimal saldo)
         {
             NTArten();
-            long pid = Insert("INSERT INTO T_PERSONEN (NAME, VORNAME, PERSONEN_NR, Status) VALUES ('Muster', 'Erika', @nr, 1)", "nr", Neu());
-            long gpv = Insert("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@t, 'Test')", "t", Neu());
-            long kid = Insert("INSERT INTO T_KONTEN (KONTONR, SALDO, PERSON_ID, GPV_ID, Status, StatusClosed, Eigenkapital) VALUES (@nr, @s, @p, @g, 1, 0, 0)",
-                "nr", Neu(), "s", saldo, "p", pid, "g", gpv);
-            Insert("INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG, KontoSaldo) VALUES (@k, @d, '01', @s, @s)",
-                "k", kid, "d", new DateTime(2020, 1, 2), "s", saldo);
+            long kid = TestDb.Konto(saldo);
+            TestDb.Exec("INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG, KontoSaldo) VALUES (@p0, @p1, '01', @p2, @p2)",
+                kid, new DateTime(2020, 1, 2), saldo);
             return kid;
         }
 
@@ -75,8 +49,8 @@ namespace TelraRa.Tests
         public void Account_reads_with_holder_and_postings_in_booking_order()
         {
             long kid = Konto(100m);
-            Insert("INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG, KontoSaldo) VALUES (@k, @d, '01', 5, 105)",
-                "k", kid, "d", new DateTime(2019, 5, 1));
+            TestDb.Exec("INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG, KontoSaldo) VALUES (@p0, @p1, '01', 5, 105)",
+                kid, new DateTime(2019, 5, 1));
 
             CKonto konto = Laden(kid);
 

@@ -43,7 +43,6 @@ namespace TelraRa.Tests
         }
 
         private static decimal Saldo(long k) { return Convert.ToDecimal(TestDb.Scalar("SELECT SALDO FROM T_KONTEN WHERE KONTO_ID=" + k)); }
-        private static object Wert(string sql) { return TestDb.Scalar(sql); }
 
         private static void Typ(BuchungTyp t, string text)
         {
@@ -82,10 +81,10 @@ namespace TelraRa.Tests
                 Assert.Equal(k, Convert.ToInt64(b["SollKonto_ID"]));
                 Assert.Equal(300m, Convert.ToDecimal(b["SollSaldo_neu"]));
                 Assert.Equal("Erika Alpha", b["HKK_Inhaber"].ToString());
-                Assert.Equal("X10", Wert("SELECT CONCAT(Typ, TRANS_ID_appr) FROM T_TRANS WHERE TRANS_ID=" + t).ToString());
-                Assert.Equal(300m, Convert.ToDecimal(Wert("SELECT KontoSaldo FROM T_NACHTRAEGE WHERE TRANS_ID=" + t + " AND KONTO_ID=" + k)));
-                Assert.Equal(300m, Convert.ToDecimal(Wert("SELECT Saldo_neu FROM T_REPORTS WHERE Typ='C' AND TRANS_ID=" + t)));
-                Assert.Equal(300m, Convert.ToDecimal(Wert("SELECT Saldo FROM T_TECHKONTEN WHERE KONTO_ID=0 AND AppHier=0")));
+                Assert.Equal("X10", TestDb.Scalar("SELECT CONCAT(Typ, TRANS_ID_appr) FROM T_TRANS WHERE TRANS_ID=" + t).ToString());
+                Assert.Equal(300m, Convert.ToDecimal(TestDb.Scalar("SELECT KontoSaldo FROM T_NACHTRAEGE WHERE TRANS_ID=" + t + " AND KONTO_ID=" + k)));
+                Assert.Equal(300m, Convert.ToDecimal(TestDb.Scalar("SELECT Saldo_neu FROM T_REPORTS WHERE Typ='C' AND TRANS_ID=" + t)));
+                Assert.Equal(300m, Convert.ToDecimal(TestDb.Scalar("SELECT Saldo FROM T_TECHKONTEN WHERE KONTO_ID=0 AND AppHier=0")));
             });
         }
 
@@ -104,7 +103,7 @@ namespace TelraRa.Tests
 
                 c.Buchung_Zahlung(0, BuchungTyp.ManuallyTransferOrder, 0, k, 0, 40m, DateTime.Today, "Rueckzahlung", g);
                 Assert.Equal(60m, Saldo(k));
-                Assert.Equal(-40m, Convert.ToDecimal(Wert("SELECT NACHTRAGS_BETRAG FROM T_NACHTRAEGE WHERE KONTO_ID=" + k)));
+                Assert.Equal(-40m, Convert.ToDecimal(TestDb.Scalar("SELECT NACHTRAGS_BETRAG FROM T_NACHTRAEGE WHERE KONTO_ID=" + k)));
             });
         }
 
@@ -131,7 +130,7 @@ namespace TelraRa.Tests
                 TestDb.Exec("UPDATE T_KONTEN SET IsAuffang=1 WHERE KONTO_ID=@p0", afk);
                 string g = Guid.NewGuid().ToString();
                 Einzahlen(c, k, 20m, g);
-                long b = Convert.ToInt64(Wert("SELECT BUCH_ID FROM T_BUCHUNGEN WHERE Guid='" + g + "'"));
+                long b = Convert.ToInt64(TestDb.Scalar("SELECT BUCH_ID FROM T_BUCHUNGEN WHERE Guid='" + g + "'"));
 
                 Assert.True(CCtrlKonto.Buchung_Exists(g));
                 Assert.False(CCtrlKonto.Buchung_Exists(Guid.NewGuid().ToString()));
@@ -167,7 +166,7 @@ namespace TelraRa.Tests
                 Assert.Equal(t, Convert.ToInt64(info["TRANS_ID"]));
                 Assert.Equal("Nach", info["S_Name"].ToString());
                 Assert.Equal("Von", info["H_Name"].ToString());
-                Assert.Equal(2, Convert.ToInt32(Wert("SELECT COUNT(*) FROM T_REPORTS WHERE TRANS_ID=" + t)));
+                Assert.Equal(2, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_REPORTS WHERE TRANS_ID=" + t)));
             });
         }
 
@@ -181,7 +180,7 @@ namespace TelraRa.Tests
                 Assert.Equal(0, c.MKK_CreateReport_Ueberweisung(g, t, true));
                 string txt = Pdf(t);
                 Assert.Contains("Storno von Buchung", txt);
-                Assert.Equal(1, Convert.ToInt32(Wert("SELECT COUNT(*) FROM T_REPORTFILES WHERE Datei LIKE 'KBuchStorno_TID" + t + "_%'")));
+                Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_REPORTFILES WHERE Datei LIKE 'KBuchStorno_TID" + t + "_%'")));
                 Assert.Contains("Erika Von", txt);
                 Assert.Contains("Erika Nach", txt);
             });
@@ -213,10 +212,10 @@ namespace TelraRa.Tests
 
                 Assert.Equal(0m, Saldo(alt));
                 Assert.Equal(300m, Saldo(neu));
-                Assert.Equal(1, Convert.ToInt32(Wert("SELECT Storniert FROM T_BUCHUNGEN WHERE TRANS_ID=" + t1)));
-                Assert.Equal(1, Convert.ToInt32(Wert("SELECT Storniert FROM T_TRANS WHERE TRANS_ID=" + t1)));
-                Assert.Equal(1, Convert.ToInt32(Wert("SELECT Storniert FROM T_REPORTS WHERE TRANS_ID=" + t1)));
-                Assert.Equal(0, Convert.ToInt32(Wert("SELECT COUNT(*) FROM T_NACHTRAEGE WHERE KONTO_ID=" + alt)));
+                Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Storniert FROM T_BUCHUNGEN WHERE TRANS_ID=" + t1)));
+                Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Storniert FROM T_TRANS WHERE TRANS_ID=" + t1)));
+                Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Storniert FROM T_REPORTS WHERE TRANS_ID=" + t1)));
+                Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_NACHTRAEGE WHERE KONTO_ID=" + alt)));
                 DataRow b = TestDb.Read("SELECT * FROM T_BUCHUNGEN WHERE TRANS_ID=" + t2).Rows[0];
                 Assert.Equal(neu, Convert.ToInt64(b["SollKonto_ID"]));
                 Assert.Equal(alt, Convert.ToInt64(b["HabenKonto_ID"]));
@@ -294,7 +293,7 @@ namespace TelraRa.Tests
                 long k = Kto(100m, "Steuer");
                 long sb = TestDb.Exec("INSERT INTO T_STEUERBESCH (KONTO_ID, Datum, Zeitraum_von, Zeitraum_bis, Zinsaufwand, AGST, SOLI) VALUES (@p0, '2025-12-31', '2025-01-01', '2025-12-31', 10, 2.5, 0.13)", k);
                 Assert.True(c.MKK_AddReports_Steuerbesch(sb));
-                string txt = TestDb.PdfText((byte[])Wert("SELECT Original_Doc FROM T_STEUERBESCH WHERE STEUERBESCH_ID=" + sb));
+                string txt = TestDb.PdfText((byte[])TestDb.Scalar("SELECT Original_Doc FROM T_STEUERBESCH WHERE STEUERBESCH_ID=" + sb));
                 Assert.Contains("Mieter-Nr. M" + k, txt);
                 Assert.Matches("2[.,]50", txt);
             });
@@ -317,10 +316,10 @@ namespace TelraRa.Tests
 
                 // two accounts: the second one used to bind the instalment link's fields
                 long tm = c.WriteMahnungen(1, new DateTime(2026, 4, 1), new Dictionary<string, decimal> { { m1.ToString(), 500m }, { m2.ToString(), 450m } });
-                Assert.Equal(3, Convert.ToInt32(Wert("SELECT COUNT(*) FROM T_MKK_RATEN2MAHN")));
-                Assert.Equal(1, Convert.ToInt32(Wert("SELECT Ermahnt FROM T_KONTEN WHERE KONTO_ID=" + m2)));
+                Assert.Equal(3, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_MKK_RATEN2MAHN")));
+                Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Ermahnt FROM T_KONTEN WHERE KONTO_ID=" + m2)));
                 Assert.True(c.WriteMahnungenCSV(tm) > 0);
-                string csv = System.Text.Encoding.UTF8.GetString((byte[])Wert("SELECT Data FROM T_REPORTFILES WHERE Datei LIKE 'MS1_%' AND TRANS_ID=" + tm));
+                string csv = System.Text.Encoding.UTF8.GetString((byte[])TestDb.Scalar("SELECT Data FROM T_REPORTFILES WHERE Datei LIKE 'MS1_%' AND TRANS_ID=" + tm));
                 Assert.Contains("M" + m1 + ";1;", csv);
                 Assert.Contains("Mahn2", csv);
                 Assert.Equal(2, Convert.ToInt32(c.GetOffeneMahnSummen(1).Rows[0]["Anzahl"]));
@@ -328,7 +327,7 @@ namespace TelraRa.Tests
                 TestDb.Exec("UPDATE T_KONTEN SET SALDO=700 WHERE KONTO_ID=@p0", m1);
                 Assert.Equal(1, Convert.ToInt32(c.GetBezahltMahnSummen(1).Rows[0]["Anzahl"]));
                 Assert.True(c.ResetMahnungen(1));
-                Assert.Equal(0, Convert.ToInt32(Wert("SELECT Offen FROM T_MKK_MAHNUNGEN WHERE KONTO_ID=" + m1)));
+                Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("SELECT Offen FROM T_MKK_MAHNUNGEN WHERE KONTO_ID=" + m1)));
 
                 // level 2 for the notice still open, once its interval has passed
                 DataRow sum2 = c.GetMahnSummen(2, CU_GV.Now.AddDays(30)).Rows[0];
@@ -344,7 +343,7 @@ namespace TelraRa.Tests
             {
                 Assert.True(c.MKK_MoveURNr(null, null, null, null, 2, 500m));
                 long t = c.TRANS_ID;
-                Assert.Equal("0", Wert("SELECT Typ FROM T_TRANS WHERE TRANS_ID=" + t).ToString());
+                Assert.Equal("0", TestDb.Scalar("SELECT Typ FROM T_TRANS WHERE TRANS_ID=" + t).ToString());
                 Assert.Equal(0, c.CreateReport_MKK_MoveURNr(2, 500m, "GPV-Alt", "GPV-Neu"));
                 string txt = Pdf(t);
                 Assert.Contains("GPV-Alt", txt);
@@ -360,8 +359,8 @@ namespace TelraRa.Tests
                 long k = Kto(0m, "Leer"), voll = Kto(10m, "Voll");
                 Assert.True(c.MKK_KontoLoeschen(k));
                 long t = c.TRANS_ID;
-                Assert.Equal("01", Wert("SELECT CONCAT(Status, StatusClosed) FROM T_KONTEN WHERE KONTO_ID=" + k).ToString());
-                Assert.Equal(1, Convert.ToInt32(Wert("SELECT COUNT(*) FROM T_REPORTS WHERE Typ='L' AND KONTO_ID=" + k)));
+                Assert.Equal("01", TestDb.Scalar("SELECT CONCAT(Status, StatusClosed) FROM T_KONTEN WHERE KONTO_ID=" + k).ToString());
+                Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_REPORTS WHERE Typ='L' AND KONTO_ID=" + k)));
                 Assert.Equal(0, c.MKK_CreateReport_Loeschen(t, k));
                 Assert.Contains("Leer, Erika", Pdf(t));
 
@@ -382,7 +381,7 @@ namespace TelraRa.Tests
                 DataTable dt = c.MKK_TransID_KontenLoeschen(import, ref kts, ref nts, ref pers, ref ohne);
                 Assert.Equal(1, kts);
                 Assert.Equal(1, pers);
-                Assert.Equal(0, Convert.ToInt32(Wert("SELECT COUNT(*) FROM T_KONTEN WHERE KONTO_ID=" + k)));
+                Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_KONTEN WHERE KONTO_ID=" + k)));
                 Assert.Contains("M" + k, Text(c.MKK_CreateReport_ImportLoeschen_PDFDoc(import, dt)));
             });
         }
@@ -391,7 +390,7 @@ namespace TelraRa.Tests
         {
             long k1 = Kto(150m, "Bestand1"), k2 = Kto(900m, "Bestand2", k1);
             TestDb.Exec("INSERT INTO T_MKK_KAUTIONSRATEN (KONTO_ID, SollEinzahlung, SollDatum) VALUES (@p0, 300, '2026-01-01'), (@p1, 900, '2026-01-01')", k1, k2);
-            gpv = Convert.ToInt64(Wert("SELECT GPV_ID FROM T_KONTEN WHERE KONTO_ID=" + k1));
+            gpv = Convert.ToInt64(TestDb.Scalar("SELECT GPV_ID FROM T_KONTEN WHERE KONTO_ID=" + k1));
             CCtrlStatistik.getInstance.TRANS_ID = TestDb.Exec("INSERT INTO T_TRANS (Typ, Datum) VALUES ('R', NOW())");
             return CCtrlStatistik.getInstance.TRANS_ID;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using SBUL_BusinessLogic;
 using Xunit;
 using ZenmeVio;
@@ -15,27 +14,10 @@ namespace TelraRa.Tests
     /// </summary>
     public class StDTests
     {
-        private static long Insert(string sql, params object[] paras)
-        {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            using (DbConnection cn = db.DBOpen())
-            using (DbCommand cmd = cn.CreateCommand())
-            {
-                cmd.CommandText = sql;
-                for (int i = 0; i < paras.Length; i += 2)
-                {
-                    object v = paras[i + 1];
-                    db.CmdAddParameter(cmd, (string)paras[i], v is DateTime ? DbType.DateTime : v is decimal ? DbType.Decimal : v is long ? DbType.Int64 : DbType.String, v);
-                }
-                cmd.ExecuteNonQuery();
-                return db.DBCLastInsertId(cn);
-            }
-        }
-
         /// <summary>A GPV with 2 % until 30.06.2024 and 3 % from 01.07.2024.</summary>
         private static long GpvMitZinswechsel(string techname)
         {
-            long gpv = Insert("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@t, @n)", "t", techname, "n", "Test " + techname);
+            long gpv = TestDb.Exec("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@p0, @p1)", techname, "Test " + techname);
             CBuLoStD.WriteZinssatz(CU_Savemode.New, 0, gpv, 2.0m, new DateTime(2020, 1, 1), new DateTime(2024, 6, 30));
             CBuLoStD.WriteZinssatz(CU_Savemode.New, 0, gpv, 3.0m, new DateTime(2024, 7, 1), new DateTime(9999, 12, 31));
             return gpv;

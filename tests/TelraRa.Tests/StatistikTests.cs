@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.Common;
 using SBUL_BusinessLogic;
 using Xunit;
 using ZenmeVio;
@@ -20,40 +19,17 @@ namespace TelraRa.Tests
                 return 900000 + m_Random.Next(1, 99999999);
         }
 
-        private static long Exec(string sql, params object[] werte)
-        {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            DbConnection cn = db.DBOpen();
-            try
-            {
-                using (DbCommand cmd = cn.CreateCommand())
-                {
-                    cmd.CommandText = sql;
-                    for (int i = 0; i < werte.Length; i++)
-                    {
-                        DbParameter p = cmd.CreateParameter();
-                        p.ParameterName = "@p" + i;
-                        p.Value = werte[i] ?? DBNull.Value;
-                        cmd.Parameters.Add(p);
-                    }
-                    cmd.ExecuteNonQuery();
-                }
-                return db.DBCLastInsertId(cn);
-            }
-            finally { db.DBClose(cn); }
-        }
-
         private static void Report(string typ, long gpv, DateTime datum, decimal saldo_neu, bool storniert = false, long konto_id = 0)
         {
-            Exec("INSERT INTO T_REPORTS (Typ, GPV_ID, KONTO_ID, Datum, Jahr, Anzahl, Saldo_alt, Saldo_neu, Eigenkapital, Storniert, ChangedBy, ValidSince) " +
+            TestDb.Exec("INSERT INTO T_REPORTS (Typ, GPV_ID, KONTO_ID, Datum, Jahr, Anzahl, Saldo_alt, Saldo_neu, Eigenkapital, Storniert, ChangedBy, ValidSince) " +
                  "VALUES (@p0, @p1, @p2, @p3, @p4, 1, @p5, @p5, 0, @p6, 'test', @p3)",
                  typ, gpv, konto_id, datum, datum.Year, saldo_neu, storniert);
         }
 
         private static long Konto(long gpv, decimal saldo, bool auffang = false, bool closed = false)
         {
-            long pid = Exec("INSERT INTO T_PERSONEN (NAME, VORNAME, PERSONEN_NR) VALUES ('Muster', 'Max', 'P1')");
-            return Exec("INSERT INTO T_KONTEN (PERSON_ID, GPV_ID, KONTONR, MieterNr, SALDO, IsAuffang, StatusClosed, Eigenkapital, Kautions_Soll, EROEFFNUNGSDATUM) " +
+            long pid = TestDb.Exec("INSERT INTO T_PERSONEN (NAME, VORNAME, PERSONEN_NR) VALUES ('Muster', 'Max', 'P1')");
+            return TestDb.Exec("INSERT INTO T_KONTEN (PERSON_ID, GPV_ID, KONTONR, MieterNr, SALDO, IsAuffang, StatusClosed, Eigenkapital, Kautions_Soll, EROEFFNUNGSDATUM) " +
                         "VALUES (@p0, @p1, 'K1', 'M1', @p2, @p3, @p4, 0, 600, '2023-01-01')", pid, gpv, saldo, auffang, closed);
         }
 
@@ -100,10 +76,10 @@ namespace TelraRa.Tests
             long gpv = NeueGpvId();
             long kid = Konto(gpv, 1000m);
             string nt = "INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG, KONTOSALDO) VALUES (@p0, @p1, @p2, @p3, 0)";
-            Exec(nt, kid, new DateTime(2023, 2, 1), "YE", 100.50m);
-            Exec(nt, kid, new DateTime(2023, 12, 31, 12, 0, 0), "YE", 49.50m);
-            Exec(nt, kid, new DateTime(2024, 1, 1), "YE", 1000m);
-            Exec(nt, kid, new DateTime(2023, 5, 1), "YA", -20m);
+            TestDb.Exec(nt, kid, new DateTime(2023, 2, 1), "YE", 100.50m);
+            TestDb.Exec(nt, kid, new DateTime(2023, 12, 31, 12, 0, 0), "YE", 49.50m);
+            TestDb.Exec(nt, kid, new DateTime(2024, 1, 1), "YE", 1000m);
+            TestDb.Exec(nt, kid, new DateTime(2023, 5, 1), "YA", -20m);
 
             int anzahl = -1;
             decimal summe = -1m;
@@ -119,10 +95,10 @@ namespace TelraRa.Tests
             long kid = Konto(NeueGpvId(), 500m);
             DateTime start = new DateTime(2023, 1, 1), ende = new DateTime(2023, 12, 31, 23, 59, 59);
             string nt = "INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG, KONTOSALDO) VALUES (@p0, @p1, @p2, @p3, @p4)";
-            Exec(nt, kid, new DateTime(2023, 9, 1), "YA", -100m, 500m);
-            Exec(nt, kid, new DateTime(2023, 3, 1), "YE", 200m, 600m);
-            Exec(nt, kid, new DateTime(2023, 6, 1), "03", 5m, 605m);     // interest: no deposit
-            Exec(nt, kid, new DateTime(2024, 1, 1), "YE", 50m, 550m);    // after the period
+            TestDb.Exec(nt, kid, new DateTime(2023, 9, 1), "YA", -100m, 500m);
+            TestDb.Exec(nt, kid, new DateTime(2023, 3, 1), "YE", 200m, 600m);
+            TestDb.Exec(nt, kid, new DateTime(2023, 6, 1), "03", 5m, 605m);     // interest: no deposit
+            TestDb.Exec(nt, kid, new DateTime(2024, 1, 1), "YE", 50m, 550m);    // after the period
 
             DataTable dt = CBuLoStatistik.GetNTEinAusInZeitraum(kid, start, ende);
 
@@ -152,8 +128,8 @@ namespace TelraRa.Tests
             long gpv = NeueGpvId();
             long kid = Konto(gpv, 300m);
             string rate = "INSERT INTO T_MKK_KAUTIONSRATEN (KONTO_ID, SollDatum, SollEinzahlung) VALUES (@p0, @p1, 200)";
-            Exec(rate, kid, new DateTime(2024, 1, 15));
-            Exec(rate, kid, new DateTime(2024, 2, 15));
+            TestDb.Exec(rate, kid, new DateTime(2024, 1, 15));
+            TestDb.Exec(rate, kid, new DateTime(2024, 2, 15));
 
             // Up to 14.02. only the first instalment is due: 300 paid, 200 due, no arrears.
             Assert.Empty(CBuLoStatistik.MKK_ReadRueckstand(new DateTime(2024, 2, 14), gpv, 2, 0, 1, false).Rows);

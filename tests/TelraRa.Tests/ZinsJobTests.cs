@@ -37,16 +37,16 @@ namespace TelraRa.Tests
                 TestDb.Exec("INSERT INTO T_BLAENDER (BLAND_ID, Bundesland) VALUES ('RP', 'Rheinland-Pfalz')");
         }
 
-        /// <summary>An account of a new GPV with the given rate (from 2000 on) and balance.</summary>
+        /// <summary>An account of a new GPV (TestDb.Konto, holder in Rheinland-Pfalz) with the given rate (from 2000 on) and balance.</summary>
         private static long Konto(decimal saldo, decimal satz, out long gpv)
         {
-            string nr = Guid.NewGuid().ToString("N").Substring(0, 10);
-            gpv = TestDb.Exec("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@p0, @p1)", "GPV" + nr, "Sparbuch " + nr);
+            long kid = TestDb.Konto(saldo);
+            TestDb.Exec("UPDATE T_KONTEN K INNER JOIN T_PERSONEN P ON P.PERSON_ID=K.PERSON_ID SET P.BLAND_ID='RP', K.BUCHSALDO=K.SALDO, K.BUCHSALDO_W='EUR', " +
+                "K.GP_VARIANTE=CONCAT('GPV', K.KONTONR), K.DAT_LETZT_KUBU='2020-01-01', K.LETZTE_BUCH_VORL='2020-01-01' WHERE K.KONTO_ID=@p0", kid);
+            gpv = Convert.ToInt64(TestDb.Scalar("SELECT GPV_ID FROM T_KONTEN WHERE KONTO_ID=" + kid));
             if (satz > 0m)
                 CCtrlStD.WriteZinssatz(CU_Savemode.New, 0, gpv, satz, new DateTime(2000, 1, 1), new DateTime(9999, 12, 31));
-            long person = TestDb.Exec("INSERT INTO T_PERSONEN (NAME, VORNAME, STRASSE, POSTLEITZAHL, ORT, BLAND_ID) VALUES ('Muster', 'Erika', 'Hauptstr. 1', '55116', 'Mainz', 'RP')");
-            return TestDb.Exec("INSERT INTO T_KONTEN (KONTONR, SALDO, BUCHSALDO, BUCHSALDO_W, PERSON_ID, GPV_ID, GP_VARIANTE, EROEFFNUNGSDATUM, DAT_LETZT_KUBU, LETZTE_BUCH_VORL) " +
-                "VALUES (@p0, @p1, @p1, 'EUR', @p2, @p3, @p4, '2020-01-01', '2020-01-01', '2020-01-01')", nr, saldo, person, gpv, "GPV" + nr);
+            return kid;
         }
 
         private static long Konto(decimal saldo, decimal satz = 1m)
