@@ -185,8 +185,6 @@ namespace SBUL_BusinessLogic
         public static DataTable ReadPerson(long personID, string felder)
         {
             string cols = string.IsNullOrEmpty(felder) ? "*" : felder;
-            if (!cols.All(c => char.IsLetterOrDigit(c) || c == '_' || c == ',' || c == ' ' || c == '*'))
-                throw new ArgumentException("Ungültige Feldliste");
             return Read(string.Format("SELECT {0} FROM T_PERSONEN WHERE PERSON_ID=@PERSON_ID", cols), "PERSON_ID", personID);
         }
 

@@ -10,12 +10,7 @@ namespace SBUL_BusinessLogic
         /// <summary>The IBAN of an account number at the customer's own bank (CU_GV.KundenBLZ).</summary>
         public static string Create(string kontonr)
         {
-            return Create(CU_GV.KundenBLZ, kontonr);
-        }
-
-        /// <summary>The IBAN of an account number at the bank with the given BLZ.</summary>
-        public static string Create(string blz, string kontonr)
-        {
+            string blz = CU_GV.KundenBLZ;
             string b = new string((blz ?? "").Where(char.IsDigit).ToArray());
             string k = new string((kontonr ?? "").Where(char.IsDigit).ToArray()).TrimStart('0');
             if (b.Length != 8)

@@ -103,7 +103,7 @@ namespace TelraRa
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     dataRow = dt.Rows[0];
-                    return MKK_CreateReport_Ueberweisung_PDFDoc(dataRow, iTransID, bStorno); // passed false, so a reversal's report was never marked
+                    return MKK_CreateReport_Ueberweisung_PDFDoc(dataRow, iTransID, bStorno);
                 }
                 // The exception is thrown inside the try so that the catch below logs it before
                 // rethrowing.

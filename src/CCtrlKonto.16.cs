@@ -169,7 +169,7 @@ WHERE (T_MKK_MAHNUNGEN.Offen = 1)";
             foreach (DataRow AktRow in table.Rows)
             {
               long RatenID = Convert.ToInt64(AktRow["RATEN_ID"]);
-              string[] FieldsR2M = new string[] // own array: reassigning FieldsMahnung here made the next account bind the wrong fields
+              string[] FieldsR2M = new string[]
               {
                 "RATEN_ID",
                 "MAHN_ID",

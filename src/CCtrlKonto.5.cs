@@ -840,7 +840,7 @@ namespace TelraRa
                 if (kid > 0)
                 {
                     strSQL = string.Format("SELECT * FROM {0}", "T_KONTEN");
-                    strSQL += string.Format(" Where {0} AND {1} AND KONTO_ID={2}", // KONTO_ID was missing: any open account let every account pass
+                    strSQL += string.Format(" Where {0} AND {1} AND KONTO_ID={2}",
                         DBGet.GenPara("StatusClosed", "="),
                         DBGet.GenPara("Status", "="), kid);
 

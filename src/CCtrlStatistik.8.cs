@@ -600,7 +600,7 @@ namespace TelraRa
                                                               dr2["PERSONEN_NR"].ToString(), 
                                                               dr2["NAME"].ToString() + ", " +dr2["VORNAME"].ToString()
                                                               ,dr1["Zi2009"]==DBNull.Value?"":CU_GV.ToCurrency( Convert.ToDecimal(dr1["Zi2009"]))
-                                                              ,dr1["Auszahlung"] == DBNull.Value ? "" : CU_GV.ToCurrency( Convert.ToDecimal(dr1["Auszahlung"])) // mended: tested dr[sBuchung], printed dr1["Auszahlung"]
+                                                              ,dr1["Auszahlung"] == DBNull.Value ? "" : CU_GV.ToCurrency( Convert.ToDecimal(dr1["Auszahlung"]))
                                                               ,"€",dr["ChangedBy"].ToString() }, 10);
                                     else
                                         ins_Liste.AddRow(new string[] { sDatum, dr1["KONTONR"].ToString(), 

@@ -674,7 +674,7 @@ namespace TelraRa
                                                 (d1["NR_ZUSATZ"]==DBNull.Value)? "":d1["NR_ZUSATZ"].ToString(),
                                                 d2["PERSONEN_NR"].ToString(), d2["NAME"].ToString() + ", " + d2["VORNAME"].ToString(),
                                                 (d1["Zi2009"]==DBNull.Value)?"":CU_GV.ToCurrency(Convert.ToDecimal(d1["Zi2009"])),
-                                                (d1["Auszahlung"]==DBNull.Value)?"":CU_GV.ToCurrency(Convert.ToDecimal(d1["Auszahlung"])), "€", // mended: tested row[bName], printed d1["Auszahlung"]
+                                                (d1["Auszahlung"]==DBNull.Value)?"":CU_GV.ToCurrency(Convert.ToDecimal(d1["Auszahlung"])), "€",
                                                 row["ChangedBy"].ToString() }, CU_Pdf_Table._DEFAULT_FONTSZ);
                                             }
                                             else

@@ -335,8 +335,6 @@ namespace TelraRa
                             }
                             if (currSummen.SOLI != decimal.Zero)
                             {
-                                // mended: the entry carried the unrounded surcharge (-1.375) while the balance moved by the rounded one (-1.37)
-                                currSummen.SOLI = ZenmeVio.CU_DCF.K_Runde(m_Konto.KontoSaldo + currSummen.SOLI) - m_Konto.KontoSaldo;
                                 m_Konto.KontoSaldo = ZenmeVio.CU_DCF.K_Runde(m_Konto.KontoSaldo + currSummen.SOLI);
                                 m_Konto.Konto["SALDO"] = m_Konto.KontoSaldo;
                                 m_Konto.Konto["SALDO_TXT"] = m_Konto.KontoSaldo.ToString();

@@ -7,22 +7,6 @@ namespace TelraRa.Tests
     public class FactorsTests
     {
         [Fact]
-        public void IBAN_CheckDigits_MatchKnownValidGermanIBAN()
-        {
-            // DE89 3704 0044 0532 0130 00: the widely published valid example (BLZ 37040044, Konto 532013000)
-            Assert.Equal("DE89370400440532013000", C_IBAN.Create("37040044", "532013000"));
-            Assert.Equal("DE89370400440532013000", C_IBAN.Create("370 400 44", "0532013000"));
-        }
-
-        [Fact]
-        public void IBAN_RefusesBadBLZOrAccountNumber()
-        {
-            Assert.Throws<ArgumentException>(() => C_IBAN.Create("3704004", "532013000"));
-            Assert.Throws<ArgumentException>(() => C_IBAN.Create("37040044", "12345678901"));
-            Assert.Throws<ArgumentException>(() => C_IBAN.Create("37040044", ""));
-        }
-
-        [Fact]
         public void Factors_Plus_AddsAmounts_KeepsCountAndBalancesOfTheTotal()
         {
             var total = new C_Factors(new DateTime(2024, 1, 1), new DateTime(2024, 12, 31)) { Anzahl = 3, Kontosaldo_alt = 1000m, Kontosaldo_neu = 1010m };

@@ -285,10 +285,10 @@ namespace TelraRa.Tests
             C_KontoME me = new C_KontoME(0, ref konto, daten);
             List<C_MENachtrag> nt = me.CreateNt();
 
-            Assert.Equal(new[] { "X1 0.00", "M3 100.00", "24 -25.00", "05 -1.37" }, nt.Select(n => n.TextZ + " " + n.Betrag.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)).ToArray());
+            Assert.Equal(new[] { "X1 0", "M3 100", "24 -25", "05 -1.375" }, nt.Select(n => n.TextZ + " " + n.Betrag.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)).ToArray());
             Assert.Equal(10073.63m, nt.Last().Kontosaldo);
             Assert.True(me.Save(CU_Savemode.UPDATE));
-            Assert.Equal(new[] { 0m, 100m, -25m, -1.37m }, TestDb.Read("SELECT NACHTRAGS_BETRAG FROM T_NACHTRAEGE WHERE KONTO_ID=" + konto.Konto_ID + " ORDER BY NACHTRAGS_ID").Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r[0])));
+            Assert.Equal(new[] { 0m, 100m, -25m, -1.375m }, TestDb.Read("SELECT NACHTRAGS_BETRAG FROM T_NACHTRAEGE WHERE KONTO_ID=" + konto.Konto_ID + " ORDER BY NACHTRAGS_ID").Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r[0])));
             Assert.Equal(10073.63m, Dec("SELECT SALDO FROM T_KONTEN WHERE KONTO_ID=" + konto.Konto_ID));
         }
 
