@@ -25,45 +25,9 @@ namespace SBUL_BusinessLogic
 
         #region DB-Helfer
 
-        private static DbCommand Cmd(string sql, params object[] paras)
-        {
-            DbCommand cmd = CU_DBAccess.getInstance.Provider.CreateCommand();
-            cmd.CommandText = sql;
-            for (int i = 0; i + 1 < paras.Length; i += 2)
-            {
-                object v = paras[i + 1];
-                DbType t = v is DateTime ? DbType.DateTime : v is decimal ? DbType.Decimal : v is bool ? DbType.Boolean
-                    : (v is long || v is int) ? DbType.Int64 : DbType.String;
-                CU_DBAccess.getInstance.CmdAddParameter(cmd, (string)paras[i], t, v);
-            }
-            return cmd;
-        }
-
-        private static DataTable Read(string sql, params object[] paras)
-        {
-            using (DbCommand cmd = Cmd(sql, paras))
-                return CU_DBAccess.getInstance.DBRead(cmd);
-        }
-
-        private static DataRow LookUp(string sql, params object[] paras)
-        {
-            DataTable dt = Read(sql, paras);
-            return dt.Rows.Count > 0 ? dt.Rows[0] : null;
-        }
-
         private static string Str(DataRow row, string col)
         {
             return (row == null || row[col] == DBNull.Value) ? string.Empty : row[col].ToString();
-        }
-
-        private static int Execute(string sql, params object[] paras)
-        {
-            using (DbConnection cn = CU_DBAccess.getInstance.DBOpen())
-            using (DbCommand cmd = Cmd(sql, paras))
-            {
-                cmd.Connection = cn;
-                return cmd.ExecuteNonQuery();
-            }
         }
 
         private static string User
@@ -73,7 +37,7 @@ namespace SBUL_BusinessLogic
 
         private static DateTime Now
         {
-            get { return CU_DBAccess.OleDbTime(DateTime.Now); }
+            get { return CU_DBAccess.OleDbTime(CU_GV.Now); }
         }
 
         #endregion
@@ -95,7 +59,7 @@ namespace SBUL_BusinessLogic
                     where = " WHERE Geloescht=0";
                     break;
             }
-            return Read("SELECT * FROM T_GPV_STD" + where + " ORDER BY TechName");
+            return DBC_Sql.Read("SELECT * FROM T_GPV_STD" + where + " ORDER BY TechName");
         }
 
         /// <summary>GPV_ID, Name, TechName der Varianten (eine neue Tabelle, der Aufrufer ergänzt Spalten).</summary>
@@ -107,12 +71,12 @@ namespace SBUL_BusinessLogic
 
         public static DataRow GetGPVRow(long gpv_id)
         {
-            return LookUp("SELECT * FROM T_GPV_STD WHERE GPV_ID=@GPV_ID", "GPV_ID", gpv_id);
+            return DBC_Sql.LookUp("SELECT * FROM T_GPV_STD WHERE GPV_ID=@GPV_ID", "GPV_ID", gpv_id);
         }
 
         public static DataRow GetGPVRow(string techname)
         {
-            return LookUp("SELECT * FROM T_GPV_STD WHERE TechName=@TechName", "TechName", techname);
+            return DBC_Sql.LookUp("SELECT * FROM T_GPV_STD WHERE TechName=@TechName", "TechName", techname);
         }
 
         /// <summary>0, wenn es keine Variante mit diesem TechName gibt.</summary>
@@ -183,13 +147,13 @@ namespace SBUL_BusinessLogic
         /// <summary>Die gültigen Zinssätze der Variante, der jüngste (GueltigVon) zuerst.</summary>
         public static DataTable GetZinssaetzeZuGPV(long gpv_id)
         {
-            return Read("SELECT * FROM T_GPV_ZINSSAETZE Z WHERE GPV_ID=@GPV_ID AND " + ZS_AKTUELL + " ORDER BY GueltigVon DESC",
+            return DBC_Sql.Read("SELECT * FROM T_GPV_ZINSSAETZE Z WHERE GPV_ID=@GPV_ID AND " + ZS_AKTUELL + " ORDER BY GueltigVon DESC",
                 "GPV_ID", gpv_id);
         }
 
         public static DataSet MU_GetZinssaetzeZuGPV(long gpv_id, out DbDataAdapter adapter)
         {
-            DbCommand cmd = Cmd("SELECT * FROM T_GPV_ZINSSAETZE Z WHERE GPV_ID=@GPV_ID AND " + ZS_AKTUELL + " ORDER BY GueltigVon DESC",
+            DbCommand cmd = DBC_Sql.Cmd("SELECT * FROM T_GPV_ZINSSAETZE Z WHERE GPV_ID=@GPV_ID AND " + ZS_AKTUELL + " ORDER BY GueltigVon DESC",
                 "GPV_ID", gpv_id);
             return CU_DBAccess.getInstance.DBDataSet_Read(cmd, out adapter);
         }
@@ -202,7 +166,7 @@ namespace SBUL_BusinessLogic
             {
                 sql += " AND GPV_ID=@GPV_ID";
             }
-            return Read(sql + " ORDER BY GPV_ID, ValidSince, SatzNr",
+            return DBC_Sql.Read(sql + " ORDER BY GPV_ID, ValidSince, SatzNr",
                 "von", von.Date, "bis", bis.Date.AddDays(1), "GPV_ID", gpv_id);
         }
 
@@ -213,13 +177,13 @@ namespace SBUL_BusinessLogic
             {
                 throw new Exception("GetZinssaetze_MaxNr: unbekannte Spalte " + spalte);
             }
-            DataRow row = LookUp(string.Format("SELECT MAX({0}) AS MaxNr FROM T_GPV_ZINSSAETZE", spalte));
+            DataRow row = DBC_Sql.LookUp(string.Format("SELECT MAX({0}) AS MaxNr FROM T_GPV_ZINSSAETZE", spalte));
             return (row == null || row["MaxNr"] == DBNull.Value) ? 0 : Convert.ToInt32(row["MaxNr"]);
         }
 
         public static void UpdateZinssaetze_StaffelNr(long id, int staffelnr)
         {
-            Execute("UPDATE T_GPV_ZINSSAETZE SET StaffelNr=@StaffelNr WHERE GPV_ZINS_ID=@GPV_ZINS_ID",
+            DBC_Sql.Execute("UPDATE T_GPV_ZINSSAETZE SET StaffelNr=@StaffelNr WHERE GPV_ZINS_ID=@GPV_ZINS_ID",
                 "StaffelNr", staffelnr, "GPV_ZINS_ID", id);
         }
 
@@ -231,7 +195,7 @@ namespace SBUL_BusinessLogic
 
         private static void InsertZinssatz(long gpv_id, decimal satz, DateTime von, DateTime bis, long staffelnr)
         {
-            Execute("INSERT INTO T_GPV_ZINSSAETZE (GPV_ID, SatzNr, RevisionsNr, StaffelNr, Zinssatz, GueltigVon, GueltigBis, ValidSince, ChangedBy) " +
+            DBC_Sql.Execute("INSERT INTO T_GPV_ZINSSAETZE (GPV_ID, SatzNr, RevisionsNr, StaffelNr, Zinssatz, GueltigVon, GueltigBis, ValidSince, ChangedBy) " +
                     "SELECT @GPV_ID, IFNULL(MAX(SatzNr),0)+1, 0, @StaffelNr, @Zinssatz, @GueltigVon, @GueltigBis, @ValidSince, @ChangedBy FROM T_GPV_ZINSSAETZE",
                 "GPV_ID", gpv_id, "StaffelNr", staffelnr, "Zinssatz", satz, "GueltigVon", von.Date, "GueltigBis", bis.Date,
                 "ValidSince", Now, "ChangedBy", User);
@@ -279,7 +243,7 @@ namespace SBUL_BusinessLogic
             if ((savemode & CU_Savemode.Modify) != 0)
             {
                 DataRow gelesen = FindRow(dataset, "GPV_ZINS_ID", gpv_zins_id);
-                DataRow aktuell = LookUp("SELECT RevisionsNr FROM T_GPV_ZINSSAETZE WHERE GPV_ZINS_ID=@GPV_ZINS_ID", "GPV_ZINS_ID", gpv_zins_id);
+                DataRow aktuell = DBC_Sql.LookUp("SELECT RevisionsNr FROM T_GPV_ZINSSAETZE WHERE GPV_ZINS_ID=@GPV_ZINS_ID", "GPV_ZINS_ID", gpv_zins_id);
                 if (gelesen == null || aktuell == null || Convert.ToInt64(gelesen["RevisionsNr"]) != Convert.ToInt64(aktuell["RevisionsNr"]))
                 {
                     throw new Exception("Der Zinssatz wurde zwischenzeitlich geändert. Bitte neu einlesen.");
@@ -295,7 +259,7 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static bool CheckZinssatzBenutzung(long gpvid, ref DateTime von, DateTime bis)
         {
-            DataRow row = LookUp("SELECT MAX(N.BUCHUNGS_TAG) AS Letzte FROM T_NACHTRAEGE N INNER JOIN T_KONTEN K ON N.KONTO_ID = K.KONTO_ID " +
+            DataRow row = DBC_Sql.LookUp("SELECT MAX(N.BUCHUNGS_TAG) AS Letzte FROM T_NACHTRAEGE N INNER JOIN T_KONTEN K ON N.KONTO_ID = K.KONTO_ID " +
                                  "WHERE K.GPV_ID=@GPV_ID AND N.NACHTRAGS_TEXTZ=@TEXTZ AND N.BUCHUNGS_TAG>=@von AND DATE(N.BUCHUNGS_TAG)<=@bis",
                 "GPV_ID", gpvid, "TEXTZ", GetNTTEXTZByTechName("ZINS"), "von", von.Date, "bis", bis.Date);
             return Benutzt(row, ref von);
@@ -329,7 +293,7 @@ namespace SBUL_BusinessLogic
 
         private static DataRow ZinssatzZeile(long gpv_id, DateTime von, DateTime bis)
         {
-            DataRow row = LookUp("SELECT * FROM T_GPV_ZINSSAETZE Z WHERE GPV_ID=@GPV_ID AND GueltigVon<=@von AND GueltigBis>=@bis AND " + ZS_AKTUELL +
+            DataRow row = DBC_Sql.LookUp("SELECT * FROM T_GPV_ZINSSAETZE Z WHERE GPV_ID=@GPV_ID AND GueltigVon<=@von AND GueltigBis>=@bis AND " + ZS_AKTUELL +
                                  " ORDER BY GueltigVon DESC, SatzNr DESC",
                 "GPV_ID", gpv_id, "von", von.Date, "bis", bis.Date);
             if (row == null)
@@ -346,7 +310,7 @@ namespace SBUL_BusinessLogic
 
         public static DataTable GetStaffelZinsen(int staffelnr)
         {
-            return Read("SELECT * FROM T_GPV_STAFFELZINS WHERE StaffelNr=@StaffelNr ORDER BY VonSaldo", "StaffelNr", staffelnr);
+            return DBC_Sql.Read("SELECT * FROM T_GPV_STAFFELZINS WHERE StaffelNr=@StaffelNr ORDER BY VonSaldo", "StaffelNr", staffelnr);
         }
 
         public static int GetAnzahlStaffelZins(int staffelnr)
@@ -357,7 +321,7 @@ namespace SBUL_BusinessLogic
         /// <summary>Der Satz der Stufe, in die saldo fällt (die höchste mit VonSaldo &lt;= saldo); 0 unter der ersten Stufe.</summary>
         public static decimal GetStaffelZinsSatz(int staffelnr, decimal saldo)
         {
-            DataRow row = LookUp("SELECT Zinssatz FROM T_GPV_STAFFELZINS WHERE StaffelNr=@StaffelNr AND VonSaldo<=@Saldo ORDER BY VonSaldo DESC",
+            DataRow row = DBC_Sql.LookUp("SELECT Zinssatz FROM T_GPV_STAFFELZINS WHERE StaffelNr=@StaffelNr AND VonSaldo<=@Saldo ORDER BY VonSaldo DESC",
                 "StaffelNr", staffelnr, "Saldo", saldo);
             return row == null ? 0.0m : Convert.ToDecimal(row["Zinssatz"]);
         }
@@ -426,17 +390,17 @@ namespace SBUL_BusinessLogic
 
         public static DataTable GetdtSTEUERN()
         {
-            return Read("SELECT * FROM T_STEUERN ORDER BY STEUER_ID");
+            return DBC_Sql.Read("SELECT * FROM T_STEUERN ORDER BY STEUER_ID");
         }
 
         public static DataTable GetdtAktiveSTEUERN()
         {
-            return Read("SELECT * FROM T_STEUERN WHERE Aktiv=1 ORDER BY STEUER_ID");
+            return DBC_Sql.Read("SELECT * FROM T_STEUERN WHERE Aktiv=1 ORDER BY STEUER_ID");
         }
 
         public static long GetSTEUERID_by_Name(string name)
         {
-            DataRow row = LookUp("SELECT STEUER_ID FROM T_STEUERN WHERE Name=@Name", "Name", name);
+            DataRow row = DBC_Sql.LookUp("SELECT STEUER_ID FROM T_STEUERN WHERE Name=@Name", "Name", name);
             return row == null ? 0 : Convert.ToInt64(row["STEUER_ID"]);
         }
 
@@ -448,28 +412,28 @@ namespace SBUL_BusinessLogic
 
         public static DataRow GetSteuerRow(string techname)
         {
-            return LookUp("SELECT * FROM T_STEUERN WHERE TechName=@TechName", "TechName", techname);
+            return DBC_Sql.LookUp("SELECT * FROM T_STEUERN WHERE TechName=@TechName", "TechName", techname);
         }
 
         public static string GetTechName_by_STEUERID(long steuer_id)
         {
-            return Str(LookUp("SELECT TechName FROM T_STEUERN WHERE STEUER_ID=@STEUER_ID", "STEUER_ID", steuer_id), "TechName");
+            return Str(DBC_Sql.LookUp("SELECT TechName FROM T_STEUERN WHERE STEUER_ID=@STEUER_ID", "STEUER_ID", steuer_id), "TechName");
         }
 
         public static string GetName_by_STEUERID(long steuer_id)
         {
-            return Str(LookUp("SELECT Name FROM T_STEUERN WHERE STEUER_ID=@STEUER_ID", "STEUER_ID", steuer_id), "Name");
+            return Str(DBC_Sql.LookUp("SELECT Name FROM T_STEUERN WHERE STEUER_ID=@STEUER_ID", "STEUER_ID", steuer_id), "Name");
         }
 
         /// <summary>Die Sätze der Steuerart, der jüngste (GueltigVon) zuerst.</summary>
         public static DataTable GetSteuersaetzeZuSteuerID(long steuer_id)
         {
-            return Read("SELECT * FROM T_STEUERSAETZE WHERE STEUER_ID=@STEUER_ID ORDER BY GueltigVon DESC", "STEUER_ID", steuer_id);
+            return DBC_Sql.Read("SELECT * FROM T_STEUERSAETZE WHERE STEUER_ID=@STEUER_ID ORDER BY GueltigVon DESC", "STEUER_ID", steuer_id);
         }
 
         public static DataSet MU_GetSteuersaetzeZuSteuerID(long steuer_id, out DbDataAdapter adapter)
         {
-            DbCommand cmd = Cmd("SELECT * FROM T_STEUERSAETZE WHERE STEUER_ID=@STEUER_ID ORDER BY GueltigVon DESC", "STEUER_ID", steuer_id);
+            DbCommand cmd = DBC_Sql.Cmd("SELECT * FROM T_STEUERSAETZE WHERE STEUER_ID=@STEUER_ID ORDER BY GueltigVon DESC", "STEUER_ID", steuer_id);
             return CU_DBAccess.getInstance.DBDataSet_Read(cmd, out adapter);
         }
 
@@ -481,7 +445,7 @@ namespace SBUL_BusinessLogic
                   "VALUES (@STEUER_ID, @Steuersatz, @Steuersatz_2, @GueltigVon, @GueltigBis, @ValidSince, @ChangedBy)"
                 : "UPDATE T_STEUERSAETZE SET STEUER_ID=@STEUER_ID, Steuersatz=@Steuersatz, Steuersatz_2=@Steuersatz_2, GueltigVon=@GueltigVon, " +
                   "GueltigBis=@GueltigBis, ValidSince=@ValidSince, ChangedBy=@ChangedBy WHERE STEUERSATZ_ID=@STEUERSATZ_ID";
-            int n = Execute(sql, "STEUER_ID", steuer_id, "Steuersatz", satz, "Steuersatz_2", satz_2, "GueltigVon", von.Date, "GueltigBis", bis.Date,
+            int n = DBC_Sql.Execute(sql, "STEUER_ID", steuer_id, "Steuersatz", satz, "Steuersatz_2", satz_2, "GueltigVon", von.Date, "GueltigBis", bis.Date,
                 "ValidSince", Now, "ChangedBy", User, "STEUERSATZ_ID", steuersatz_id);
             if (n == 0)
             {
@@ -498,7 +462,7 @@ namespace SBUL_BusinessLogic
             if ((savemode & CU_Savemode.Modify) != 0)
             {
                 DataRow gelesen = FindRow(dataset, "STEUERSATZ_ID", steuersatz_id);
-                DataRow aktuell = LookUp("SELECT ValidSince FROM T_STEUERSAETZE WHERE STEUERSATZ_ID=@STEUERSATZ_ID", "STEUERSATZ_ID", steuersatz_id);
+                DataRow aktuell = DBC_Sql.LookUp("SELECT ValidSince FROM T_STEUERSAETZE WHERE STEUERSATZ_ID=@STEUERSATZ_ID", "STEUERSATZ_ID", steuersatz_id);
                 if (gelesen == null || aktuell == null || !Equals(gelesen["ValidSince"], aktuell["ValidSince"]))
                 {
                     throw new Exception("Der Steuersatz wurde zwischenzeitlich geändert. Bitte neu einlesen.");
@@ -514,7 +478,7 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static bool CheckSteuersatzBenutzung(ref DateTime von, DateTime bis)
         {
-            DataRow row = LookUp("SELECT MAX(N.BUCHUNGS_TAG) AS Letzte FROM T_NACHTRAEGE N INNER JOIN T_NTART A ON N.NACHTRAGS_TEXTZ = A.NACHTRAGS_TEXTZ " +
+            DataRow row = DBC_Sql.LookUp("SELECT MAX(N.BUCHUNGS_TAG) AS Letzte FROM T_NACHTRAEGE N INNER JOIN T_NTART A ON N.NACHTRAGS_TEXTZ = A.NACHTRAGS_TEXTZ " +
                                  "WHERE A.TechName IN ('AGST','SOLI','KIST') AND N.BUCHUNGS_TAG>=@von AND DATE(N.BUCHUNGS_TAG)<=@bis",
                 "von", von.Date, "bis", bis.Date);
             return Benutzt(row, ref von);
@@ -538,14 +502,14 @@ namespace SBUL_BusinessLogic
             {
                 return 0.0m;
             }
-            DataRow bland = LookUp("SELECT KiSt_Satz2 FROM T_BLAENDER WHERE BLAND_ID=@BLAND_ID", "BLAND_ID", bland_id);
+            DataRow bland = DBC_Sql.LookUp("SELECT KiSt_Satz2 FROM T_BLAENDER WHERE BLAND_ID=@BLAND_ID", "BLAND_ID", bland_id);
             bool satz2 = bland != null && bland["KiSt_Satz2"] != DBNull.Value && Convert.ToBoolean(bland["KiSt_Satz2"]);
             return Convert.ToDecimal(satz[satz2 ? "Steuersatz_2" : "Steuersatz"]);
         }
 
         private static DataRow SteuersatzZeile(string techname, DateTime zeitpunkt, bool pflicht = true)
         {
-            DataRow row = LookUp("SELECT S.* FROM T_STEUERSAETZE S INNER JOIN T_STEUERN T ON S.STEUER_ID = T.STEUER_ID " +
+            DataRow row = DBC_Sql.LookUp("SELECT S.* FROM T_STEUERSAETZE S INNER JOIN T_STEUERN T ON S.STEUER_ID = T.STEUER_ID " +
                                  "WHERE T.TechName=@TechName AND S.GueltigVon<=@Zeitpunkt AND S.GueltigBis>=@Zeitpunkt ORDER BY S.GueltigVon DESC",
                 "TechName", techname, "Zeitpunkt", zeitpunkt.Date);
             if (row == null && pflicht)
@@ -587,7 +551,7 @@ namespace SBUL_BusinessLogic
             {
                 if (GetNTTEXTZByTechName(m_NTArten[i, 1]).Length == 0)
                 {
-                    Execute("INSERT INTO T_NTART (NACHTRAGS_TEXTZ, TechName, Text, AEOI_Zins) VALUES (@TEXTZ, @TechName, @Text, @AEOI_Zins)",
+                    DBC_Sql.Execute("INSERT INTO T_NTART (NACHTRAGS_TEXTZ, TechName, Text, AEOI_Zins) VALUES (@TEXTZ, @TechName, @Text, @AEOI_Zins)",
                         "TEXTZ", m_NTArten[i, 0], "TechName", m_NTArten[i, 1], "Text", m_NTArten[i, 2], "AEOI_Zins", m_NTArten[i, 1] == "ZINS");
                     angelegt = true;
                 }
@@ -597,58 +561,51 @@ namespace SBUL_BusinessLogic
 
         public static DataTable GetNTArten()
         {
-            return Read("SELECT * FROM T_NTART ORDER BY NACHTRAGS_TEXTZ");
+            return DBC_Sql.Read("SELECT * FROM T_NTART ORDER BY NACHTRAGS_TEXTZ");
         }
 
         /// <summary>Der Textschlüssel (NACHTRAGS_TEXTZ) der Nachtragsart, "" wenn es sie nicht gibt.</summary>
         public static string GetNTTEXTZByTechName(string techname)
         {
-            return Str(LookUp("SELECT NACHTRAGS_TEXTZ FROM T_NTART WHERE TechName=@TechName", "TechName", techname), "NACHTRAGS_TEXTZ");
+            return Str(DBC_Sql.LookUp("SELECT NACHTRAGS_TEXTZ FROM T_NTART WHERE TechName=@TechName", "TechName", techname), "NACHTRAGS_TEXTZ");
         }
 
         public static string GetTechNameByNTTEXTZ(string textz)
         {
-            return Str(LookUp("SELECT TechName FROM T_NTART WHERE NACHTRAGS_TEXTZ=@TEXTZ", "TEXTZ", textz), "TechName");
+            return Str(DBC_Sql.LookUp("SELECT TechName FROM T_NTART WHERE NACHTRAGS_TEXTZ=@TEXTZ", "TEXTZ", textz), "TechName");
         }
 
         public static string GetNTTextByTEXTZ(string textz)
         {
-            return Str(LookUp("SELECT Text FROM T_NTART WHERE NACHTRAGS_TEXTZ=@TEXTZ", "TEXTZ", textz), "Text");
+            return Str(DBC_Sql.LookUp("SELECT Text FROM T_NTART WHERE NACHTRAGS_TEXTZ=@TEXTZ", "TEXTZ", textz), "Text");
         }
 
         /// <summary>Die Buchungstexte ohne die für die Filiale gesperrten.</summary>
         public static DataTable GetNTTexte()
         {
-            return Read("SELECT * FROM T_NTTEXTE WHERE FilialeGesperrt=0 ORDER BY Text");
+            return DBC_Sql.Read("SELECT * FROM T_NTTEXTE WHERE FilialeGesperrt=0 ORDER BY Text");
         }
 
         /// <summary>Alle Buchungstexte, zum Pflegen.</summary>
         public static DataSet MU_GetNTTexte(out DbDataAdapter adapter)
         {
-            return CU_DBAccess.getInstance.DBDataSet_Read(Cmd("SELECT * FROM T_NTTEXTE ORDER BY Text"), out adapter);
+            return CU_DBAccess.getInstance.DBDataSet_Read(DBC_Sql.Cmd("SELECT * FROM T_NTTEXTE ORDER BY Text"), out adapter);
         }
 
         public static string GetNTTextByNTTEXTID(long id)
         {
-            return Str(LookUp("SELECT Text FROM T_NTTEXTE WHERE NTTEXT_ID=@NTTEXT_ID", "NTTEXT_ID", id), "Text");
+            return Str(DBC_Sql.LookUp("SELECT Text FROM T_NTTEXTE WHERE NTTEXT_ID=@NTTEXT_ID", "NTTEXT_ID", id), "Text");
         }
 
         /// <summary>Ein neuer Buchungstext (flag: für die Filiale gesperrt); gibt seine NTTEXT_ID zurück.</summary>
         public static long InsertNTText(string text, bool flag)
         {
-            using (DbConnection cn = CU_DBAccess.getInstance.DBOpen())
-            using (DbCommand cmd = Cmd("INSERT INTO T_NTTEXTE (Text, FilialeGesperrt, ValidSince, ChangedBy) VALUES (@Text, @FilialeGesperrt, @ValidSince, @ChangedBy)",
-                "Text", text, "FilialeGesperrt", flag, "ValidSince", Now, "ChangedBy", User))
-            {
-                cmd.Connection = cn;
-                cmd.ExecuteNonQuery();
-                return CU_DBAccess.getInstance.DBCLastInsertId(cn);
-            }
+            return DBC_Sql.Run(cn => DBC_Sql.Insert(cn, null, "T_NTTEXTE", "Text", text, "FilialeGesperrt", flag, "ValidSince", Now, "ChangedBy", User));
         }
 
         public static void UpdateNTText(long id, string text)
         {
-            if (Execute("UPDATE T_NTTEXTE SET Text=@Text, ValidSince=@ValidSince, ChangedBy=@ChangedBy WHERE NTTEXT_ID=@NTTEXT_ID",
+            if (DBC_Sql.Execute("UPDATE T_NTTEXTE SET Text=@Text, ValidSince=@ValidSince, ChangedBy=@ChangedBy WHERE NTTEXT_ID=@NTTEXT_ID",
                 "Text", text, "ValidSince", Now, "ChangedBy", User, "NTTEXT_ID", id) == 0)
             {
                 throw new Exception(string.Format("UpdateNTText: Text {0} nicht vorhanden", id));
@@ -716,17 +673,17 @@ namespace SBUL_BusinessLogic
 
         public static DataTable dtRELIGION
         {
-            get { return Read("SELECT * FROM T_RELIGIONEN ORDER BY RELIGION_ID"); }
+            get { return DBC_Sql.Read("SELECT * FROM T_RELIGIONEN ORDER BY RELIGION_ID"); }
         }
 
         public static DataTable GetdtBLaender()
         {
-            return Read("SELECT * FROM T_BLAENDER ORDER BY ID");
+            return DBC_Sql.Read("SELECT * FROM T_BLAENDER ORDER BY ID");
         }
 
         public static string BLANDGetName(string bland_id)
         {
-            return Str(LookUp("SELECT Bundesland FROM T_BLAENDER WHERE BLAND_ID=@BLAND_ID", "BLAND_ID", bland_id), "Bundesland");
+            return Str(DBC_Sql.LookUp("SELECT Bundesland FROM T_BLAENDER WHERE BLAND_ID=@BLAND_ID", "BLAND_ID", bland_id), "Bundesland");
         }
 
         /// <summary>Das Bundesland, in dessen Postleitzahlbereich (T_BLAND_PLZ) plz fällt; null sonst.</summary>
@@ -737,34 +694,34 @@ namespace SBUL_BusinessLogic
             {
                 return null;
             }
-            return LookUp("SELECT B.* FROM T_BLAENDER B INNER JOIN T_BLAND_PLZ P ON P.fk_BLAND_ID = B.BLAND_ID " +
+            return DBC_Sql.LookUp("SELECT B.* FROM T_BLAENDER B INNER JOIN T_BLAND_PLZ P ON P.fk_BLAND_ID = B.BLAND_ID " +
                           "WHERE P.PLZ_Von<=@PLZ AND P.PLZ_Bis>=@PLZ", "PLZ", plz);
         }
 
         public static DataRow GetBLandZuBundesland(string bundesland)
         {
-            return LookUp("SELECT * FROM T_BLAENDER WHERE Bundesland=@Bundesland", "Bundesland", bundesland);
+            return DBC_Sql.LookUp("SELECT * FROM T_BLAENDER WHERE Bundesland=@Bundesland", "Bundesland", bundesland);
         }
 
         public static DataTable GetdtKonfessionen()
         {
-            return Read("SELECT * FROM T_KONFESSIONEN ORDER BY KONFESSION_ID");
+            return DBC_Sql.Read("SELECT * FROM T_KONFESSIONEN ORDER BY KONFESSION_ID");
         }
 
         /// <summary>Der Name (Spalte Religion) der Konfession mit dem Schlüssel; "" wenn es keine gibt.</summary>
         public static string KONFESSIONGetName(string schluessel)
         {
-            return Str(LookUp("SELECT Religion FROM T_KONFESSIONEN WHERE Schluessel=@Schluessel", "Schluessel", schluessel), "Religion");
+            return Str(DBC_Sql.LookUp("SELECT Religion FROM T_KONFESSIONEN WHERE Schluessel=@Schluessel", "Schluessel", schluessel), "Religion");
         }
 
         public static string KONFESSIONGetName(long id)
         {
-            return Str(LookUp("SELECT Religion FROM T_KONFESSIONEN WHERE KONFESSION_ID=@ID", "ID", id), "Religion");
+            return Str(DBC_Sql.LookUp("SELECT Religion FROM T_KONFESSIONEN WHERE KONFESSION_ID=@ID", "ID", id), "Religion");
         }
 
         public static string KONFESSIONGetSchluessel(long id)
         {
-            return Str(LookUp("SELECT Schluessel FROM T_KONFESSIONEN WHERE KONFESSION_ID=@ID", "ID", id), "Schluessel");
+            return Str(DBC_Sql.LookUp("SELECT Schluessel FROM T_KONFESSIONEN WHERE KONFESSION_ID=@ID", "ID", id), "Schluessel");
         }
 
         public static string RELIGIONGetName(long id)
@@ -784,7 +741,7 @@ namespace SBUL_BusinessLogic
 
         private static DataRow Religion(long id)
         {
-            return LookUp("SELECT * FROM T_RELIGIONEN WHERE RELIGION_ID=@ID", "ID", id);
+            return DBC_Sql.LookUp("SELECT * FROM T_RELIGIONEN WHERE RELIGION_ID=@ID", "ID", id);
         }
 
         #endregion

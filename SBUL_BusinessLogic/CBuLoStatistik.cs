@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
-using ZenmeVio;
 
 namespace SBUL_BusinessLogic
 {
@@ -109,33 +107,13 @@ namespace SBUL_BusinessLogic
         /// </summary>
         private static DataTable GetRep(string typ, DateTime von, DateTime bis, long gpv_id, int eigenkapital, string userlogin, string zusatz)
         {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            using (DbCommand cmd = db.Provider.CreateCommand())
-            {
-                string sql = "SELECT R.* FROM T_REPORTS AS R WHERE R.Typ=@typ AND R.Datum>=@von AND R.Datum<@bis";
-                db.CmdAddParameter(cmd, "typ", DbType.String, typ);
-                db.CmdAddParameter(cmd, "von", DbType.DateTime, von.Date);
-                db.CmdAddParameter(cmd, "bis", DbType.DateTime, bis.Date.AddDays(1));
-                if (typ != "S")
-                    sql += NichtStorniert;
-                if (gpv_id > 0)
-                {
-                    sql += " AND R.GPV_ID=@gpv";
-                    db.CmdAddParameter(cmd, "gpv", DbType.Int64, gpv_id);
-                }
-                if (eigenkapital == 0 || eigenkapital == 1)
-                {
-                    sql += " AND R.Eigenkapital=@ek";
-                    db.CmdAddParameter(cmd, "ek", DbType.Boolean, eigenkapital == 1);
-                }
-                if (!string.IsNullOrEmpty(userlogin))
-                {
-                    sql += " AND R.ChangedBy=@user";
-                    db.CmdAddParameter(cmd, "user", DbType.String, userlogin);
-                }
-                cmd.CommandText = sql + zusatz + " ORDER BY R.Datum, R.REPORT_ID";
-                return db.DBRead(cmd);
-            }
+            string sql = "SELECT R.* FROM T_REPORTS AS R WHERE R.Typ=@typ AND R.Datum>=@von AND R.Datum<@bis"
+                + (typ != "S" ? NichtStorniert : "")
+                + (gpv_id > 0 ? " AND R.GPV_ID=@gpv" : "")
+                + (eigenkapital == 0 || eigenkapital == 1 ? " AND R.Eigenkapital=@ek" : "")
+                + (!string.IsNullOrEmpty(userlogin) ? " AND R.ChangedBy=@user" : "");
+            return DBC_Sql.Read(sql + zusatz + " ORDER BY R.Datum, R.REPORT_ID",
+                "typ", typ, "von", von.Date, "bis", bis.Date.AddDays(1), "gpv", gpv_id, "ek", eigenkapital == 1, "user", userlogin ?? "");
         }
 
         #endregion
@@ -177,14 +155,7 @@ namespace SBUL_BusinessLogic
 
         private static DataTable GetRepKonto(string tabelle, string typ, long konto_id, string rest)
         {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            using (DbCommand cmd = db.Provider.CreateCommand())
-            {
-                cmd.CommandText = "SELECT R.* FROM " + tabelle + " AS R WHERE R.Typ=@typ AND R.KONTO_ID=@kid" + rest;
-                db.CmdAddParameter(cmd, "typ", DbType.String, typ);
-                db.CmdAddParameter(cmd, "kid", DbType.Int64, konto_id);
-                return db.DBRead(cmd);
-            }
+            return DBC_Sql.Read("SELECT R.* FROM " + tabelle + " AS R WHERE R.Typ=@typ AND R.KONTO_ID=@kid" + rest, "typ", typ, "kid", konto_id);
         }
 
         private static DataTable NullWennLeer(DataTable dt)
@@ -197,23 +168,16 @@ namespace SBUL_BusinessLogic
         #region T_NACHTRAEGE
 
         /// <summary>
-        /// The deposits and withdrawals of the account after start up to ende (MKK keys YE/YA, the
-        /// supplement kinds EINZ/AUSZ of T_NTART), oldest first, each with the balance after it
-        /// (KontoSaldo).
+        /// The deposits and withdrawals of the account after start up to the end of the day ende (MKK
+        /// keys YE/YA, the supplement kinds EINZ/AUSZ of T_NTART), oldest first, each with the balance
+        /// after it (KontoSaldo).
         /// </summary>
         public static DataTable GetNTEinAusInZeitraum(long konto_id, DateTime start, DateTime ende)
         {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            using (DbCommand cmd = db.Provider.CreateCommand())
-            {
-                cmd.CommandText = "SELECT N.* FROM T_NACHTRAEGE AS N WHERE N.KONTO_ID=@kid AND (N.NACHTRAGS_TEXTZ IN ('YE','YA')"
-                    + " OR N.NACHTRAGS_TEXTZ IN (SELECT A.NACHTRAGS_TEXTZ FROM T_NTART AS A WHERE A.TechName IN ('EINZ','AUSZ')))"
-                    + " AND N.BUCHUNGS_TAG>@start AND N.BUCHUNGS_TAG<=@ende ORDER BY N.BUCHUNGS_TAG, N.NACHTRAGS_ID";
-                db.CmdAddParameter(cmd, "kid", DbType.Int64, konto_id);
-                db.CmdAddParameter(cmd, "start", DbType.DateTime, start);
-                db.CmdAddParameter(cmd, "ende", DbType.DateTime, ende);
-                return db.DBRead(cmd);
-            }
+            return DBC_Sql.Read("SELECT N.* FROM T_NACHTRAEGE AS N WHERE N.KONTO_ID=@kid AND (N.NACHTRAGS_TEXTZ IN ('YE','YA')"
+                + " OR N.NACHTRAGS_TEXTZ IN (SELECT A.NACHTRAGS_TEXTZ FROM T_NTART AS A WHERE A.TechName IN ('EINZ','AUSZ')))"
+                + " AND N.BUCHUNGS_TAG>@start AND N.BUCHUNGS_TAG<@bis ORDER BY N.BUCHUNGS_TAG, N.NACHTRAGS_ID",
+                "kid", konto_id, "start", start, "bis", ende.Date.AddDays(1));
         }
 
         /// <summary>
@@ -223,30 +187,17 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static void GetSummeNachtraegeVorJEL(string textz, int jahr, long gpv_id, ref int anzahl, ref decimal summe)
         {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            using (DbCommand cmd = db.Provider.CreateCommand())
+            DataRow dr = DBC_Sql.LookUp("SELECT COUNT(*) AS Anzahl, SUM(CASE WHEN N.NACHTRAGS_TEXTZ='X1' THEN N.KontoSaldo ELSE N.NACHTRAGS_BETRAG END) AS Summe"
+                + " FROM T_NACHTRAEGE AS N INNER JOIN T_KONTEN AS K ON K.KONTO_ID=N.KONTO_ID"
+                + " WHERE N.NACHTRAGS_TEXTZ=@textz AND N.BUCHUNGS_TAG>=@von AND N.BUCHUNGS_TAG<@bis" + (gpv_id > 0 ? " AND K.GPV_ID=@gpv" : ""),
+                "textz", textz, "von", new DateTime(jahr, 1, 1), "bis", new DateTime(jahr + 1, 1, 1), "gpv", gpv_id);
+            anzahl = 0;
+            summe = 0.0m;
+            if (dr != null)
             {
-                string sql = "SELECT COUNT(*) AS Anzahl, SUM(CASE WHEN N.NACHTRAGS_TEXTZ='X1' THEN N.KontoSaldo ELSE N.NACHTRAGS_BETRAG END) AS Summe"
-                    + " FROM T_NACHTRAEGE AS N INNER JOIN T_KONTEN AS K ON K.KONTO_ID=N.KONTO_ID"
-                    + " WHERE N.NACHTRAGS_TEXTZ=@textz AND N.BUCHUNGS_TAG>=@von AND N.BUCHUNGS_TAG<@bis";
-                db.CmdAddParameter(cmd, "textz", DbType.String, textz);
-                db.CmdAddParameter(cmd, "von", DbType.DateTime, new DateTime(jahr, 1, 1));
-                db.CmdAddParameter(cmd, "bis", DbType.DateTime, new DateTime(jahr + 1, 1, 1));
-                if (gpv_id > 0)
-                {
-                    sql += " AND K.GPV_ID=@gpv";
-                    db.CmdAddParameter(cmd, "gpv", DbType.Int64, gpv_id);
-                }
-                cmd.CommandText = sql;
-                DataRow dr = db.DBLookUp(cmd);
-                anzahl = 0;
-                summe = 0.0m;
-                if (dr != null)
-                {
-                    anzahl = Convert.ToInt32(dr["Anzahl"]);
-                    if (dr["Summe"] != DBNull.Value)
-                        summe = Convert.ToDecimal(dr["Summe"]);
-                }
+                anzahl = Convert.ToInt32(dr["Anzahl"]);
+                if (dr["Summe"] != DBNull.Value)
+                    summe = Convert.ToDecimal(dr["Summe"]);
             }
         }
 
@@ -259,19 +210,8 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static DataTable GetAktSummeAuffangkonten(long gpv_id)
         {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            using (DbCommand cmd = db.Provider.CreateCommand())
-            {
-                string sql = "SELECT COUNT(*) AS Anzahl, SUM(K.SALDO) AS Saldo FROM T_KONTEN AS K"
-                    + " WHERE K.IsAuffang=1 AND (K.StatusClosed IS NULL OR K.StatusClosed=0)";
-                if (gpv_id > 0)
-                {
-                    sql += " AND K.GPV_ID=@gpv";
-                    db.CmdAddParameter(cmd, "gpv", DbType.Int64, gpv_id);
-                }
-                cmd.CommandText = sql;
-                return db.DBRead(cmd);
-            }
+            return DBC_Sql.Read("SELECT COUNT(*) AS Anzahl, SUM(K.SALDO) AS Saldo FROM T_KONTEN AS K"
+                + " WHERE K.IsAuffang=1 AND (K.StatusClosed IS NULL OR K.StatusClosed=0)" + (gpv_id > 0 ? " AND K.GPV_ID=@gpv" : ""), "gpv", gpv_id);
         }
 
         /// <summary>
@@ -279,13 +219,7 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static DataTable GetWUzuGPVID(long gpv_id)
         {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            using (DbCommand cmd = db.Provider.CreateCommand())
-            {
-                cmd.CommandText = "SELECT W.* FROM T_MKK_WU AS W INNER JOIN T_GPV_STD AS G ON G.OE_ID=W.WU_ID WHERE G.GPV_ID=@gpv";
-                db.CmdAddParameter(cmd, "gpv", DbType.Int64, gpv_id);
-                return db.DBRead(cmd);
-            }
+            return DBC_Sql.Read("SELECT W.* FROM T_MKK_WU AS W INNER JOIN T_GPV_STD AS G ON G.OE_ID=W.WU_ID WHERE G.GPV_ID=@gpv", "gpv", gpv_id);
         }
 
         /// <summary>
@@ -297,48 +231,37 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static DataTable MKK_ReadRueckstand(DateTime datum, long gpv_id, int eigenkapital, int status, int sorter, bool sort_desc)
         {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            using (DbCommand cmd = db.Provider.CreateCommand())
-            {
-                string sql = "SELECT K.KONTO_ID, K.KONTONR, K.MieterNr, K.GPV_ID, K.EROEFFNUNGSDATUM, P.PERSONEN_NR, P.NAME AS Name, P.VORNAME AS Vorname,"
-                    + " K.SALDO AS Saldo, K.Kautions_Soll AS KautionsSoll, SUM(R.SollEinzahlung) AS SumSollRaten,"
-                    + " K.SALDO - SUM(R.SollEinzahlung) AS Rueckstand"
-                    + " FROM T_KONTEN AS K INNER JOIN T_PERSONEN AS P ON P.PERSON_ID=K.PERSON_ID"
-                    + " INNER JOIN T_MKK_KAUTIONSRATEN AS R ON R.KONTO_ID=K.KONTO_ID"
-                    + " WHERE R.SollDatum<@bis";
-                db.CmdAddParameter(cmd, "bis", DbType.DateTime, datum.Date.AddDays(1));
-                if (gpv_id > 0)
-                {
-                    sql += " AND K.GPV_ID=@gpv";
-                    db.CmdAddParameter(cmd, "gpv", DbType.Int64, gpv_id);
-                }
-                if (eigenkapital == 0)
-                    sql += " AND (K.Eigenkapital IS NULL OR K.Eigenkapital=0)";
-                else if (eigenkapital == 1)
-                    sql += " AND K.Eigenkapital=1";
-                if (status == 0)
-                    sql += " AND (K.StatusClosed IS NULL OR K.StatusClosed=0)";
-                else if (status == 1)
-                    sql += " AND K.StatusClosed=1";
-                sql += " GROUP BY K.KONTO_ID, K.KONTONR, K.MieterNr, K.GPV_ID, K.EROEFFNUNGSDATUM, P.PERSONEN_NR, P.NAME, P.VORNAME, K.SALDO, K.Kautions_Soll"
-                    + " HAVING SUM(R.SollEinzahlung) > K.SALDO";
+            string sql = "SELECT K.KONTO_ID, K.KONTONR, K.MieterNr, K.GPV_ID, K.EROEFFNUNGSDATUM, P.PERSONEN_NR, P.NAME AS Name, P.VORNAME AS Vorname,"
+                + " K.SALDO AS Saldo, K.Kautions_Soll AS KautionsSoll, SUM(R.SollEinzahlung) AS SumSollRaten,"
+                + " K.SALDO - SUM(R.SollEinzahlung) AS Rueckstand"
+                + " FROM T_KONTEN AS K INNER JOIN T_PERSONEN AS P ON P.PERSON_ID=K.PERSON_ID"
+                + " INNER JOIN T_MKK_KAUTIONSRATEN AS R ON R.KONTO_ID=K.KONTO_ID"
+                + " WHERE R.SollDatum<@bis" + (gpv_id > 0 ? " AND K.GPV_ID=@gpv" : "");
+            if (eigenkapital == 0)
+                sql += " AND (K.Eigenkapital IS NULL OR K.Eigenkapital=0)";
+            else if (eigenkapital == 1)
+                sql += " AND K.Eigenkapital=1";
+            if (status == 0)
+                sql += " AND (K.StatusClosed IS NULL OR K.StatusClosed=0)";
+            else if (status == 1)
+                sql += " AND K.StatusClosed=1";
+            sql += " GROUP BY K.KONTO_ID, K.KONTONR, K.MieterNr, K.GPV_ID, K.EROEFFNUNGSDATUM, P.PERSONEN_NR, P.NAME, P.VORNAME, K.SALDO, K.Kautions_Soll"
+                + " HAVING SUM(R.SollEinzahlung) > K.SALDO";
 
-                string richtung = sort_desc ? " DESC" : "";
-                string order;
-                switch (sorter)
-                {
-                    case 1: order = "K.KONTONR" + richtung; break;
-                    case 2: order = "P.PERSONEN_NR" + richtung; break;
-                    case 3: order = "P.NAME" + richtung + ", P.VORNAME" + richtung; break;
-                    case 4: order = "K.EROEFFNUNGSDATUM" + richtung; break;
-                    case 5: order = "Saldo" + richtung; break;
-                    case 6: order = "KautionsSoll" + richtung; break;
-                    case 7: order = "Rueckstand" + richtung; break;
-                    default: order = "K.GPV_ID" + richtung; break;
-                }
-                cmd.CommandText = sql + " ORDER BY " + order + ", K.KONTONR";
-                return db.DBRead(cmd);
+            string richtung = sort_desc ? " DESC" : "";
+            string order;
+            switch (sorter)
+            {
+                case 1: order = "K.KONTONR" + richtung; break;
+                case 2: order = "P.PERSONEN_NR" + richtung; break;
+                case 3: order = "P.NAME" + richtung + ", P.VORNAME" + richtung; break;
+                case 4: order = "K.EROEFFNUNGSDATUM" + richtung; break;
+                case 5: order = "Saldo" + richtung; break;
+                case 6: order = "KautionsSoll" + richtung; break;
+                case 7: order = "Rueckstand" + richtung; break;
+                default: order = "K.GPV_ID" + richtung; break;
             }
+            return DBC_Sql.Read(sql + " ORDER BY " + order + ", K.KONTONR", "bis", datum.Date.AddDays(1), "gpv", gpv_id);
         }
 
         #endregion

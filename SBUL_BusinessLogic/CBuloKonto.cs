@@ -21,69 +21,20 @@ namespace SBUL_BusinessLogic
 
         #region Helpers
 
-        private static DbType TypeOf(object value)
-        {
-            if (value is long) return DbType.Int64;
-            if (value is int) return DbType.Int32;
-            if (value is decimal) return DbType.Decimal;
-            if (value is DateTime) return DbType.DateTime;
-            if (value is bool) return DbType.Boolean;
-            return DbType.String;
-        }
-
-        /// <summary>Sets text and parameters (name, value, name, value …) on cmd.</summary>
-        private static void Prepare(DbCommand cmd, string sql, object[] para)
-        {
-            cmd.Parameters.Clear();
-            cmd.CommandText = sql;
-            for (int i = 0; i + 1 < para.Length; i += 2)
-            {
-                CU_DBAccess.getInstance.CmdAddParameter(cmd, para[i].ToString(), TypeOf(para[i + 1]), para[i + 1]);
-            }
-        }
-
-        /// <summary>Reads on a connection of its own.</summary>
-        private static DataTable Read(string sql, params object[] para)
-        {
-            using (DbCommand cmd = CU_DBAccess.getInstance.Provider.CreateCommand())
-            {
-                Prepare(cmd, sql, para);
-                return CU_DBAccess.getInstance.DBRead(cmd);
-            }
-        }
-
         /// <summary>Reads on the caller's connection and transaction.</summary>
         private static DataTable Read(DbCommand cmd, string sql, params object[] para)
         {
-            Prepare(cmd, sql, para);
-            return CU_DBAccess.getInstance.DBCTRead(cmd, cmd.Connection, cmd.Transaction);
+            return CU_DBAccess.getInstance.DBCTRead(DBC_Sql.Prepare(cmd, sql, para), cmd.Connection, cmd.Transaction);
         }
 
         private static int Exec(DbCommand cmd, string sql, params object[] para)
         {
-            Prepare(cmd, sql, para);
-            return cmd.ExecuteNonQuery();
-        }
-
-        /// <summary>Writes on a connection of its own.</summary>
-        private static int Write(string sql, params object[] para)
-        {
-            DbConnection cn = CU_DBAccess.getInstance.DBOpen();
-            try
-            {
-                using (DbCommand cmd = cn.CreateCommand())
-                    return Exec(cmd, sql, para);
-            }
-            finally
-            {
-                CU_DBAccess.getInstance.DBClose(cn);
-            }
+            return DBC_Sql.Prepare(cmd, sql, para).ExecuteNonQuery();
         }
 
         private static object Scalar(DbCommand cmd, string sql, params object[] para)
         {
-            Prepare(cmd, sql, para);
-            return cmd.ExecuteScalar();
+            return DBC_Sql.Prepare(cmd, sql, para).ExecuteScalar();
         }
 
         private static long ToLong(object o)
@@ -137,26 +88,28 @@ namespace SBUL_BusinessLogic
                 {
                     ret.Add(l);
                 }
-                else if (t.Length > 0)
+                else if ((l = CBuLoStD.GetGPVIDfromTechName(t)) > 0)
                 {
-                    DataTable dt = Read("SELECT GPV_ID FROM T_GPV_STD WHERE TechName=@TechName", "TechName", t);
-                    foreach (DataRow dr in dt.Rows) ret.Add(Convert.ToInt64(dr["GPV_ID"]));
+                    ret.Add(l);
                 }
             }
             return ret;
         }
 
-        /// <summary>Inserts one posting of the account (amount signed, balance after it).</summary>
-        private static void InsertNachtrag(DbCommand cmd, DataRow konto, long transID, DateTime tag, string techname, decimal betrag, decimal saldo, char quelle)
+        /// <summary>
+        /// Inserts one posting (T_NACHTRAEGE) of the account row konto within cmd's transaction: text key textz,
+        /// amount signed, the balance after it, quelle 'A' (interest run, closing) or 'B' (booking), zusatz
+        /// (e.g. the payer) as additional text.
+        /// </summary>
+        public static void Nachtrag_Insert(DbCommand cmd, DataRow konto, long transID, DateTime tag, string textz, decimal betrag, decimal saldo, char quelle, string zusatz)
         {
-            string textz = CBuLoStD.GetNTTEXTZByTechName(techname);
             string kontonr = konto["KONTONR"].ToString();
-            Exec(cmd, "INSERT INTO T_NACHTRAEGE (KONTO_ID, TRANS_ID, UMSATZ_ID, KONTONR, NR_ZUSATZ, AKTIONS_NAME, BUCHUNGS_TAG, NACHTRAGS_ART, NACHTRAGS_TEXTZ, WAEHRUNGS_SCHL, NACHTRAGS_BETRAG, BETRAGS_TXT, KontoSaldo, KontoSaldo_Quelle, sollhaben, Status, ValidSince, ChangedBy, RevisionsNr) " +
-                "VALUES (@KONTO_ID, @TRANS_ID, @UMSATZ_ID, @KONTONR, @NR_ZUSATZ, @AKTIONS_NAME, @BUCHUNGS_TAG, '3', @TEXTZ, 'EUR', @BETRAG, @BETRAGS_TXT, @SALDO, @QUELLE, @SH, 1, @VS, @CB, 0)",
+            Exec(cmd, "INSERT INTO T_NACHTRAEGE (KONTO_ID, TRANS_ID, UMSATZ_ID, KONTONR, NR_ZUSATZ, AKTIONS_NAME, BUCHUNGS_TAG, NACHTRAGS_ART, NACHTRAGS_TEXTZ, WAEHRUNGS_SCHL, NACHTRAGS_BETRAG, BETRAGS_TXT, KontoSaldo, KontoSaldo_Quelle, sollhaben, ZUSATZTXT, Status, ValidSince, ChangedBy, RevisionsNr) " +
+                "VALUES (@KONTO_ID, @TRANS_ID, @UMSATZ_ID, @KONTONR, @NR_ZUSATZ, @AKTIONS_NAME, @BUCHUNGS_TAG, '3', @TEXTZ, 'EUR', @BETRAG, @BETRAGS_TXT, @SALDO, @QUELLE, @SH, @ZUSATZ, 1, @VS, @CB, 0)",
                 "KONTO_ID", Convert.ToInt64(konto["KONTO_ID"]), "TRANS_ID", transID, "UMSATZ_ID", CreateUmsatzID(kontonr, textz),
                 "KONTONR", kontonr, "NR_ZUSATZ", konto["NR_ZUSATZ"].ToString(), "AKTIONS_NAME", konto["AKTIONS_NAME"].ToString(),
                 "BUCHUNGS_TAG", CU_DBAccess.OleDbTime(tag), "TEXTZ", textz, "BETRAG", betrag, "BETRAGS_TXT", betrag.ToString(),
-                "SALDO", saldo, "QUELLE", quelle.ToString(), "SH", betrag > 0.0m ? "H" : "S",
+                "SALDO", saldo, "QUELLE", quelle.ToString(), "SH", betrag > 0.0m ? "H" : "S", "ZUSATZ", zusatz,
                 "VS", CU_DBAccess.OleDbTime(CU_GV.Now), "CB", CUser.getInstance.WinLogin);
         }
 
@@ -172,7 +125,7 @@ namespace SBUL_BusinessLogic
         /// <summary>The T_KONTEN row of the account (empty table when missing).</summary>
         public static DataTable ReadKonto(long kontoID)
         {
-            return Read("SELECT * FROM T_KONTEN WHERE KONTO_ID=@KONTO_ID", "KONTO_ID", kontoID);
+            return DBC_Sql.Read("SELECT * FROM T_KONTEN WHERE KONTO_ID=@KONTO_ID", "KONTO_ID", kontoID);
         }
 
         /// <summary>The account row (with the payout targets of tenant and landlord) for the MKK letters.</summary>
@@ -185,7 +138,7 @@ namespace SBUL_BusinessLogic
         public static DataTable ReadPerson(long personID, string felder)
         {
             string cols = string.IsNullOrEmpty(felder) ? "*" : felder;
-            return Read(string.Format("SELECT {0} FROM T_PERSONEN WHERE PERSON_ID=@PERSON_ID", cols), "PERSON_ID", personID);
+            return DBC_Sql.Read(string.Format("SELECT {0} FROM T_PERSONEN WHERE PERSON_ID=@PERSON_ID", cols), "PERSON_ID", personID);
         }
 
         /// <summary>
@@ -195,15 +148,15 @@ namespace SBUL_BusinessLogic
         public static DataTable ReadNachtraege(long transID, long kontoID)
         {
             if (transID > 0)
-                return Read("SELECT * FROM T_NACHTRAEGE WHERE KONTO_ID=@KONTO_ID AND TRANS_ID=@TRANS_ID ORDER BY BUCHUNGS_TAG, NACHTRAGS_ID",
+                return DBC_Sql.Read("SELECT * FROM T_NACHTRAEGE WHERE KONTO_ID=@KONTO_ID AND TRANS_ID=@TRANS_ID ORDER BY BUCHUNGS_TAG, NACHTRAGS_ID",
                     "KONTO_ID", kontoID, "TRANS_ID", transID);
-            return Read("SELECT * FROM T_NACHTRAEGE WHERE KONTO_ID=@KONTO_ID ORDER BY BUCHUNGS_TAG, NACHTRAGS_ID", "KONTO_ID", kontoID);
+            return DBC_Sql.Read("SELECT * FROM T_NACHTRAEGE WHERE KONTO_ID=@KONTO_ID ORDER BY BUCHUNGS_TAG, NACHTRAGS_ID", "KONTO_ID", kontoID);
         }
 
         /// <summary>Trust account: the account's product variant is held in trust (T_GPV_STD.Eigentumsart 'T').</summary>
         public static bool IsTreuhandkonto(long kontoID)
         {
-            DataTable dt = Read("SELECT G.Eigentumsart FROM T_KONTEN K INNER JOIN T_GPV_STD G ON G.GPV_ID=K.GPV_ID WHERE K.KONTO_ID=@KONTO_ID",
+            DataTable dt = DBC_Sql.Read("SELECT G.Eigentumsart FROM T_KONTEN K INNER JOIN T_GPV_STD G ON G.GPV_ID=K.GPV_ID WHERE K.KONTO_ID=@KONTO_ID",
                 "KONTO_ID", kontoID);
             return dt.Rows.Count > 0 && dt.Rows[0][0].ToString().Trim().ToUpper() == "T";
         }
@@ -212,12 +165,12 @@ namespace SBUL_BusinessLogic
 
         public static long GetAnzahlAktiveKonten()
         {
-            return ToLong(Read("SELECT COUNT(*) FROM T_KONTEN WHERE " + m_sAktiv).Rows[0][0]);
+            return ToLong(DBC_Sql.Read("SELECT COUNT(*) FROM T_KONTEN WHERE " + m_sAktiv).Rows[0][0]);
         }
 
         public static DataTable ReadAktiveKontoIDs()
         {
-            return Read("SELECT KONTO_ID FROM T_KONTEN WHERE " + m_sAktiv + " ORDER BY KONTO_ID");
+            return DBC_Sql.Read("SELECT KONTO_ID FROM T_KONTEN WHERE " + m_sAktiv + " ORDER BY KONTO_ID");
         }
 
         #endregion
@@ -229,12 +182,12 @@ namespace SBUL_BusinessLogic
 
         public static long GetAnzahlAktiveKontenFuerZinslauf()
         {
-            return ToLong(Read("SELECT COUNT(*) " + m_sZinslauf).Rows[0][0]);
+            return ToLong(DBC_Sql.Read("SELECT COUNT(*) " + m_sZinslauf).Rows[0][0]);
         }
 
         public static DataTable ReadKontoIDsZinslauf()
         {
-            return Read("SELECT K.KONTO_ID, K.GPV_ID " + m_sZinslauf + " ORDER BY K.KONTO_ID");
+            return DBC_Sql.Read("SELECT K.KONTO_ID, K.GPV_ID " + m_sZinslauf + " ORDER BY K.KONTO_ID");
         }
 
         /// <summary>As GetAnzahlAktiveKontenFuerZinslauf for the GPVs selected (ids or tech names, comma-separated).</summary>
@@ -242,20 +195,20 @@ namespace SBUL_BusinessLogic
         {
             List<object> para = new List<object>();
             string inl = InList(GpvIDs(sSelectedGPV), para, "g");
-            return ToLong(Read("SELECT COUNT(*) " + m_sZinslauf + " AND K.GPV_ID IN (" + inl + ")", para.ToArray()).Rows[0][0]);
+            return ToLong(DBC_Sql.Read("SELECT COUNT(*) " + m_sZinslauf + " AND K.GPV_ID IN (" + inl + ")", para.ToArray()).Rows[0][0]);
         }
 
         public static DataTable ReadKontoIDsZinslaufGPV(string sSelectedGPV)
         {
             List<object> para = new List<object>();
             string inl = InList(GpvIDs(sSelectedGPV), para, "g");
-            return Read("SELECT K.KONTO_ID, K.GPV_ID " + m_sZinslauf + " AND K.GPV_ID IN (" + inl + ") ORDER BY K.KONTO_ID", para.ToArray());
+            return DBC_Sql.Read("SELECT K.KONTO_ID, K.GPV_ID " + m_sZinslauf + " AND K.GPV_ID IN (" + inl + ") ORDER BY K.KONTO_ID", para.ToArray());
         }
 
         /// <summary>The year of the last annual interest run (T_REPORTS type 'Z'), 0 when none.</summary>
         public static int GetLetztesZinslaufJahr()
         {
-            object o = Read("SELECT MAX(Jahr) FROM T_REPORTS WHERE Typ='Z'").Rows[0][0];
+            object o = DBC_Sql.Read("SELECT MAX(Jahr) FROM T_REPORTS WHERE Typ='Z'").Rows[0][0];
             return o == DBNull.Value ? 0 : Convert.ToInt32(o);
         }
 
@@ -288,11 +241,11 @@ namespace SBUL_BusinessLogic
                 {
                     if (nt.Item2 == 0.0m) continue;
                     saldo += nt.Item2;
-                    InsertNachtrag(cmd, konto.Konto, transID, ende, nt.Item1, nt.Item2, saldo, 'A');
+                    Nachtrag_Insert(cmd, konto.Konto, transID, ende, CBuLoStD.GetNTTEXTZByTechName(nt.Item1), nt.Item2, saldo, 'A', "");
                 }
                 Exec(cmd, "UPDATE T_KONTEN SET SALDO=@SALDO, SALDO_TXT=@SALDO_TXT, ValidSince=@VS, ChangedBy=@CB WHERE KONTO_ID=@KONTO_ID",
                     "SALDO", neu, "SALDO_TXT", neu.ToString(), "VS", CU_DBAccess.OleDbTime(CU_GV.Now), "CB", CUser.getInstance.WinLogin, "KONTO_ID", konto.Konto_ID);
-                if (konto.Person != null && konto.Person.Table.Columns.Contains("FFSB") && konto.Person["FFSB"] != DBNull.Value)
+                if (konto.Person["FFSB"] != DBNull.Value)
                 {
                     Exec(cmd, "UPDATE T_PERSONEN SET FFSB=@FFSB WHERE PERSON_ID=@PERSON_ID",
                         "FFSB", Convert.ToDecimal(konto.Person["FFSB"]), "PERSON_ID", konto.Person_ID);
@@ -313,12 +266,12 @@ namespace SBUL_BusinessLogic
         {
             if (eigenkapital)
             {
-                Write("UPDATE T_KONTEN SET LetzterZinslauf_Jahr=@LZ, Eigenkapital=1, Eigenkapital_Typ='Z', Eigenkapital_Jahr=@Jahr, Eigenkapital_Datum=@Datum, LetzteVerzinsung=@LZ WHERE KONTO_ID=@KONTO_ID",
+                DBC_Sql.Execute("UPDATE T_KONTEN SET LetzterZinslauf_Jahr=@LZ, Eigenkapital=1, Eigenkapital_Typ='Z', Eigenkapital_Jahr=@Jahr, Eigenkapital_Datum=@Datum, LetzteVerzinsung=@LZ WHERE KONTO_ID=@KONTO_ID",
                     "LZ", ende.Year, "Jahr", ekJahr, "Datum", ende.Date, "KONTO_ID", kontoID);
             }
             else
             {
-                Write("UPDATE T_KONTEN SET LetzterZinslauf_Jahr=@LZ WHERE KONTO_ID=@KONTO_ID", "LZ", ende.Year, "KONTO_ID", kontoID);
+                DBC_Sql.Execute("UPDATE T_KONTEN SET LetzterZinslauf_Jahr=@LZ WHERE KONTO_ID=@KONTO_ID", "LZ", ende.Year, "KONTO_ID", kontoID);
             }
         }
 
@@ -337,11 +290,7 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static bool Zinsaussetzung(CKonto konto, DateTime stichtag, out int jahr)
         {
-            jahr = 0;
-            if (konto == null || konto.Konto == null || !konto.Konto.Table.Columns.Contains("LetzterZinslauf_Jahr")
-                || konto.Konto["LetzterZinslauf_Jahr"] == DBNull.Value)
-                return false;
-            jahr = Convert.ToInt32(konto.Konto["LetzterZinslauf_Jahr"]);
+            jahr = (int)ToLong(konto.Konto["LetzterZinslauf_Jahr"]);
             return jahr > 0 && jahr < stichtag.Year - 1;
         }
 
@@ -360,7 +309,7 @@ namespace SBUL_BusinessLogic
             DBC_Sql.InTransaction(null, cmd =>
             {
                 History(cmd, transID, "T_KONTEN", konto.Konto_ID, auszahlung ? "Auszahlung" : "Einzahlung");
-                InsertNachtrag(cmd, konto.Konto, transID, jetzt, auszahlung ? "AUSZ" : "EINZ", betrag, saldo, 'B');
+                Nachtrag_Insert(cmd, konto.Konto, transID, jetzt, CBuLoStD.GetNTTEXTZByTechName(auszahlung ? "AUSZ" : "EINZ"), betrag, saldo, 'B', "");
                 Exec(cmd, "UPDATE T_KONTEN SET SALDO=@SALDO, SALDO_TXT=@SALDO_TXT, DAT_LETZT_KUBU=@KUBU, ValidSince=@VS, ChangedBy=@CB WHERE KONTO_ID=@KONTO_ID",
                     "SALDO", saldo, "SALDO_TXT", saldo.ToString(), "KUBU", jetzt, "VS", jetzt, "CB", CUser.getInstance.WinLogin, "KONTO_ID", konto.Konto_ID);
             });
@@ -370,10 +319,10 @@ namespace SBUL_BusinessLogic
         }
 
         /// <summary>
-        /// Closes the account in one transaction: the rows of buchungen (postings with
-        /// BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG), if any, then the payout posting of
-        /// factors.Kontosaldo_neu dated ende; the account gets balance 0, StatusClosed, the closing
-        /// date ende, the payout and the split RZA_Mieter/RZA_WU set in konto.Konto.
+        /// Closes the account in one transaction: the payout posting of factors.Kontosaldo_neu dated
+        /// ende; the account gets balance 0, StatusClosed, the closing date ende, the payout and the
+        /// split RZA_Mieter/RZA_WU set in konto.Konto. buchungen and massenauflsg are not read (the
+        /// caller passes no postings; the mass-closing checks are its own).
         /// </summary>
         public static bool Ausbuchen_DBWrite(CKonto konto, C_Factors factors, DateTime ende, DataTable buchungen, long transID, MassA massenauflsg)
         {
@@ -381,21 +330,7 @@ namespace SBUL_BusinessLogic
             DBC_Sql.InTransaction(null, cmd =>
             {
                 History(cmd, transID, "T_KONTEN", konto.Konto_ID, "Kontoauflösung");
-                decimal saldo = factors.Kontosaldo_alt;
-                if (buchungen != null)
-                {
-                    foreach (DataRow b in buchungen.Rows)
-                    {
-                        decimal betrag = Convert.ToDecimal(b["NACHTRAGS_BETRAG"]);
-                        saldo += betrag;
-                        Exec(cmd, "INSERT INTO T_NACHTRAEGE (KONTO_ID, TRANS_ID, KONTONR, BUCHUNGS_TAG, NACHTRAGS_ART, NACHTRAGS_TEXTZ, WAEHRUNGS_SCHL, NACHTRAGS_BETRAG, BETRAGS_TXT, KontoSaldo, KontoSaldo_Quelle, sollhaben, Status, ValidSince, ChangedBy, RevisionsNr) " +
-                            "VALUES (@KONTO_ID, @TRANS_ID, @KONTONR, @TAG, '3', @TEXTZ, 'EUR', @BETRAG, @BETRAGS_TXT, @SALDO, 'A', @SH, 1, @VS, @CB, 0)",
-                            "KONTO_ID", konto.Konto_ID, "TRANS_ID", transID, "KONTONR", konto.KontoNr, "TAG", Convert.ToDateTime(b["BUCHUNGS_TAG"]),
-                            "TEXTZ", b["NACHTRAGS_TEXTZ"].ToString(), "BETRAG", betrag, "BETRAGS_TXT", betrag.ToString(), "SALDO", saldo,
-                            "SH", betrag > 0.0m ? "H" : "S", "VS", CU_DBAccess.OleDbTime(CU_GV.Now), "CB", CUser.getInstance.WinLogin);
-                    }
-                }
-                InsertNachtrag(cmd, konto.Konto, transID, ende, "AUFL", -auszahlung, 0.0m, 'A');
+                Nachtrag_Insert(cmd, konto.Konto, transID, ende, CBuLoStD.GetNTTEXTZByTechName("AUFL"), -auszahlung, 0.0m, 'A', "");
                 Exec(cmd, "UPDATE T_KONTEN SET SALDO=0, SALDO_TXT='0', StatusClosed=1, Aufloesungsdatum=@AD, Auszahlung=@AUSZ, RZA_Mieter=@RZAM, RZA_WU=@RZAW, ValidSince=@VS, ChangedBy=@CB WHERE KONTO_ID=@KONTO_ID",
                     "AD", CU_DBAccess.OleDbTime(ende), "AUSZ", auszahlung, "RZAM", ToDec(konto.Konto["RZA_Mieter"]), "RZAW", ToDec(konto.Konto["RZA_WU"]),
                     "VS", CU_DBAccess.OleDbTime(CU_GV.Now), "CB", CUser.getInstance.WinLogin, "KONTO_ID", konto.Konto_ID);
@@ -418,7 +353,7 @@ namespace SBUL_BusinessLogic
 
         public static void UpdateKontoIBAN(long kontoID, string iban)
         {
-            Write("UPDATE T_KONTEN SET IBAN=@IBAN WHERE KONTO_ID=@KONTO_ID", "IBAN", iban, "KONTO_ID", kontoID);
+            DBC_Sql.Execute("UPDATE T_KONTEN SET IBAN=@IBAN WHERE KONTO_ID=@KONTO_ID", "IBAN", iban, "KONTO_ID", kontoID);
         }
 
         #endregion
@@ -450,7 +385,7 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static int AnzahlKontenEKW(long gpvID, DateTime stichtag, int modus, ref decimal salden)
         {
-            return AnzahlEKW(Read(EKWSql(gpvID, modus), "GPV_ID", gpvID, "Stichtag", stichtag), ref salden);
+            return AnzahlEKW(DBC_Sql.Read(EKWSql(gpvID, modus), "GPV_ID", gpvID, "Stichtag", stichtag), ref salden);
         }
 
         public static int AnzahlKontenEKW(DbCommand cmd, long gpvID, DateTime stichtag, int modus, ref decimal salden)
@@ -486,7 +421,7 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static DataTable GetAnzahlSummeNachEKJahren(long gpvID, int jahr, int modus)
         {
-            DataTable src = Read("SELECT SALDO, Eigenkapital, LETZTE_BUCH_VORL, DAT_LETZT_KUBU FROM T_KONTEN WHERE Status=1 AND StatusClosed=0"
+            DataTable src = DBC_Sql.Read("SELECT SALDO, Eigenkapital, LETZTE_BUCH_VORL, DAT_LETZT_KUBU FROM T_KONTEN WHERE Status=1 AND StatusClosed=0"
                 + (gpvID > 0 ? " AND GPV_ID=@GPV_ID" : ""), "GPV_ID", gpvID);
             SortedDictionary<int, decimal[]> jahre = new SortedDictionary<int, decimal[]>();
             foreach (DataRow r in src.Rows)
@@ -511,19 +446,19 @@ namespace SBUL_BusinessLogic
             return dt;
         }
 
-        /// <summary>The variants that have accounts converted to equity between von and bis, by GPV_ID.</summary>
+        /// <summary>The variants that have accounts converted to equity from the day von to the end of the day bis, by GPV_ID.</summary>
         public static DataTable GetGPVsZuEKDatum(DateTime von, DateTime bis)
         {
-            return Read("SELECT DISTINCT GPV_ID FROM T_KONTEN WHERE Eigenkapital=1 AND Eigenkapital_Datum BETWEEN @von AND @bis ORDER BY GPV_ID",
-                "von", von, "bis", bis);
+            return DBC_Sql.Read("SELECT DISTINCT GPV_ID FROM T_KONTEN WHERE Eigenkapital=1 AND Eigenkapital_Datum>=@von AND Eigenkapital_Datum<@bis ORDER BY GPV_ID",
+                "von", von.Date, "bis", bis.Date.AddDays(1));
         }
 
-        /// <summary>The accounts of the variant (0: all) converted to equity between von and bis.</summary>
+        /// <summary>The accounts of the variant (0: all) converted to equity from the day von to the end of the day bis.</summary>
         public static DataTable GetKontenZuGPVuEKDatum(long gpvID, DateTime von, DateTime bis)
         {
-            return Read("SELECT KONTO_ID, KONTONR, NR_ZUSATZ, PERSON_ID, GPV_ID, Eigenkapital_Datum, Eigenkapital_Jahr, SALDO, SALDO AS SALDO_TXT FROM T_KONTEN " +
-                "WHERE Eigenkapital=1 AND Eigenkapital_Datum BETWEEN @von AND @bis" + (gpvID > 0 ? " AND GPV_ID=@GPV_ID" : "") + " ORDER BY KONTONR",
-                "von", von, "bis", bis, "GPV_ID", gpvID);
+            return DBC_Sql.Read("SELECT KONTO_ID, KONTONR, NR_ZUSATZ, PERSON_ID, GPV_ID, Eigenkapital_Datum, Eigenkapital_Jahr, SALDO, SALDO AS SALDO_TXT FROM T_KONTEN " +
+                "WHERE Eigenkapital=1 AND Eigenkapital_Datum>=@von AND Eigenkapital_Datum<@bis" + (gpvID > 0 ? " AND GPV_ID=@GPV_ID" : "") + " ORDER BY KONTONR",
+                "von", von.Date, "bis", bis.Date.AddDays(1), "GPV_ID", gpvID);
         }
 
         #endregion
@@ -535,7 +470,7 @@ namespace SBUL_BusinessLogic
         {
             List<object> para = new List<object> { "GPV_ID", gpvID };
             string inl = InList(ParseIDs(sids), para, "t");
-            return Read("SELECT K.KONTO_ID, K.KONTONR, K.NR_ZUSATZ, K.MieterNr, K.PERSON_ID, K.GPV_ID, IFNULL(K.Eigenkapital_Jahr,0) AS Eigenkapital_Jahr, K.SALDO AS SALDO_TXT, T.Datum " +
+            return DBC_Sql.Read("SELECT K.KONTO_ID, K.KONTONR, K.NR_ZUSATZ, K.MieterNr, K.PERSON_ID, K.GPV_ID, IFNULL(K.Eigenkapital_Jahr,0) AS Eigenkapital_Jahr, K.SALDO AS SALDO_TXT, T.Datum " +
                 "FROM T_KONTEN K LEFT JOIN T_TRANS T ON T.TRANS_ID=K.TRANS_ID_Import WHERE K.GPV_ID=@GPV_ID AND K.TRANS_ID_Import IN (" + inl + ") ORDER BY K.KONTONR",
                 para.ToArray());
         }
@@ -545,13 +480,13 @@ namespace SBUL_BusinessLogic
         {
             List<object> para = new List<object>();
             string inl = InList(ParseIDs(sids), para, "t");
-            return Read("SELECT DISTINCT GPV_ID FROM T_KONTEN WHERE TRANS_ID_Import IN (" + inl + ") ORDER BY GPV_ID", para.ToArray());
+            return DBC_Sql.Read("SELECT DISTINCT GPV_ID FROM T_KONTEN WHERE TRANS_ID_Import IN (" + inl + ") ORDER BY GPV_ID", para.ToArray());
         }
 
         /// <summary>The accounts imported by the transaction.</summary>
         public static DataTable GetKontenZuTransID(long transID)
         {
-            return Read("SELECT * FROM T_KONTEN WHERE TRANS_ID_Import=@TRANS_ID ORDER BY KONTO_ID", "TRANS_ID", transID);
+            return DBC_Sql.Read("SELECT * FROM T_KONTEN WHERE TRANS_ID_Import=@TRANS_ID ORDER BY KONTO_ID", "TRANS_ID", transID);
         }
 
         #endregion
@@ -612,7 +547,7 @@ namespace SBUL_BusinessLogic
         /// <summary>Inserts a T_BUCHUNGEN row in the caller's transaction and returns its BUCH_ID.</summary>
         public static long Buchung_Insert(DbCommand cmd, int btyp, long transID, long sollKID, decimal sollAlt, decimal sollNeu, long habenKID, decimal habenAlt, decimal habenNeu,
             decimal betrag, DateTime bDatum, bool todo, string zweck, string guid,
-            string inhaber = "", string iban = "", string bic = "", string hkk_zweck = "", string hkk_inhaber = "", string hkk_iban = "", string hkk_bic = "")
+            string inhaber, string iban, string bic, string hkk_zweck, string hkk_inhaber, string hkk_iban, string hkk_bic)
         {
             Exec(cmd, "INSERT INTO T_BUCHUNGEN (BuchungsTyp, TRANS_ID, SollKonto_ID, SollSaldo_alt, SollSaldo_neu, HabenKonto_ID, HabenSaldo_alt, HabenSaldo_neu, Betrag, Zeitpunkt, ToDo, Zweck, Guid, DestInhaber, DestIBAN, DestBIC, HKK_Zweck, HKK_Inhaber, HKK_IBAN, HKK_BIC, Storniert) " +
                 "VALUES (@Typ, @TRANS_ID, @Soll, @SollAlt, @SollNeu, @Haben, @HabenAlt, @HabenNeu, @Betrag, @Zeitpunkt, @ToDo, @Zweck, @Guid, @Inhaber, @IBAN, @BIC, @HZweck, @HInhaber, @HIBAN, @HBIC, 0)",
@@ -656,7 +591,7 @@ namespace SBUL_BusinessLogic
 
         private static DataTable SplitsInJahr(string table, int jahr, long gpvID)
         {
-            return Read("SELECT * FROM " + table + " WHERE Jahr=@Jahr" + (gpvID > 0 ? " AND GPV_ID=@GPV_ID" : ""), "Jahr", jahr, "GPV_ID", gpvID);
+            return DBC_Sql.Read("SELECT * FROM " + table + " WHERE Jahr=@Jahr" + (gpvID > 0 ? " AND GPV_ID=@GPV_ID" : ""), "Jahr", jahr, "GPV_ID", gpvID);
         }
 
         /// <summary>The stored withholding-tax splits by federal state of the year and variant (0: all).</summary>
@@ -713,42 +648,46 @@ namespace SBUL_BusinessLogic
         {
             string sql = "SELECT K.KONTO_ID, K.KONTONR AS KontoNr, K.NR_ZUSATZ AS Suppl, K.AKTIONS_NAME AS Aktion, G.TechName AS GPV, K.PERSONEN_NR AS PersonenNr, " +
                 "P.NAME AS Name, P.VORNAME AS Vorname, K.DAT_LETZT_KUBU AS Letzte_KuBu, K.LETZTE_BUCH_VORL AS Letzte_BuVo, K.Eigenkapital, K.Eigenkapital_Jahr, K.SALDO AS Saldo" +
-                (nachlasskonten ? ", P.Todestag AS TTDatum, (SELECT N.KontoSaldo FROM T_NACHTRAEGE N WHERE N.KONTO_ID=K.KONTO_ID AND N.BUCHUNGS_TAG<=P.Todestag ORDER BY N.BUCHUNGS_TAG DESC, N.NACHTRAGS_ID DESC LIMIT 1) AS TTSaldo" : "") +
+                (nachlasskonten ? ", P.Todestag AS TTDatum, (SELECT N.KontoSaldo FROM T_NACHTRAEGE N WHERE N.KONTO_ID=K.KONTO_ID AND DATE(N.BUCHUNGS_TAG)<=P.Todestag ORDER BY N.BUCHUNGS_TAG DESC, N.NACHTRAGS_ID DESC LIMIT 1) AS TTSaldo" : "") +
                 " FROM T_KONTEN K INNER JOIN T_GPV_STD G ON G.GPV_ID=K.GPV_ID LEFT JOIN T_PERSONEN P ON P.PERSON_ID=K.PERSON_ID WHERE K.Status=1" +
                 (gpvID > 0 ? " AND K.GPV_ID=@GPV_ID" : "") + FilterKonten(eigenkapital, status) +
                 (nachlasskonten ? " AND P.Todestag IS NOT NULL" : "") + " ORDER BY " + SortKontenBestand(sorter);
-            return Read(sql, "GPV_ID", gpvID);
+            return DBC_Sql.Read(sql, "GPV_ID", gpvID);
         }
 
-        private static string SortMKK(int sorter, bool desc)
+        /// <summary>Order of the MKK stock lists: 1 tenant number, 2 name, 3 opening date, 4 balance, 5 deposit, else standard; then account number.</summary>
+        private static string SortMKK(int sorter, bool desc, string name, string standard)
         {
             string s;
             switch (sorter)
             {
                 case 1: s = "K.MieterNr"; break;
-                case 2: s = "P.NAME"; break;
+                case 2: s = name; break;
                 case 3: s = "K.EROEFFNUNGSDATUM"; break;
                 case 4: s = "K.SALDO"; break;
                 case 5: s = "K.Kautions_Soll"; break;
-                default: s = "K.KONTONR"; break;
+                default: s = standard; break;
             }
-            return " ORDER BY " + s + (desc ? " DESC" : "");
+            return " ORDER BY " + s + (desc ? " DESC" : "") + ", K.KONTONR";
         }
 
         private const string m_sMKKSpalten = "K.KONTO_ID, K.KONTONR, K.MieterNr, K.NR_ZUSATZ, P.NAME AS Name, P.VORNAME AS Vorname, K.EROEFFNUNGSDATUM, K.Kautions_Soll AS Kaution, K.SALDO AS Saldo, " +
             "K.StatusClosed, K.Auszahlung, K.Aufloesungsdatum";
 
-        /// <summary>The rental deposit accounts of the variant (0: all) for the MKK stock report; OhneAFK leaves out the catch-all accounts.</summary>
+        /// <summary>
+        /// The rental deposit accounts of the variant (0: all) for the MKK stock report, by default in the
+        /// order of the account type (GPV); OhneAFK leaves out the catch-all accounts.
+        /// </summary>
         public static DataTable MKK_KontenBestand(long gpvID, int eigenkapital, int status, int sorter, bool sort_desc, bool OhneAFK)
         {
-            return Read("SELECT " + m_sMKKSpalten + " FROM T_KONTEN K LEFT JOIN T_PERSONEN P ON P.PERSON_ID=K.PERSON_ID WHERE K.Status=1" +
-                (gpvID > 0 ? " AND K.GPV_ID=@GPV_ID" : "") + FilterKonten(eigenkapital, status) + (OhneAFK ? " AND K.IsAuffang=0" : "") + SortMKK(sorter, sort_desc),
+            return DBC_Sql.Read("SELECT " + m_sMKKSpalten + " FROM T_KONTEN K LEFT JOIN T_PERSONEN P ON P.PERSON_ID=K.PERSON_ID WHERE K.Status=1" +
+                (gpvID > 0 ? " AND K.GPV_ID=@GPV_ID" : "") + FilterKonten(eigenkapital, status) + (OhneAFK ? " AND K.IsAuffang=0" : "") + SortMKK(sorter, sort_desc, "P.NAME", "K.GPV_ID"),
                 "GPV_ID", gpvID);
         }
 
         /// <summary>
         /// As MKK_KontenBestand, without the catch-all accounts, with up to four tenants, the
-        /// tenant's address and the property manager (WU) of each account.
+        /// tenant's address and the property manager (WU) of each account, by default in the order of the manager.
         /// </summary>
         public static DataTable MKK_KontenBestand2(long gpvID, int eigenkapital, int status, int sorter, bool sort_desc)
         {
@@ -764,8 +703,8 @@ namespace SBUL_BusinessLogic
                 "K.EROEFFNUNGSDATUM, K.Kautions_Soll AS Kaution, K.SALDO AS Saldo, K.StatusClosed, K.Auszahlung, K.Aufloesungsdatum, " +
                 "W.NAME AS `WU-Name`, W.STRASSE_NR AS `WU-Strasse-Nr`, W.POSTLEITZAHL AS `WU-Plz`, W.ORT AS `WU-Ort`, W.SK_Treu AS `Sammelkonto-TH`" + mieter +
                 " FROM T_KONTEN K" + joins + " LEFT JOIN T_MKK_WU W ON W.WU_ID=K.WU_ID WHERE K.Status=1 AND K.IsAuffang=0" +
-                (gpvID > 0 ? " AND K.GPV_ID=@GPV_ID" : "") + FilterKonten(eigenkapital, status) + SortMKK(sorter, sort_desc).Replace("P.NAME", "P1.NAME");
-            return Read(sql, "GPV_ID", gpvID);
+                (gpvID > 0 ? " AND K.GPV_ID=@GPV_ID" : "") + FilterKonten(eigenkapital, status) + SortMKK(sorter, sort_desc, "P1.NAME", "W.NAME");
+            return DBC_Sql.Read(sql, "GPV_ID", gpvID);
         }
 
         /// <summary>
@@ -782,7 +721,7 @@ namespace SBUL_BusinessLogic
                 (status == 1 ? " AND K.StatusClosed=0" : status == 2 ? " AND K.StatusClosed=1" : "") +
                 " GROUP BY K.KONTO_ID, K.KONTONR, K.NR_ZUSATZ, K.GP_VARIANTE, P.NAME, P.VORNAME" +
                 (zinsGT0 ? " HAVING SUM(S.Zinsaufwand)>0" : "") + " ORDER BY K.KONTONR";
-            return Read(sql, "von", von.Date, "bis", bis.Date.AddDays(1), "GPV_ID", gpvID);
+            return DBC_Sql.Read(sql, "von", von.Date, "bis", bis.Date.AddDays(1), "GPV_ID", gpvID);
         }
 
         /// <summary>
@@ -791,7 +730,7 @@ namespace SBUL_BusinessLogic
         /// </summary>
         private static DataTable SumUnbestaetigt(string typ, long kontoID, long gpvID, string betrag)
         {
-            return Read("SELECT COUNT(*) AS Anzahl, SUM(" + betrag + ") AS Summe FROM T_REPORTS R INNER JOIN T_TRANS T ON T.TRANS_ID=R.TRANS_ID " +
+            return DBC_Sql.Read("SELECT COUNT(*) AS Anzahl, SUM(" + betrag + ") AS Summe FROM T_REPORTS R INNER JOIN T_TRANS T ON T.TRANS_ID=R.TRANS_ID " +
                 "WHERE R.Typ=@Typ AND T.DATE_appr_Inst IS NULL AND IFNULL(T.Storniert,0)=0" +
                 (kontoID > 0 ? " AND R.KONTO_ID=@KONTO_ID" : "") + (gpvID > 0 ? " AND R.GPV_ID=@GPV_ID" : ""),
                 "Typ", typ, "KONTO_ID", kontoID, "GPV_ID", gpvID);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Linq;
 using ZenmeVio;
 
@@ -29,7 +28,7 @@ namespace SBUL_BusinessLogic
         }
 
         private readonly Art m_Art;
-        protected int m_Jahr;
+        private int m_Jahr;
 
         public long GPV_ID;
         public long REPORT_ID;
@@ -90,28 +89,18 @@ namespace SBUL_BusinessLogic
         /// <summary>Writes one row per key whose deduction or credit is not zero, all in one transaction.</summary>
         public bool DBWrite()
         {
-            return DBC_Sql.Run(cn =>
+            DBC_Sql.InTransaction(null, cmd =>
             {
-                DbTransaction tr = cn.BeginTransaction();
-                try
+                foreach (TKey k in new HashSet<TKey>(Split.Keys.Concat(Split_G.Keys)))
                 {
-                    foreach (TKey k in new HashSet<TKey>(Split.Keys.Concat(Split_G.Keys)))
-                    {
-                        Split.TryGetValue(k, out decimal s);
-                        Split_G.TryGetValue(k, out decimal g);
-                        if (s != 0m || g != 0m)
-                            DBC_Sql.Insert(cn, tr, m_Art.Table, "REPORT_ID", REPORT_ID, "GPV_ID", GPV_ID, "Jahr", m_Jahr,
-                                "Anzahl", Anzahl, m_Art.KeyColumn, k, "Split", s, "Split_G", g);
-                    }
-                    tr.Commit();
-                    return true;
-                }
-                catch
-                {
-                    tr.Rollback();
-                    throw;
+                    Split.TryGetValue(k, out decimal s);
+                    Split_G.TryGetValue(k, out decimal g);
+                    if (s != 0m || g != 0m)
+                        DBC_Sql.Insert(cmd.Connection, cmd.Transaction, m_Art.Table, "REPORT_ID", REPORT_ID, "GPV_ID", GPV_ID, "Jahr", m_Jahr,
+                            "Anzahl", Anzahl, m_Art.KeyColumn, k, "Split", s, "Split_G", g);
                 }
             });
+            return true;
         }
 
         /// <summary>Writes the split; every save mode adds the rows of this report.</summary>

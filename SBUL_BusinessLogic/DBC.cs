@@ -7,22 +7,60 @@ using ZenmeVio;
 
 namespace SBUL_BusinessLogic
 {
-    /// <summary>Small ADO.NET helpers for the row classes: commands with named parameters (@name).</summary>
+    /// <summary>Small ADO.NET helpers of the business logic: commands with named parameters (name, value, name, value …).</summary>
     internal static class DBC_Sql
     {
+        private static DbType TypeOf(object value)
+        {
+            if (value is long) return DbType.Int64;
+            if (value is int) return DbType.Int32;
+            if (value is decimal) return DbType.Decimal;
+            if (value is DateTime) return DbType.DateTime;
+            if (value is bool) return DbType.Boolean;
+            return DbType.String;
+        }
+
+        /// <summary>Sets text and parameters on cmd, replacing those it had.</summary>
+        public static DbCommand Prepare(DbCommand cmd, string sql, params object[] nameValues)
+        {
+            cmd.Parameters.Clear();
+            cmd.CommandText = sql;
+            for (int i = 0; i + 1 < nameValues.Length; i += 2)
+                CU_DBAccess.getInstance.CmdAddParameter(cmd, nameValues[i].ToString(), TypeOf(nameValues[i + 1]), nameValues[i + 1]);
+            return cmd;
+        }
+
+        /// <summary>A command of the provider, without connection.</summary>
+        public static DbCommand Cmd(string sql, params object[] nameValues)
+        {
+            return Prepare(CU_DBAccess.getInstance.Provider.CreateCommand(), sql, nameValues);
+        }
+
         public static DbCommand Cmd(DbConnection cn, DbTransaction tr, string sql, params object[] nameValues)
         {
             DbCommand cmd = cn.CreateCommand();
             cmd.Transaction = tr;
-            cmd.CommandText = sql;
-            for (int i = 0; i + 1 < nameValues.Length; i += 2)
-            {
-                DbParameter p = cmd.CreateParameter();
-                p.ParameterName = "@" + nameValues[i];
-                p.Value = nameValues[i + 1] ?? DBNull.Value;
-                cmd.Parameters.Add(p);
-            }
-            return cmd;
+            return Prepare(cmd, sql, nameValues);
+        }
+
+        /// <summary>Reads on a connection of its own.</summary>
+        public static DataTable Read(string sql, params object[] nameValues)
+        {
+            using (DbCommand cmd = Cmd(sql, nameValues))
+                return CU_DBAccess.getInstance.DBRead(cmd);
+        }
+
+        /// <summary>The first row read, null when there is none.</summary>
+        public static DataRow LookUp(string sql, params object[] nameValues)
+        {
+            DataTable dt = Read(sql, nameValues);
+            return dt.Rows.Count > 0 ? dt.Rows[0] : null;
+        }
+
+        /// <summary>Executes on a connection of its own; returns the number of rows changed.</summary>
+        public static int Execute(string sql, params object[] nameValues)
+        {
+            return Run(cn => Cmd(cn, null, sql, nameValues).ExecuteNonQuery());
         }
 
         /// <summary>Inserts one row (column, value, column, value …) and returns its new id.</summary>
@@ -35,7 +73,7 @@ namespace SBUL_BusinessLogic
                 pars += (pars.Length > 0 ? ",@" : "@") + nameValues[i];
             }
             Cmd(cn, tr, "INSERT INTO " + table + " (" + cols + ") VALUES (" + pars + ")", nameValues).ExecuteNonQuery();
-            return Convert.ToInt64(Cmd(cn, tr, "SELECT LAST_INSERT_ID()").ExecuteScalar());
+            return CU_DBAccess.getInstance.DBCLastInsertId(cn, tr);
         }
 
         /// <summary>Runs work on a new connection and closes it again.</summary>
@@ -74,14 +112,6 @@ namespace SBUL_BusinessLogic
             {
                 CU_DBAccess.getInstance.DBClose(cn);
             }
-        }
-
-        public static DataRow ReadRow(DbConnection cn, string sql, params object[] nameValues)
-        {
-            DataTable dt = new DataTable();
-            using (DbDataReader r = Cmd(cn, null, sql, nameValues).ExecuteReader())
-                dt.Load(r);
-            return dt.Rows.Count > 0 ? dt.Rows[0] : null;
         }
 
         public static object Val(DataRow dr, string col)
@@ -175,7 +205,7 @@ namespace SBUL_BusinessLogic
         /// <summary>The stored transaction with this id.</summary>
         public DBC_Trans(long trans_id)
         {
-            DataRow dr = DBC_Sql.Run(cn => DBC_Sql.ReadRow(cn, "SELECT * FROM T_TRANS WHERE TRANS_ID=@TRANS_ID", "TRANS_ID", trans_id));
+            DataRow dr = DBC_Sql.LookUp("SELECT * FROM T_TRANS WHERE TRANS_ID=@TRANS_ID", "TRANS_ID", trans_id);
             if (dr == null)
                 throw new Exception("Transaktion " + trans_id + " nicht gefunden");
             m_TransID = trans_id;
@@ -204,11 +234,11 @@ namespace SBUL_BusinessLogic
         {
             if (m_TransID <= 0)
                 throw new Exception("Transaktion ist noch nicht gespeichert");
-            return DBC_Sql.Run(cn => DBC_Sql.Cmd(cn, null,
+            return DBC_Sql.Execute(
                 "UPDATE T_TRANS SET KONTO_ID=@KONTO_ID, USER_ID=@USER_ID, TRANS_ID_appr=@TRANS_ID_appr, Prev_TRANS_ID=@Prev_TRANS_ID, Storniert=@Storniert WHERE TRANS_ID=@TRANS_ID",
                 "KONTO_ID", KONTO_ID, "USER_ID", USER_ID, "TRANS_ID_appr", TRANS_ID_appr,
                 "Prev_TRANS_ID", Prev_TRANS_ID > 0 ? (object)Prev_TRANS_ID : null, "Storniert", Storniert,
-                "TRANS_ID", m_TransID).ExecuteNonQuery() == 1);
+                "TRANS_ID", m_TransID) == 1;
         }
     }
 
@@ -406,13 +436,13 @@ namespace SBUL_BusinessLogic
         /// <summary>The stored certificate with this id, with account, holder and landlord data.</summary>
         public DBC_Steuerbesch(long steuerbesch_id)
         {
-            DataRow dr = DBC_Sql.Run(cn => DBC_Sql.ReadRow(cn,
+            DataRow dr = DBC_Sql.LookUp(
                 "SELECT S.*, K.KONTONR, K.IsAuffang, K.MieterNr, P.NAME, P.VORNAME, P.Strasse, P.HausNr, P.HausNr_Zusatz, P.POSTLEITZAHL, P.ORT," +
                 " W.NAME AS WU_NAME, W.Bezeichnung AS WU_Bezeichnung, W.STRASSE_NR AS WU_STRASSE_NR, W.POSTLEITZAHL AS WU_POSTLEITZAHL, W.ORT AS WU_ORT" +
                 " FROM T_STEUERBESCH S INNER JOIN T_KONTEN K ON K.KONTO_ID = S.KONTO_ID" +
                 " LEFT JOIN T_PERSONEN P ON P.PERSON_ID = K.PERSON_ID" +
                 " LEFT JOIN T_MKK_WU W ON W.WU_ID = K.WU_ID" +
-                " WHERE S.STEUERBESCH_ID=@STEUERBESCH_ID", "STEUERBESCH_ID", steuerbesch_id));
+                " WHERE S.STEUERBESCH_ID=@STEUERBESCH_ID", "STEUERBESCH_ID", steuerbesch_id);
             if (dr == null)
                 throw new Exception("Steuerbescheinigung " + steuerbesch_id + " nicht gefunden");
             KONTO_ID = DBC_Sql.Long(dr, "KONTO_ID");

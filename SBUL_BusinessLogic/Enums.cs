@@ -13,7 +13,7 @@ namespace SBUL_BusinessLogic
         /// <summary>Only active GPVs.</summary>
         active_only = 1,
         OnlyActive = active_only,
-        /// <summary>Only active GPVs that are savings accounts (interest-bearing, not rental deposits).</summary>
+        /// <summary>Only active GPVs that hold accounts.</summary>
         OnlySparkonten = 2,
         /// <summary>Every GPV not flagged as deleted.</summary>
         RM_AllExceptDeleted = 3

@@ -109,54 +109,32 @@ namespace TelraRa
         }
 
         /// <summary>
-        /// Sets KontoSaldo of every posting (T_NACHTRAEGE) of the account in booking order. Going
-        /// back from the current account balance (bVomKontosaldo), the last posting carries the
-        /// balance and each earlier one the later balance less the later amount; otherwise the
-        /// amounts are added up from zero.
+        /// Sets KontoSaldo of every posting (T_NACHTRAEGE) of the account, going back from the
+        /// current account balance: the last posting carries the balance and each earlier one the
+        /// later balance less the later amount.
         /// </summary>
         public void NachtragsSalden_Berechnen(DbConnection conn, DbTransaction trans, DataRow konto, bool bVomKontosaldo)
         {
-            long konto_id = Convert.ToInt64(konto["KONTO_ID"]);
-            DataTable dtNT = CU_DBAccess.getInstance.DBCTRead(string.Format(
-                "SELECT NACHTRAGS_ID, NACHTRAGS_BETRAG FROM T_NACHTRAEGE WHERE KONTO_ID={0} ORDER BY BUCHUNGS_TAG, NACHTRAGS_ID", konto_id), conn, trans);
-            decimal[] salden = new decimal[dtNT.Rows.Count];
-            decimal saldo = 0;
-            if (bVomKontosaldo)
-            {
-                DataTable dtKonto = CU_DBAccess.getInstance.DBCTRead(string.Format("SELECT SALDO FROM T_KONTEN WHERE KONTO_ID={0}", konto_id), conn, trans);
-                saldo = dtKonto.Rows.Count == 0 || dtKonto.Rows[0]["SALDO"] == DBNull.Value ? 0 : Convert.ToDecimal(dtKonto.Rows[0]["SALDO"]);
-                for (int i = salden.Length - 1; i >= 0; i--)
-                {
-                    salden[i] = saldo;
-                    saldo -= NTBetrag(dtNT.Rows[i]);
-                }
-            }
-            else
-            {
-                for (int i = 0; i < salden.Length; i++)
-                {
-                    saldo += NTBetrag(dtNT.Rows[i]);
-                    salden[i] = saldo;
-                }
-            }
-
             DbCommand cmd = CU_DBAccess.getInstance.Provider.CreateCommand();
-            cmd.Connection = conn;
-            cmd.Transaction = trans;
+            CU_DBAccess.getInstance.CmdAddParameter(cmd, "KONTO_ID", DbType.Int64, Convert.ToInt64(konto["KONTO_ID"]));
+            // read anew: the caller may have changed the balance in this transaction after reading konto
+            cmd.CommandText = "SELECT SALDO FROM T_KONTEN WHERE KONTO_ID=@KONTO_ID";
+            DataTable dtKonto = CU_DBAccess.getInstance.DBCTRead(cmd, conn, trans);
+            decimal saldo = dtKonto.Rows.Count == 0 || dtKonto.Rows[0]["SALDO"] == DBNull.Value ? 0 : Convert.ToDecimal(dtKonto.Rows[0]["SALDO"]);
+            cmd.CommandText = "SELECT NACHTRAGS_ID, NACHTRAGS_BETRAG FROM T_NACHTRAEGE WHERE KONTO_ID=@KONTO_ID ORDER BY BUCHUNGS_TAG DESC, NACHTRAGS_ID DESC";
+            DataTable dtNT = CU_DBAccess.getInstance.DBCTRead(cmd, conn, trans);
+
+            cmd.Parameters.Clear();
             cmd.CommandText = CU_DBAccess.getInstance.CreateUpdateCmdtxt("T_NACHTRAEGE", new string[] { "KontoSaldo" }, "NACHTRAGS_ID");
             CU_DBAccess.getInstance.CmdAddParameter(cmd, "KontoSaldo", DbType.Decimal, 0M);
             CU_DBAccess.getInstance.CmdAddParameter(cmd, "NACHTRAGS_ID", DbType.Int64, 0L);
-            for (int i = 0; i < salden.Length; i++)
+            foreach (DataRow dr in dtNT.Rows)
             {
-                CU_DBAccess.getInstance.CmdSetParameter(cmd, "KontoSaldo", salden[i]);
-                CU_DBAccess.getInstance.CmdSetParameter(cmd, "NACHTRAGS_ID", dtNT.Rows[i]["NACHTRAGS_ID"]);
+                CU_DBAccess.getInstance.CmdSetParameter(cmd, "KontoSaldo", saldo);
+                CU_DBAccess.getInstance.CmdSetParameter(cmd, "NACHTRAGS_ID", dr["NACHTRAGS_ID"]);
                 cmd.ExecuteNonQuery();
+                saldo -= dr["NACHTRAGS_BETRAG"] == DBNull.Value ? 0 : Convert.ToDecimal(dr["NACHTRAGS_BETRAG"]);
             }
-        }
-
-        private static decimal NTBetrag(DataRow dr)
-        {
-            return dr["NACHTRAGS_BETRAG"] == DBNull.Value ? 0 : Convert.ToDecimal(dr["NACHTRAGS_BETRAG"]);
         }
     }
 }

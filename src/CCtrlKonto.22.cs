@@ -70,19 +70,8 @@ namespace TelraRa
                 throw new Exception("Konto nicht gefunden");
             DataRow kto = tKonto.Rows[0];
             TeilStorno_KontoSaldo(sqlCmd, kto, betrag, auszahlung);
-            decimal saldo = getKontoSaldo(sqlCmd, kontoID);
             decimal wert = auszahlung ? -Math.Abs(betrag) : Math.Abs(betrag);
-            string textz = CBuLoStD.GetNTTEXTZByTechName(auszahlung ? "AUSZ" : "EINZ");
-
-            string[] cols = { DBNachtraege.KONTO_ID, DBNachtraege.TRANS_ID, "UMSATZ_ID", "KONTONR", "BUCHUNGS_TAG", "NACHTRAGS_ART", "NACHTRAGS_TEXTZ", "WAEHRUNGS_SCHL",
-                "NACHTRAGS_BETRAG", "BETRAGS_TXT", "KontoSaldo", "KontoSaldo_Quelle", "sollhaben", "ZUSATZTXT", "ValidSince", "ChangedBy" };
-            object[] werte = { kontoID, transID, CBuloKonto.CreateUmsatzID(kto["KONTONR"].ToString(), textz), kto["KONTONR"].ToString(), CU_DBAccess.OleDbTime(bDatum), "3", textz, "EUR",
-                wert, wert.ToString(), saldo, "B", wert > 0 ? "H" : "S", zusatz, CU_DBAccess.OleDbTime(CU_GV.Now), SCUser.CUser.getInstance.WinLogin };
-            sqlCmd.Parameters.Clear();
-            sqlCmd.CommandText = CU_DBAccess.CreateInsertCmdtxt(DBNachtraege.T_NACHTRAEGE, cols);
-            for (int i = 0; i < cols.Length; i++)
-                CU_DBAccess.getInstance.CmdAddParameter(sqlCmd, cols[i], werte[i] is decimal ? DbType.Decimal : werte[i] is long ? DbType.Int64 : werte[i] is DateTime ? DbType.DateTime : DbType.String, werte[i]);
-            sqlCmd.ExecuteNonQuery();
+            CBuloKonto.Nachtrag_Insert(sqlCmd, kto, transID, bDatum, CBuLoStD.GetNTTEXTZByTechName(auszahlung ? "AUSZ" : "EINZ"), wert, getKontoSaldo(sqlCmd, kontoID), 'B', zusatz);
 
             // As in EinAuszahlung: both report balances hold the booked amount.
             new DBC_Report(auszahlung ? "D" : "C")

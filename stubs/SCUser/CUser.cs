@@ -19,14 +19,7 @@ namespace SCUser
         /// <summary>The user control (sign-in with rights) is switched on.</summary>
         public static bool UsrCtrlActivated { get { return true; } }
 
-        public string WinLogin
-        {
-            get
-            {
-                DataRow dr = Row();
-                return dr != null && dr["WinLogin"] != DBNull.Value ? dr["WinLogin"].ToString() : Environment.UserName;
-            }
-        }
+        public string WinLogin { get { return Environment.UserName; } }
 
         public long USER_ID
         {

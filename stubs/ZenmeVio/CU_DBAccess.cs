@@ -38,7 +38,7 @@ namespace ZenmeVio
         /// command's transaction is not checked by the driver (as with the maker's driver), so a
         /// lookup on a connection inside a transaction runs in that transaction.
         /// </summary>
-        public string ConnectionString
+        private string ConnectionString
         {
             get
             {

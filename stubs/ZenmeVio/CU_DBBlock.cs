@@ -26,8 +26,6 @@ namespace ZenmeVio
             using (DbConnection cn = db.DBOpen())
             using (DbCommand cmd = cn.CreateCommand())
             {
-                cmd.CommandText = "INSERT IGNORE INTO T_DBBLOCK (ID, Blocked) VALUES (1, 0)";
-                cmd.ExecuteNonQuery();
                 cmd.CommandText = "UPDATE T_DBBLOCK SET Blocked=@Blocked, BlockedBy=@BlockedBy, BlockedSince=@BlockedSince WHERE ID=1"
                     + (block ? " AND Blocked=0" : "");
                 db.CmdAddParameter(cmd, "Blocked", DbType.Boolean, block);

@@ -76,9 +76,8 @@ namespace ZenmeVio
             get
             {
                 bool wert = false;
-                DbConnection cn = CU_DBAccess.getInstance.DBOpen();
-                try { CU_Property.DBCReadBoolProperty(cn, "ZinsAbgrenzung_Forced", ref wert); }
-                finally { CU_DBAccess.getInstance.DBClose(cn); }
+                using (DbConnection cn = CU_DBAccess.getInstance.DBOpen())
+                    CU_Property.DBCReadBoolProperty(cn, "ZinsAbgrenzung_Forced", ref wert);
                 return wert;
             }
         }
@@ -90,9 +89,8 @@ namespace ZenmeVio
         private static string Prop(string name)
         {
             string wert = string.Empty;
-            DbConnection cn = CU_DBAccess.getInstance.DBOpen();
-            try { CU_Property.DBCReadStringProperty(cn, name, ref wert); }
-            finally { CU_DBAccess.getInstance.DBClose(cn); }
+            using (DbConnection cn = CU_DBAccess.getInstance.DBOpen())
+                CU_Property.DBCReadStringProperty(cn, name, ref wert);
             return wert;
         }
     }

@@ -53,8 +53,6 @@ namespace ZenmeVio
     /// </summary>
     public static class CU_Logging
     {
-        [ThreadStatic] private static bool m_bImLog;
-
         public static void Log(U_LogType typ, string meldung)
         {
             Log(typ, meldung, string.Empty, string.Empty);
@@ -63,22 +61,13 @@ namespace ZenmeVio
         public static void Log(U_LogType typ, string meldung, string info, string detail)
         {
             DateTime jetzt = DateTime.Now;
-            // A log call from inside the DB access (while logging) goes straight to the file.
-            if (!m_bImLog)
+            try
             {
-                m_bImLog = true;
-                try
-                {
-                    LogDB(jetzt, typ, meldung, info, detail);
-                    return;
-                }
-                catch (Exception)
-                {
-                }
-                finally
-                {
-                    m_bImLog = false;
-                }
+                LogDB(jetzt, typ, meldung, info, detail);
+                return;
+            }
+            catch (Exception)
+            {
             }
             try
             {
@@ -94,24 +83,17 @@ namespace ZenmeVio
         private static void LogDB(DateTime jetzt, U_LogType typ, string meldung, string info, string detail)
         {
             CU_DBAccess db = CU_DBAccess.getInstance;
-            DbConnection cn = db.DBOpen();
-            try
+            using (DbConnection cn = db.DBOpen())
+            using (DbCommand cmd = cn.CreateCommand())
             {
-                using (DbCommand cmd = cn.CreateCommand())
-                {
-                    cmd.CommandText = CU_DBAccess.CreateInsertCmdtxt("T_LOG", new string[] { "DATUM", "TYP", "WINLOGIN", "MELDUNG", "INFO", "DETAIL" });
-                    db.CmdAddParameter(cmd, "DATUM", DbType.DateTime, CU_DBAccess.OleDbTime(jetzt));
-                    db.CmdAddParameter(cmd, "TYP", DbType.String, Stufe(typ));
-                    db.CmdAddParameter(cmd, "WINLOGIN", DbType.String, Environment.UserName);
-                    db.CmdAddParameter(cmd, "MELDUNG", DbType.String, meldung ?? string.Empty);
-                    db.CmdAddParameter(cmd, "INFO", DbType.String, info ?? string.Empty);
-                    db.CmdAddParameter(cmd, "DETAIL", DbType.String, detail ?? string.Empty);
-                    cmd.ExecuteNonQuery();
-                }
-            }
-            finally
-            {
-                db.DBClose(cn);
+                cmd.CommandText = CU_DBAccess.CreateInsertCmdtxt("T_LOG", new string[] { "DATUM", "TYP", "WINLOGIN", "MELDUNG", "INFO", "DETAIL" });
+                db.CmdAddParameter(cmd, "DATUM", DbType.DateTime, CU_DBAccess.OleDbTime(jetzt));
+                db.CmdAddParameter(cmd, "TYP", DbType.String, Stufe(typ));
+                db.CmdAddParameter(cmd, "WINLOGIN", DbType.String, Environment.UserName);
+                db.CmdAddParameter(cmd, "MELDUNG", DbType.String, meldung ?? string.Empty);
+                db.CmdAddParameter(cmd, "INFO", DbType.String, info ?? string.Empty);
+                db.CmdAddParameter(cmd, "DETAIL", DbType.String, detail ?? string.Empty);
+                cmd.ExecuteNonQuery();
             }
         }
 

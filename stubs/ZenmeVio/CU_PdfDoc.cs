@@ -96,12 +96,10 @@ namespace ZenmeVio
             return p;
         }
 
-        /// <summary>Landscape (true) or portrait; called before Open, or takes effect on the next page.</summary>
+        /// <summary>Landscape (true) or portrait; called before Open.</summary>
         public void Rotate(bool landscape)
         {
             m_PageSize = landscape ? PageSize.A4.Rotate() : PageSize.A4;
-            if (Doc != null)
-                Doc.SetPageSize(m_PageSize);
         }
 
         public void Open()

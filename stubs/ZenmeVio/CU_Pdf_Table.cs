@@ -23,15 +23,15 @@ namespace ZenmeVio
 
         public class CU_Pdf_Column
         {
-            public float Width;
-            public int Align;
-            public float FontSize;
-            public int FontAttr;
-            public int Border;
+            internal float Width;
+            internal int Align;
+            internal float FontSize;
+            internal int FontAttr;
+            internal int Border;
             public int PadLeft;
-            public int PadTop;
-            public int PadRight;
-            public int PadBottom;
+            internal int PadTop;
+            internal int PadRight;
+            internal int PadBottom;
         }
 
         private static BaseFont m_BaseFont;
@@ -79,9 +79,9 @@ namespace ZenmeVio
             });
         }
 
-        public void AddColumn(float width, U_HAlign align, float fontsize = _DEFAULT_FONTSZ)
+        public void AddColumn(float width, U_HAlign align)
         {
-            AddColumn(width, (int)align, fontsize);
+            AddColumn(width, (int)align);
         }
 
         public void AddColumn(float width, CU_Pdf_HAlign align, float fontsize = _DEFAULT_FONTSZ)

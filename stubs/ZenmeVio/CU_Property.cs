@@ -16,7 +16,7 @@ namespace ZenmeVio
             CU_DBAccess db = CU_DBAccess.getInstance;
             using (DbCommand cmd = cn.CreateCommand())
             {
-                cmd.CommandText = string.Format("SELECT * FROM T_PROPERTY WHERE {0}", DBGet.GenPara("PROP_NAME"));
+                cmd.CommandText = "SELECT * FROM T_PROPERTY WHERE PROP_NAME=@PROP_NAME";
                 db.CmdAddParameter(cmd, "PROP_NAME", DbType.String, name);
                 return db.DBLookUp(cmd);
             }

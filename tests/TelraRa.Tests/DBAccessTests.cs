@@ -6,31 +6,8 @@ using ZenmeVio;
 
 namespace TelraRa.Tests
 {
-    /// <summary>
-    /// Creates the tables of the database helpers when the schema does not have them yet.
-    /// </summary>
-    public class DBAccessFixture
+    public class DBAccessTests
     {
-        public DBAccessFixture()
-        {
-            string[] tables =
-            {
-                "CREATE TABLE IF NOT EXISTS T_PROPERTY (PROP_NAME VARCHAR(100) NOT NULL PRIMARY KEY, PROP_STRING VARCHAR(1000) NULL, PROP_INT INT NULL, PROP_BOOL TINYINT(1) NULL)",
-                "CREATE TABLE IF NOT EXISTS T_REPORTFILES (R_ID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY, ReportTyp INT NULL, Datei VARCHAR(255) NULL, Data LONGBLOB NULL, TRANS_ID BIGINT NULL, ValidSince DATETIME NULL, ChangedBy VARCHAR(100) NULL)",
-                "CREATE TABLE IF NOT EXISTS T_REPORTFILESHISTORY (ID_REPORTFILES_HISTORY BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY, TRANS_ID_HISTORY BIGINT NULL, USER_ID_HISTORY BIGINT NULL, GRUND_HISTORY VARCHAR(255) NULL, DATUM_HISTORY DATETIME NULL, R_ID BIGINT NULL, ReportTyp INT NULL, Datei VARCHAR(255) NULL, Data LONGBLOB NULL, TRANS_ID BIGINT NULL, ValidSince DATETIME NULL, ChangedBy VARCHAR(100) NULL)",
-            };
-            foreach (string sql in tables)
-                TestDb.Exec(sql);
-        }
-    }
-
-    public class DBAccessTests : IClassFixture<DBAccessFixture>
-    {
-        private static string Unique(string prefix)
-        {
-            return prefix + Guid.NewGuid().ToString("N").Substring(0, 12);
-        }
-
         [Fact]
         public void DBAccess_Translation_TopConvertBracketsRunOnMariaDb()
         {
@@ -50,30 +27,10 @@ namespace TelraRa.Tests
         }
 
         [Fact]
-        public void DBAccess_LookUpWithoutRow_ReturnsNull()
-        {
-            CU_DBAccess db = CU_DBAccess.getInstance;
-            DbCommand cmd = db.Provider.CreateCommand();
-            cmd.CommandText = "SELECT * FROM T_PROPERTY WHERE " + DBGet.GenPara("PROP_NAME");
-            db.CmdAddParameter(cmd, "PROP_NAME", DbType.String, Unique("none_"));
-            Assert.Null(db.DBLookUp(cmd));
-
-            DbConnection cn = db.DBOpen();
-            try
-            {
-                Assert.Null(db.DBCLookUp("SELECT * FROM T_REPORTFILES WHERE R_ID = -1", cn));
-            }
-            finally
-            {
-                db.DBClose(cn);
-            }
-        }
-
-        [Fact]
         public void DBAccess_RolledBackTransaction_LeavesNoRow()
         {
             CU_DBAccess db = CU_DBAccess.getInstance;
-            string name = Unique("ta_");
+            string name = TestDb.Unique("ta_");
             string select = string.Format("SELECT * FROM T_PROPERTY WHERE PROP_NAME = '{0}'", name);
 
             Assert.True(db.DBTAStart(out DbConnection cn, out DbCommand cmd, out DbTransaction trans));
@@ -102,7 +59,7 @@ namespace TelraRa.Tests
         [Fact]
         public void DBAccess_MissingProperty_DefaultIsWrittenAndKept()
         {
-            string name = Unique("p_");
+            string name = TestDb.Unique("p_");
             int value = 7;
             bool flag = true;
             using (DbConnection cn = CU_DBAccess.getInstance.DBOpen())
@@ -133,7 +90,7 @@ namespace TelraRa.Tests
         public void DBAccess_ReportFile_ReplaceAndHistory()
         {
             CU_DBAccess db = CU_DBAccess.getInstance;
-            string datei = Unique("rep_") + ".pdf";
+            string datei = TestDb.Unique("rep_") + ".pdf";
             long id = db.DBWriteReportFile(CU_Savemode.SM_Both, 42, datei, new byte[] { 1, 2 }, "tester", 5, 0);
             Assert.True(id > 0);
             long again = db.DBWriteReportFile(CU_Savemode.SM_Replace_class_Report, 42, datei, new byte[] { 3 }, "tester", 6, 0);

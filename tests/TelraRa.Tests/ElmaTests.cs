@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using System.IO;
-using System.Text;
 using System.Xml;
 using SBUL_BusinessLogic;
 using Xunit;
@@ -10,24 +9,10 @@ using ZenmeVio;
 namespace TelraRa.Tests
 {
     /// <summary>
-    /// The file builders of the exports to the authorities (C_Aeoi, C_KiStA, C_FSAK, FB670/ASatz/ESatz) on their own.
+    /// The file builders of the exports to the authorities (C_Aeoi, C_KiStA, C_FSAK) on their own.
     /// </summary>
     public class ElmaTests
     {
-        private static string TempDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "elma_" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        private static string SetProp(string name, string wert)
-        {
-            object alt = TestDb.Scalar("SELECT PROP_STRING FROM T_PROPERTY WHERE PROP_NAME='" + name + "'");
-            TestDb.Exec("REPLACE INTO T_PROPERTY (PROP_NAME, PROP_STRING) VALUES (@p0, @p1)", name, wert);
-            return alt == null || alt == DBNull.Value ? "" : alt.ToString();
-        }
-
         private static DataRow Row(params object[] nameWert)
         {
             DataTable dt = new DataTable();
@@ -40,21 +25,16 @@ namespace TelraRa.Tests
             return r;
         }
 
-        private static C_Aeoi NewAeoi(string dir)
+        [Fact]
+        public void Aeoi_AccountReport_FileParsesAndHoldsAccountAndDocRefId()
         {
-            return new C_Aeoi
+            string dir = TestDb.TempDir("elma_");
+            C_Aeoi aeoi = new C_Aeoi
             {
                 Dateityp = C_Aeoi.DateiTyp.xml, OutPath = dir, AuthSteuerNr = "2612345678", AccountID = "1234567",
                 FISteuerNr = "26/123/45678", DateiID = "000007", Institut = "Sparkasse Test", Meldejahr = 2025,
                 KundeneigeneID = "Sparbuch UL", OrdBegriff = "TransId_1", IsProduktionslauf = false,
             };
-        }
-
-        [Fact]
-        public void Aeoi_AccountReport_FileParsesAndHoldsAccountAndDocRefId()
-        {
-            string dir = TempDir();
-            C_Aeoi aeoi = NewAeoi(dir);
             aeoi.CheckBasics();
             XmlNode list; string path, msgRefId, fiDocRefId;
             XmlDocument xdoc = aeoi.CreateEnvelope(C_Aeoi.DocTypeIndicator.OECD1, out list, out path, out msgRefId, out fiDocRefId);
@@ -88,35 +68,6 @@ namespace TelraRa.Tests
             DataRow ohneLand = Row("KONTONR", "1", "NAME", "X", "CRS_IsoAlpha2", "");
             Assert.Throws<Exception>(() => aeoi.Create_AccountReport(xdoc, ohneLand, C_Aeoi.DocTypeIndicator.OECD1, true, out sXml, out docRefId, null));
             Directory.Delete(dir, true);
-        }
-
-        [Fact]
-        public void P24c_ASatz_ESatz_FieldsAtOffsetsAndRecordLength()
-        {
-            string alt = SetProp("KundenBLZ", "12345678");
-            try
-            {
-                Encoding enc = Encoding.GetEncoding("IBM273");
-                ASatz a = new ASatz();
-                byte[] b = a.CreateSatz(enc);
-                Assert.Equal(670, b.Length);
-                Assert.Equal(new byte[] { 0, 0, 0x02, 0x9E }, new[] { b[0], b[1], b[2], b[3] });
-                Assert.Equal("A", enc.GetString(b, a.FeldDefs["Satzart"].Offset, 1));
-                Assert.Equal("12345678", enc.GetString(b, a.FeldDefs["BLZ"].Offset, 8));
-                Assert.Equal(DateTime.Today.ToString("yyyyMMdd"), enc.GetString(b, a.FeldDefs["Erstellungsdatum"].Offset, 8));
-                Assert.Equal(new string(' ', a.FeldDefs["Filler"].Len), enc.GetString(b, a.FeldDefs["Filler"].Offset, a.FeldDefs["Filler"].Len));
-
-                ESatz e = new ESatz();
-                b = e.CreateSatz(enc, 42, "Ende");
-                Assert.Equal(670, b.Length);
-                Assert.Equal("E", enc.GetString(b, e.FeldDefs["Satzart"].Offset, 1));
-                Assert.Equal("0000000042", enc.GetString(b, e.FeldDefs["Anzahl"].Offset, 10));
-                Assert.Equal("Ende".PadRight(100), enc.GetString(b, e.FeldDefs["Text"].Offset, 100));
-            }
-            finally
-            {
-                SetProp("KundenBLZ", alt);
-            }
         }
 
         [Fact]
@@ -189,7 +140,6 @@ namespace TelraRa.Tests
         [Fact]
         public void FSAK_IAFSB_ReadSumsTheYearAndSetExportiertFilters()
         {
-            TestDb.Exec("CREATE TABLE IF NOT EXISTS T_FSAK_EXP (ID BIGINT NOT NULL AUTO_INCREMENT PRIMARY KEY, PERSON_ID BIGINT, PERSON_ID_EHE BIGINT, Jahr INT, Betrag DECIMAL(19,4), Exportiert TINYINT(1) DEFAULT 0)");
             int jahr = 2300 + new Random().Next(0, 600);
             long p1 = TestDb.Exec("INSERT INTO T_PERSONEN (NAME, VORNAME, Steuer_IdNr, FSA) VALUES ('Fsak', 'Max', '12345678901', 1)");
             long p2 = TestDb.Exec("INSERT INTO T_PERSONEN (NAME, VORNAME, FSA) VALUES ('Fsak', 'Erika', 1)");

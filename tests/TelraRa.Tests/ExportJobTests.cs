@@ -32,8 +32,7 @@ namespace TelraRa.Tests
                 m_Alt[s_Kunde[i, 0]] = TestDb.Scalar("SELECT PROP_STRING FROM T_PROPERTY WHERE PROP_NAME='" + s_Kunde[i, 0] + "'");
                 TestDb.Exec("REPLACE INTO T_PROPERTY (PROP_NAME, PROP_STRING) VALUES (@p0, @p1)", s_Kunde[i, 0], s_Kunde[i, 1]);
             }
-            m_Dir = Path.Combine(Path.GetTempPath(), "j10_" + Guid.NewGuid().ToString("N").Substring(0, 8));
-            Directory.CreateDirectory(m_Dir);
+            m_Dir = TestDb.TempDir("j10_");
             CCtrlStatistik.getInstance.PathReportsBuchhaltung = m_Dir;
             foreach (CCtrlReport c in new CCtrlReport[] { CCtrlAeoi.getInstance, CCtrlFSAK.getInstance, CCtrlKista.getInstance, CCtrlP24c.getInstance })
                 c.OpenPDF = false;
@@ -96,14 +95,6 @@ namespace TelraRa.Tests
         private static string[] Lines(string path)
         {
             return File.ReadAllText(path).Replace("\r", "").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-        }
-
-        /// <summary>The text of the newest report PDF of the transaction stored in T_REPORTFILES whose name contains prefix.</summary>
-        private static string Pdf(string prefix, long transId)
-        {
-            DataTable dt = TestDb.Read("SELECT Data FROM T_REPORTFILES WHERE TRANS_ID=" + transId + " AND Datei LIKE '%" + prefix + "%' ORDER BY R_ID DESC");
-            Assert.NotEmpty(dt.Rows);
-            return TestDb.PdfText((byte[])dt.Rows[0][0]);
         }
 
         [Fact]
@@ -252,7 +243,7 @@ namespace TelraRa.Tests
             Assert.Equal(2, c.Export_AEOI(Jahr, dt, C_Aeoi.DocTypeIndicator.OECD1, m_Dir, false, 100, false));
             Assert.Contains("Warte auf Import", c.dtErrors.Rows[0]["Fehler"].ToString());
             c.CreateReport_AEOI_Export(c.dtErrors);
-            Assert.Contains("Warte auf Import", Pdf("AEOIExp", c.TRANS_ID));
+            Assert.Contains("Warte auf Import", TestDb.ReportPdf(c.TRANS_ID, "AEOIExp"));
 
             // the reply names the second account with an error
             string reply = Path.Combine(m_Dir, "reply.xml");
@@ -343,7 +334,7 @@ namespace TelraRa.Tests
             Assert.Equal(c.Filenames[0], TestDb.Scalar("SELECT Dateiname FROM T_FSAK_FIL WHERE TRANS_ID=" + c.TRANS_ID));
             Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Exportiert FROM T_FSAK_EXP WHERE Jahr=" + jahr + " AND PERSON_ID=" + p1)));
             c.CreateReport_FSAK_Export(jahr, 2, c.dtErrors, m_Dir);
-            Assert.Contains("Keine Steuer-IdNr", Pdf("FSAKExp", c.TRANS_ID));
+            Assert.Contains("Keine Steuer-IdNr", TestDb.ReportPdf(c.TRANS_ID, "FSAKExp"));
         }
 
         // ---------- KiStAM ----------
@@ -385,7 +376,7 @@ namespace TelraRa.Tests
             Assert.Equal(TestDb.Scalar("SELECT UUID FROM T_KISTAM_EXP WHERE ID_FIL=" + fil.Rows[0][0] + " AND PERSON_ID=" + p[1] + " AND AnfrageArt=3 AND ReturnCode=-1"),
                 a[0]["DatensatzUUID", C_KiStA.NS_KISTAM].InnerText);
             c.CreateReport_KiStAM_Export(c.dtErrors);
-            Assert.Contains("Kein Geburtsdatum", Pdf("KISTAMExp", c.TRANS_ID));
+            Assert.Contains("Kein Geburtsdatum", TestDb.ReportPdf(c.TRANS_ID, "KISTAMExp"));
         }
 
         [Fact]
@@ -456,7 +447,7 @@ namespace TelraRa.Tests
             Assert.Equal(new object[] { "10987654321", "rk", 9m, new DateTime(DateTime.Today.Year + 1, 1, 1) }, new[] { info.Rows[0][0], info.Rows[0][1], Convert.ToDecimal(info.Rows[0][2]), info.Rows[0][3] });
             Assert.True(File.Exists(Path.Combine(m_Dir, "ELMA_KISTARM.csv")));
             c.CreateReport_KiStAM_Import(dt, reply, true);
-            Assert.Contains("Verarbeitung ohne Fehler", Pdf("KISTAMImp", c.TRANS_ID));
+            Assert.Contains("Verarbeitung ohne Fehler", TestDb.ReportPdf(c.TRANS_ID, "KISTAMImp"));
 
             // error feedback: returned, nothing written
             string fb = Path.Combine(m_Dir, "ELMA_KISTA.xml");
@@ -513,7 +504,7 @@ namespace TelraRa.Tests
             Assert.Equal("Pvier", l[2].Split(';')[9]);
             Assert.Equal("4", TestDb.Scalar("SELECT Typ FROM T_TRANS WHERE TRANS_ID=" + c.TRANS_ID));
             c.CreateReport_P24c_Export(jahr, 1, c.dtErrors, m_Dir);
-            Assert.NotEmpty(Pdf("P24cExp", c.TRANS_ID));
+            Assert.NotEmpty(TestDb.ReportPdf(c.TRANS_ID, "P24cExp"));
         }
 
         [Fact]
@@ -531,9 +522,16 @@ namespace TelraRa.Tests
             byte[] d = File.ReadAllBytes(file);
             Assert.Equal(4 * 670, d.Length);
             Dictionary<string, FeldDef> f = new FB670().FeldDefs;
+            // each record starts with its length (670) as a 4-byte number
+            Assert.Equal(new byte[] { 0, 0, 0x02, 0x9E }, d.Take(4));
+            Dictionary<string, FeldDef> fa = new ASatz().FeldDefs, fe = new ESatz().FeldDefs;
             Assert.Equal("A", enc.GetString(d, 4, 1));
+            Assert.Equal("12345678", enc.GetString(d, fa["BLZ"].Offset, 8));
+            Assert.Equal(DateTime.Today.ToString("yyyyMMdd"), enc.GetString(d, fa["Erstellungsdatum"].Offset, 8));
+            Assert.Equal(new string(' ', fa["Filler"].Len), enc.GetString(d, fa["Filler"].Offset, fa["Filler"].Len));
             Assert.Equal("E", enc.GetString(d, 3 * 670 + 4, 1));
-            Assert.Equal("0000000002", enc.GetString(d, 3 * 670 + new ESatz().FeldDefs["Anzahl"].Offset, 10));
+            Assert.Equal("0000000002", enc.GetString(d, 3 * 670 + fe["Anzahl"].Offset, 10));
+            Assert.Equal("Test".PadRight(100), enc.GetString(d, 3 * 670 + fe["Text"].Offset, 100));
             int s = 670;
             Assert.Equal("C", enc.GetString(d, s + f["Satzart"].Offset, 1));
             Assert.Equal("DE02120300000000202051", enc.GetString(d, s + f["Kontonummer_I"].Offset, 22));

@@ -21,24 +21,13 @@ namespace TelraRa.Tests
             total += konto;
             total += konto;
 
-            Assert.Equal(24.68m, total.Zinsaufwand);
-            Assert.Equal(20m, total.zvZinsaufwand);
-            Assert.Equal(4.68m, total.Zinsgutschrift);
-            Assert.Equal(4.68m, total.IAFSB);
-            Assert.Equal(-5m, total.AGST);
-            Assert.Equal(-0.26m, total.SOLI);
-            Assert.Equal(-0.4m, total.KIST);
-            Assert.Equal(-0.24m, total.KIST_1);
-            Assert.Equal(-0.16m, total.KIST_2);
-            Assert.Equal(2m, total.AGST_G);
-            Assert.Equal(0.1m, total.SOLI_G);
-            Assert.Equal(0.16m, total.KIST_G);
-            Assert.Equal(2m, total.DCF);
+            Assert.Equal(new[] { 24.68m, 20m, 4.68m, 4.68m, -5m, -0.26m, -0.4m, -0.24m, -0.16m, 2m, 0.1m, 0.16m, 2m },
+                new[] { total.Zinsaufwand, total.zvZinsaufwand, total.Zinsgutschrift, total.IAFSB, total.AGST, total.SOLI, total.KIST,
+                    total.KIST_1, total.KIST_2, total.AGST_G, total.SOLI_G, total.KIST_G, total.DCF });
             Assert.Equal(2023, total.LastYear);
             // the callers count accounts and add the balances themselves (CCtrlKonto.11 JahresZinslauf)
             Assert.Equal(3, total.Anzahl);
-            Assert.Equal(1000m, total.Kontosaldo_alt);
-            Assert.Equal(1010m, total.Kontosaldo_neu);
+            Assert.Equal(new[] { 1000m, 1010m }, new[] { total.Kontosaldo_alt, total.Kontosaldo_neu });
             Assert.Equal(new DateTime(2023, 12, 1), total.Start);
             Assert.Equal(new DateTime(2025, 1, 31), total.Ende);
             // the summand is not changed

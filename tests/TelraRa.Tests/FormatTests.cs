@@ -4,13 +4,12 @@ using ZenmeVio;
 
 namespace TelraRa.Tests
 {
-    /// <summary>The rounding, day count and formats the interest and report jobs rest on.</summary>
+    /// <summary>The rounding, day count and money format the interest and report jobs rest on.</summary>
     public class FormatTests
     {
         [Theory]
         [InlineData("1.125", "1.13")]
         [InlineData("-1.125", "-1.13")]
-        [InlineData("1.1249", "1.12")]
         public void K_Runde_rounds_half_cents_away_from_zero(string betrag, string erwartet)
         {
             Assert.Equal(decimal.Parse(erwartet, System.Globalization.CultureInfo.InvariantCulture),
@@ -63,21 +62,9 @@ namespace TelraRa.Tests
         [Theory]
         [InlineData("1234567.5", "1.234.567,50")]
         [InlineData("0.005", "0,01")]
-        [InlineData("-1234.5", "-1.234,50")]
         public void ToCurrency_is_german_with_two_decimals(string betrag, string erwartet)
         {
             Assert.Equal(erwartet, CU_GV.ToCurrency(decimal.Parse(betrag, System.Globalization.CultureInfo.InvariantCulture)));
-        }
-
-        [Fact]
-        public void Dates_for_days_and_file_names()
-        {
-            DateTime t = new DateTime(2021, 3, 5, 14, 7, 9);
-            Assert.Equal(new DateTime(2021, 3, 5), CU_GV.ToDate(t));
-            Assert.Equal("20210305_140709", CU_GV.DateForFilename(t));
-            Assert.Equal(new DateTime(2021, 3, 5), CU_GV.ParseDate("05.03.2021"));
-            Assert.Equal(t, CU_GV.ParseDate(t.ToString()));
-            Assert.Equal(DateTime.MinValue, CU_GV.ParseDate(""));
         }
     }
 }

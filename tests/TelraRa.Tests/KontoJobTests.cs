@@ -12,17 +12,16 @@ namespace TelraRa.Tests
     /// </summary>
     public class KontoJobTests
     {
-        private const string Dir = "/tmp/j7-reports";
+        private static readonly string Dir = TestDb.TempDir("j7-reports");
         private long m_RID;
 
         /// <summary>The controller as the front end uses it, signed in, reports into Dir.</summary>
         private CCtrlKonto Ctrl()
         {
             TestDb.SignIn();
-            Directory.CreateDirectory(Dir);
             CCtrlStatistik.getInstance.PathReportsBuchhaltung = Dir;
             CCtrlStatistik.getInstance.PathReportsAufloesung = Dir;
-            m_RID = Convert.ToInt64(TestDb.Scalar("SELECT IFNULL(MAX(R_ID),0) FROM T_REPORTFILES"));
+            m_RID = TestDb.MaxRid();
             CCtrlKonto ctrl = CCtrlKonto.getInstance;
             ctrl.OpenPDF = false;
             return ctrl;
@@ -46,21 +45,19 @@ namespace TelraRa.Tests
         }
 
         private static object Col(string col, long kid) { return TestDb.Scalar("SELECT " + col + " FROM T_KONTEN WHERE KONTO_ID=" + kid); }
-        private static string Nr(long kid) { return Col("KONTONR", kid).ToString(); }
 
         [Fact]
         public void EinAuszahlung_BooksDepositAndWithdrawal()
         {
             long kid = TestDb.Konto(500m);
-            CCtrlKonto ctrl = CCtrlKonto.getInstance;
-            ctrl.OpenPDF = false;
+            CCtrlKonto ctrl = Ctrl();
 
             CKonto konto = ctrl.MU_LoadKonto(kid);
             Assert.True(ctrl.EinAuszahlung(konto, 200m, false));
             konto = ctrl.MU_LoadKonto(kid);
             Assert.True(ctrl.EinAuszahlung(konto, -50m, true));
 
-            Assert.Equal(650m, Convert.ToDecimal(TestDb.Scalar("SELECT SALDO FROM T_KONTEN WHERE KONTO_ID=" + kid)));
+            Assert.Equal(650m, TestDb.Saldo(kid));
             DataTable reports = TestDb.Read("SELECT Typ, Saldo_neu FROM T_REPORTS WHERE KONTO_ID=" + kid + " ORDER BY REPORT_ID");
             Assert.Equal(2, reports.Rows.Count);
             Assert.Equal("C", reports.Rows[0]["Typ"].ToString().Trim());
@@ -84,7 +81,7 @@ namespace TelraRa.Tests
 
             Assert.Equal(300m, f.Kontosaldo_neu);
             Assert.True(ctrl.IsClosed(kid));
-            Assert.Equal(0m, Convert.ToDecimal(Col("SALDO", kid)));
+            Assert.Equal(0m, TestDb.Saldo(kid));
             Assert.Equal(-300m, Convert.ToDecimal(TestDb.Scalar("SELECT NACHTRAGS_BETRAG FROM T_NACHTRAEGE WHERE KONTO_ID=" + kid)));
             Assert.Equal("A", TestDb.Scalar("SELECT Typ FROM T_TRANS WHERE TRANS_ID=" + ctrl.TRANS_ID));
             Assert.Equal(300m, Convert.ToDecimal(TestDb.Scalar("SELECT Saldo_alt FROM T_REPORTS WHERE Typ='A' AND TRANS_ID=" + ctrl.TRANS_ID)));
@@ -101,8 +98,7 @@ namespace TelraRa.Tests
             CCtrlKonto ctrl = Ctrl();
             int jahr = CU_GV.Today.Year;
             ZinslaufBis(jahr - 1);
-            TestDb.Exec("DELETE FROM T_STEUERSAETZE");
-            TestDb.Exec("INSERT INTO T_STEUERSAETZE (STEUER_ID, Steuersatz, GueltigVon, GueltigBis) SELECT STEUER_ID, CASE TechName WHEN 'AGST' THEN 25 WHEN 'SOLI' THEN 5.5 ELSE 9 END, '2009-01-01', '2099-12-31' FROM T_STEUERN");
+            TestDb.Steuersaetze();
             long kid = TestDb.Konto(1000m);
             TestDb.Exec("UPDATE T_KONTEN SET Eigenkapital=1, Eigenkapital_Jahr=@p0, LetzteVerzinsung=@p0 WHERE KONTO_ID=@p1", jahr - 3, kid);
             TestDb.Exec("INSERT INTO T_GPV_ZINSSAETZE (Zinssatz, SatzNr, GPV_ID, GueltigVon, GueltigBis) SELECT 2, 1, GPV_ID, '2020-01-01', '2099-12-31' FROM T_KONTEN WHERE KONTO_ID=" + kid);
@@ -171,7 +167,7 @@ namespace TelraRa.Tests
             TestDb.Exec("UPDATE T_KONTEN SET StatusClosed=1 WHERE KONTO_ID=" + zu);
             DataTable dt = new DataTable();
             dt.Columns.Add("KONTONR");
-            foreach (string nr in new[] { Nr(k1), Nr(k2), Nr(zu), "gibtsnicht" })
+            foreach (string nr in new[] { TestDb.Nr(k1), TestDb.Nr(k2), TestDb.Nr(zu), "gibtsnicht" })
                 dt.Rows.Add(nr);
             Assert.Equal(355m, ctrl.MassenAuflsg_getGesamt(dt).Saldo);
 
@@ -181,14 +177,14 @@ namespace TelraRa.Tests
             Assert.Equal(2, fehler.Count);
             Assert.Contains("aufgelöst", fehler[0]);
             Assert.Contains("nicht im Bestand", fehler[1]);
-            long gpv = Convert.ToInt64(Col("GPV_ID", k2));
+            long gpv = TestDb.Gpv(k2);
             Assert.Equal(250m, vz[gpv].Saldo);
             Assert.Equal(3, ctrl.MassenAuflsg_getAufgeloest(dt).Anzahl);
             Assert.Equal("A", TestDb.Scalar("SELECT Typ FROM T_TRANS WHERE TRANS_ID=" + transID));
             Assert.Equal(0, ctrl.CreateReport_MassA(CU_GV.Today, vz, ek, aufgeloest, fehler, true));
             string pdf = Pdfs();
             Assert.Contains("MKK", pdf);
-            Assert.Contains(Nr(k2), pdf);
+            Assert.Contains(TestDb.Nr(k2), pdf);
         }
 
         [Fact]
@@ -212,7 +208,7 @@ namespace TelraRa.Tests
         public void Erfassung_WritesPersonAndAccount_AndReport()
         {
             CCtrlKonto ctrl = Ctrl();
-            string nr = Guid.NewGuid().ToString("N").Substring(0, 10);
+            string nr = TestDb.Unique("");
             long gpv = TestDb.Exec("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@p0, 'Erfassung')", "E" + nr);
             CKonto konto = ctrl.MU_InitKonto(0, 0, 0);
             konto.Person["NAME"] = "Neumann";
@@ -255,7 +251,7 @@ namespace TelraRa.Tests
             Assert.Null(info);
             Assert.Equal(0, neu);
             Assert.Equal(trans, ctrl.TRANS_ID);
-            Assert.Equal(600m, Convert.ToDecimal(Col("SALDO", kid)));
+            Assert.Equal(600m, TestDb.Saldo(kid));
             Assert.Equal("C", TestDb.Scalar("SELECT Typ FROM T_REPORTS WHERE TRANS_ID=" + trans));
         }
 
@@ -264,16 +260,16 @@ namespace TelraRa.Tests
         {
             CCtrlKonto ctrl = Ctrl();
             long k1 = TestDb.Konto(100m), k2 = TestDb.Konto(40m);
-            long von = Convert.ToInt64(Col("GPV_ID", k1)), nach = Convert.ToInt64(Col("GPV_ID", k2));
+            long von = TestDb.Gpv(k1), nach = TestDb.Gpv(k2);
 
-            Assert.True(ctrl.GPVUebertragen_One(k1, Nr(k1), von, nach, false, 1, 100m));
-            Assert.Equal(nach, Convert.ToInt64(Col("GPV_ID", k1)));
+            Assert.True(ctrl.GPVUebertragen_One(k1, TestDb.Nr(k1), von, nach, false, 1, 100m));
+            Assert.Equal(nach, TestDb.Gpv(k1));
             Assert.Equal(2L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(*) FROM T_REPORTS WHERE TRANS_ID=" + ctrl.TRANS_ID)));
-            Assert.Equal(0, ctrl.CreateReport_MoveGPV(1, 100m, 0, 0m, Nr(k1), "von", "nach"));
-            Assert.Contains(Nr(k1), Pdfs());
+            Assert.Equal(0, ctrl.CreateReport_MoveGPV(1, 100m, 0, 0m, TestDb.Nr(k1), "von", "nach"));
+            Assert.Contains(TestDb.Nr(k1), Pdfs());
 
             Assert.True(ctrl.GPVUebertragen_All(nach, von, 2, 140m, 0, 0m));
-            Assert.Equal(von, Convert.ToInt64(Col("GPV_ID", k2)));
+            Assert.Equal(von, TestDb.Gpv(k2));
             Assert.Equal("9", TestDb.Scalar("SELECT Typ FROM T_REPORTS WHERE TRANS_ID=" + ctrl.TRANS_ID + " ORDER BY REPORT_ID DESC LIMIT 1"));
         }
 
@@ -314,7 +310,7 @@ namespace TelraRa.Tests
             long kid = TestDb.Konto(0m);
             long pid = Convert.ToInt64(Col("PERSON_ID", kid));
             TestDb.Exec("INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG, KontoSaldo) VALUES (@p0, '2020-01-02', '01', 0, 0)", kid);
-            int kts = 0, nts = 0, pers = 0, ohne = 0;
+            int kts = 0, nts = 0, pers = 0;
 
             Assert.True(ctrl.KontoLoeschen(kid, ref kts, ref nts, ref pers));
 
@@ -389,9 +385,9 @@ namespace TelraRa.Tests
             Assert.Equal(1, ctrl.CreateIBANs(1, true));
 
             Assert.Equal("DE89370400440532013000", Col("IBAN", kid));
-            TestDb.Exec("UPDATE T_DBBLOCK SET Blocked=1");
+            CU_DBBlock.SetBlock(true);
             try { Assert.Contains("gesperrt", Assert.ThrowsAny<Exception>(() => ctrl.CreateIBANs(1, true)).Message); }
-            finally { TestDb.Exec("UPDATE T_DBBLOCK SET Blocked=0"); }
+            finally { CU_DBBlock.SetBlock(false); }
             TestDb.SignOut();
             Assert.Contains("keine Berechtigung", Assert.ThrowsAny<Exception>(() => ctrl.CreateIBANs(1, true)).Message);
             TestDb.SignIn();

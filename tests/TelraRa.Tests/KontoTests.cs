@@ -12,19 +12,9 @@ namespace TelraRa.Tests
     /// </summary>
     public class KontoTests
     {
-        /// <summary>The posting kinds the writes use, where the database lacks them.</summary>
-        private static void NTArten()
-        {
-            string[,] arten = { { "01", "EINZ" }, { "03", "ZINS" }, { "04", "AGST" }, { "05", "SOLI" }, { "08", "AUFL" } };
-            for (int i = 0; i < arten.GetLength(0); i++)
-                if (CBuLoStD.GetNTTEXTZByTechName(arten[i, 1]).Length == 0)
-                    TestDb.Exec("INSERT INTO T_NTART (NACHTRAGS_TEXTZ, TechName) VALUES (@p0, @p1)", arten[i, 0], arten[i, 1]);
-        }
-
         /// <summary>A holder, a GPV and an open account (TestDb.Konto) with balance saldo and one opening posting.</summary>
         private static long Konto(decimal saldo)
         {
-            NTArten();
             long kid = TestDb.Konto(saldo);
             TestDb.Exec("INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG, KontoSaldo) VALUES (@p0, @p1, '01', @p2, @p2)",
                 kid, new DateTime(2020, 1, 2), saldo);

@@ -20,8 +20,7 @@ namespace TelraRa.Tests
         private static void Mkk(Action<CCtrlKonto> test)
         {
             TestDb.SignIn();
-            string dir = Path.Combine(Path.GetTempPath(), "j8-mkk");
-            Directory.CreateDirectory(dir);
+            string dir = TestDb.TempDir("j8-mkk");
             CCtrlStatistik.getInstance.PathReportsBuchhaltung = dir;
             CCtrlStatistik.getInstance.PathReportsAufloesung = dir;
             CCtrlStatistik.getInstance.OpenPDF = false;
@@ -42,20 +41,10 @@ namespace TelraRa.Tests
             return k;
         }
 
-        private static decimal Saldo(long k) { return Convert.ToDecimal(TestDb.Scalar("SELECT SALDO FROM T_KONTEN WHERE KONTO_ID=" + k)); }
-
         private static void Typ(BuchungTyp t, string text)
         {
             TestDb.Exec("DELETE FROM T_BUCHUNGSTYP WHERE BuchungsTyp=@p0", (int)t);
             TestDb.Exec("INSERT INTO T_BUCHUNGSTYP (BuchungsTyp, Kurztext, Langtext) VALUES (@p0, @p1, @p1)", (int)t, text);
-        }
-
-        /// <summary>The text of the newest report file stored under the transaction.</summary>
-        private static string Pdf(long trans)
-        {
-            DataTable dt = TestDb.Read("SELECT Data FROM T_REPORTFILES WHERE TRANS_ID=" + trans + " ORDER BY R_ID DESC");
-            Assert.NotEmpty(dt.Rows);
-            return TestDb.PdfText((byte[])dt.Rows[0]["Data"]);
         }
 
         private static string Text(CU_PdfDoc doc) { return TestDb.PdfText(doc.MemStream.ToArray()); }
@@ -75,7 +64,7 @@ namespace TelraRa.Tests
                 string g = Guid.NewGuid().ToString();
                 long t = Einzahlen(c, k, 300m, g);
 
-                Assert.Equal(300m, Saldo(k));
+                Assert.Equal(300m, TestDb.Saldo(k));
                 DataRow b = TestDb.Read("SELECT * FROM T_BUCHUNGEN WHERE Guid='" + g + "'").Rows[0];
                 Assert.Equal(t, Convert.ToInt64(b["TRANS_ID"]));
                 Assert.Equal(k, Convert.ToInt64(b["SollKonto_ID"]));
@@ -98,11 +87,11 @@ namespace TelraRa.Tests
                 string g = Guid.NewGuid().ToString();
                 Exception e = Assert.ThrowsAny<Exception>(() => c.Buchung_Zahlung(0, BuchungTyp.ManuallyTransferOrder, 0, k, 0, 150m, DateTime.Today, "Rueckzahlung", g));
                 Assert.Contains("überschreitet den Kontosaldo", e.Message);
-                Assert.Equal(100m, Saldo(k));
+                Assert.Equal(100m, TestDb.Saldo(k));
                 Assert.False(CCtrlKonto.Buchung_Exists(g));
 
                 c.Buchung_Zahlung(0, BuchungTyp.ManuallyTransferOrder, 0, k, 0, 40m, DateTime.Today, "Rueckzahlung", g);
-                Assert.Equal(60m, Saldo(k));
+                Assert.Equal(60m, TestDb.Saldo(k));
                 Assert.Equal(-40m, Convert.ToDecimal(TestDb.Scalar("SELECT NACHTRAGS_BETRAG FROM T_NACHTRAEGE WHERE KONTO_ID=" + k)));
             });
         }
@@ -117,7 +106,7 @@ namespace TelraRa.Tests
                 TestDb.Exec("UPDATE T_KONTEN SET StatusClosed=1 WHERE KONTO_ID=@p0", k);
                 Exception e = Assert.ThrowsAny<Exception>(() => Einzahlen(c, k, 5m, Guid.NewGuid().ToString()));
                 Assert.Contains("kann nicht bebucht werden", e.Message);
-                Assert.Equal(0m, Saldo(k));
+                Assert.Equal(0m, TestDb.Saldo(k));
             });
         }
 
@@ -160,8 +149,8 @@ namespace TelraRa.Tests
             {
                 long von, nach, t;
                 string g = Uebertragen(c, out von, out nach, out t);
-                Assert.Equal(200m, Saldo(von));
-                Assert.Equal(150m, Saldo(nach));
+                Assert.Equal(200m, TestDb.Saldo(von));
+                Assert.Equal(150m, TestDb.Saldo(nach));
                 DataRow info = c.GetBuchungsInfo(g).Rows[0];
                 Assert.Equal(t, Convert.ToInt64(info["TRANS_ID"]));
                 Assert.Equal("Nach", info["S_Name"].ToString());
@@ -178,7 +167,7 @@ namespace TelraRa.Tests
                 long von, nach, t;
                 string g = Uebertragen(c, out von, out nach, out t);
                 Assert.Equal(0, c.MKK_CreateReport_Ueberweisung(g, t, true));
-                string txt = Pdf(t);
+                string txt = TestDb.ReportPdf(t);
                 Assert.Contains("Storno von Buchung", txt);
                 Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_REPORTFILES WHERE Datei LIKE 'KBuchStorno_TID" + t + "_%'")));
                 Assert.Contains("Erika Von", txt);
@@ -194,7 +183,7 @@ namespace TelraRa.Tests
                 long von, nach, t;
                 string g = Uebertragen(c, out von, out nach, out t);
                 Assert.Equal(0, c.MKK_CreateReport_RTS(g, t));
-                string txt = Pdf(t);
+                string txt = TestDb.ReportPdf(t);
                 Assert.Contains("Rück-Überweisung", txt);
                 Assert.Contains("Teilbetrag", txt);
             });
@@ -210,8 +199,8 @@ namespace TelraRa.Tests
                 Typ(BuchungTyp.Ueberweisung, "Rueckbuchung");
                 long t2 = c.Buchung_Umbuchung(BuchungTyp.Ueberweisung, neu, t1, "Umbuchung", Guid.NewGuid().ToString());
 
-                Assert.Equal(0m, Saldo(alt));
-                Assert.Equal(300m, Saldo(neu));
+                Assert.Equal(0m, TestDb.Saldo(alt));
+                Assert.Equal(300m, TestDb.Saldo(neu));
                 Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Storniert FROM T_BUCHUNGEN WHERE TRANS_ID=" + t1)));
                 Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Storniert FROM T_TRANS WHERE TRANS_ID=" + t1)));
                 Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Storniert FROM T_REPORTS WHERE TRANS_ID=" + t1)));
@@ -223,7 +212,7 @@ namespace TelraRa.Tests
                 // a rebooking without an old booking is refused
                 Assert.Contains("ungültige Transaktions-ID", Assert.ThrowsAny<Exception>(() => c.Buchung_Umbuchung(BuchungTyp.Ueberweisung, neu, 0, "x", "")).Message);
                 Assert.Contains("nicht gefunden", Assert.ThrowsAny<Exception>(() => c.Buchung_Umbuchung(BuchungTyp.Ueberweisung, neu, t2 + 100000, "x", "")).Message);
-                Assert.Equal(300m, Saldo(neu));
+                Assert.Equal(300m, TestDb.Saldo(neu));
             });
         }
 
@@ -261,9 +250,9 @@ namespace TelraRa.Tests
                 kt = c.MU_LoadKonto(k);
 
                 Assert.Equal(0, c.MKK_CreateReport_Buchung(kt));
-                Assert.Contains("Buchungsreport Kontoauflösung", Pdf(t));
+                Assert.Contains("Buchungsreport Kontoauflösung", TestDb.ReportPdf(t));
                 Assert.Equal(0, c.MKK_CreateReport_Kunde(kt, s));
-                Assert.Contains("Auszahlungsbetrag gesamt: EUR 800,00", Pdf(t));
+                Assert.Contains("Auszahlungsbetrag gesamt: EUR 800,00", TestDb.ReportPdf(t));
                 string brief = Text(c.MKK_Brief_Aufloesung_PDFDoc(k, "", 0, "", 0, m_Fuss));
                 Assert.Contains("Einbehalt für den Vermieter:", brief);
                 Assert.Matches("200[.,]00 EUR", brief);
@@ -281,7 +270,7 @@ namespace TelraRa.Tests
                 long t = TestDb.Exec("INSERT INTO T_TRANS (Typ, KONTO_ID, Datum) VALUES ('M', @p0, NOW())", k);
                 TestDb.Exec("INSERT INTO T_REPORTS (Typ, TRANS_ID, KONTO_ID, KONTONR, GPV_ID, Datum, Jahr, Anzahl, Saldo_alt, Saldo_neu, Kautions_Soll) SELECT 'I', @p0, KONTO_ID, KONTONR, GPV_ID, NOW(), 2026, 1, 0, 900, 900 FROM T_KONTEN WHERE KONTO_ID=@p1", t, k);
                 Assert.Equal(0, c.MKK_CreateReport_Erfassung(t, c.MU_LoadKonto(k)));
-                Assert.Contains("Erfasst", Pdf(t));
+                Assert.Contains("Erfasst", TestDb.ReportPdf(t));
             });
         }
 
@@ -314,7 +303,7 @@ namespace TelraRa.Tests
                 Assert.Equal(2, Convert.ToInt32(sum["Anzahl"]));
                 Assert.Equal(1050m, Convert.ToDecimal(sum["SumSoll"]));
 
-                // two accounts: the second one used to bind the instalment link's fields
+                // two accounts, so the instalment links are written for more than one notice
                 long tm = c.WriteMahnungen(1, new DateTime(2026, 4, 1), new Dictionary<string, decimal> { { m1.ToString(), 500m }, { m2.ToString(), 450m } });
                 Assert.Equal(3, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_MKK_RATEN2MAHN")));
                 Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Ermahnt FROM T_KONTEN WHERE KONTO_ID=" + m2)));
@@ -345,7 +334,7 @@ namespace TelraRa.Tests
                 long t = c.TRANS_ID;
                 Assert.Equal("0", TestDb.Scalar("SELECT Typ FROM T_TRANS WHERE TRANS_ID=" + t).ToString());
                 Assert.Equal(0, c.CreateReport_MKK_MoveURNr(2, 500m, "GPV-Alt", "GPV-Neu"));
-                string txt = Pdf(t);
+                string txt = TestDb.ReportPdf(t);
                 Assert.Contains("GPV-Alt", txt);
                 Assert.Contains("GPV-Neu", txt);
             });
@@ -362,7 +351,7 @@ namespace TelraRa.Tests
                 Assert.Equal("01", TestDb.Scalar("SELECT CONCAT(Status, StatusClosed) FROM T_KONTEN WHERE KONTO_ID=" + k).ToString());
                 Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_REPORTS WHERE Typ='L' AND KONTO_ID=" + k)));
                 Assert.Equal(0, c.MKK_CreateReport_Loeschen(t, k));
-                Assert.Contains("Leer, Erika", Pdf(t));
+                Assert.Contains("Leer, Erika", TestDb.ReportPdf(t));
 
                 Assert.Contains("nicht 0,00", Assert.ThrowsAny<Exception>(() => c.MKK_KontoLoeschen(voll)).Message);
                 Assert.Contains("bereits gelöscht", Assert.ThrowsAny<Exception>(() => c.MKK_KontoLoeschen(k)).Message);
@@ -390,7 +379,7 @@ namespace TelraRa.Tests
         {
             long k1 = Kto(150m, "Bestand1"), k2 = Kto(900m, "Bestand2", k1);
             TestDb.Exec("INSERT INTO T_MKK_KAUTIONSRATEN (KONTO_ID, SollEinzahlung, SollDatum) VALUES (@p0, 300, '2026-01-01'), (@p1, 900, '2026-01-01')", k1, k2);
-            gpv = Convert.ToInt64(TestDb.Scalar("SELECT GPV_ID FROM T_KONTEN WHERE KONTO_ID=" + k1));
+            gpv = TestDb.Gpv(k1);
             CCtrlStatistik.getInstance.TRANS_ID = TestDb.Exec("INSERT INTO T_TRANS (Typ, Datum) VALUES ('R', NOW())");
             return CCtrlStatistik.getInstance.TRANS_ID;
         }
@@ -402,7 +391,7 @@ namespace TelraRa.Tests
             {
                 long gpv, t = Bestand(out gpv);
                 Assert.Equal(0, CCtrlStatistik.getInstance.MKK_CreateReport_Kontenbestand(gpv, 2, 2, 0, false, false, false, false));
-                string txt = Pdf(t);
+                string txt = TestDb.ReportPdf(t);
                 Assert.Contains("Bestand1", txt);
                 Assert.Contains("1.050,00", txt);
                 Assert.Contains("-750,00", txt);
@@ -416,7 +405,7 @@ namespace TelraRa.Tests
             {
                 long gpv, t = Bestand(out gpv);
                 Assert.Equal(0, CCtrlStatistik.getInstance.MKK_CreateReport_Kontenbestand2(gpv, 2, 2, 0, false, false, false));
-                string txt = Pdf(t);
+                string txt = TestDb.ReportPdf(t);
                 Assert.Contains("Bestand2, Erika", txt);
                 Assert.Contains("1.800,00", txt);
             });
@@ -429,7 +418,7 @@ namespace TelraRa.Tests
             {
                 long gpv, t = Bestand(out gpv);
                 Assert.Equal(0, CCtrlStatistik.getInstance.MKK_CreateReport_Rueckstandsliste(new DateTime(2026, 6, 1), gpv, 2, 2, 0, false, false));
-                string txt = Pdf(t);
+                string txt = TestDb.ReportPdf(t);
                 Assert.Contains("Bestand1", txt);
                 Assert.DoesNotContain("Bestand2", txt);
                 Assert.Contains("-150,00", txt);

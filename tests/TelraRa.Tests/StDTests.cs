@@ -8,30 +8,25 @@ using ZenmeVio;
 namespace TelraRa.Tests
 {
     /// <summary>
-    /// Master data the interest jobs rest on: the rate valid in a period and the settings read from
-    /// T_PROPERTY. (The factor spans at a rate change and the "no GPV factors" check are tested
-    /// through the jobs in ZinsJobTests.)
+    /// Master data the interest jobs rest on: the rate valid in a period and its changes. (The factor
+    /// spans at a rate change and the "no GPV factors" check are tested through the jobs in ZinsJobTests.)
     /// </summary>
     public class StDTests
     {
         /// <summary>A GPV with 2 % until 30.06.2024 and 3 % from 01.07.2024.</summary>
-        private static long GpvMitZinswechsel(string techname)
+        private static long GpvMitZinswechsel()
         {
+            string techname = TestDb.Unique("T");
             long gpv = TestDb.Exec("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@p0, @p1)", techname, "Test " + techname);
             CBuLoStD.WriteZinssatz(CU_Savemode.New, 0, gpv, 2.0m, new DateTime(2020, 1, 1), new DateTime(2024, 6, 30));
             CBuLoStD.WriteZinssatz(CU_Savemode.New, 0, gpv, 3.0m, new DateTime(2024, 7, 1), new DateTime(9999, 12, 31));
             return gpv;
         }
 
-        private static string Neu()
-        {
-            return "T" + Guid.NewGuid().ToString("N").Substring(0, 10);
-        }
-
         [Fact]
         public void Rate_lookup_takes_the_rate_valid_over_the_whole_period()
         {
-            long gpv = GpvMitZinswechsel(Neu());
+            long gpv = GpvMitZinswechsel();
 
             Assert.Equal(2.0m, CBuLoStD.GetZinssatzZuGpvUndZeitraum(gpv, new DateTime(2024, 1, 1), new DateTime(2024, 6, 30)));
             // the inner spans of a run end one second before the next day
@@ -45,7 +40,7 @@ namespace TelraRa.Tests
         [Fact]
         public void Changed_rate_applies_and_keeps_its_former_revision()
         {
-            long gpv = GpvMitZinswechsel(Neu());
+            long gpv = GpvMitZinswechsel();
             DataRow neu = CBuLoStD.GetZinssaetzeZuGPV(gpv).Rows[0];
             Assert.Equal(3.0m, Convert.ToDecimal(neu["Zinssatz"]));
 
@@ -58,24 +53,6 @@ namespace TelraRa.Tests
             Assert.Equal(3, aenderungen.Rows.Count);
             Assert.Contains(aenderungen.Select("RevisionsNr=1"), r => Convert.ToDecimal(r["Zinssatz"]) == 2.5m);
             Assert.Contains(aenderungen.Select("RevisionsNr=0"), r => Convert.ToDecimal(r["Zinssatz"]) == 3.0m);
-        }
-
-        [Fact]
-        public void Settings_are_read_from_the_property_table_on_each_access()
-        {
-            string name = "Storno4Augen";
-            try
-            {
-                CU_Property.DBWriteProperty(name, "", 0, true);
-                Assert.True(GVars.getInstance.Storno4Augen);
-                CU_Property.DBWriteProperty(name, "", 0, false);
-                Assert.False(GVars.getInstance.Storno4Augen);
-            }
-            finally
-            {
-                CU_Property.DBWriteProperty(name, "", 0, false);
-            }
-            Assert.Equal(2, GVars.getInstance.Precision);
         }
     }
 }

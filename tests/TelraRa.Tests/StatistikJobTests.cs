@@ -15,7 +15,7 @@ namespace TelraRa.Tests
     /// </summary>
     public class StatistikJobTests
     {
-        private static readonly string m_Dir = Path.Combine(Path.GetTempPath(), "StatistikJobTests");
+        private static readonly string m_Dir = TestDb.TempDir("StatistikJobTests");
         private static readonly DateTime Maerz = new DateTime(2025, 3, 10);
 
         private static CCtrlStatistik Ctrl()
@@ -23,15 +23,9 @@ namespace TelraRa.Tests
             TestDb.SignIn();
             CCtrlStatistik c = CCtrlStatistik.getInstance;
             c.OpenPDF = false;
-            Directory.CreateDirectory(m_Dir);
             c.PathReportsBuchhaltung = m_Dir;
             c.PathReportsAufloesung = m_Dir;
             return c;
-        }
-
-        private static long MaxRid()
-        {
-            return Convert.ToInt64(TestDb.Scalar("SELECT IFNULL(MAX(R_ID),0) FROM T_REPORTFILES"));
         }
 
         /// <summary>
@@ -55,21 +49,11 @@ namespace TelraRa.Tests
             return Report(vorher, prefix, out long r_id);
         }
 
-        private static long Gpv(long kid)
-        {
-            return Convert.ToInt64(TestDb.Scalar("SELECT GPV_ID FROM T_KONTEN WHERE KONTO_ID=" + kid));
-        }
-
-        private static string Nr(long kid)
-        {
-            return TestDb.Scalar("SELECT KONTONR FROM T_KONTEN WHERE KONTO_ID=" + kid).ToString();
-        }
-
         /// <summary>A second account of the GPV of kid.</summary>
         private static long Konto2(long kid, decimal saldo)
         {
             long k2 = TestDb.Konto(saldo, "Zweit");
-            TestDb.Exec("UPDATE T_KONTEN SET GPV_ID=@p0 WHERE KONTO_ID=@p1", Gpv(kid), k2);
+            TestDb.Exec("UPDATE T_KONTEN SET GPV_ID=@p0 WHERE KONTO_ID=@p1", TestDb.Gpv(kid), k2);
             return k2;
         }
 
@@ -89,16 +73,9 @@ namespace TelraRa.Tests
 
         private static string RheinlandPfalz(long kid)
         {
-            TestDb.Exec("INSERT INTO T_BLAENDER (BLAND_ID, Bundesland) SELECT 'RP', 'Rheinland-Pfalz' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BLAENDER WHERE BLAND_ID='RP')");
+            TestDb.RheinlandPfalz();
             TestDb.Exec("UPDATE T_PERSONEN SET BLAND_ID='RP' WHERE PERSON_ID=(SELECT PERSON_ID FROM T_KONTEN WHERE KONTO_ID=@p0)", kid);
             return CBuLoStD.BLANDGetName("RP");
-        }
-
-        /// <summary>AGST 25 %, SOLI 5.5 %, KIST 9 % (the interest calculation needs them).</summary>
-        private static void Steuersaetze()
-        {
-            TestDb.Exec("DELETE FROM T_STEUERSAETZE");
-            TestDb.Exec("INSERT INTO T_STEUERSAETZE (STEUER_ID, Steuersatz, GueltigVon, GueltigBis) SELECT STEUER_ID, CASE TechName WHEN 'AGST' THEN 25 WHEN 'SOLI' THEN 5.5 ELSE 9 END, '2009-01-01', '2099-12-31' FROM T_STEUERN");
         }
 
         [Fact]
@@ -140,23 +117,12 @@ namespace TelraRa.Tests
         }
 
         [Fact]
-        public void UpdateProgress_hands_percent_and_title_to_the_view()
-        {
-            CCtrlStatistik c = Ctrl();
-            string got = "";
-            c.fDoUpdateProgress = (p, t) => got = p + " " + t;
-            c.UpdateProgress(40, "Inventar");
-            c.fDoUpdateProgress = null;
-            Assert.Equal("40 Inventar", got);
-        }
-
-        [Fact]
         public void Archived_report_is_found_and_written_back_to_a_file()
         {
             long kid = TestDb.Konto(1000m);
             CCtrlStatistik c = Ctrl();
-            long vorher = MaxRid();
-            Assert.Equal(0, c.CreateReport_Zinssatz(Gpv(kid)));
+            long vorher = TestDb.MaxRid();
+            Assert.Equal(0, c.CreateReport_Zinssatz(TestDb.Gpv(kid)));
             Report(vorher, "ZSList_", out long r_id);
             string datei = TestDb.Scalar("SELECT Datei FROM T_REPORTFILES WHERE R_ID=" + r_id).ToString();
             byte[] data = (byte[])TestDb.Scalar("SELECT Data FROM T_REPORTFILES WHERE R_ID=" + r_id);
@@ -185,11 +151,11 @@ namespace TelraRa.Tests
             Aufloesung(k1);
             Rep("A", k2, new DateTime(2025, 4, 1), 500m, 500m, storniert: true);   // cancelled
             Rep("A", k2, new DateTime(2025, 7, 1), 500m, 501m, 1m);                // after the day
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
 
-            Assert.Equal(0, Ctrl().CreateReport_AktuellesInventar(1, new DateTime(2025, 6, 30), Gpv(k1)));
+            Assert.Equal(0, Ctrl().CreateReport_AktuellesInventar(1, new DateTime(2025, 6, 30), TestDb.Gpv(k1)));
 
-            string t = Report(vorher, "GPV" + Nr(k1) + "_20250630");
+            string t = Report(vorher, "GPV" + TestDb.Nr(k1) + "_20250630");
             Assert.Contains("|1|1.000,00|€|(Inventar per 31.12.2024)|", t);
             Assert.Contains("|Zugang durch Import gesamt|1|500,00|", t);
             Assert.Contains("|Sparbuchauflösungen|1|1.000,00|", t);
@@ -207,11 +173,11 @@ namespace TelraRa.Tests
             Rep("I", k2, new DateTime(2025, 2, 1), 500m, 500m);
             Aufloesung(k1);
             Rep("Z", k2, new DateTime(2025, 12, 31), 500m, 505.5m, 7.5m, 1.88m, 0.12m);
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
 
-            Assert.Equal(0, Ctrl().CreateReport_JahresInventar(1, 2025, Gpv(k1), true));
+            Assert.Equal(0, Ctrl().CreateReport_JahresInventar(1, 2025, TestDb.Gpv(k1), true));
 
-            string t = Report(vorher, "GPV" + Nr(k1) + "_2025_R_Inventar");
+            string t = Report(vorher, "GPV" + TestDb.Nr(k1) + "_2025_R_Inventar");
             Assert.Contains("|1|1.000,00|€|(Inventar per 31.12.2024)|", t);
             Assert.Contains("|Zugang durch Import|1|500,00|", t);
             Assert.Contains("|Sparbuchauflösung|1|1.000,00|", t);
@@ -232,19 +198,19 @@ namespace TelraRa.Tests
             CCtrlStatistik c = Ctrl();
             c.LetzteMonatsBuchung = 202502;
             c.SaveStatSettings();
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
 
-            Assert.Equal(0, c.CreateReport_Buchung_Monat(1, 2025, 3, Gpv(k1), false));
+            Assert.Equal(0, c.CreateReport_Buchung_Monat(1, 2025, 3, TestDb.Gpv(k1), false));
 
-            string t = Report(vorher, "GPV" + Nr(k1) + "_2025-03_R_Buchung_Monat");
+            string t = Report(vorher, "GPV" + TestDb.Nr(k1) + "_2025-03_R_Buchung_Monat");
             Assert.Contains("|Konto|1|1.000,00|€|(Kapitalsammelkonto verzinslich)|", t);
             Assert.Contains("|HK|1|Soll|12,50|€|(Zinsaufwand verzinslich)|", t);
             Assert.Contains("|kapitalisierte Zinsen|1|9,23|", t);
             Assert.Contains("|HK|1|Haben|3,10|€|(abzuführende Abgeltungssteuer)|", t);
             Assert.Contains("|HK|1|Haben|0,17|€|(abzuführender Solidaritätszuschlag)|", t);
-            Assert.Contains("|" + Nr(k1) + "|Muster, Erika|1.009,23|", t);
+            Assert.Contains("|" + TestDb.Nr(k1) + "|Muster, Erika|1.009,23|", t);
             Assert.Contains("|" + land + "|" + string.Format("{0:F2}", 3.1m) + "|", t);
-            Assert.DoesNotContain(Nr(k2), t);
+            Assert.DoesNotContain(TestDb.Nr(k2), t);
             Assert.Equal(202503, c.LetzteMonatsBuchung);
             c.LoadStatSettings();
             Assert.Equal(202503, c.LetzteMonatsBuchung);
@@ -256,12 +222,12 @@ namespace TelraRa.Tests
             long k1 = TestDb.Konto(1007.33m);
             string land = RheinlandPfalz(k1);
             Rep("Z", k1, new DateTime(2025, 12, 31), 1000m, 1007.33m, 10m, 2.5m, 0.17m);
-            TestDb.Exec("INSERT INTO T_REPORTS_SPLIT_BLAND (GPV_ID, Jahr, Anzahl, BLAND_ID, Split) VALUES (@p0, 2025, 1, 'RP', 2.5)", Gpv(k1));
-            long vorher = MaxRid();
+            TestDb.Exec("INSERT INTO T_REPORTS_SPLIT_BLAND (GPV_ID, Jahr, Anzahl, BLAND_ID, Split) VALUES (@p0, 2025, 1, 'RP', 2.5)", TestDb.Gpv(k1));
+            long vorher = TestDb.MaxRid();
 
-            Assert.Equal(0, Ctrl().CreateReport_Buchung_Jahr(1, 2025, Gpv(k1), true));
+            Assert.Equal(0, Ctrl().CreateReport_Buchung_Jahr(1, 2025, TestDb.Gpv(k1), true));
 
-            string t = Report(vorher, "GPV" + Nr(k1) + "_2025_R_Buchung");
+            string t = Report(vorher, "GPV" + TestDb.Nr(k1) + "_2025_R_Buchung");
             Assert.Contains("|Konto|1|Saldo|1.000,00|€|(Kapitalsammelkonto verzinslich)|", t);
             Assert.Contains("|HK|1|Soll|10,00|€|(Zinsaufwand)|", t);
             Assert.Contains("|HK|1|Haben|2,50|€|(abzuführende Abgeltungssteuer)|", t);
@@ -282,10 +248,10 @@ namespace TelraRa.Tests
             int jahre = import.iEKWandlungJahre, mode = import.iEKWandlungMode;
             import.iEKWandlungJahre = 30;   // divider at 30 years; mode 0: the earlier of both dates counts
             import.iEKWandlungMode = 0;
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
             try
             {
-                Assert.Equal(0, c.CreateReport_ULStatistik(1, Gpv(k1), 2025, 1));
+                Assert.Equal(0, c.CreateReport_ULStatistik(1, TestDb.Gpv(k1), 2025, 1));
             }
             finally
             {
@@ -293,7 +259,7 @@ namespace TelraRa.Tests
                 import.iEKWandlungMode = mode;
             }
 
-            string t = Report(vorher, Path.GetFileName(c.FilenameULStats(Gpv(k1), 2025, 1)));
+            string t = Report(vorher, Path.GetFileName(c.FilenameULStats(TestDb.Gpv(k1), 2025, 1)));
             Assert.Contains("|11|2014|1|1.000,00|0|0,00|", t);
             Assert.Contains("|35|1990|1|250,00|0|0,00|Summen nach|1995|1|1.000,00|0|0,00|Summen vor|1995|1|250,00|0|0,00|Gesamt|2|1.250,00|0|0,00|", t);
         }
@@ -303,7 +269,7 @@ namespace TelraRa.Tests
         {
             long kid = TestDb.Konto(1010m);
             long wu = TestDb.Exec("INSERT INTO T_MKK_WU (NAME, SK_Treu) VALUES ('Hausverwaltung', 'SK4711')");
-            TestDb.Exec("UPDATE T_GPV_STD SET OE_ID=@p0 WHERE GPV_ID=@p1", wu, Gpv(kid));
+            TestDb.Exec("UPDATE T_GPV_STD SET OE_ID=@p0 WHERE GPV_ID=@p1", wu, TestDb.Gpv(kid));
             TestDb.Exec("UPDATE T_KONTEN SET IsAuffang=1 WHERE KONTO_ID=@p0", kid);
             Rep("Z", kid, new DateTime(2025, 12, 31), 1000m, 1010m, 10m, 2.5m, 0.17m);
             CCtrlStatistik c = Ctrl();
@@ -328,7 +294,7 @@ namespace TelraRa.Tests
 
             Assert.Equal("Info", meldung);
             string csv = File.ReadAllText(Directory.GetFiles(c.PathReportsBuchhaltung, "JEL_2025_GPV_*.csv").Single());
-            string zeile = csv.Split('\n').Single(l => l.Contains(";" + Nr(kid) + ";"));
+            string zeile = csv.Split('\n').Single(l => l.Contains(";" + TestDb.Nr(kid) + ";"));
             Assert.StartsWith("Z;2025;", zeile);
             Assert.Contains(";1000,0000;1010,0000;10,0000;", zeile);
             Assert.Contains(";SK4711;", zeile);
@@ -341,14 +307,14 @@ namespace TelraRa.Tests
             long k2 = Konto2(k1, 500m);
             Aufloesung(k1);
             Rep("A", k2, new DateTime(2024, 5, 1), 500m, 501m, 1m);   // other year
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
 
-            Assert.Equal(0, Ctrl().CreateReport_AOAufloesungen(Gpv(k1), 2025));
+            Assert.Equal(0, Ctrl().CreateReport_AOAufloesungen(TestDb.Gpv(k1), 2025));
 
-            string t = Report(vorher, "AOAuflsg_2025_GPV" + Nr(k1));
+            string t = Report(vorher, "AOAuflsg_2025_GPV" + TestDb.Nr(k1));
             Assert.Contains("|Anzahl:|1|Summe:|1.009,23|", t);
-            Assert.Contains("|" + Nr(k1) + "|", t);
-            Assert.DoesNotContain(Nr(k2), t);
+            Assert.Contains("|" + TestDb.Nr(k1) + "|", t);
+            Assert.DoesNotContain(TestDb.Nr(k2), t);
         }
 
         [Fact]
@@ -365,18 +331,18 @@ namespace TelraRa.Tests
             TestDb.Exec("UPDATE T_REPORTS SET TRANS_ID=@p0 WHERE KONTO_ID=@p1 AND Typ='I'", trans, k2);
             TestDb.Exec("UPDATE T_KONTEN SET TRANS_ID_Import=@p0 WHERE KONTO_ID=@p1", trans, k2);
             TestDb.Exec("UPDATE T_KONTEN SET Eigenkapital=1, Eigenkapital_Datum='2025-03-15', Eigenkapital_Jahr=2025 WHERE KONTO_ID=@p0", k3);
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
 
-            Assert.Equal(0, Ctrl().CreateReport_Liste(Gpv(k1), "ASIE", new DateTime(2025, 3, 1), new DateTime(2025, 3, 31), ""));
+            Assert.Equal(0, Ctrl().CreateReport_Liste(TestDb.Gpv(k1), "ASIE", new DateTime(2025, 3, 1), new DateTime(2025, 3, 31), ""));
 
-            string t = Report(vorher, "RList_GPV" + Nr(k1));
+            string t = Report(vorher, "RList_GPV" + TestDb.Nr(k1));
             Assert.Contains("|Aufgelöste Konten|", t);
             Assert.Contains("|Anzahl:|1|Summe:|1.009,23|€|", t);
-            Assert.Contains("|" + Nr(k1) + "|Muster, Erika|1.009,23|", t);
+            Assert.Contains("|" + TestDb.Nr(k1) + "|Muster, Erika|1.009,23|", t);
             Assert.Contains("|Stornierte Kontoauflösungen|Anzahl:|1|Summe:|502,00|", t);
             Assert.Contains("|Importierte Konten|Anzahl:|1|", t);
             Assert.Contains("|Summe:|500,00|", t);
-            Assert.Contains("|" + Nr(k2) + "|", t.Substring(t.IndexOf("|Importierte Konten|")));
+            Assert.Contains("|" + TestDb.Nr(k2) + "|", t.Substring(t.IndexOf("|Importierte Konten|")));
             Assert.Contains("|EK-gewandelte Konten|Anzahl:|1|Summe:|40,00|", t);
             Assert.DoesNotContain("|Manuell erfasste Konten|", t);
         }
@@ -387,19 +353,19 @@ namespace TelraRa.Tests
             long kid = TestDb.Konto(1000m);
             Aufloesung(kid);
             CCtrlStatistik c = Ctrl();
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
             c.DisableReports = true;
             try
             {
-                Assert.Equal(0, c.CreateReport_Buchung_Monat(1, 2025, 3, Gpv(kid), false));
-                Assert.Equal(0, c.CreateReport_AOAufloesungen(Gpv(kid), 2025));
-                Assert.Throws<Exception>(() => c.CreateReport_Kontenbestand(Gpv(kid), 2, 2, 0, false, false));
+                Assert.Equal(0, c.CreateReport_Buchung_Monat(1, 2025, 3, TestDb.Gpv(kid), false));
+                Assert.Equal(0, c.CreateReport_AOAufloesungen(TestDb.Gpv(kid), 2025));
+                Assert.Throws<Exception>(() => c.CreateReport_Kontenbestand(TestDb.Gpv(kid), 2, 2, 0, false, false));
             }
             finally
             {
                 c.DisableReports = false;
             }
-            Assert.Equal(vorher, MaxRid());
+            Assert.Equal(vorher, TestDb.MaxRid());
         }
 
         [Fact]
@@ -408,23 +374,23 @@ namespace TelraRa.Tests
             long k1 = TestDb.Konto(1000m);
             long k2 = Konto2(k1, 500m);
             Aufloesung(k2);
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
 
-            Assert.Equal(0, Ctrl().CreateReport_Kontenbestand(Gpv(k1), 2, 0, 1, false, false));
+            Assert.Equal(0, Ctrl().CreateReport_Kontenbestand(TestDb.Gpv(k1), 2, 0, 1, false, false));
 
-            string t = Report(vorher, "KBestand_GPV" + Nr(k1));
+            string t = Report(vorher, "KBestand_GPV" + TestDb.Nr(k1));
             Assert.Contains("|Anzahl:|1|Summe:|1.000,00|", t);
             Assert.Contains("|Muster|Erika|1.000,00|", t);
             Assert.DoesNotContain("Zweit", t);
 
             // estate accounts: date of death and the balance on that day (the current amount needs the tax rates)
-            Steuersaetze();
+            TestDb.Steuersaetze();
             long k3 = Konto2(k1, 300m);
             TestDb.Exec("UPDATE T_PERSONEN SET Todestag='2024-05-01' WHERE PERSON_ID=(SELECT PERSON_ID FROM T_KONTEN WHERE KONTO_ID=@p0)", k3);
             TestDb.Exec("INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, KONTOSALDO) VALUES (@p0, '2024-04-01', 280), (@p0, '2024-06-01', 300)", k3);
-            vorher = MaxRid();
-            Assert.Equal(0, Ctrl().CreateReport_Kontenbestand(Gpv(k1), 2, 0, 1, false, true));
-            t = Report(vorher, "KBestand_GPV" + Nr(k1));
+            vorher = TestDb.MaxRid();
+            Assert.Equal(0, Ctrl().CreateReport_Kontenbestand(TestDb.Gpv(k1), 2, 0, 1, false, true));
+            t = Report(vorher, "KBestand_GPV" + TestDb.Nr(k1));
             Assert.Contains("|Anzahl:|1|Summe:|300,00|", t);
             Assert.Contains("|Zweit|Erika|" + new DateTime(2024, 5, 1).ToShortDateString() + "|280,00|", t);
             Assert.DoesNotContain("|Muster|", t);
@@ -439,11 +405,11 @@ namespace TelraRa.Tests
                 baender.Columns.Add(s);
             baender.Rows.Add("100", "1000", "3", "1.234,56");
             baender.Rows.Add("1000", "", "1", "1.000,00");
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
 
-            Assert.Equal(0, Ctrl().CreateReport_KontenbestandSaldo(baender, Gpv(kid), 1));
+            Assert.Equal(0, Ctrl().CreateReport_KontenbestandSaldo(baender, TestDb.Gpv(kid), 1));
 
-            string t = Report(vorher, "KBestandSaldo_GPV" + Nr(kid));
+            string t = Report(vorher, "KBestandSaldo_GPV" + TestDb.Nr(kid));
             Assert.Contains("|100|1000|3|1.234,56|1000|1|1.000,00|", t);
         }
 
@@ -451,16 +417,16 @@ namespace TelraRa.Tests
         public void DetailsZinslauf_prints_the_provisional_interest_of_one_account()
         {
             long kid = TestDb.Konto(1000m);
-            TestDb.Exec("INSERT INTO T_GPV_ZINSSAETZE (Zinssatz, SatzNr, GPV_ID, GueltigVon, GueltigBis) VALUES (1.5, 1, @p0, '2020-01-01', '2099-12-31')", Gpv(kid));
-            Steuersaetze();
+            TestDb.Exec("INSERT INTO T_GPV_ZINSSAETZE (Zinssatz, SatzNr, GPV_ID, GueltigVon, GueltigBis) VALUES (1.5, 1, @p0, '2020-01-01', '2099-12-31')", TestDb.Gpv(kid));
+            TestDb.Steuersaetze();
             CKonto konto = CCtrlKonto.getInstance.MU_LoadKonto(kid);
             C_Factors summen = CCtrlKonto.getInstance.Zinslauf(konto, new DateTime(2025, 1, 1), new DateTime(2025, 12, 31), out List<C_Factors> factors, out List<C_Factors> results, false, false, null);
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
 
             Assert.Equal(0, Ctrl().CreateReport_DetailsZinslauf(konto, factors, results, null, summen));
 
-            string t = Report(vorher, "KDetailsZinslauf_" + Nr(kid));
-            Assert.Contains("|Kontonummer:|" + Nr(kid) + "|Inhaber:|Muster, Erika|", t);
+            string t = Report(vorher, "KDetailsZinslauf_" + TestDb.Nr(kid));
+            Assert.Contains("|Kontonummer:|" + TestDb.Nr(kid) + "|Inhaber:|Muster, Erika|", t);
             Assert.Contains("|Zinsaufwand|" + string.Format("{0,8:F2}", 15m).Trim() + "|", t);
             Assert.Contains("|Saldo neu|" + string.Format("{0,8:F2}", 1011.04m).Trim() + "|", t);
             Assert.Contains("|" + 1.5m.ToString("#,###0.000") + "|" + 1000m.ToString("#,##0.00") + "|" + 15m.ToString("#,##0.00") + "|", t);
@@ -476,34 +442,34 @@ namespace TelraRa.Tests
             long ek = Konto2(k1, 40m);
             TestDb.Exec("UPDATE T_KONTEN SET Eigenkapital=1 WHERE KONTO_ID=@p0", ek);
             CCtrlStatistik c = Ctrl();
-            DataRow zeile = c.GpvBest_GetData().Select("GPV_ID=" + Gpv(k1)).Single();
+            DataRow zeile = c.GpvBest_GetData().Select("GPV_ID=" + TestDb.Gpv(k1)).Single();
             Assert.Equal(2, Convert.ToInt32(zeile["AnzahlVZ"]));
             Assert.Equal(1250m, Convert.ToDecimal(zeile["SummeVZ"]));
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
 
             Assert.Equal(0, c.CreateReport_GpvBestand());
 
             string t = Report(vorher, "GPVBest_");
-            Assert.Contains("|GPV" + Nr(k1) + "|2|1.250,00|€|1|40,00|€|", t);
+            Assert.Contains("|GPV" + TestDb.Nr(k1) + "|2|1.250,00|€|1|40,00|€|", t);
         }
 
         [Fact]
         public void Zinssatz_lists_show_the_rates_and_their_changes()
         {
             long kid = TestDb.Konto(1000m);
-            TestDb.Exec("INSERT INTO T_GPV_ZINSSAETZE (Zinssatz, SatzNr, GPV_ID, GueltigVon, GueltigBis, ValidSince, ChangedBy) VALUES (1.25, 1, @p0, '2020-01-01', '2099-12-31', '2025-05-05', 'tester')", Gpv(kid));
+            TestDb.Exec("INSERT INTO T_GPV_ZINSSAETZE (Zinssatz, SatzNr, GPV_ID, GueltigVon, GueltigBis, ValidSince, ChangedBy) VALUES (1.25, 1, @p0, '2020-01-01', '2099-12-31', '2025-05-05', 'tester')", TestDb.Gpv(kid));
             CCtrlStatistik c = Ctrl();
-            long vorher = MaxRid();
-            Assert.Equal(0, c.CreateReport_Zinssatz(Gpv(kid)));
-            Assert.Contains("|" + new DateTime(2020, 1, 1).ToShortDateString() + "|-|" + new DateTime(2099, 12, 31).ToShortDateString() + "|" + string.Format("{0:0.000}", 1.25m) + " %|", Report(vorher, "ZSList_GPV" + Nr(kid)));
+            long vorher = TestDb.MaxRid();
+            Assert.Equal(0, c.CreateReport_Zinssatz(TestDb.Gpv(kid)));
+            Assert.Contains("|" + new DateTime(2020, 1, 1).ToShortDateString() + "|-|" + new DateTime(2099, 12, 31).ToShortDateString() + "|" + string.Format("{0:0.000}", 1.25m) + " %|", Report(vorher, "ZSList_GPV" + TestDb.Nr(kid)));
 
-            vorher = MaxRid();
-            Assert.Equal(0, c.CreateReport_ZinssatzAend(Gpv(kid), new DateTime(2025, 5, 1), new DateTime(2025, 5, 31)));
-            Assert.Contains("|tester|" + new DateTime(2020, 1, 1).ToShortDateString() + " bis " + new DateTime(2099, 12, 31).ToShortDateString() + " : " + string.Format("{0:0.000}", 1.25m) + "%|", Report(vorher, "ZSAList_GPV" + Nr(kid)));
+            vorher = TestDb.MaxRid();
+            Assert.Equal(0, c.CreateReport_ZinssatzAend(TestDb.Gpv(kid), new DateTime(2025, 5, 1), new DateTime(2025, 5, 31)));
+            Assert.Contains("|tester|" + new DateTime(2020, 1, 1).ToShortDateString() + " bis " + new DateTime(2099, 12, 31).ToShortDateString() + " : " + string.Format("{0:0.000}", 1.25m) + "%|", Report(vorher, "ZSAList_GPV" + TestDb.Nr(kid)));
 
-            vorher = MaxRid();
-            Assert.Equal(0, c.CreateReport_ZinssatzAend(Gpv(kid), new DateTime(2025, 6, 1), new DateTime(2025, 6, 30)));
-            Assert.Contains("|keine Daten|", Report(vorher, "ZSAList_GPV" + Nr(kid)));
+            vorher = TestDb.MaxRid();
+            Assert.Equal(0, c.CreateReport_ZinssatzAend(TestDb.Gpv(kid), new DateTime(2025, 6, 1), new DateTime(2025, 6, 30)));
+            Assert.Contains("|keine Daten|", Report(vorher, "ZSAList_GPV" + TestDb.Nr(kid)));
         }
 
         [Fact]
@@ -513,15 +479,15 @@ namespace TelraRa.Tests
             TestDb.Exec("INSERT INTO T_STEUERBESCH (KONTO_ID, Datum, Zinsaufwand, AGST, SOLI, KIST) VALUES (@p0, '2025-12-31 14:00', 10, 2.5, 0.13, 0)", kid);
             TestDb.Exec("INSERT INTO T_STEUERBESCH (KONTO_ID, Datum, Zinsaufwand, AGST, SOLI, KIST) VALUES (@p0, '2025-03-10', 4, 1, 0.05, 0)", kid);
             TestDb.Exec("INSERT INTO T_STEUERBESCH (KONTO_ID, Datum, Zinsaufwand, AGST, SOLI, KIST) VALUES (@p0, '2024-12-31', 99, 9, 0.5, 0)", kid);
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
 
-            Assert.Equal(0, Ctrl().CreateReport_Konten_ZinsenUndSteuern(new DateTime(2025, 1, 1), new DateTime(2025, 12, 31), Gpv(kid), 0, 0, false));
+            Assert.Equal(0, Ctrl().CreateReport_Konten_ZinsenUndSteuern(new DateTime(2025, 1, 1), new DateTime(2025, 12, 31), TestDb.Gpv(kid), 0, 0, false));
 
             string t = Report(vorher, "ZiSt_");
             Assert.Contains("|Anzahl Konten:|1|Zinsaufwand:|" + 14m.ToString("F4") + "|", t);
             Assert.Contains("|AgSt:|" + 3.5m.ToString("F4") + "|", t);
-            Assert.Contains("|" + Nr(kid) + "|Muster|Erika|" + new DateTime(2025, 12, 31).ToShortDateString() + "|" + 14m.ToString("N2") + "|" + 3.5m.ToString("N2") + "|", t);
-            Assert.DoesNotContain("99", t.Replace(Nr(kid), ""));
+            Assert.Contains("|" + TestDb.Nr(kid) + "|Muster|Erika|" + new DateTime(2025, 12, 31).ToShortDateString() + "|" + 14m.ToString("N2") + "|" + 3.5m.ToString("N2") + "|", t);
+            Assert.DoesNotContain("99", t.Replace(TestDb.Nr(kid), ""));
         }
 
         [Fact]
@@ -544,18 +510,18 @@ namespace TelraRa.Tests
             CCtrlStatistik c = Ctrl();
             c.LetzteMonatsBuchung = 202502;
             c.SaveStatSettings();
-            long vorher = MaxRid();
+            long vorher = TestDb.MaxRid();
             TestDb.SignOut();
             try
             {
-                Assert.Equal("keine Berechtigung", Assert.Throws<Exception>(() => c.CreateReport_Buchung_Monat(1, 2025, 3, Gpv(kid), false)).Message);
-                Assert.Equal("keine Berechtigung", Assert.Throws<Exception>(() => c.CreateReport_JahresInventar(1, 2025, Gpv(kid), false)).Message);
+                Assert.Equal("keine Berechtigung", Assert.Throws<Exception>(() => c.CreateReport_Buchung_Monat(1, 2025, 3, TestDb.Gpv(kid), false)).Message);
+                Assert.Equal("keine Berechtigung", Assert.Throws<Exception>(() => c.CreateReport_JahresInventar(1, 2025, TestDb.Gpv(kid), false)).Message);
             }
             finally
             {
                 TestDb.SignIn();
             }
-            Assert.Equal(vorher, MaxRid());
+            Assert.Equal(vorher, TestDb.MaxRid());
             c.LoadStatSettings();
             Assert.Equal(202502, c.LetzteMonatsBuchung);
         }

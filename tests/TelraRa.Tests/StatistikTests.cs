@@ -15,8 +15,7 @@ namespace TelraRa.Tests
 
         private static long NeueGpvId()
         {
-            lock (m_Random)
-                return 900000 + m_Random.Next(1, 99999999);
+            return 900000 + m_Random.Next(1, 99999999);
         }
 
         private static void Report(string typ, long gpv, DateTime datum, decimal saldo_neu, bool storniert = false, long konto_id = 0)

@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Data.Common;
+using System.IO;
 using Xunit;
 using ZenmeVio;
 
@@ -83,6 +84,49 @@ namespace TelraRa.Tests
             long gpv = Exec("INSERT INTO T_GPV_STD (TechName, Name) VALUES (@p0, @p1)", "GPV" + nr, "Sparbuch " + nr);
             long person = Exec("INSERT INTO T_PERSONEN (NAME, VORNAME, STRASSE, POSTLEITZAHL, ORT) VALUES (@p0, 'Erika', 'Hauptstr. 1', '55116', 'Mainz')", name);
             return Exec("INSERT INTO T_KONTEN (KONTONR, SALDO, PERSON_ID, GPV_ID, EROEFFNUNGSDATUM) VALUES (@p0, @p1, @p2, @p3, '2020-01-01')", nr, saldo, person, gpv);
+        }
+
+        public static string Nr(long kid) { return Scalar("SELECT KONTONR FROM T_KONTEN WHERE KONTO_ID=" + kid).ToString(); }
+        public static long Gpv(long kid) { return Convert.ToInt64(Scalar("SELECT GPV_ID FROM T_KONTEN WHERE KONTO_ID=" + kid)); }
+        public static decimal Saldo(long kid) { return Convert.ToDecimal(Scalar("SELECT SALDO FROM T_KONTEN WHERE KONTO_ID=" + kid)); }
+
+        /// <summary>prefix and 10 random hex digits, for names that must not exist yet.</summary>
+        public static string Unique(string prefix)
+        {
+            return prefix + Guid.NewGuid().ToString("N").Substring(0, 10);
+        }
+
+        /// <summary>A new empty folder in the temp folder.</summary>
+        public static string TempDir(string prefix)
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Unique(prefix))).FullName;
+        }
+
+        /// <summary>The highest R_ID in T_REPORTFILES (0 when empty): the files stored after it are the new ones.</summary>
+        public static long MaxRid()
+        {
+            return Convert.ToInt64(Scalar("SELECT IFNULL(MAX(R_ID),0) FROM T_REPORTFILES"));
+        }
+
+        /// <summary>The text of the newest file stored in T_REPORTFILES under the transaction whose name contains prefix.</summary>
+        public static string ReportPdf(long transId, string prefix = "")
+        {
+            DataTable dt = Read("SELECT Data FROM T_REPORTFILES WHERE TRANS_ID=" + transId + " AND Datei LIKE '%" + prefix + "%' ORDER BY R_ID DESC");
+            Assert.NotEmpty(dt.Rows);
+            return PdfText((byte[])dt.Rows[0][0]);
+        }
+
+        /// <summary>The federal state Rheinland-Pfalz (BLAND_ID RP) in T_BLAENDER.</summary>
+        public static void RheinlandPfalz()
+        {
+            Exec("INSERT INTO T_BLAENDER (BLAND_ID, Bundesland) SELECT 'RP', 'Rheinland-Pfalz' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BLAENDER WHERE BLAND_ID='RP')");
+        }
+
+        /// <summary>The only tax rates: AGST 25 %, SOLI 5.5 %, KIST 9 %, valid 2009–2099.</summary>
+        public static void Steuersaetze()
+        {
+            Exec("DELETE FROM T_STEUERSAETZE");
+            Exec("INSERT INTO T_STEUERSAETZE (STEUER_ID, Steuersatz, GueltigVon, GueltigBis) SELECT STEUER_ID, CASE TechName WHEN 'AGST' THEN 25 WHEN 'SOLI' THEN 5.5 ELSE 9 END, '2009-01-01', '2099-12-31' FROM T_STEUERN");
         }
     }
 }

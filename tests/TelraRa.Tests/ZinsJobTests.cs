@@ -33,8 +33,7 @@ namespace TelraRa.Tests
             foreach (var s in new[] { Tuple.Create("AGST", 25m, 0m), Tuple.Create("SOLI", 5.5m, 0m), Tuple.Create("KIST", 9m, 8m) })
                 CCtrlStD.WriteSteuersatz(CU_Savemode.New, 0, CCtrlStD.GetSTEUERID_by_TechName(s.Item1), s.Item2, s.Item3, new DateTime(2000, 1, 1), new DateTime(9999, 12, 31));
             CCtrlStD.CreateNTArtAndText();
-            if (CCtrlStD.GetBLandZuBundesland("Rheinland-Pfalz") == null)
-                TestDb.Exec("INSERT INTO T_BLAENDER (BLAND_ID, Bundesland) VALUES ('RP', 'Rheinland-Pfalz')");
+            TestDb.RheinlandPfalz();
         }
 
         /// <summary>An account of a new GPV (TestDb.Konto, holder in Rheinland-Pfalz) with the given rate (from 2000 on) and balance.</summary>
@@ -43,7 +42,7 @@ namespace TelraRa.Tests
             long kid = TestDb.Konto(saldo);
             TestDb.Exec("UPDATE T_KONTEN K INNER JOIN T_PERSONEN P ON P.PERSON_ID=K.PERSON_ID SET P.BLAND_ID='RP', K.BUCHSALDO=K.SALDO, K.BUCHSALDO_W='EUR', " +
                 "K.GP_VARIANTE=CONCAT('GPV', K.KONTONR), K.DAT_LETZT_KUBU='2020-01-01', K.LETZTE_BUCH_VORL='2020-01-01' WHERE K.KONTO_ID=@p0", kid);
-            gpv = Convert.ToInt64(TestDb.Scalar("SELECT GPV_ID FROM T_KONTEN WHERE KONTO_ID=" + kid));
+            gpv = TestDb.Gpv(kid);
             if (satz > 0m)
                 CCtrlStD.WriteZinssatz(CU_Savemode.New, 0, gpv, satz, new DateTime(2000, 1, 1), new DateTime(9999, 12, 31));
             return kid;
@@ -59,6 +58,12 @@ namespace TelraRa.Tests
             CCtrlKonto ctrl = CCtrlKonto.getInstance;
             ctrl.OpenPDF = false;
             return ctrl;
+        }
+
+        /// <summary>The T_USER id of the signed-in OS user.</summary>
+        private static long UserId()
+        {
+            return Convert.ToInt64(TestDb.Scalar("SELECT USER_ID FROM T_USER WHERE WinLogin='" + Environment.UserName + "'"));
         }
 
         private static decimal Dec(string sql)
@@ -89,7 +94,7 @@ namespace TelraRa.Tests
             Assert.Equal(1, ctrl.JahresZinslauf(0, Jan1, Dez31, out _, out Dictionary<string, C_Factors> vz, out _));
 
             Assert.Equal(new[] { "ZINS 100.00", "AGST -25.00", "SOLI -1.37" }, Buchungen(kid));
-            Assert.Equal(10073.63m, Dec("SELECT SALDO FROM T_KONTEN WHERE KONTO_ID=" + kid));
+            Assert.Equal(10073.63m, TestDb.Saldo(kid));
             Assert.Equal(2024, Convert.ToInt32(TestDb.Scalar("SELECT LetzterZinslauf_Jahr FROM T_KONTEN WHERE KONTO_ID=" + kid)));
             DataRow stb = TestDb.Read("SELECT * FROM T_STEUERBESCH WHERE KONTO_ID=" + kid).Rows[0];
             Assert.Equal(new[] { 100m, 25m, 1.37m, 0m }, new[] { "Zinsaufwand", "AGST", "SOLI", "KIST" }.Select(c => Convert.ToDecimal(stb[c])));
@@ -147,8 +152,7 @@ namespace TelraRa.Tests
             long kid = Konto(10000m);
             TestDb.Exec("UPDATE T_KONTEN SET DAT_LETZT_KUBU='2015-06-30', LETZTE_BUCH_VORL='2015-06-30' WHERE KONTO_ID=@p0", kid);
             long log = TestDb.Exec("INSERT INTO T_LOG (DATUM, TYP, MELDUNG) VALUES ('2015-01-01', 'Info', 'alt')");
-            string dir = Path.Combine(Path.GetTempPath(), "log" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string dir = TestDb.TempDir("log");
             CCtrlImport import = CCtrlImport.getInstance;
             CCtrlExport export = CCtrlExport.getInstance;
             import.bEKWandlungZinslauf = true;
@@ -194,7 +198,7 @@ namespace TelraRa.Tests
             Assert.Equal(1, ctrl.JahresZinslaufGPV(gpv.ToString(), 0, Jan1, Dez31, out _, out _, out _));
 
             Assert.Equal(new[] { "EINZ 1000.00", "ZINS 105.00", "AGST -26.25", "SOLI -1.44" }, Buchungen(kid));
-            Assert.Equal(11077.31m, Dec("SELECT SALDO FROM T_KONTEN WHERE KONTO_ID=" + kid));
+            Assert.Equal(11077.31m, TestDb.Saldo(kid));
             Assert.Empty(Buchungen(andere));
             DataTable rep = TestDb.Read("SELECT GPV_ID, Status FROM T_REPORTS WHERE Typ='Z' AND TRANS_ID=" + ctrl.TRANS_ID);
             Assert.Equal(gpv, Convert.ToInt64(rep.Rows[0]["GPV_ID"]));
@@ -217,8 +221,7 @@ namespace TelraRa.Tests
             Assert.Equal(50m, Convert.ToDecimal(zag.Rows[0]["Zinsaufwand"]));
             Assert.Equal(12.5m, Convert.ToDecimal(zag.Rows[0]["AGST"]));
 
-            string dir = Path.Combine(Path.GetTempPath(), "zag" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string dir = TestDb.TempDir("zag");
             CCtrlStatistik.getInstance.PathReportsBuchhaltung = dir;
             Assert.Equal(0, ctrl.CreateReport_ZinsAbgrenzung(0, juni, zag));
             string pdf = Directory.GetFiles(dir, "ZAG_2024_06_*.pdf").Single();
@@ -289,7 +292,7 @@ namespace TelraRa.Tests
             Assert.Equal(10073.63m, nt.Last().Kontosaldo);
             Assert.True(me.Save(CU_Savemode.UPDATE));
             Assert.Equal(new[] { 0m, 100m, -25m, -1.375m }, TestDb.Read("SELECT NACHTRAGS_BETRAG FROM T_NACHTRAEGE WHERE KONTO_ID=" + konto.Konto_ID + " ORDER BY NACHTRAGS_ID").Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r[0])));
-            Assert.Equal(10073.63m, Dec("SELECT SALDO FROM T_KONTEN WHERE KONTO_ID=" + konto.Konto_ID));
+            Assert.Equal(10073.63m, TestDb.Saldo(konto.Konto_ID));
         }
 
         // J19, J21, J22: GPV lookup, plausibility of a tax rate, booking texts.
@@ -356,7 +359,7 @@ namespace TelraRa.Tests
         public void TransInfo_SqlShowsTheBookingAndTheReversibleOnes()
         {
             long kid = Konto(700m);
-            long user = Convert.ToInt64(TestDb.Scalar("SELECT USER_ID FROM T_USER WHERE WinLogin='" + Environment.UserName + "'"));
+            long user = UserId();
             long tid = TestDb.Exec("INSERT INTO T_TRANS (Typ, USER_ID, KONTO_ID, Datum) VALUES ('X', @p0, @p1, NOW())", user, kid);
             TestDb.Exec("INSERT INTO T_BUCHUNGEN (TRANS_ID, Betrag, SollKonto_ID, Zweck, BuchungsTyp) VALUES (@p0, 200, @p1, 'Kaution', 2)", tid, kid);
 
@@ -372,7 +375,7 @@ namespace TelraRa.Tests
         [Fact]
         public void UserAndGroup_SqlAddsListsAndRemovesTheGroup()
         {
-            long user = Convert.ToInt64(TestDb.Scalar("SELECT USER_ID FROM T_USER WHERE WinLogin='" + Environment.UserName + "'"));
+            long user = UserId();
             TestDb.Exec(C_User.UserAndGroupUpdate(user, UserAndGroupUpdateMode.G_SK_Revision, true));
             Assert.Equal("SK-Revision", TestDb.Read(C_User.UserAndGroupsInfo(user)).Rows.Cast<DataRow>().Single()["Groupname"]);
             TestDb.Exec(C_User.UserAndGroupUpdate(user, UserAndGroupUpdateMode.G_SK_Revision, false));
