@@ -111,7 +111,7 @@ namespace ZenmeVio
         public const string CHANGEDBY = "ChangedBy";
         public const string DATEI = "Datei";
         public const string EIGENKAPITAL = "Eigenkapital";
-        public const string EINBEH_KIST = "EINBEH_KIST";
+        public const string EINBEH_KIST = "Einbehalt_KIST";
         public const string FSA = "FSA";
         public const string FSA_DATUM = "FSA_Datum";
         public const string KONTOSALDO = "KontoSaldo";

@@ -73,7 +73,6 @@ namespace TelraRa.Tests
 
         private static string RheinlandPfalz(long kid)
         {
-            TestDb.RheinlandPfalz();
             TestDb.Exec("UPDATE T_PERSONEN SET BLAND_ID='RP' WHERE PERSON_ID=(SELECT PERSON_ID FROM T_KONTEN WHERE KONTO_ID=@p0)", kid);
             return CBuLoStD.BLANDGetName("RP");
         }

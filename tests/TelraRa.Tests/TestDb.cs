@@ -116,12 +116,6 @@ namespace TelraRa.Tests
             return PdfText((byte[])dt.Rows[0][0]);
         }
 
-        /// <summary>The federal state Rheinland-Pfalz (BLAND_ID RP) in T_BLAENDER.</summary>
-        public static void RheinlandPfalz()
-        {
-            Exec("INSERT INTO T_BLAENDER (BLAND_ID, Bundesland) SELECT 'RP', 'Rheinland-Pfalz' FROM DUAL WHERE NOT EXISTS (SELECT 1 FROM T_BLAENDER WHERE BLAND_ID='RP')");
-        }
-
         /// <summary>The only tax rates: AGST 25 %, SOLI 5.5 %, KIST 9 %, valid 2009–2099.</summary>
         public static void Steuersaetze()
         {

@@ -33,7 +33,6 @@ namespace TelraRa.Tests
             foreach (var s in new[] { Tuple.Create("AGST", 25m, 0m), Tuple.Create("SOLI", 5.5m, 0m), Tuple.Create("KIST", 9m, 8m) })
                 CCtrlStD.WriteSteuersatz(CU_Savemode.New, 0, CCtrlStD.GetSTEUERID_by_TechName(s.Item1), s.Item2, s.Item3, new DateTime(2000, 1, 1), new DateTime(9999, 12, 31));
             CCtrlStD.CreateNTArtAndText();
-            TestDb.RheinlandPfalz();
         }
 
         /// <summary>An account of a new GPV (TestDb.Konto, holder in Rheinland-Pfalz) with the given rate (from 2000 on) and balance.</summary>
