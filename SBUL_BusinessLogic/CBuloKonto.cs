@@ -512,7 +512,7 @@ namespace SBUL_BusinessLogic
 
             foreach (long pid in new[] { ToLong(dt.Rows[0]["PERSON_ID"]), ToLong(dt.Rows[0]["PERSON_ID2"]) }.Where(p => p > 0).Distinct())
             {
-                if (ToLong(Scalar(cmd, "SELECT COUNT(*) FROM T_KONTEN WHERE PERSON_ID=@PID OR PERSON_ID2=@PID", "PID", pid)) == 0)
+                if (ToLong(Scalar(cmd, "SELECT COUNT(*) FROM T_KONTEN WHERE @PID IN (PERSON_ID, PERSON_ID2, PERSON_ID3, PERSON_ID4)", "PID", pid)) == 0)
                     anz_pers += PersonLoeschen(cmd, pid, transID);
             }
         }
@@ -527,7 +527,7 @@ namespace SBUL_BusinessLogic
         /// <summary>Deletes every person that no account refers to; returns their number.</summary>
         public static int Personen_Loeschen(DbCommand cmd, long transID)
         {
-            DataTable dt = Read(cmd, "SELECT P.PERSON_ID FROM T_PERSONEN P WHERE NOT EXISTS (SELECT 1 FROM T_KONTEN K WHERE K.PERSON_ID=P.PERSON_ID OR K.PERSON_ID2=P.PERSON_ID)");
+            DataTable dt = Read(cmd, "SELECT P.PERSON_ID FROM T_PERSONEN P WHERE NOT EXISTS (SELECT 1 FROM T_KONTEN K WHERE P.PERSON_ID IN (K.PERSON_ID, K.PERSON_ID2, K.PERSON_ID3, K.PERSON_ID4))");
             int n = 0;
             foreach (DataRow r in dt.Rows)
                 n += PersonLoeschen(cmd, Convert.ToInt64(r["PERSON_ID"]), transID);

@@ -46,6 +46,14 @@ namespace TelraRa.Tests
 
         private static object Col(string col, long kid) { return TestDb.Scalar("SELECT " + col + " FROM T_KONTEN WHERE KONTO_ID=" + kid); }
 
+        /// <summary>A new person, entered as holder col (PERSON_ID3/PERSON_ID4) of the live account kid only.</summary>
+        private static long Holder(long kid, string col)
+        {
+            long pid = TestDb.Exec("INSERT INTO T_PERSONEN (NAME, VORNAME) VALUES ('Mitinhaber', 'Max')");
+            TestDb.Exec("UPDATE T_KONTEN SET " + col + "=@p0 WHERE KONTO_ID=@p1", pid, kid);
+            return pid;
+        }
+
         [Fact]
         public void EinAuszahlung_BooksDepositAndWithdrawal()
         {
@@ -310,6 +318,8 @@ namespace TelraRa.Tests
             long kid = TestDb.Konto(0m);
             long pid = Convert.ToInt64(Col("PERSON_ID", kid));
             TestDb.Exec("INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG, KontoSaldo) VALUES (@p0, '2020-01-02', '01', 0, 0)", kid);
+            long holder4 = Holder(TestDb.Konto(0m), "PERSON_ID4");
+            TestDb.Exec("UPDATE T_KONTEN SET PERSON_ID2=@p0 WHERE KONTO_ID=@p1", holder4, kid);
             int kts = 0, nts = 0, pers = 0;
 
             Assert.True(ctrl.KontoLoeschen(kid, ref kts, ref nts, ref pers));
@@ -317,6 +327,7 @@ namespace TelraRa.Tests
             Assert.Equal(new[] { 1, 1, 1 }, new[] { kts, nts, pers });
             Assert.Null(Col("KONTONR", kid));
             Assert.Null(TestDb.Scalar("SELECT NAME FROM T_PERSONEN WHERE PERSON_ID=" + pid));
+            Assert.NotNull(TestDb.Scalar("SELECT NAME FROM T_PERSONEN WHERE PERSON_ID=" + holder4));
             Assert.Equal("L", TestDb.Scalar("SELECT Typ FROM T_TRANS WHERE TRANS_ID=" + ctrl.TRANS_ID));
             Assert.Equal(ctrl.TRANS_ID, Convert.ToInt64(TestDb.Scalar("SELECT TRANS_ID_HISTORY FROM T_KONTENHISTORY WHERE KONTO_ID=" + kid)));
             Assert.Contains("nicht gefunden", Assert.ThrowsAny<Exception>(() => ctrl.KontoLoeschen(kid, ref kts, ref nts, ref pers)).Message);
@@ -330,11 +341,13 @@ namespace TelraRa.Tests
             long k1 = TestDb.Konto(0m), k2 = TestDb.Konto(0m);
             TestDb.Exec("UPDATE T_KONTEN SET TRANS_ID_Import=@p0 WHERE KONTO_ID IN (@p1, @p2)", tid, k1, k2);
             DataTable konten = TestDb.Read("SELECT * FROM T_KONTEN WHERE TRANS_ID_Import=" + tid);
+            long holder3 = Holder(TestDb.Konto(0m), "PERSON_ID3");
             int kts = 0, nts = 0, pers = 0, ohne = 0;
 
             Assert.True(ctrl.TransID_KontenLoeschen(k1 + "," + k2, ref kts, ref nts, ref pers, ref ohne, tid));
 
             Assert.Equal(2, kts);
+            Assert.NotNull(TestDb.Scalar("SELECT NAME FROM T_PERSONEN WHERE PERSON_ID=" + holder3));
             Assert.Equal(0L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(*) FROM T_KONTEN WHERE TRANS_ID_Import=" + tid)));
             Assert.Equal(0, ctrl.CreateReport_Loeschen(konten, tid, 0m, kts, nts, pers, ohne));
             Assert.Equal(tid, Convert.ToInt64(TestDb.Scalar("SELECT TRANS_ID FROM T_REPORTFILES WHERE R_ID>" + m_RID)));
