@@ -16,15 +16,15 @@ namespace TelraRa
     {
       try
       {
-        // A notice counts as paid only while it is open and the current balance is strictly above
-        // the sum due when it was written. A balance exactly equal to that sum does not count.
+        // A notice counts as paid only while it is open and the current balance is at least
+        // the sum due when it was written.
         string str = @"
 select T_MKK_MAHNUNGEN.MAHN_ID AS MahnID, T_MKK_MAHNUNGEN.KONTO_ID AS KontoID, T_MKK_MAHNUNGEN.Datum, T_KONTEN.SALDO AS Saldo, 
 T_MKK_MAHNUNGEN.SumSollEinzahlung AS SummeSoll, T_MKK_MAHNUNGEN.Fehlbetrag, T_KONTEN.MieterNr, T_KONTEN.KONTONR AS KontoNr, 
 T_PERSONEN.NAME + ', ' + T_PERSONEN.VORNAME AS Mieter, T_PERSONEN.NAME AS Nachname, T_PERSONEN.VORNAME AS Vorname, T_MKK_MAHNUNGEN.Mahnstufe 
 FROM T_PERSONEN INNER JOIN 
 T_KONTEN ON T_PERSONEN.PERSON_ID = T_KONTEN.PERSON_ID INNER JOIN 
-T_MKK_MAHNUNGEN ON T_KONTEN.KONTO_ID = T_MKK_MAHNUNGEN.KONTO_ID AND T_KONTEN.SALDO > T_MKK_MAHNUNGEN.SumSollEinzahlung 
+T_MKK_MAHNUNGEN ON T_KONTEN.KONTO_ID = T_MKK_MAHNUNGEN.KONTO_ID AND T_KONTEN.SALDO >= T_MKK_MAHNUNGEN.SumSollEinzahlung 
 WHERE (T_MKK_MAHNUNGEN.Offen = 1)";
 
         // Values of 0 or below select open paid notices of every level.

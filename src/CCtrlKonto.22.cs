@@ -44,7 +44,7 @@ namespace TelraRa
 
         /// <summary>
         /// Books a payment into the account within the caller's transaction: the balance rises by
-        /// the amount, a posting (T_NACHTRAEGE "EINZ") and a report row (T_REPORTS "C") of the
+        /// the amount, a posting (T_NACHTRAEGE "MEIN") and a report row (T_REPORTS "C") of the
         /// transaction are added, which a later Umbuchung deletes or marks cancelled. The payer's
         /// name, IBAN and BIC, where given, go into the posting's additional text.
         /// </summary>
@@ -55,7 +55,7 @@ namespace TelraRa
         }
 
         /// <summary>
-        /// Books a payment out of the account within the caller's transaction (posting "AUSZ",
+        /// Books a payment out of the account within the caller's transaction (posting "MAUS",
         /// report row "D"); more than a positive balance is refused.
         /// </summary>
         public bool B_Auszahlung(DbCommand sqlCmd, BuchungTyp btyp, long kontoID, long transID, decimal betrag, DateTime bDatum)
@@ -71,7 +71,8 @@ namespace TelraRa
             DataRow kto = tKonto.Rows[0];
             TeilStorno_KontoSaldo(sqlCmd, kto, betrag, auszahlung);
             decimal wert = auszahlung ? -Math.Abs(betrag) : Math.Abs(betrag);
-            CBuloKonto.Nachtrag_Insert(sqlCmd, kto, transID, bDatum, CBuLoStD.GetNTTEXTZByTechName(auszahlung ? "AUSZ" : "EINZ"), wert, getKontoSaldo(sqlCmd, kontoID), 'B', zusatz);
+            CBuloKonto.Nachtrag_Insert(sqlCmd, kto, transID, bDatum, CBuLoStD.GetNTTEXTZByTechName(auszahlung ? "MAUS" : "MEIN"), wert, getKontoSaldo(sqlCmd, kontoID), 'B', zusatz);
+            TeilStorno_NTBerechnen(sqlCmd, kto);
 
             // As in EinAuszahlung: both report balances hold the booked amount.
             new DBC_Report(auszahlung ? "D" : "C")

@@ -49,10 +49,10 @@ namespace TelraRa.Tests
 
         private static string Text(CU_PdfDoc doc) { return TestDb.PdfText(doc.MemStream.ToArray()); }
 
-        private static long Einzahlen(CCtrlKonto c, long k, decimal betrag, string guid)
+        private static long Einzahlen(CCtrlKonto c, long k, decimal betrag, string guid, int monat = 3)
         {
             Typ(BuchungTyp.ManuallyCollectingOrder, "Einzahlung manuell");
-            return c.Buchung_Zahlung(0, BuchungTyp.ManuallyCollectingOrder, k, 0, 0, betrag, new DateTime(2026, 3, 1), "Kaution", guid, "", "", "", "", "Erika Alpha", "DE02120300000000202051", "BYLADEM1001");
+            return c.Buchung_Zahlung(0, BuchungTyp.ManuallyCollectingOrder, k, 0, 0, betrag, new DateTime(2026, monat, 1), "Kaution", guid, "", "", "", "", "Erika Alpha", "DE02120300000000202051", "BYLADEM1001");
         }
 
         [Fact]
@@ -196,11 +196,15 @@ namespace TelraRa.Tests
             {
                 long alt = Kto(0m, "Falsch"), neu = Kto(0m, "Richtig");
                 long t1 = Einzahlen(c, alt, 300m, Guid.NewGuid().ToString());
+                Einzahlen(c, neu, 100m, Guid.NewGuid().ToString(), 4);
                 Typ(BuchungTyp.Ueberweisung, "Rueckbuchung");
                 long t2 = c.Buchung_Umbuchung(BuchungTyp.Ueberweisung, neu, t1, "Umbuchung", Guid.NewGuid().ToString());
 
                 Assert.Equal(0m, TestDb.Saldo(alt));
-                Assert.Equal(300m, TestDb.Saldo(neu));
+                Assert.Equal(400m, TestDb.Saldo(neu));
+                // booked back at the old booking's date: the running balances follow the dates
+                Assert.Equal(300m, Convert.ToDecimal(CCtrlKonto.GetSaldoAm(neu, new DateTime(2026, 3, 15))["KontoSaldo"]));
+                Assert.Equal(400m, Convert.ToDecimal(CCtrlKonto.GetSaldoAm(neu, new DateTime(2026, 4, 1))["KontoSaldo"]));
                 Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Storniert FROM T_BUCHUNGEN WHERE TRANS_ID=" + t1)));
                 Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Storniert FROM T_TRANS WHERE TRANS_ID=" + t1)));
                 Assert.Equal(1, Convert.ToInt32(TestDb.Scalar("SELECT Storniert FROM T_REPORTS WHERE TRANS_ID=" + t1)));
@@ -212,7 +216,7 @@ namespace TelraRa.Tests
                 // a rebooking without an old booking is refused
                 Assert.Contains("ungültige Transaktions-ID", Assert.ThrowsAny<Exception>(() => c.Buchung_Umbuchung(BuchungTyp.Ueberweisung, neu, 0, "x", "")).Message);
                 Assert.Contains("nicht gefunden", Assert.ThrowsAny<Exception>(() => c.Buchung_Umbuchung(BuchungTyp.Ueberweisung, neu, t2 + 100000, "x", "")).Message);
-                Assert.Equal(300m, TestDb.Saldo(neu));
+                Assert.Equal(400m, TestDb.Saldo(neu));
             });
         }
 
@@ -313,7 +317,8 @@ namespace TelraRa.Tests
                 Assert.Contains("Mahn2", csv);
                 Assert.Equal(2, Convert.ToInt32(c.GetOffeneMahnSummen(1).Rows[0]["Anzahl"]));
 
-                TestDb.Exec("UPDATE T_KONTEN SET SALDO=700 WHERE KONTO_ID=@p0", m1);
+                // paid exactly the sum due (2 × 300)
+                TestDb.Exec("UPDATE T_KONTEN SET SALDO=600 WHERE KONTO_ID=@p0", m1);
                 Assert.Equal(1, Convert.ToInt32(c.GetBezahltMahnSummen(1).Rows[0]["Anzahl"]));
                 Assert.True(c.ResetMahnungen(1));
                 Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("SELECT Offen FROM T_MKK_MAHNUNGEN WHERE KONTO_ID=" + m1)));
@@ -372,6 +377,23 @@ namespace TelraRa.Tests
                 Assert.Equal(1, pers);
                 Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_KONTEN WHERE KONTO_ID=" + k)));
                 Assert.Contains("M" + k, Text(c.MKK_CreateReport_ImportLoeschen_PDFDoc(import, dt)));
+            });
+        }
+
+        [Fact]
+        public void JahresInventar_ListsDepositsAndPayouts()
+        {
+            Mkk(c =>
+            {
+                long k = Kto(0m, "Inventar");
+                Einzahlen(c, k, 300m, Guid.NewGuid().ToString());
+                Typ(BuchungTyp.ManuallyTransferOrder, "Auszahlung manuell");
+                c.Buchung_Zahlung(0, BuchungTyp.ManuallyTransferOrder, 0, k, 0, 40m, new DateTime(2026, 4, 1), "Rueckzahlung", Guid.NewGuid().ToString());
+                long t = CCtrlStatistik.getInstance.TRANS_ID = TestDb.Exec("INSERT INTO T_TRANS (Typ, Datum) VALUES ('R', NOW())");
+                Assert.Equal(0, CCtrlStatistik.getInstance.CreateReport_JahresInventar(1, 2026, TestDb.Gpv(k), false));
+                string txt = TestDb.ReportPdf(t);
+                Assert.Contains("Einzahlungen\n1\n300,00", txt);
+                Assert.Contains("Auszahlungen\n1\n-40,00", txt);
             });
         }
 
