@@ -152,7 +152,7 @@ namespace SBUL_BusinessLogic
             if (tin.Length == 0) tin = Val(r, "eTIN");
             if (tin.Length == 0) tin = Val(r, "Steuer_IdNr");
             XmlElement xtin = Add(ind, "crs", "TIN", NS_CRS, tin.Length > 0 ? tin : "NOTIN");
-            xtin.SetAttribute("issuedBy", land);
+            xtin.SetAttribute("issuedBy", tin.Length > 0 && tin == Val(r, "Steuer_IdNr") ? "DE" : land);
             if (tin.Length == 0)
                 xtin.SetAttribute("unknown", "true");
             XmlElement xname = Add(ind, "crs", "Name", NS_CRS, null);

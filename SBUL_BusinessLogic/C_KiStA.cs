@@ -182,7 +182,7 @@ namespace SBUL_BusinessLogic
         /// <summary>
         /// Reads a reply or feedback file. Reply (root KiStAM_Antwort): one row per Antwort with the columns
         /// PERSON_ID, ReturnCode, IDNr, AnlassDatum, KiStAM, KiStSatz, UUID, AnfrageArt (AnlassDatum DBNull for regular queries).
-        /// Feedback (root KiStAM_Feedback): one row per error, with DatensatzUUID, Fehlercode, Fehlertext for errors
+        /// Feedback (root KiStAM_Feedback): one row per error, with DatensatzUUID and Fehlertext ("code text") for errors
         /// in a record, else Fehlercode, Fehlertext for errors of the whole file.
         /// </summary>
         public DataTable Import_XML(string path)
@@ -224,14 +224,12 @@ namespace SBUL_BusinessLogic
             {
                 XmlNodeList fehler = root.SelectNodes("//*[local-name()='Fehler']");
                 bool mitSatz = root.SelectSingleNode("//*[local-name()='Fehler']/*[local-name()='DatensatzUUID']") != null;
-                if (mitSatz)
-                    dt.Columns.Add("DatensatzUUID");
-                dt.Columns.Add("Fehlercode");
+                dt.Columns.Add(mitSatz ? "DatensatzUUID" : "Fehlercode");
                 dt.Columns.Add("Fehlertext");
                 foreach (XmlNode f in fehler)
                 {
                     if (mitSatz)
-                        dt.Rows.Add(Text(f, "*[local-name()='DatensatzUUID']"), Text(f, "*[local-name()='Code']"), Text(f, "*[local-name()='Text']"));
+                        dt.Rows.Add(Text(f, "*[local-name()='DatensatzUUID']"), Text(f, "*[local-name()='Code']") + " " + Text(f, "*[local-name()='Text']"));
                     else
                         dt.Rows.Add(Text(f, "*[local-name()='Code']"), Text(f, "*[local-name()='Text']"));
                 }

@@ -148,7 +148,7 @@ namespace TelraRa.Tests
             Ins("T_ISOLAENDERCODES", "IsoNum", "250", "CRS_Beitritt", 2017, "CRS_IsoAlpha2", "FR", "Meldepflicht", 1, "IsoAlpha2", "FR");
             Ins("T_ISOLAENDERCODES", "IsoNum", "756", "CRS_Beitritt", 2017, "CRS_IsoAlpha2", "CH", "Meldepflicht", 0, "IsoAlpha2", "CH");
             long p1 = Person("Dupont", null, new DateTime(1970, 5, 6), "AuslandsAdresse", 1, "ISO_LAENDER_CODE", "250", "eTIN", "FR123");
-            long p2 = Person("Martin", null, null, "AuslandsAdresse", 1, "ISO_LAENDER_CODE", "250");
+            long p2 = Person("Martin", "98765432109", null, "AuslandsAdresse", 1, "ISO_LAENDER_CODE", "250");
             long p3 = Person("Keller", null, null, "AuslandsAdresse", 1, "ISO_LAENDER_CODE", "756");
             long offen = Konto(p1, "SALDO", 2000m);
             TestDb.Exec("DELETE FROM T_NTART WHERE NACHTRAGS_TEXTZ='Z9'");
@@ -235,6 +235,9 @@ namespace TelraRa.Tests
             XmlNamespaceManager ns = new C_Aeoi().GetNSManager(x);
             Assert.Equal(fil.Rows[0]["MsgRefId"], x.SelectSingleNode("//crs:MessageRefId", ns).InnerText);
             XmlNodeList reps = x.SelectNodes("//crs:AccountReport", ns);
+            // a French resident's German tax id is issued by Germany
+            XmlNode tin = x.SelectSingleNode("//crs:AccountReport[crs:AccountNumber='K" + ids[1] + "']//crs:TIN", ns);
+            Assert.Equal(new[] { "98765432109", "DE" }, new[] { tin.InnerText, tin.Attributes["issuedBy"].Value });
             Assert.Equal(new[] { "K" + ids[0], "K" + ids[1] }.OrderBy(s => s), reps.Cast<XmlNode>().Select(n => n["crs:AccountNumber"].InnerText).OrderBy(s => s));
             DataTable exp = TestDb.Read("SELECT KONTO_ID, DocRefId FROM T_AEOI_EXP WHERE ID_FIL=" + fil.Rows[0]["ID_FIL"] + " ORDER BY KONTO_ID");
             Assert.Equal(ids, exp.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])));
@@ -451,10 +454,13 @@ namespace TelraRa.Tests
 
             // error feedback: returned, nothing written
             string fb = Path.Combine(m_Dir, "ELMA_KISTA.xml");
-            File.WriteAllText(fb, "<KiStAM_Feedback><Kopf><DateiID>1</DateiID></Kopf><Fehler><DatensatzUUID>" + uuid + "</DatensatzUUID><Code>E12</Code><Text>falsch</Text></Fehler></KiStAM_Feedback>");
+            File.WriteAllText(fb, "<KiStAM_Feedback><Kopf><DateiID>1</DateiID></Kopf><Fehler><DatensatzUUID>" + uuid + "</DatensatzUUID><Code>E12</Code><Text>Anlassdatum fehlt</Text></Fehler></KiStAM_Feedback>");
             Assert.Equal("1", CCtrlKista.PruefeAufFeedbackDatei(C_ElmaBase.DateiTyp.XML, fb)["Anzahl"]);
             Assert.False(CCtrlKista.PruefeAufAntwortDatei(C_ElmaBase.DateiTyp.XML, fb));
-            Assert.Equal("E12", c.Import_KiStAM(C_ElmaBase.DateiTyp.XML, fb).Rows[0]["Fehlercode"]);
+            DataTable fehler = c.Import_KiStAM(C_ElmaBase.DateiTyp.XML, fb);
+            Assert.Equal(uuid, fehler.Rows[0][0]);
+            c.CreateReport_KiStAM_Import(fehler, fb, false);
+            Assert.Contains("E12 Anlassdatum fehlt", TestDb.ReportPdf(c.TRANS_ID, "KISTAMImp"));
             Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("SELECT ReturnCode FROM T_KISTAM_EXP WHERE UUID='" + uuid + "'")));
         }
 
