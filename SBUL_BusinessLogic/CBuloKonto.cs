@@ -499,7 +499,7 @@ namespace SBUL_BusinessLogic
         /// </summary>
         public static void Konto_Loeschen(DbCommand cmd, long kontoID, ref int anz_kts, ref int anz_nts, ref int anz_pers, long transID)
         {
-            DataTable dt = Read(cmd, "SELECT PERSON_ID, PERSON_ID2 FROM T_KONTEN WHERE KONTO_ID=@KONTO_ID", "KONTO_ID", kontoID);
+            DataTable dt = Read(cmd, "SELECT PERSON_ID, PERSON_ID2, PERSON_ID3, PERSON_ID4 FROM T_KONTEN WHERE KONTO_ID=@KONTO_ID", "KONTO_ID", kontoID);
             if (dt.Rows.Count == 0)
                 throw new Exception("KontoID nicht gefunden");
 
@@ -510,7 +510,7 @@ namespace SBUL_BusinessLogic
             History(cmd, transID, "T_KONTEN", kontoID, "Löschung");
             anz_kts += Exec(cmd, "DELETE FROM T_KONTEN WHERE KONTO_ID=@KONTO_ID", "KONTO_ID", kontoID);
 
-            foreach (long pid in new[] { ToLong(dt.Rows[0]["PERSON_ID"]), ToLong(dt.Rows[0]["PERSON_ID2"]) }.Where(p => p > 0).Distinct())
+            foreach (long pid in new[] { ToLong(dt.Rows[0]["PERSON_ID"]), ToLong(dt.Rows[0]["PERSON_ID2"]), ToLong(dt.Rows[0]["PERSON_ID3"]), ToLong(dt.Rows[0]["PERSON_ID4"]) }.Where(p => p > 0).Distinct())
             {
                 if (ToLong(Scalar(cmd, "SELECT COUNT(*) FROM T_KONTEN WHERE @PID IN (PERSON_ID, PERSON_ID2, PERSON_ID3, PERSON_ID4)", "PID", pid)) == 0)
                     anz_pers += PersonLoeschen(cmd, pid, transID);

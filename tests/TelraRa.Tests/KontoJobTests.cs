@@ -320,11 +320,13 @@ namespace TelraRa.Tests
             TestDb.Exec("INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, NACHTRAGS_TEXTZ, NACHTRAGS_BETRAG, KontoSaldo) VALUES (@p0, '2020-01-02', '01', 0, 0)", kid);
             long holder4 = Holder(TestDb.Konto(0m), "PERSON_ID4");
             TestDb.Exec("UPDATE T_KONTEN SET PERSON_ID2=@p0 WHERE KONTO_ID=@p1", holder4, kid);
+            long own3 = Holder(kid, "PERSON_ID3");
             int kts = 0, nts = 0, pers = 0;
 
             Assert.True(ctrl.KontoLoeschen(kid, ref kts, ref nts, ref pers));
 
-            Assert.Equal(new[] { 1, 1, 1 }, new[] { kts, nts, pers });
+            Assert.Equal(new[] { 1, 1, 2 }, new[] { kts, nts, pers });
+            Assert.Null(TestDb.Scalar("SELECT NAME FROM T_PERSONEN WHERE PERSON_ID=" + own3));
             Assert.Null(Col("KONTONR", kid));
             Assert.Null(TestDb.Scalar("SELECT NAME FROM T_PERSONEN WHERE PERSON_ID=" + pid));
             Assert.NotNull(TestDb.Scalar("SELECT NAME FROM T_PERSONEN WHERE PERSON_ID=" + holder4));
