@@ -908,9 +908,8 @@ WHERE(dbo.T_PERSONEN.BLAND_ID = N'XX') AND(dbo.T_KONTEN.StatusClosed = 0)";
                     {
                         fileid = Get_AEOI_File_FileId(aeoi. DateiID,aeoi.Filename);
                     }             
-                    // A reply without per-record errors only passes this point when it carries no
-                    // status. Otherwise it throws, so a reply with neither errors nor status ends
-                    // as "Keine Datensätze".
+                    // A reply without per-record errors passes this point when it was accepted.
+                    // A rejected reply throws, and an unparsed file ends as "Keine Datensätze".
                     if (dtErrorlist == null || dtErrorlist.Rows.Count == 0)
                     {
                         // Feedback status 8000 is treated as accepted. Any other non-empty status
@@ -924,7 +923,7 @@ WHERE(dbo.T_PERSONEN.BLAND_ID = N'XX') AND(dbo.T_KONTEN.StatusClosed = 0)";
                             }
                             throw (new Exception(string.Format("Fehler {0}:\n{1}\nDie Datei wurde vom BZSt abgewiesen.", aeoi.FB_Status, aeoi.FB_StatusText)));
                         }
-                        else
+                        else if (dtErrorlist == null)
                         {
                             throw new Exception("Keine Datensätze");
                         }

@@ -269,6 +269,13 @@ namespace TelraRa.Tests
                 + "</csm:OriginalMessageRefID><csm:FileError><csm:Code>50005</csm:Code><csm:Details>Schema</csm:Details></csm:FileError></m>");
             Assert.Throws<Exception>(() => c.Import_AEOI(0, reply));
             Assert.Equal("50005", TestDb.Scalar("SELECT FehlerID FROM T_AEOI_FIL WHERE ID_FIL=" + fil.Rows[0]["ID_FIL"]));
+
+            // a reply that accepts the re-sent file without record errors: its account counts as reported
+            File.WriteAllText(reply, "<m xmlns:csm=\"urn:oecd:ties:csm:v2\"><csm:OriginalMessageRefID>" + TestDb.Scalar("SELECT F.MsgRefId FROM T_AEOI_FIL F JOIN T_AEOI_EXP E ON E.ID_FIL=F.ID_FIL WHERE E.KONTO_ID=" + ids[1] + " ORDER BY F.ID_FIL DESC LIMIT 1")
+                + "</csm:OriginalMessageRefID><csm:ValidationResult><csm:Status>Accepted</csm:Status></csm:ValidationResult></m>");
+            Assert.True(c.Import_AEOI(0, reply));
+            Assert.Equal(2, c.Export_AEOI(Jahr, dt, C_Aeoi.DocTypeIndicator.OECD1, m_Dir, false, 100, false));
+            Assert.All(c.dtErrors.Rows.Cast<DataRow>(), r => Assert.Contains("erfolgreich gemeldet", r["Fehler"].ToString()));
         }
 
         // ---------- Datenschutz ----------
