@@ -327,11 +327,11 @@ namespace TelraRa
 								fSAK.SaveDocument(filedata);
 							}
 							filenr++;
-							if (filenr > 999999)
+							if (filenr > 999999000)
 							{
 								filenr = 1;
 							}
-							fSAK.DateiID = filenr.ToString("000000");
+							fSAK.DateiID = filenr.ToString("000000000");
 							if (fSAK.Dateityp == C_FSAK.DateiTyp.CSV)
 							{
 								filedata = fSAK.CreateEnvelope(ziel, out msgIdent);
@@ -363,11 +363,12 @@ namespace TelraRa
 								txt = "#v6.2";
 								txt += "\nOrdnungsbegriff;Zeitpunkt der Meldung;Meldejahr;Meldeart;Storno;Betrag;IdNr.;Titel;Vorsatzwort;Nachname;Namenszusatz;Geburtsname;Geburtsort;Geburtsland;Vorname;Geburtsdatum;Adressart;Strasse;Hausnummer;Zusatz;Postleitzahl;Ort / Sitz;Adressergänzung;Staat;IdNr. Ehegatte;Titel Ehegatte;Vorsatzwort Ehegatte;Nachname Ehegatte;Namenszusatz Ehegatte;Geburtsname Ehegatte;Geburtsort Ehegatte;Geburtsland Ehegatte;Vorname Ehegatte;Geburtsdatum Ehegatte;Adressart Ehegatte;Strasse Ehegatte;Hausnummer Ehegatte;Zusatz Ehegatte;Postleitzahl Ehegatte;Ort / Sitz Ehegatte;Adressergänzung Ehegatte;Staat Ehegatte";
 							}
-							txt += fSAK.Create_Meldung(ziel, row, out errtext);
+							string meldung = fSAK.Create_Meldung(ziel, row, out errtext);
+							txt += meldung;
 							// A record is marked as exported and counted toward the file size only
 							// when it produced text. An empty result adds nothing to the file and
 							// does not use up a slot.
-							if (txt != null && txt.Length > 0)
+							if (meldung != null && meldung.Length > 0)
 							{
 								C_FSAK.IAFSB_SetExportiert(Convert.ToInt64(row["ID"]), SetExport: true);
 								filedata += txt;
