@@ -1547,7 +1547,7 @@ FROM T_KONTEN INNER JOIN ";
 
                     // Feedback im CSV-Format speichern
                     CU_DB2CSV cdb2 = new CU_DB2CSV();
-                    fullpath = fullpath.Replace(".xml", ".csv");
+                    fullpath = Path.ChangeExtension(fullpath, ".csv");
                     cdb2.WriteDataTable2Csv(fullpath, dbdat, true);
 
                     DBWriteFile(fullpath, TRANS_ID, CU_Savemode.SM_Export, ReportMode.RM_Import, 0);
