@@ -360,9 +360,10 @@ namespace TelraRa
                             }
                             catch (Exception)
                             {
-                                // A failing rate lookup yields a zero rate for this period instead
-                                // of stopping the whole run.
+                                // A failing rate lookup stops the whole run; the outer handler
+                                // logs the error.
                                 cf.Zinsaufwand = 0.0m; //für Zwischenergebnisse
+                                throw;
                             }
                             if (OffsetZins == true)
                             {

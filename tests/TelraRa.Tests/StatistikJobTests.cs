@@ -382,8 +382,9 @@ namespace TelraRa.Tests
             Assert.Contains("|Muster|Erika|1.000,00|", t);
             Assert.DoesNotContain("Zweit", t);
 
-            // estate accounts: date of death and the balance on that day (the current amount needs the tax rates)
+            // estate accounts: date of death and the balance on that day (the current amount needs the interest and tax rates)
             TestDb.Steuersaetze();
+            TestDb.Exec("INSERT INTO T_GPV_ZINSSAETZE (Zinssatz, SatzNr, GPV_ID, GueltigVon, GueltigBis) VALUES (0, 1, @p0, '2020-01-01', '2099-12-31')", TestDb.Gpv(k1));
             long k3 = Konto2(k1, 300m);
             TestDb.Exec("UPDATE T_PERSONEN SET Todestag='2024-05-01' WHERE PERSON_ID=(SELECT PERSON_ID FROM T_KONTEN WHERE KONTO_ID=@p0)", k3);
             TestDb.Exec("INSERT INTO T_NACHTRAEGE (KONTO_ID, BUCHUNGS_TAG, KONTOSALDO) VALUES (@p0, '2024-04-01', 280), (@p0, '2024-06-01', 300)", k3);
