@@ -701,9 +701,9 @@ namespace TelraRa
             }
             finally
             {
-                // The connection passed in is closed here on success and on failure, so the caller
-                // cannot reuse it afterwards.
-                ZenmeVio.CU_DBAccess.getInstance.DBClose(sqlConn);
+                // The connection passed in is closed here only when no transaction was given, so a
+                // caller's open transaction can still be committed.
+                if (sqltrans == null) ZenmeVio.CU_DBAccess.getInstance.DBClose(sqlConn);
             }
         }
 
