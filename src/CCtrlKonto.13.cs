@@ -373,7 +373,7 @@ namespace TelraRa
                         // positive.
                         if (konto.Konto["PERSON_ID2"] != System.DBNull.Value && Convert.ToInt64(konto.Konto["PERSON_ID2"]) > 0)
                         {
-                            konfTitle2 = GetKiStAM(konto.Person_ID, dt);
+                            konfTitle2 = GetKiStAM(konto.Person_ID2, dt);
                         }
                     }
                     else
