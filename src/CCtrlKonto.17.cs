@@ -186,10 +186,10 @@ namespace TelraRa
 
                 string sETitle = "Zinsaufwand über Ertragsdatei";
 
-                // Eigenkapital is read again without a DBNull check, while the table rows above
-                // check for it. The choice here selects the capital and interest-expense accounts,
+                // Eigenkapital is read again with the same DBNull check as the table rows
+                // above. The choice here selects the capital and interest-expense accounts,
                 // interest-bearing or non-interest-bearing.
-                if (!Convert.ToBoolean(konto.Konto["Eigenkapital"]))
+                if (konto.Konto["Eigenkapital"] == DBNull.Value || !Convert.ToBoolean(konto.Konto["Eigenkapital"]))
                 {
                     tbl.AddRow(new string[] { "Konto " + konto.GPV["HK_Kapital_Z"], "Soll", string.Format("{0}", CU_GV.ToCurrency(Convert.ToDecimal(rowRep["Saldo_alt"]))), "€" });
                     // Each ledger row is followed by a small caption row. Padding is switched
@@ -235,7 +235,7 @@ namespace TelraRa
                 // printed above, so the Ertragsdatei total matches the listed items.
                 decimal dzins = Convert.ToDecimal(rowRep["Zinsaufwand"]);
 
-                if (Convert.ToBoolean(konto.Konto["Eigenkapital"]))
+                if (konto.Konto["Eigenkapital"] != DBNull.Value && Convert.ToBoolean(konto.Konto["Eigenkapital"]))
                 {
                     if (GVars.getInstance.AOAufwandVerzinsung)
                         dzins += Convert.ToDecimal(rowRep["AOZinsaufwand"]);
