@@ -467,9 +467,8 @@ namespace TelraRa
                     block.Kontosaldo_neu = konto.KontoSaldo;
                 }
                 decimal summe = block.Kontosaldo_alt;
-                // The loop is bounded by the current year (CU_GV.Now), not by aufldatum. If the
-                // closing date is in an earlier year, years after it are computed as well.
-                while (iStart <= CU_GV.Now.Year - 1)
+                // The loop is bounded by the year before the closing date (aufldatum).
+                while (iStart <= aufldatum.Year - 1)
                 {
                     tVon = new DateTime(iStart, 1, 1);
                     tBis = new DateTime(iStart, 12, 31, 23, 59, 59);

@@ -120,6 +120,12 @@ namespace TelraRa.Tests
             Assert.Contains("KKV.pdf", pdf);
             Assert.Contains("20,40", pdf);  // last year: 2 % on 1.020,00
             Assert.Contains(konto.KontoNr, pdf);
+
+            // closed in the middle of last year: last year is not a whole year before the closing
+            konto = ctrl.MU_LoadKonto(TestDb.Konto(1000m));
+            TestDb.Exec("UPDATE T_KONTEN SET Eigenkapital=1, Eigenkapital_Jahr=@p0, LetzteVerzinsung=@p0, GPV_ID=@p1 WHERE KONTO_ID=@p2", jahr - 3, TestDb.Gpv(kid), konto.Konto_ID);
+            konto = ctrl.MU_LoadKonto(konto.Konto_ID);
+            Assert.Equal(20m, ctrl.KKV_VorjahreVerzinsen(new DateTime(jahr - 1, 6, 30), ref konto, out _, out _, out _, out _).Zinsaufwand);
         }
 
         [Fact]
