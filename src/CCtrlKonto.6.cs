@@ -439,8 +439,8 @@ namespace TelraRa
                     }
 
                     long transID = TRANS_ID;
-                    decimal sollAltSaldo = 0.0M;
-                    decimal habenAltSaldo = 0.0M;
+                    decimal sollAltSaldo = getKontoSaldo(sqlCmd, old_HabenID);
+                    decimal habenAltSaldo = getKontoSaldo(sqlCmd, old_SollID);
 
                     switch (btyp)
                     {
@@ -478,9 +478,8 @@ namespace TelraRa
                             }
                             break;
                         case BuchungTyp.Lastschrift:
-                            // If the receiving account has no catch-all entry nothing is booked,
-                            // yet the booking record is still inserted and the old transaction is
-                            // still marked cancelled below.
+                            // If the receiving account has no catch-all entry the rebooking is
+                            // refused and nothing is written.
                             if (getAuffangkonto(SollID) != null)
                             {
                                 old_HabenID = old_SollID;
@@ -497,6 +496,10 @@ namespace TelraRa
                                         CBuloKonto.UpdateTechKonto(sqlCmd, old_SollID, AppHier.AUF, old_Betrag, BuchungMode.Setzen);
                                     }
                                 }
+                            }
+                            else
+                            {
+                                throw new Exception("Kein Auffangkonto vorhanden");
                             }
                             break;
                         case BuchungTyp.Pauschalumlage:

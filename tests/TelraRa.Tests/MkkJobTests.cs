@@ -217,6 +217,12 @@ namespace TelraRa.Tests
                 Assert.Contains("ungültige Transaktions-ID", Assert.ThrowsAny<Exception>(() => c.Buchung_Umbuchung(BuchungTyp.Ueberweisung, neu, 0, "x", "")).Message);
                 Assert.Contains("nicht gefunden", Assert.ThrowsAny<Exception>(() => c.Buchung_Umbuchung(BuchungTyp.Ueberweisung, neu, t2 + 100000, "x", "")).Message);
                 Assert.Equal(400m, TestDb.Saldo(neu));
+
+                // a direct debit to an account without catch-all entry is refused, the old booking stays
+                long t3 = Einzahlen(c, alt, 20m, Guid.NewGuid().ToString());
+                Typ(BuchungTyp.Lastschrift, "Lastschrift");
+                Assert.Contains("Kein Auffangkonto", Assert.ThrowsAny<Exception>(() => c.Buchung_Umbuchung(BuchungTyp.Lastschrift, neu, t3, "x", "")).Message);
+                Assert.Equal(0, Convert.ToInt32(TestDb.Scalar("SELECT Storniert FROM T_TRANS WHERE TRANS_ID=" + t3)));
             });
         }
 
