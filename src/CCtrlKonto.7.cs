@@ -454,9 +454,16 @@ namespace TelraRa
                         // Walks the tax postings newest first, because the source query sorts by
                         // booking day and id in descending order. The allowance is therefore spent
                         // on the most recent days first.
+                        DateTime? dVorher = null;
                         foreach(DataRow drR in tblAgst.Rows)
                         {
                             DateTime dNT = Convert.ToDateTime(drR["BUCHUNGS_TAG"]);
+                            // Each booking day is evaluated once, even with several tax postings.
+                            if (dVorher == dNT)
+                            {
+                                continue;
+                            }
+                            dVorher = dNT;
                             // Postings before the DM-to-euro changeover date never take part in
                             // the refund.
                             if (dNT >= dRest)        // Nachtragsdatum liegt nach dem Stichtag der DM-Euro-Umstellung
