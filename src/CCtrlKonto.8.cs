@@ -526,7 +526,7 @@ namespace TelraRa
                         my_person_adapter.Update(my_person_dataset);
 
                         // Lookup latest ID
-                        long akt_person_id = CU_DBAccess.getInstance.DBCLastInsertId(my_connection);
+                        long akt_person_id = CU_DBAccess.getInstance.DBCLastInsertId(my_connection, my_transaction);
 
                         // NEW KONTO 
                         DbDataAdapter my_konto_adapter = CU_DBAccess.getInstance.Provider.CreateDataAdapter();
@@ -932,7 +932,7 @@ namespace TelraRa
 
                 my_saldo += value_to_write;
                 // The balance in memory changes before the write; if the write returns false it
-                // stays changed and the method still returns true.
+                // is reset and the method returns false.
                 konto.Konto[GV.Fld_Konto.SALDO] = my_saldo;
                 konto.KontoSaldo = my_saldo;
 
@@ -950,7 +950,10 @@ namespace TelraRa
                         dbc_report.Datum = CU_GV.Now;
                         dbc_report.Jahr = CU_GV.Now.Year;
                         dbc_report.GPV_ID = (int)konto.GPV_ID;
-                        dbc_report.Eigenkapital = Convert.ToBoolean(konto.Konto[GV.Fld_Konto.Eigenkapital]);
+                        if (konto.Konto[GV.Fld_Konto.Eigenkapital] != System.DBNull.Value)
+                        {
+                            dbc_report.Eigenkapital = Convert.ToBoolean(konto.Konto[GV.Fld_Konto.Eigenkapital]);
+                        }
                         dbc_report.KONTO_ID = konto.Konto_ID;
                         dbc_report.KONTONR = konto.KontoNr;
                         dbc_report.Anzahl = 1;
@@ -966,6 +969,12 @@ namespace TelraRa
                     {
                         throw new Exception("WriteReport" + "\n" + ex.Message);
                     }
+                }
+                else
+                {
+                    konto.Konto[GV.Fld_Konto.SALDO] = my_saldo - value_to_write;
+                    konto.KontoSaldo = my_saldo - value_to_write;
+                    return false;
                 }
 
 
