@@ -77,7 +77,7 @@ namespace TelraRa
                         overlay.Close();
 
                         // Replace result with overlay result
-                        result = overlay.NewStream.GetBuffer();
+                        result = overlay.NewStream.ToArray();
                     }
                     else
                     {
@@ -475,11 +475,9 @@ namespace TelraRa
                         {
                             string kistam = "";
                             // GetKISTAM_Info returns the rate as a percentage, so dividing by 100
-                            // turns 9 into 0.09. The lookup uses CU_GV.Today, whereas
-                            // AgSt_Berechnung looks up the rate at factors.Ende. If the two dates
-                            // fall in different KiStAM validity periods, tax and church tax are
-                            // worked out with different rates.
-                            kistsatz = GetKISTAM_Info(pid, CU_GV.Today, out kistam) / 100;
+                            // turns 9 into 0.09. The lookup uses factors.Ende, the same date
+                            // at which AgSt_Berechnung looks up the rate.
+                            kistsatz = GetKISTAM_Info(pid, factors.Ende, out kistam) / 100;
                         }
                     }
                     else // wenn Konfession nicht befreit und Kist Steuer einbehalten dann KiSt Satz von Kontofaktor nehmen
