@@ -138,11 +138,10 @@ namespace TelraRa
                         nBetrag = Math.Abs(nBetrag);
                         break;
                 }
-                // The new balance comes from the balance held in cKonto.Konto, not a fresh read
-                // inside the transaction, so a change made by someone else after cKonto was loaded
-                // is overwritten. Example: SALDO 1000.00 and a reversed deposit of 250.00 give
+                // The new balance comes from a fresh read of the stored balance inside the
+                // transaction. Example: SALDO 1000.00 and a reversed deposit of 250.00 give
                 // 750.00.
-                decimal nSaldo = Convert.ToDecimal(cKonto.Konto["SALDO"]);
+                decimal nSaldo = getKontoSaldo(NewCommand("", cn, trans), cKonto.Konto_ID);
                 nSaldo += nBetrag;
                 sQuery = string.Format("UPDATE {0} SET {1}=@{1}, {2}=@{2}, {3}=@{3} WHERE {4}=@{4}", U_GV.T_KONTEN, U_GV.SALDO, U_GV.CHANGEDBY, U_GV.VALID_SINCE, U_GV.KONTO_ID);
 
@@ -548,11 +547,11 @@ namespace TelraRa
                     for (int i = 0; i < konto.Nachtraege.Rows.Count; i++)
                     {
                         DataRow dr = konto.Nachtraege.Rows[i];
-                        // Rows with a balance below 0.01 show "0,00". The last row always shows
-                        // its real balance, which fails to convert when that value is DBNull.
+                        // Rows with a balance below 0.01 show "0,00". The last row shows its real
+                        // balance unless that value is empty.
                         if (dr[U_GV.KONTOSALDO] != DBNull.Value
-                            && dr[U_GV.KONTOSALDO].ToString().Length > 0 && Convert.ToDecimal(dr[U_GV.KONTOSALDO]) >= 0.01m
-                            || (i == konto.Nachtraege.Rows.Count - 1))
+                            && dr[U_GV.KONTOSALDO].ToString().Length > 0 && (Convert.ToDecimal(dr[U_GV.KONTOSALDO]) >= 0.01m
+                            || (i == konto.Nachtraege.Rows.Count - 1)))
                             sCell = string.Format("{0}", U_GV.ToCurrency(Convert.ToDecimal(dr[U_GV.KONTOSALDO])));
                         else
                             sCell = "0,00";
