@@ -370,7 +370,7 @@ namespace TelraRa
         /// <summary>
         /// Handles closed accounts that were never reported as opened. It sets the closure flag and
         /// also stamps P24Meldedatum with today, because the closure file includes the opening date
-        /// for them. It has no check for a null Aufloesungsdatum, unlike the select.
+        /// for them. Like the select, it skips accounts without an Aufloesungsdatum.
         /// </summary>
         public static int UpdateAufloesungen_2()
         {
@@ -382,8 +382,8 @@ namespace TelraRa
                 myConnection = CU_DBAccess.getInstance.DBOpen();
                 myCommand.Connection = myConnection;
                 string whereclause =
-                    string.Format(" where {0}=1 and {1}=1 and {2}=0 and {3} is NULL",
-                    "StatusClosed", "Status", "P24Aufgeloest", "P24Meldedatum");
+                    string.Format(" where {0}=1 and {1}=1 and {2}=0 and {3} is NULL and not {4} is NULL",
+                    "StatusClosed", "Status", "P24Aufgeloest", "P24Meldedatum", "Aufloesungsdatum");
                 string[] cols = { "P24Aufgeloest", "P24Meldedatum" };
                 string cmdtext = CU_DBAccess.getInstance.CreateUpdateCmdtxt("T_KONTEN", cols);
                 cmdtext += whereclause;
@@ -554,8 +554,8 @@ namespace TelraRa
                         try
                         {
                             // Once maxdata records are in the current file, it is saved and a new
-                            // envelope with the next file ID is opened. The later ID wraps at
-                            // 999999 and uses six digits, unlike the first ID.
+                            // envelope with the next file ID is opened, wrapped and padded like
+                            // the first ID.
                             if (datacount >= maxdata)
                             {
                                 datacount = 0;
@@ -564,9 +564,9 @@ namespace TelraRa
                                     oFSAK.SaveDocument(envelope);
                                 }
                                 anz += 1;
-                                if (anz > 999999)
+                                if (anz > 999999000)
                                     anz = 1;
-                                oFSAK.DateiID = anz.ToString("000000");
+                                oFSAK.DateiID = anz.ToString("000000000");
                                 if (oFSAK.Dateityp == C_FSAK.DateiTyp.IAF)
                                 {
                                     envelope = oFSAK.CreateEnvelope(ziel, out xml);
@@ -598,15 +598,20 @@ namespace TelraRa
                                 }
 
                                 string err;
-                                iafmeldung += oFSAK.Create_Meldung(ziel, dr, out err);
+                                string meldung = oFSAK.Create_Meldung(ziel, dr, out err);
                                 // A record is only flagged as exported and counted once text was
-                                // produced. Because the header is added first, the header alone
-                                // also makes this check pass.
-                                if (iafmeldung != null && iafmeldung.Length > 0)
+                                // produced for it. A record without text but with an error message
+                                // is listed as an error.
+                                if (meldung != null && meldung.Length > 0)
                                 {
+                                    iafmeldung += meldung;
                                     C_FSAK.IAFSB_SetExportiert(Convert.ToInt64(dr["ID"]), true);
                                     envelope += iafmeldung;
                                     datacount++;
+                                }
+                                else if (!string.IsNullOrEmpty(err))
+                                {
+                                    throw new Exception(err);
                                 }
                             }
                         }
