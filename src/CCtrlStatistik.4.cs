@@ -256,11 +256,11 @@ namespace TelraRa
           if (GVars.getInstance.AOAufwandVerzinsung)
           {
             dZA_Z = crepAufloesungAlt.AGST + crepAufloesungAlt.SOLI;
-            dZA_Sum = dZA_Z + dZA_NZ;
+            dZA_Sum = dZA_Z;
             if (CCustomerCtrl.getInstance.HasFeature(3000))
             {
               dZA_Z += crepAufloesungAlt.KIST;
-              dZA_Sum = dZA_Z + dZA_NZ;
+              dZA_Sum = dZA_Z;
             }
             if (CCustomerCtrl.getInstance.HasFeature(3100) && GVars.getInstance.Gutschriften)
             {
