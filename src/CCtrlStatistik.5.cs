@@ -366,17 +366,17 @@ namespace TelraRa
                         Inv_NewLine(IT2, "AO-Zinsaufwand", rSBi.Anzahl, rSBi.AOZinsaufwand, "(ausserordentlicher Zinsaufwand)");
                     }
 
-                    // This block overwrites aGST and Summe_AGS. Summe_AGS still includes aGST2,
-                    // the year-end-run deductions from the interest-bearing table, and it is not
-                    // printed as a negative absolute value, unlike the first table.
+                    // This block overwrites aGST and Summe_AGS with the deductions of the
+                    // non-interest-bearing closures only, and Summe_AGS is not printed as a
+                    // negative absolute value, unlike the first table.
                     if (GVars.getInstance.AOAufwandVerzinsung)
                     {
                         aGST = (rSBi.AGST + rSBi.SOLI);
-                        Summe_AGS = aGST + aGST2;
+                        Summe_AGS = aGST;
                         if (CCustomerCtrl.getInstance.HasFeature(3000))
                         {
                             aGST += rSBi.KIST;
-                            Summe_AGS = aGST + aGST2;
+                            Summe_AGS = aGST;
                         }
 
                         if (CCustomerCtrl.getInstance.HasFeature(3100) && GVars.getInstance.Gutschriften)
