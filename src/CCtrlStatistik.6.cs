@@ -244,7 +244,7 @@ namespace TelraRa
                     if (!isMKK)
                     {
                         table.SetPadding(5, 5, 5, 0);
-                        table.AddRow(new string[] { "Konto " + rowGPV["HK_Kapital_NZ_Aufwand"]?.ToString(), anzahl_k_saldo_alt, "", saldo_alt_k, "€" });
+                        table.AddRow(new string[] { "Konto " + rowGPV["HK_Kapital_NZ"]?.ToString(), anzahl_k_saldo_alt, "", saldo_alt_k, "€" });
                         table.SetPadding(5, 0, 5, 10);
                         table.AddRow(new string[] { "(Kapitalsammelkonto nichtverzinslich)" }, 8);
                     }
