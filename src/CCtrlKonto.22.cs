@@ -43,8 +43,8 @@ namespace TelraRa
         }
 
         /// <summary>
-        /// Books a payment into the account within the caller's transaction: the balance rises by
-        /// the amount, a posting (T_NACHTRAEGE "MEIN") and a report row (T_REPORTS "C") of the
+        /// Books a payment into the account within the caller's transaction: the account as it was
+        /// goes into T_KONTENHISTORY under the transaction, the balance rises by the amount, a posting (T_NACHTRAEGE "MEIN") and a report row (T_REPORTS "C") of the
         /// transaction are added, which a later Umbuchung deletes or marks cancelled. The payer's
         /// name, IBAN and BIC, where given, go into the posting's additional text.
         /// </summary>
@@ -69,6 +69,7 @@ namespace TelraRa
             if (tKonto == null || tKonto.Rows.Count == 0)
                 throw new Exception("Konto nicht gefunden");
             DataRow kto = tKonto.Rows[0];
+            CU_DBAccess.getInstance.DBCTWriteHistory(transID, DBDefKonto.T_KONTEN, kontoID, SCUser.CUser.getInstance.USER_ID, auszahlung ? "Auszahlung" : "Einzahlung", sqlCmd.Connection, sqlCmd.Transaction);
             TeilStorno_KontoSaldo(sqlCmd, kto, betrag, auszahlung);
             decimal wert = auszahlung ? -Math.Abs(betrag) : Math.Abs(betrag);
             CBuloKonto.Nachtrag_Insert(sqlCmd, kto, transID, bDatum, CBuLoStD.GetNTTEXTZByTechName(auszahlung ? "MAUS" : "MEIN"), wert, getKontoSaldo(sqlCmd, kontoID), 'B', zusatz);

@@ -88,10 +88,9 @@ namespace TelraRa
                                                                                                 // BuchungsTyp wird aus T_BUCHUNGEN verwendet
                     switch (btyp)
                     {
-                        // Paired enum values share one query; Saldo_alt is derived from the
-                        // current balance, for example a balance of 500 and an amount of 200 gives
-                        // 300. This matches the old balance only while no later booking has
-                        // changed the account.
+                        // Paired enum values share one query; Saldo_alt is the account's history
+                        // balance for this transaction and Saldo_neu adds the amount, for example
+                        // a history balance of 300 and an amount of 200 gives 500.
                         case BuchungTyp.B_2_EINZAHLUNG:
                         case BuchungTyp.B_14_EINZAHLUNG:
                             return string.Format(
@@ -101,9 +100,9 @@ namespace TelraRa
                                     "T_PERSONEN.NAME + ', ' + T_PERSONEN.Vorname as Name, " +
                                     "T_PERSONEN.STRASSE_NR as Strasse, " +
                                     "T_PERSONEN.POSTLEITZAHL + ', ' + T_PERSONEN.Ort as Ort, " +
-                                    "(T_KONTEN.Saldo - T_BUCHUNGEN.Betrag) as Saldo_alt, " +
+                                    "H.Saldo as Saldo_alt, " +
                                     "T_BUCHUNGEN.Betrag as Betrag, " +
-                                    "T_KONTEN.Saldo as Saldo_neu, " +
+                                    "(H.Saldo + T_BUCHUNGEN.Betrag) as Saldo_neu, " +
                                     "T_BUCHUNGEN.Zweck as Zweck, " +
                                     "T_USER.WinLogin as Benutzer,  " +
                                     "T_TRANS.DATE_appr_WU as Geprueft_WU, " +
@@ -113,7 +112,7 @@ namespace TelraRa
                                     "left outer join T_KONTEN on T_BUCHUNGEN.SollKonto_ID = T_KONTEN.KONTO_ID " +
                                     "left outer join T_PERSONEN on T_KONTEN.PERSON_ID = T_PERSONEN.PERSON_ID " +
                                     "left outer join T_USER on T_TRANS.USER_ID = T_USER.USER_ID " +
-                                    "left outer join T_KONTENHISTORY as H on T_TRANS.TRANS_ID = H.TRANS_ID_HISTORY " +
+                                    "left outer join T_KONTENHISTORY as H on T_TRANS.TRANS_ID = H.TRANS_ID_HISTORY and H.KONTO_ID = T_KONTEN.KONTO_ID " +
                                     "where T_TRANS.Typ = 'X' " +
                                         "and T_TRANS.TRANS_ID = {0}",
                                     TRANS_ID);
@@ -168,8 +167,8 @@ namespace TelraRa
                                     "where T_TRANS.Typ = 'X' and T_TRANS.TRANS_ID = {0}",
                                     TRANS_ID);
 
-                        // Has no top 1, so several history rows for the transaction can yield
-                        // several rows. Saldo adds the amount to the history balance.
+                        // H2 is limited to the tenant account k2. Saldo adds the amount to the
+                        // history balance.
                         case BuchungTyp.B_5_ZUORDNUNG:
                         case BuchungTyp.B_10_ZUORDNUNG:
                             return string.Format(
@@ -192,7 +191,7 @@ namespace TelraRa
                                     "left outer join T_KONTEN as k2 on T_BUCHUNGEN.SollKonto_ID = k2.KONTO_ID " +
                                     "left outer join T_PERSONEN as p2 on p2.PERSON_ID = k2.PERSON_ID " +
                                     "left outer join T_USER on T_TRANS.USER_ID = T_USER.USER_ID " +
-                                    "left outer join T_KONTENHISTORY as H2 on T_TRANS.TRANS_ID = H2.TRANS_ID_HISTORY " +
+                                    "left outer join T_KONTENHISTORY as H2 on T_TRANS.TRANS_ID = H2.TRANS_ID_HISTORY and H2.KONTO_ID = k2.KONTO_ID " +
                                     "where T_TRANS.Typ = 'X' " +
                                         "and T_TRANS.TRANS_ID = {0}",
                                     TRANS_ID);
@@ -234,8 +233,8 @@ namespace TelraRa
                                         "and T_TRANS.TRANS_ID = {0}",
                                     TRANS_ID);
 
-                        // H1 is not limited to k1, so with several history rows for one
-                        // transaction top 1 picks any one of them.
+                        // H1 is limited to k1, so the balance comes from that account's history
+                        // row.
                         case BuchungTyp.B_7_RUECKBUCHUNG:
                         case BuchungTyp.B_12_RUECKBUCHUNG:
                             return string.Format(
@@ -259,7 +258,7 @@ namespace TelraRa
                                     "left outer join T_KONTEN as k2 on T_BUCHUNGEN.SollKonto_ID = k2.KONTO_ID " +
                                     "left outer join T_PERSONEN as p2 on p2.PERSON_ID = k2.PERSON_ID " +
                                     "left outer join T_USER on T_TRANS.USER_ID = T_USER.USER_ID " +
-                                    "left outer join T_KONTENHISTORY as H1 on T_TRANS.TRANS_ID = H1.TRANS_ID_HISTORY " +
+                                    "left outer join T_KONTENHISTORY as H1 on T_TRANS.TRANS_ID = H1.TRANS_ID_HISTORY and H1.KONTO_ID = k1.KONTO_ID " +
                                     "where T_TRANS.Typ = 'X' " +
                                         "and T_TRANS.TRANS_ID = {0}",
                                     TRANS_ID);

@@ -74,6 +74,11 @@ namespace TelraRa.Tests
                 Assert.Equal(300m, Convert.ToDecimal(TestDb.Scalar("SELECT KontoSaldo FROM T_NACHTRAEGE WHERE TRANS_ID=" + t + " AND KONTO_ID=" + k)));
                 Assert.Equal(300m, Convert.ToDecimal(TestDb.Scalar("SELECT Saldo_neu FROM T_REPORTS WHERE Typ='C' AND TRANS_ID=" + t)));
                 Assert.Equal(300m, Convert.ToDecimal(TestDb.Scalar("SELECT Saldo FROM T_TECHKONTEN WHERE KONTO_ID=0 AND AppHier=0")));
+
+                // a later deposit leaves the balances that the first booking's info shows
+                Einzahlen(c, k, 50m, Guid.NewGuid().ToString());
+                DataRow info = TestDb.Read(C_TransInfo.SelectCommand(t)).Rows[0];
+                Assert.Equal(new[] { 0m, 300m }, new[] { Convert.ToDecimal(info["Saldo_alt"]), Convert.ToDecimal(info["Saldo_neu"]) });
             });
         }
 

@@ -361,6 +361,7 @@ namespace TelraRa.Tests
             long user = UserId();
             long tid = TestDb.Exec("INSERT INTO T_TRANS (Typ, USER_ID, KONTO_ID, Datum) VALUES ('X', @p0, @p1, NOW())", user, kid);
             TestDb.Exec("INSERT INTO T_BUCHUNGEN (TRANS_ID, Betrag, SollKonto_ID, Zweck, BuchungsTyp) VALUES (@p0, 200, @p1, 'Kaution', 2)", tid, kid);
+            TestDb.Exec("INSERT INTO T_KONTENHISTORY (TRANS_ID_HISTORY, KONTO_ID, SALDO) VALUES (@p0, @p1, 500)", tid, kid);
 
             DataRow info = TestDb.Read(C_TransInfo.SelectCommand(tid)).Rows[0];
             Assert.Equal("Einzahlung", info["Typ"]);
