@@ -25,7 +25,7 @@ namespace TelraRa.Tests
                 new[] { total.Zinsaufwand, total.zvZinsaufwand, total.Zinsgutschrift, total.IAFSB, total.AGST, total.SOLI, total.KIST,
                     total.KIST_1, total.KIST_2, total.AGST_G, total.SOLI_G, total.KIST_G, total.DCF });
             Assert.Equal(2023, total.LastYear);
-            // the callers count accounts and add the balances themselves (CCtrlKonto.11 JahresZinslauf)
+            // the callers count accounts and add the balances themselves (CCtrlKonto.JahresZinslauf)
             Assert.Equal(3, total.Anzahl);
             Assert.Equal(new[] { 1000m, 1010m }, new[] { total.Kontosaldo_alt, total.Kontosaldo_neu });
             Assert.Equal(new DateTime(2023, 12, 1), total.Start);
