@@ -12,7 +12,7 @@ using ZenmeVio;
 namespace TelraRa.Tests
 {
     /// <summary>
-    /// The exports to the authorities and data protection (issue 10), called as the front end calls them:
+    /// The exports to the authorities and data protection, called as the front end calls them:
     /// AEOI, data protection, FSAK, KiStAM and §24c.
     /// </summary>
     public class ExportJobTests : IDisposable
@@ -32,7 +32,7 @@ namespace TelraRa.Tests
                 m_Alt[s_Kunde[i, 0]] = TestDb.Scalar("SELECT PROP_STRING FROM T_PROPERTY WHERE PROP_NAME='" + s_Kunde[i, 0] + "'");
                 TestDb.Exec("REPLACE INTO T_PROPERTY (PROP_NAME, PROP_STRING) VALUES (@p0, @p1)", s_Kunde[i, 0], s_Kunde[i, 1]);
             }
-            m_Dir = TestDb.TempDir("j10_");
+            m_Dir = TestDb.TempDir("exporte_");
             CCtrlStatistik.getInstance.PathReportsBuchhaltung = m_Dir;
             foreach (CCtrlReport c in new CCtrlReport[] { CCtrlAeoi.getInstance, CCtrlFSAK.getInstance, CCtrlKista.getInstance, CCtrlP24c.getInstance })
                 c.OpenPDF = false;

@@ -8,11 +8,11 @@ using ZenmeVio;
 namespace TelraRa.Tests
 {
     /// <summary>
-    /// The account jobs of CCtrlKonto (issue 7), called as the front end calls them.
+    /// The account jobs of CCtrlKonto, called as the front end calls them.
     /// </summary>
     public class KontoJobTests
     {
-        private static readonly string Dir = TestDb.TempDir("j7-reports");
+        private static readonly string Dir = TestDb.TempDir("konto-reports");
         private long m_RID;
 
         /// <summary>The controller as the front end uses it, signed in, reports into Dir.</summary>

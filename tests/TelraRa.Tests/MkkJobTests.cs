@@ -20,7 +20,7 @@ namespace TelraRa.Tests
         private static void Mkk(Action<CCtrlKonto> test)
         {
             TestDb.SignIn();
-            string dir = TestDb.TempDir("j8-mkk");
+            string dir = TestDb.TempDir("mkk");
             CCtrlStatistik.getInstance.PathReportsBuchhaltung = dir;
             CCtrlStatistik.getInstance.PathReportsAufloesung = dir;
             CCtrlStatistik.getInstance.OpenPDF = false;

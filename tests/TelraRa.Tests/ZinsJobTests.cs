@@ -10,7 +10,7 @@ using ZenmeVio;
 namespace TelraRa.Tests
 {
     /// <summary>
-    /// The interest and tax jobs of issue 6 (J1–J5, J15, J19–J25), called as the front end calls
+    /// The interest and tax jobs, called as the front end calls
     /// them. Tax rates: AGST 25 %, SOLI 5.5 % of AGST; church tax is a licensed feature and off.
     /// Hand calculation for 10,000.00 € at 1 % over 2024 (30E/360, 360 days): interest 100.00,
     /// AGST 25.00, SOLI 5.5 % of 25.00 = 1.375, truncated by the code to 3 places; the net credit
@@ -77,7 +77,7 @@ namespace TelraRa.Tests
                 .Rows.Cast<DataRow>().Select(r => r[0] + " " + Convert.ToDecimal(r[1]).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)).ToArray();
         }
 
-        // J1 and issue 5: refused without a T_USER row, booked for the signed-in user.
+        // Refused without a T_USER row, booked for the signed-in user.
         [Fact]
         public void JahresZinslauf_BooksInterestAndTaxes_WritesCertificateReportsAndYear()
         {
@@ -143,7 +143,7 @@ namespace TelraRa.Tests
             Assert.Empty(Buchungen(kid));
         }
 
-        // J1 with the settings: conversion of accounts without turnover for 5 years to equity
+        // With the settings: conversion of accounts without turnover for 5 years to equity
         // ("E" report, interest still paid this year) and export of log rows older than 5 years.
         [Fact]
         public void JahresZinslauf_ConvertsDormantAccountsToEquityAndExportsOldLogs()
@@ -182,7 +182,7 @@ namespace TelraRa.Tests
             }
         }
 
-        // J2: only the selected GPV; its report is written with Status false. A deposit of 1,000.00 on
+        // Only the selected GPV; its report is written with Status false. A deposit of 1,000.00 on
         // 1 July earns from that day: 10,000 * 1 % * 180/360 + 11,000 * 1 % * 180/360 = 50 + 55 = 105.00,
         // AGST 26.25, SOLI 1.44375 -> 1.443, net 77.307 -> 77.31, so 1.44 is booked.
         [Fact]
@@ -205,7 +205,7 @@ namespace TelraRa.Tests
             Assert.Equal(1, TestDb.Read("SELECT * FROM T_STEUERBESCH WHERE KONTO_ID=" + kid).Rows.Count);
         }
 
-        // J3: half a year's interest per GPV is stored for the month, nothing is booked; then its report.
+        // Half a year's interest per GPV is stored for the month, nothing is booked; then its report.
         [Fact]
         public void ZinsAbgrenzung_StoresTheMonthAndPrintsIt()
         {
@@ -227,7 +227,7 @@ namespace TelraRa.Tests
             Assert.Contains("50,00", TestDb.PdfText(File.ReadAllBytes(pdf)));
         }
 
-        // J4: preview of a payout on 1 Jan 2025 with a rate change at 1 July: 2 % and 3 % on 180 days each (30E/360).
+        // Preview of a payout on 1 Jan 2025 with a rate change at 1 July: 2 % and 3 % on 180 days each (30E/360).
         [Fact]
         public void ZinsKap_ComputesInterestPerRateSpan()
         {
@@ -252,7 +252,7 @@ namespace TelraRa.Tests
             Assert.Empty(Buchungen(kid));
         }
 
-        // J5: the church-tax data (KiStAM) valid on a day: rate, key and religion.
+        // The church-tax data (KiStAM) valid on a day: rate, key and religion.
         [Fact]
         public void KiStAM_LookupTakesTheEntryValidOnTheDay()
         {
@@ -270,7 +270,7 @@ namespace TelraRa.Tests
             Assert.Null(ctrl.GetKISTAM_Info(pid, new DateTime(2022, 1, 1)));
         }
 
-        // J15: one year between two snapshots: interest and taxes of 2023 as entries, then saved.
+        // One year between two snapshots: interest and taxes of 2023 as entries, then saved.
         // Write_ME inserts the captured account as a new row, so the test's row only serves to load it.
         [Fact]
         public void KontoME_CreatesTheYearsEntriesAndSavesThem()
@@ -294,7 +294,7 @@ namespace TelraRa.Tests
             Assert.Equal(10073.63m, TestDb.Saldo(konto.Konto_ID));
         }
 
-        // J19, J21, J22: GPV lookup, plausibility of a tax rate, booking texts.
+        // GPV lookup, plausibility of a tax rate, booking texts.
         [Fact]
         public void Stammdaten_GpvTaxRateCheckAndBookingTexts()
         {
@@ -319,7 +319,7 @@ namespace TelraRa.Tests
             Assert.DoesNotContain(gesperrt, texte);
         }
 
-        // J20: plausibility of a new rate against the first stored one.
+        // Plausibility of a new rate against the first stored one.
         [Fact]
         public void CheckZinssatz_WarnsAboveTwoPercentAndOnAJumpOfOnePoint()
         {
@@ -333,7 +333,7 @@ namespace TelraRa.Tests
             Assert.Equal(0, CCtrlStD.CheckZinssatz(gpv, ref satz));
         }
 
-        // J23: the denominations assigned to a state are replaced as a whole.
+        // The denominations assigned to a state are replaced as a whole.
         [Fact]
         public void UpdateBLand2Konfession_ReplacesTheStatesDenominations()
         {
@@ -353,7 +353,7 @@ namespace TelraRa.Tests
             Assert.Equal(rk, CCtrlStD.KONFESSIONGetID("rk", "RP"));
         }
 
-        // J24: the detail SQL of a booking and the list of reversible bookings run and give the rows.
+        // The detail SQL of a booking and the list of reversible bookings run and give the rows.
         [Fact]
         public void TransInfo_SqlShowsTheBookingAndTheReversibleOnes()
         {
@@ -371,7 +371,7 @@ namespace TelraRa.Tests
             Assert.Equal(tid, Convert.ToInt64(storno.Rows.Cast<DataRow>().Single()["TRANS_ID"]));
         }
 
-        // J25: a user is put into a group and taken out again.
+        // A user is put into a group and taken out again.
         [Fact]
         public void UserAndGroup_SqlAddsListsAndRemovesTheGroup()
         {
