@@ -256,9 +256,7 @@ namespace TelraRa
 				// does not leave the previous run's ID in place for the report file name.
 				TRANS_ID = 0L;
 				DBC_Trans dBC_Trans = new DBC_Trans("J");
-				long tid;
-				TRANS_ID = (tid = dBC_Trans.Add());
-				if (tid <= 0)
+				if ((TRANS_ID = dBC_Trans.Add()) <= 0)
 				{
 					throw new Exception("Es konnte keine Transaktions-ID vergeben werden");
 				}
@@ -285,9 +283,7 @@ namespace TelraRa
 				fSAK.DateiID = filenr.ToString("000000000");
 				fSAK.IsProduktionslauf = isproduktionslauf;
 				fSAK.KundeneigeneID = "Sparbuch UL";
-				C_FSAK cFSAK = fSAK;
-				tid = TRANS_ID;
-				cFSAK.OrdBegriff = "TransId_" + tid;
+				fSAK.OrdBegriff = "TransId_" + TRANS_ID;
 				fSAK.Institut = CU_GV.KundenName;
 				fSAK.ZulassungsNr = CU_GV.KundenBAKNr_FSAK;
 				fSAK.Dienstleister = CU_GV.KundenName_DL;
