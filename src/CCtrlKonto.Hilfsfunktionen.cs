@@ -44,9 +44,10 @@ namespace TelraRa
 
         /// <summary>
         /// Books a payment into the account within the caller's transaction: the account as it was
-        /// goes into T_KONTENHISTORY under the transaction, the balance rises by the amount, a posting (T_NACHTRAEGE "MEIN") and a report row (T_REPORTS "C") of the
-        /// transaction are added, which a later Umbuchung deletes or marks cancelled. The payer's
-        /// name, IBAN and BIC, where given, go into the posting's additional text.
+        /// goes into T_KONTENHISTORY under the transaction, the balance rises by the amount, a
+        /// posting (T_NACHTRAEGE "MEIN") and a report row (T_REPORTS "C") of the transaction are
+        /// added, which a later Umbuchung deletes or marks cancelled. The payer's name, IBAN and
+        /// BIC, where given, go into the posting's additional text.
         /// </summary>
         public bool B_Einzahlung(DbCommand sqlCmd, BuchungTyp btyp, long kontoID, long transID, decimal betrag, DateTime bDatum, string inhaber, string iban, string bic)
         {
