@@ -295,6 +295,10 @@ namespace TelraRa
 				{
 					filedata = fSAK.CreateEnvelope(ziel, out msgIdent);
 				}
+				else
+				{
+					throw new Exception("Nur DateiTyp CSV erlaubt.");
+				}
 				// The first file is registered before any record is processed, so the run always
 				// records at least one file name even if every record fails.
 				long lfdnr = Write_FSAK_File(sqlcmd, TRANS_ID, msgIdent, fSAK.DateiID, fSAK.Filename);

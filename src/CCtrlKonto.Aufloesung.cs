@@ -73,9 +73,8 @@ namespace TelraRa
                 aufgeloest = new List<string>();
                 fehler = new List<string>();
 
-                // TRANS_ID is a field and is overwritten again by every AusbuchenOhneZinskap call.
-                // After the loop it holds the ID of the last closed account, not the run ID.
-                // CreateReport_MassA reads this field.
+                // TRANS_ID is a field; AusbuchenOhneZinskap books every account under it, and
+                // CreateReport_MassA reads it.
                 TRANS_ID = 0;
                 DBC_Trans trans = new DBC_Trans("A");
                 trans.TRANS_ID_appr = 11;
@@ -115,10 +114,9 @@ namespace TelraRa
                         // changes the stored row. The pre-closing amount is what gets totalled.
                         decimal saldo = Convert.ToDecimal(konto.Konto["SALDO"]);
                         bool EK = Convert.ToBoolean(konto.Konto["Eigenkapital"]);
-                        // Each account gets its own transaction ID from AusbuchenOhneZinskap.
-                        // transID is passed in by value, so the shared run ID returned to the
-                        // caller is not replaced by it. MsA_MassNoPDF skips the per-account
-                        // year-run checks, because they were already done once above.
+                        // Each account is booked under the shared run ID. MsA_MassNoPDF skips
+                        // the per-account year-run checks, because they were already done once
+                        // above.
                         AusbuchenOhneZinskap(appopt, konto, Start, Ende, false, false, 0.0m, transID, MassA.MsA_MassNoPDF);
                         // Only accounts that closed without an exception are added to the totals
                         // and to the closed list. The value of "Eigenkapital" decides between the
@@ -248,13 +246,13 @@ namespace TelraRa
                         if (inProzent)
                         {
                             // prozentORabzug is used as a fraction, not as a percent number.
-                            // Example: balance 1000.00 and 0.25 give 250.00 for RZA_Mieter and
-                            // 750.00 for RZA_WU. Only the tenant share is rounded, and the
-                            // landlord gets the remainder, so the two always add up to the
+                            // Example: balance 1000.00 and 0.25 give 250.00 for RZA_WU and
+                            // 750.00 for RZA_Mieter. Only the landlord's deduction is rounded, and
+                            // the tenant gets the remainder, so the two always add up to the
                             // balance.
                             decimal abzug = CU_DCF.K_Runde(FactorsX.Kontosaldo_neu * prozentORabzug);
-                            konto.Konto["RZA_Mieter"] = abzug;
-                            konto.Konto["RZA_WU"] = FactorsX.Kontosaldo_neu - abzug;
+                            konto.Konto["RZA_WU"] = abzug;
+                            konto.Konto["RZA_Mieter"] = FactorsX.Kontosaldo_neu - abzug;
                         }
                         else
                         {
@@ -286,13 +284,12 @@ namespace TelraRa
                         konto.Konto["RZA_Mieter"] = decimal.Zero;
                         konto.Konto["RZA_WU"] = decimal.Zero;
                     }
-                    // Each closing gets its own transaction tied to KONTO_ID. The transID
-                    // parameter is overwritten here, so the caller's shared ID is not used for
-                    // this booking or for the report row.
-                    TRANS_ID = 0;
+                    // A closing without a caller's transaction gets its own one tied to
+                    // KONTO_ID; a mass run's shared ID marks this booking and the report row.
+                    TRANS_ID = transID;
                     DBC_Trans trans = new DBC_Trans("A", konto.Konto_ID);
                     trans.TRANS_ID_appr = 11;
-                    if ((TRANS_ID = trans.Add()) <= 0)
+                    if (transID <= 0 && (TRANS_ID = trans.Add()) <= 0)
                     {
                         throw new Exception("Es konnte keine Transaktions-ID vergeben werden");
                     }
@@ -404,7 +401,7 @@ namespace TelraRa
 
                 if (pDoc != null)
                 {
-                    // TRANS_ID is the field, which after a mass run holds the last account's
+                    // TRANS_ID is the field, which after a mass run holds the run's
                     // transaction ID.
                     Report_SaveShow_PDF(pDoc, true, TRANS_ID);
                     return 0;

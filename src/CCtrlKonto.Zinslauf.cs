@@ -656,6 +656,7 @@ namespace TelraRa
                     results = new List<C_Factors>();
                     gesamt = new C_Factors(start, ende);
                     decimal akt_saldo = konto.KontoSaldo;
+                    object akt_ffsb = konto.Person["FFSB"];
                     decimal nachtrags = 0.0m;
                     // The supplement rows are walked newest first; the running sum undoes each
                     // booking to get the balance before it. Example: row balance 500 with
@@ -712,10 +713,11 @@ namespace TelraRa
                         //Zeitpunkt achten
                         time_von = datNT;
                     }
-                    // Restores the balance that the loop changed for the sub-runs before the final
-                    // period is computed.
+                    // Restores the balance and the allowance that the loop changed for the
+                    // sub-runs before the final period is computed.
                     konto.KontoSaldo = akt_saldo;
                     konto.Konto["SALDO"] = akt_saldo;
+                    konto.Person["FFSB"] = akt_ffsb;
 
                     gesamt.Kontosaldo_alt = akt_saldo;
                     gesamt.Kontosaldo_neu = akt_saldo;

@@ -716,16 +716,10 @@ namespace TelraRa
 		}
 
 		/// <summary>
-		/// The file is written only while ReportInDB is true; otherwise it returns 0 and writes
-		/// nothing. An empty stream throws. Any existing file at the path is overwritten.
+		/// An empty stream throws. Any existing file at the path is overwritten.
 		/// </summary>
 		public long WriteReportFile(CU_PdfDoc pdfdoc)
 		{
-			if (!m_bReportInDB)
-			{
-				return 0;
-			}
-
 			try
 			{
 				byte[] dta = pdfdoc.MemStream.ToArray();

@@ -355,17 +355,16 @@ namespace TelraRa
                 // Column and table names are fixed literals. Only the report type and the file
                 // pattern go in as parameters.
                 string s = String.Format("SELECT {0} FROM {1}", "ID_REPORTFILES_HISTORY", "T_REPORTFILESHISTORY");
-                s += String.Format(" WHERE {0} AND {1}",
+                s += String.Format(" WHERE {0} AND {1} ESCAPE '!'",
                     DBGet.GenPara("ReportTyp", "=", null),
                     DBGet.GenPara("Datei", " LIKE ", null));
 
                 var command = CU_DBAccess.getInstance.Provider.CreateCommand();
                 command.CommandText = s;
                 CU_DBAccess.getInstance.CmdAddParameter(command, "ReportTyp", System.Data.DbType.Int32, mode);
-                // Matches any archived file name containing "_KID" followed by the account id. For
-                // example, id 12 gives "%_KID12%". That pattern also matches ids 120 or 1234, so
-                // any such file counts as a hit.
-                CU_DBAccess.getInstance.CmdAddParameter(command, "Datei", System.Data.DbType.String, String.Format("%_KID{0}%", konto.Konto_ID));
+                // Matches any archived file name containing "_KID" followed by the account id and
+                // "_". For example, id 12 gives "%!_KID12!_%", which does not match ids 120 or 1234.
+                CU_DBAccess.getInstance.CmdAddParameter(command, "Datei", System.Data.DbType.String, String.Format("%!_KID{0}!_%", konto.Konto_ID));
                 DataTable dt = CU_DBAccess.getInstance.DBRead(command);
                 if (dt.Rows.Count > 0)
                     return true;
@@ -679,11 +678,8 @@ namespace TelraRa
                                             }
                                             else
                                             {
-                                                // This branch has no DBNull checks. A null Zi2009,
-                                                // Auszahlung or balance value makes
-                                                // Convert.ToDecimal fail.
                                                 t1.AddRow(new string[] { date, d1["KONTONR"].ToString(), d2["PERSONEN_NR"].ToString(), d2["NAME"].ToString() + ", " + d2["VORNAME"].ToString(),
-                                                CU_GV.ToCurrency(Convert.ToDecimal(d1["Zi2009"])), CU_GV.ToCurrency(Convert.ToDecimal(d1["Auszahlung"])), "€",
+                                                (d1["Zi2009"]==DBNull.Value)?"":CU_GV.ToCurrency(Convert.ToDecimal(d1["Zi2009"])), (d1["Auszahlung"]==DBNull.Value)?"":CU_GV.ToCurrency(Convert.ToDecimal(d1["Auszahlung"])), "€",
                                                 row["ChangedBy"].ToString() }, CU_Pdf_Table._DEFAULT_FONTSZ);
                                             }
                                         }
@@ -700,7 +696,7 @@ namespace TelraRa
                                             else
                                             {
                                                 t1.AddRow(new string[] { date, d1["KONTONR"].ToString(), d2["PERSONEN_NR"].ToString(), d2["NAME"].ToString() + ", " + d2["VORNAME"].ToString(),
-                                                CU_GV.ToCurrency(Convert.ToDecimal(row[bName])), "€",
+                                                (row[bName]==DBNull.Value)?"":CU_GV.ToCurrency(Convert.ToDecimal(row[bName])), "€",
                                                 row["ChangedBy"].ToString() }, CU_Pdf_Table._DEFAULT_FONTSZ);
                                             }
                                         }

@@ -208,7 +208,7 @@ namespace TelraRa
                                     "p1.NAME + ', ' + p1.Vorname as [v Name], " +
                                     "p1.STRASSE_NR as [v Straße], " +
                                     "p1.POSTLEITZAHL + ', ' + p1.Ort as [v Ort], " +
-                                    "(H1.Saldo + T_BUCHUNGEN.Betrag) as [v Saldo], " +
+                                    "(H1.Saldo - T_BUCHUNGEN.Betrag) as [v Saldo], " +
                                     "'' as Nach, " +
                                     "k2.MieterNr as [n MieterNr.], " +
                                     "p2.NAME + ', ' + p2.Vorname as [n Name], " +

@@ -333,6 +333,10 @@ namespace TelraRa.Tests
             foreach (long p in new[] { p1, p2 })
                 Ins("T_REPORTS", "KONTO_ID", Konto(p), "Jahr", jahr, "Zinsaufwand", 20m, "FSA", 1, "Storniert", 0);
 
+            // the XML type is refused before a file row is written
+            Assert.Contains("Nur DateiTyp CSV erlaubt", Assert.Throws<Exception>(() => c.Export_FSAK(0, 0, 1, m_Dir, true, jahr, true)).Message);
+            Assert.Equal(0L, Convert.ToInt64(TestDb.Scalar("SELECT COUNT(*) FROM T_FSAK_FIL WHERE TRANS_ID=" + c.TRANS_ID)));
+
             Assert.Equal(1, c.Export_FSAK(0, 1, 100, m_Dir, true, jahr, true));
             Assert.Contains("Keine Steuer-IdNr", c.dtErrors.Rows[0]["Fehler"].ToString());
             string[] l = Lines(Path.Combine(m_Dir, c.Filenames[0]));

@@ -216,6 +216,9 @@ namespace TelraRa.Tests
             Assert.Single(aufgeloest);
             Assert.Empty(fehler);
             Assert.True(ctrl.IsClosed(kid));
+            // the closing is marked with the run's transaction, which the report takes
+            Assert.Equal(transID, Convert.ToInt64(TestDb.Scalar("SELECT TRANS_ID FROM T_REPORTS WHERE Typ='A' AND KONTO_ID=" + kid)));
+            Assert.Equal(transID, ctrl.TRANS_ID);
         }
 
         [Fact]

@@ -161,6 +161,12 @@ namespace TelraRa.Tests
                 Assert.Equal("Nach", info["S_Name"].ToString());
                 Assert.Equal("Von", info["H_Name"].ToString());
                 Assert.Equal(2, Convert.ToInt32(TestDb.Scalar("SELECT COUNT(*) FROM T_REPORTS WHERE TRANS_ID=" + t)));
+
+                // a rebooking's info: the amount leaves the one account and reaches the other
+                Typ(BuchungTyp.Zweckumbuchung, "Zweckumbuchung");
+                long u = c.Buchung_Uebertragen(BuchungTyp.Zweckumbuchung, von, nach, 20m, "Umbuchung", Guid.NewGuid().ToString());
+                DataRow ui = TestDb.Read(C_TransInfo.SelectCommand(u)).Rows[0];
+                Assert.Equal(new[] { 180m, 170m }, new[] { Convert.ToDecimal(ui["v Saldo"]), Convert.ToDecimal(ui["n Saldo"]) });
             });
         }
 
@@ -272,6 +278,12 @@ namespace TelraRa.Tests
                 Assert.Contains("Einbehalt für den Vermieter:", brief);
                 Assert.Matches("200[.,]00 EUR", brief);
                 Assert.Matches("600[.,]00 EUR", brief);
+
+                // a deduction in percent goes to the landlord as well
+                long k2 = Kto(1000m, "Eta");
+                c.AusbuchenOhneZinskap(1, c.MU_LoadKonto(k2), new DateTime(2026, 1, 1), new DateTime(2026, 5, 31), true, true, 0.25m, 0, MassA.MsA_MassNoPDF);
+                DataRow r = TestDb.Read("SELECT RZA_WU, RZA_Mieter FROM T_KONTEN WHERE KONTO_ID=" + k2).Rows[0];
+                Assert.Equal(new[] { 250m, 750m }, new[] { Convert.ToDecimal(r["RZA_WU"]), Convert.ToDecimal(r["RZA_Mieter"]) });
             });
         }
 

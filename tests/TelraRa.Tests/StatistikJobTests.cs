@@ -325,6 +325,8 @@ namespace TelraRa.Tests
             Aufloesung(k1);
             Rep("A", k2, new DateTime(2025, 6, 1), 500m, 501m, 1m);   // after the period
             Rep("S", k2, new DateTime(2025, 3, 20), 500m, 502m, 2m, storniert: true);
+            Rep("S", k3, new DateTime(2025, 3, 21), 40m, 0m, storniert: true);
+            TestDb.Exec("UPDATE T_REPORTS SET Saldo_neu=NULL WHERE KONTO_ID=@p0 AND Typ='S'", k3);   // no balance
             long trans = TestDb.Exec("INSERT INTO T_TRANS (Typ, Datum) VALUES ('I', '2025-03-05')");
             Rep("I", k2, new DateTime(2025, 3, 5), 500m, 500m);
             TestDb.Exec("UPDATE T_REPORTS SET TRANS_ID=@p0 WHERE KONTO_ID=@p1 AND Typ='I'", trans, k2);
@@ -338,7 +340,7 @@ namespace TelraRa.Tests
             Assert.Contains("|Aufgelöste Konten|", t);
             Assert.Contains("|Anzahl:|1|Summe:|1.009,23|€|", t);
             Assert.Contains("|" + TestDb.Nr(k1) + "|Muster, Erika|1.009,23|", t);
-            Assert.Contains("|Stornierte Kontoauflösungen|Anzahl:|1|Summe:|502,00|", t);
+            Assert.Contains("|Stornierte Kontoauflösungen|Anzahl:|2|Summe:|502,00|", t);
             Assert.Contains("|Importierte Konten|Anzahl:|1|", t);
             Assert.Contains("|Summe:|500,00|", t);
             Assert.Contains("|" + TestDb.Nr(k2) + "|", t.Substring(t.IndexOf("|Importierte Konten|")));
@@ -365,6 +367,26 @@ namespace TelraRa.Tests
                 c.DisableReports = false;
             }
             Assert.Equal(vorher, TestDb.MaxRid());
+        }
+
+        [Fact]
+        public void Reports_are_written_to_file_without_the_report_table()
+        {
+            long kid = TestDb.Konto(1000m);
+            Aufloesung(kid);
+            Ctrl();
+            CCtrlStatistik c;
+            TestDb.Exec("RENAME TABLE T_REPORTFILES TO T_REPORTFILES_AUS");
+            try { c = (CCtrlStatistik)Activator.CreateInstance(typeof(CCtrlStatistik), true); }
+            finally { TestDb.Exec("RENAME TABLE T_REPORTFILES_AUS TO T_REPORTFILES"); }
+            string dir = TestDb.TempDir("OhneReportTabelle");
+            c.OpenPDF = false;
+            c.PathReportsBuchhaltung = dir;
+            c.PathReportsAufloesung = dir;
+
+            Assert.False(c.ReportInDB);
+            Assert.Equal(0, c.CreateReport_AOAufloesungen(TestDb.Gpv(kid), 2025));
+            Assert.Single(Directory.GetFiles(dir, "AOAuflsg_*.pdf"));
         }
 
         [Fact]
@@ -496,6 +518,7 @@ namespace TelraRa.Tests
             long kid = TestDb.Konto(1000m);
             CKonto konto = CCtrlKonto.getInstance.MU_LoadKonto(kid);
             CCtrlStatistik c = Ctrl();
+            TestDb.Exec("INSERT INTO T_REPORTFILESHISTORY (Datei, ReportTyp, Data) VALUES (@p0, @p1, 'x')", "Aufl_KID" + kid + "0_1.pdf", (int)ReportMode.RM_AufKunde);   // another account's id
             Assert.False(c.HasHistReportFiles(ReportMode.RM_AufKunde, konto));
             TestDb.Exec("INSERT INTO T_REPORTFILESHISTORY (Datei, ReportTyp, Data) VALUES (@p0, @p1, 'x')", "Aufl_KID" + kid + "_1.pdf", (int)ReportMode.RM_AufKunde);
             Assert.True(c.HasHistReportFiles(ReportMode.RM_AufKunde, konto));
